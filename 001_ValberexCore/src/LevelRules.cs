@@ -357,7 +357,7 @@ namespace Valberex.Core
         public bool TryTurnIn(in QuestSpec spec)
         {
             if (StateOf(spec.Id) != QuestState.Completed) return false;
-            _quests[spec.Id] = (QuestState.Handed, ProgressOf(spec.Id));
+            _quests[spec.Id] = (QuestState.TurnedIn, ProgressOf(spec.Id));
             return true;
         }
     }

@@ -28,17 +28,17 @@ namespace Valberex.Core
 
         public static QuestStepSpec Kill(int monster, int count)
         {
-            return new QuestStepSpec(QuestStepKind.KillMonster, monster, count);
+            return new QuestStepSpec(QuestStepKind.Kill, monster, count);
         }
 
         public static QuestStepSpec Collect(int monster, int count, int chance)
         {
-            return new QuestStepSpec(QuestStepKind.CollectItem, monster, count, chance);
+            return new QuestStepSpec(QuestStepKind.Collect, monster, count, chance);
         }
 
         public static QuestStepSpec Talk(int npc)
         {
-            return new QuestStepSpec(QuestStepKind.TalkTo, npc);
+            return new QuestStepSpec(QuestStepKind.Talk, npc);
         }
 
         public static QuestStepSpec GoTo(Vector3 place, float radius)

@@ -25,3 +25,33 @@ namespace Valberex.Shared
         Bow = 8,
     }
 }
+
+namespace Valberex.Shared
+{
+    /// <summary>Zero is unset; the two alliances face each other in PvP and the border war.</summary>
+    public enum Nation : byte
+    {
+        None = 0,
+        AllianceA = 1,
+        AllianceB = 2,
+    }
+
+    /// <summary>Zero is never a class; skill trees and class models index with value - 1.</summary>
+    public enum CharacterClass : byte
+    {
+        Warrior = 1,
+        Rogue = 2,
+        Mage = 3,
+        Priest = 4,
+    }
+
+    /// <summary>The five spendable stats in display order.</summary>
+    public enum StatKind : byte
+    {
+        Strength = 0,
+        Vitality = 1,
+        Dexterity = 2,
+        Intelligence = 3,
+        Wisdom = 4,
+    }
+}
