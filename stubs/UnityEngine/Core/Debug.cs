@@ -1,0 +1,29 @@
+// Stand-in of the engine's Debug: log lines go to the console.
+using System;
+
+namespace UnityEngine
+{
+    public static class Debug
+    {
+        static readonly object s_lock = new object();
+
+        static void Write(string level, object message)
+        {
+            lock (s_lock) Console.Out.WriteLine(level == null ? $"{message}" : $"[{level}] {message}");
+        }
+
+        public static void Log(object message) => Write(null, message);
+        public static void Log(object message, Object context) => Write(null, message);
+        public static void LogFormat(string format, params object[] args) => Write(null, string.Format(format, args));
+        public static void LogWarning(object message) => Write("Warning", message);
+        public static void LogWarning(object message, Object context) => Write("Warning", message);
+        public static void LogWarningFormat(string format, params object[] args) => Write("Warning", string.Format(format, args));
+        public static void LogError(object message) => Write("Error", message);
+        public static void LogError(object message, Object context) => Write("Error", message);
+        public static void LogErrorFormat(string format, params object[] args) => Write("Error", string.Format(format, args));
+        public static void LogException(Exception exception) => Write("Exception", exception);
+        public static void LogException(Exception exception, Object context) => Write("Exception", exception);
+        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration = 0f) { }
+        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration = 0f) { }
+    }
+}

@@ -1,0 +1,160 @@
+// Stand-in of the engine's player loop: the host drives frames; this runs the messages, coroutines and destruction.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+
+namespace UnityEngine
+{
+    public static class EngineLoop
+    {
+        static readonly List<GameObject> s_objects = new List<GameObject>();
+        static readonly List<ScriptableObject> s_assets = new List<ScriptableObject>();
+        static readonly List<Behaviour> s_behaviours = new List<Behaviour>();
+        static readonly List<Coroutine> s_coroutines = new List<Coroutine>();
+        static readonly List<(Object obj, double at)> s_destroy = new List<(Object, double)>();
+        static readonly MainThreadContext s_context = new MainThreadContext();
+
+        /// <summary>Raised once per frame after LateUpdate and the end-of-frame coroutines.</summary>
+        public static event Action FrameEnded;
+        internal static event Action BeforeUpdate;
+
+        internal static void Register(GameObject go) => s_objects.Add(go);
+        internal static void Unregister(GameObject go) => s_objects.Remove(go);
+        internal static void Register(ScriptableObject so) => s_assets.Add(so);
+        internal static void Unregister(ScriptableObject so) => s_assets.Remove(so);
+        internal static IEnumerable<GameObject> AllGameObjects() => s_objects.ToArray();
+        internal static IEnumerable<ScriptableObject> AllScriptableObjects() => s_assets.ToArray();
+        internal static void AddBehaviour(Behaviour b) => s_behaviours.Add(b);
+        internal static void RemoveBehaviour(Behaviour b) => s_behaviours.Remove(b);
+        internal static void AddCoroutine(Coroutine c) => s_coroutines.Add(c);
+        internal static void QueueDestroy(Object obj, double at) => s_destroy.Add((obj, at));
+        /// <summary>Runs an action on the loop's thread during the next frame.</summary>
+        internal static void Post(Action action) => s_context.Post(_ => action(), null);
+
+        /// <summary>Runs the static methods marked [RuntimeInitializeOnLoadMethod] of the given load type.</summary>
+        public static void RunLoadHooks(RuntimeInitializeLoadType type, params Assembly[] assemblies)
+        {
+            using (new ContextScope())
+            {
+                foreach (var asm in assemblies)
+                    foreach (var t in SafeTypes(asm))
+                        foreach (var m in t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                        {
+                            var attr = m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>();
+                            if (attr == null || attr.loadType != type || m.GetParameters().Length != 0) continue;
+                            try { m.Invoke(null, null); }
+                            catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
+                        }
+            }
+        }
+
+        static IEnumerable<Type> SafeTypes(Assembly asm)
+        {
+            try { return asm.GetTypes(); }
+            catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null); }
+        }
+
+        static IEnumerable<Behaviour> Ordered() => s_behaviours.ToArray().OrderBy(ExecutionOrder);
+
+        static int ExecutionOrder(Behaviour b) => b.GetType().GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0;
+
+        static bool Live(Behaviour b) => !b.destroyed && b.onEnabledCalled;
+
+        /// <summary>One frame: time, Start, Update, coroutines, LateUpdate, end of frame, then pending destruction.</summary>
+        public static void Frame(float deltaTime)
+        {
+            using (new ContextScope())
+            {
+                Time.Advance(deltaTime);
+                s_context.RunPending();
+                foreach (var b in Ordered())
+                    if (Live(b) && !b.started) { b.started = true; Lifecycle.Send(b, "Start"); }
+                BeforeUpdate?.Invoke();
+                foreach (var b in Ordered())
+                    if (Live(b) && b.started) Lifecycle.Send(b, "Update");
+                StepCoroutines(CoroutinePhase.Update);
+                Awaitable.Resume();
+                foreach (var b in Ordered())
+                    if (Live(b) && b.started) Lifecycle.Send(b, "LateUpdate");
+                StepCoroutines(CoroutinePhase.EndOfFrame);
+                FrameEnded?.Invoke();
+                DestroyDue();
+            }
+        }
+
+        static void StepCoroutines(CoroutinePhase phase)
+        {
+            foreach (var c in s_coroutines.ToArray()) c.Step(phase);
+            s_coroutines.RemoveAll(c => c.done);
+        }
+
+        static void DestroyDue()
+        {
+            var due = s_destroy.Where(d => d.at <= Time.timeAsDouble).ToList();
+            s_destroy.RemoveAll(d => d.at <= Time.timeAsDouble);
+            foreach (var d in due) Lifecycle.DestroyNow(d.obj);
+        }
+
+        /// <summary>Destroys every object and clears the stand-in's statics.</summary>
+        public static void Reset()
+        {
+            using (new ContextScope())
+            {
+                foreach (var go in s_objects.ToArray())
+                    if (go.transform.parent == null) Lifecycle.DestroyNow(go);
+                foreach (var so in s_assets.ToArray()) Lifecycle.DestroyNow(so);
+            }
+            s_objects.Clear();
+            s_assets.Clear();
+            s_behaviours.Clear();
+            s_coroutines.Clear();
+            s_destroy.Clear();
+            s_context.Clear();
+            ResetHooks?.Invoke();
+            Time.Reset();
+        }
+
+        internal static event Action ResetHooks;
+
+        /// <summary>Makes continuations of awaits started in the loop come back to the loop's thread.</summary>
+        sealed class ContextScope : IDisposable
+        {
+            readonly SynchronizationContext _previous;
+            public ContextScope()
+            {
+                _previous = SynchronizationContext.Current;
+                SynchronizationContext.SetSynchronizationContext(s_context);
+            }
+            public void Dispose()
+            {
+                if (_previous != null) SynchronizationContext.SetSynchronizationContext(_previous);
+            }
+        }
+
+        sealed class MainThreadContext : SynchronizationContext
+        {
+            readonly Queue<(SendOrPostCallback, object)> _queue = new Queue<(SendOrPostCallback, object)>();
+
+            public override void Post(SendOrPostCallback d, object state) { lock (_queue) _queue.Enqueue((d, state)); }
+            public override void Send(SendOrPostCallback d, object state) => d(state);
+            public override SynchronizationContext CreateCopy() => this;
+
+            internal void Clear() { lock (_queue) _queue.Clear(); }
+
+            internal void RunPending()
+            {
+                int n;
+                lock (_queue) n = _queue.Count;
+                for (int i = 0; i < n; i++)
+                {
+                    (SendOrPostCallback d, object state) item;
+                    lock (_queue) item = _queue.Dequeue();
+                    try { item.d(item.state); }
+                    catch (Exception e) { Debug.LogException(e); }
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,145 @@
+// Stand-in of the engine's GameObject: a named node holding components, active or not.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public sealed class GameObject : Object
+    {
+        readonly List<Component> _components = new List<Component>();
+        readonly Transform _transform;
+        bool _activeSelf = true;
+
+        public int layer { get; set; }
+        public string tag { get; set; } = "Untagged";
+        public bool isStatic { get; set; }
+
+        public GameObject() : this("New Game Object") { }
+
+        public GameObject(string name)
+        {
+            this.name = name;
+            _transform = new Transform();
+            Attach(_transform);
+            EngineLoop.Register(this);
+        }
+
+        public GameObject(string name, params Type[] components) : this(name)
+        {
+            foreach (var t in components) AddComponent(t);
+        }
+
+        public Transform transform => _transform;
+        public GameObject gameObject => this;
+        public bool activeSelf => _activeSelf;
+        public bool activeInHierarchy => _activeSelf && !destroyed && (_transform.parent == null || _transform.parent.gameObject.activeInHierarchy);
+
+        internal List<Component> ComponentList() => _components;
+        internal void Attach(Component c) { c.owner = this; _components.Add(c); }
+        internal void Detach(Component c) => _components.Remove(c);
+
+        public bool CompareTag(string tag) => this.tag == tag;
+
+        public void SetActive(bool value)
+        {
+            if (_activeSelf == value) return;
+            bool was = activeInHierarchy;
+            _activeSelf = value;
+            if (activeInHierarchy != was) Lifecycle.HierarchyChanged(this, !was);
+        }
+
+        public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
+
+        public Component AddComponent(Type type)
+        {
+            if (type == typeof(Transform)) return _transform;
+            Lifecycle.AddRequired(this, type);
+            var c = (Component)Activator.CreateInstance(type, true);
+            Attach(c);
+            if (activeInHierarchy) Lifecycle.Activate(c);
+            return c;
+        }
+
+        public T GetComponent<T>()
+        {
+            foreach (var c in _components) if (c is T t && !c.destroyed) return t;
+            return default;
+        }
+
+        public Component GetComponent(Type type)
+        {
+            foreach (var c in _components) if (type.IsInstanceOfType(c) && !c.destroyed) return c;
+            return null;
+        }
+
+        public bool TryGetComponent<T>(out T component)
+        {
+            component = GetComponent<T>();
+            return component != null;
+        }
+
+        public T[] GetComponents<T>() => _components.Where(c => !c.destroyed).OfType<T>().ToArray();
+        public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(GetComponents<T>()); }
+
+        public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
+
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false)
+        {
+            var list = new List<T>();
+            CollectChildren(this, includeInactive, list);
+            return list.ToArray();
+        }
+
+        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
+        {
+            results.Clear();
+            CollectChildren(this, includeInactive, results);
+        }
+
+        static void CollectChildren<T>(GameObject go, bool includeInactive, List<T> list)
+        {
+            if (!includeInactive && !go.activeInHierarchy) return;
+            list.AddRange(go.GetComponents<T>());
+            foreach (var child in go._transform.ChildList()) CollectChildren(child.gameObject, includeInactive, list);
+        }
+
+        public T GetComponentInParent<T>(bool includeInactive = false) => GetComponentsInParent<T>(includeInactive).FirstOrDefault();
+
+        public T[] GetComponentsInParent<T>(bool includeInactive = false)
+        {
+            var list = new List<T>();
+            for (var t = _transform; t != null; t = t.parent)
+                if (includeInactive || t.gameObject.activeInHierarchy) list.AddRange(t.gameObject.GetComponents<T>());
+            return list.ToArray();
+        }
+
+        public static GameObject Find(string name)
+            => EngineLoop.AllGameObjects().FirstOrDefault(g => g.activeInHierarchy && g.name == name);
+
+        public static GameObject FindWithTag(string tag)
+            => EngineLoop.AllGameObjects().FirstOrDefault(g => g.activeInHierarchy && g.tag == tag);
+
+        public static GameObject[] FindGameObjectsWithTag(string tag)
+            => EngineLoop.AllGameObjects().Where(g => g.activeInHierarchy && g.tag == tag).ToArray();
+
+        /// <summary>A plain object with a mesh holder, a renderer and a collider of the shape.</summary>
+        public static GameObject CreatePrimitive(PrimitiveType type)
+        {
+            var go = new GameObject(type.ToString());
+            go.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = type.ToString() };
+            go.AddComponent<MeshRenderer>();
+            switch (type)
+            {
+                case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); break;
+                case PrimitiveType.Capsule: go.AddComponent<CapsuleCollider>(); break;
+                case PrimitiveType.Plane:
+                case PrimitiveType.Quad: go.AddComponent<MeshCollider>(); break;
+                default: go.AddComponent<BoxCollider>(); break;
+            }
+            return go;
+        }
+    }
+
+    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+}

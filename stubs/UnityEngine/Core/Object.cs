@@ -1,0 +1,107 @@
+// Stand-in of the engine's Object: names, lifetime, cloning and the null comparison of destroyed objects.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public class Object
+    {
+        static int s_nextId;
+        int _id = System.Threading.Interlocked.Increment(ref s_nextId);
+        string _name = "";
+        internal bool destroyed;
+        internal bool dontDestroyOnLoad;
+
+        public virtual string name { get => _name; set => _name = value; }
+
+        /// <summary>A copy of a plain asset (not a GameObject, component or ScriptableObject) for Instantiate.</summary>
+        internal virtual Object CloneObject()
+        {
+            var copy = (Object)MemberwiseClone();
+            copy._id = System.Threading.Interlocked.Increment(ref s_nextId);
+            copy.destroyed = false;
+            return copy;
+        }
+        public HideFlags hideFlags { get; set; }
+        public int GetInstanceID() => _id;
+
+        static bool IsNull(Object o) => (object)o == null || o.destroyed;
+
+        public static bool operator ==(Object a, Object b)
+        {
+            if (ReferenceEquals(a, b)) return true;
+            if ((object)b == null) return IsNull(a);
+            if ((object)a == null) return IsNull(b);
+            return false;
+        }
+        public static bool operator !=(Object a, Object b) => !(a == b);
+        public static implicit operator bool(Object o) => !IsNull(o);
+        public override bool Equals(object other) => other is Object o ? this == o : other == null && IsNull(this);
+        public override int GetHashCode() => _id;
+        public override string ToString() => IsNull(this) ? "null" : $"{name} ({GetType().FullName})";
+
+        public static Object Instantiate(Object original) => Cloner.Clone(original, null, false, null, null);
+        public static Object Instantiate(Object original, Transform parent) => Cloner.Clone(original, parent, false, null, null);
+        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) => Cloner.Clone(original, parent, instantiateInWorldSpace, null, null);
+        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Cloner.Clone(original, null, true, position, rotation);
+        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) => Cloner.Clone(original, parent, true, position, rotation);
+        public static T Instantiate<T>(T original) where T : Object => (T)Instantiate((Object)original);
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Instantiate((Object)original, parent);
+        public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object => (T)Instantiate((Object)original, parent, instantiateInWorldSpace);
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Instantiate((Object)original, position, rotation);
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Instantiate((Object)original, position, rotation, parent);
+
+        /// <summary>Destroys at the end of the frame (or once <paramref name="t"/> seconds have passed).</summary>
+        public static void Destroy(Object obj, float t = 0f)
+        {
+            if (IsNull(obj)) return;
+            EngineLoop.QueueDestroy(obj, Time.time + t);
+        }
+
+        public static void DestroyImmediate(Object obj)
+        {
+            if (IsNull(obj)) return;
+            Lifecycle.DestroyNow(obj);
+        }
+
+        public static void DontDestroyOnLoad(Object target)
+        {
+            if (target is Component c) target = c.gameObject;
+            if (target is GameObject go) go.transform.root.gameObject.dontDestroyOnLoad = true;
+        }
+
+        public static T FindObjectOfType<T>() where T : Object => FindAll<T>(false).FirstOrDefault();
+        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => FindAll<T>(includeInactive).FirstOrDefault();
+        public static T FindFirstObjectByType<T>() where T : Object => FindAll<T>(false).FirstOrDefault();
+        public static T FindAnyObjectByType<T>() where T : Object => FindAll<T>(false).FirstOrDefault();
+        public static T[] FindObjectsOfType<T>() where T : Object => FindAll<T>(false).ToArray();
+        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => FindAll<T>(includeInactive).ToArray();
+        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindAll<T>(false).ToArray();
+        public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
+            => FindAll<T>(findObjectsInactive == FindObjectsInactive.Include).ToArray();
+
+        static IEnumerable<T> FindAll<T>(bool includeInactive) where T : Object
+        {
+            foreach (var go in EngineLoop.AllGameObjects())
+            {
+                if (!includeInactive && !go.activeInHierarchy) continue;
+                if (go is T g) yield return g;
+                foreach (var c in go.ComponentList())
+                    if (c is T t) yield return t;
+            }
+            foreach (var so in EngineLoop.AllScriptableObjects())
+                if (so is T t) yield return t;
+        }
+    }
+
+    [Flags]
+    public enum HideFlags
+    {
+        None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8,
+        DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61
+    }
+
+    public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsInactive { Exclude, Include }
+}

@@ -1,0 +1,41 @@
+// Stand-in of the engine's Time: advanced by EngineLoop.Frame.
+using System.Diagnostics;
+
+namespace UnityEngine
+{
+    public static class Time
+    {
+        static readonly Stopwatch s_clock = Stopwatch.StartNew();
+        static double s_time, s_unscaled;
+
+        public static float time => (float)s_time;
+        public static double timeAsDouble => s_time;
+        public static float deltaTime { get; private set; }
+        public static float unscaledTime => (float)s_unscaled;
+        public static double unscaledTimeAsDouble => s_unscaled;
+        public static float unscaledDeltaTime { get; private set; }
+        public static float timeScale { get; set; } = 1f;
+        public static float fixedDeltaTime { get; set; } = 0.02f;
+        public static float smoothDeltaTime => deltaTime;
+        public static int frameCount { get; private set; }
+        public static float realtimeSinceStartup => (float)s_clock.Elapsed.TotalSeconds;
+        public static double realtimeSinceStartupAsDouble => s_clock.Elapsed.TotalSeconds;
+
+        internal static void Advance(float dt)
+        {
+            unscaledDeltaTime = dt;
+            s_unscaled += dt;
+            deltaTime = dt * timeScale;
+            s_time += deltaTime;
+            frameCount++;
+        }
+
+        internal static void Reset()
+        {
+            s_time = s_unscaled = 0;
+            deltaTime = unscaledDeltaTime = 0f;
+            timeScale = 1f;
+            frameCount = 0;
+        }
+    }
+}
