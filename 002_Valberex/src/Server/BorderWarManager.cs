@@ -76,13 +76,13 @@ namespace Valberex.Server
             bool changed = next != _phase;
             if (changed)
             {
-                if (next == BorderWarPhase.Countdown) OpenRegistration();
-                else if (next == BorderWarPhase.Active) { if (_phase == BorderWarPhase.Countdown) Begin(); }
+                if (next == BorderWarPhase.Registration) OpenRegistration();
+                else if (next == BorderWarPhase.Running) { if (_phase == BorderWarPhase.Registration) Begin(); }
                 else End();
                 _phase = next;
             }
 
-            if (_phase == BorderWarPhase.Countdown)
+            if (_phase == BorderWarPhase.Registration)
                 AnnounceCountdown(now);
             // Fighters are returned 10 seconds after End, whatever the current phase.
             if (_finishing && now >= _finishedUntil)
@@ -146,7 +146,7 @@ namespace Valberex.Server
                 stats.ServerMessage("Sınır Savaşı kaydın silindi.");
                 return;
             }
-            if (_phase != BorderWarPhase.Countdown)
+            if (_phase != BorderWarPhase.Registration)
             {
                 stats.ServerMessage("Sınır Savaşı kaydı başlamadan önceki 10 dakikada açık.");
                 return;
@@ -173,7 +173,7 @@ namespace Valberex.Server
             _fighters.Clear();
             var zone = Zone.Find(7);
             var rng = new System.Random();
-            var nations = new[] { Nation.Bozkur, Nation.Kizil };
+            var nations = new[] { Nation.AllianceA, Nation.AllianceB };
 
             // Ulus başına ilk 4 (sıraya girmiş olanlar önce gider).
             var botManager = GetComponent<BotManager>();
@@ -227,7 +227,7 @@ namespace Valberex.Server
         static Vector3 Spread(Vector3 at, System.Random rng) =>
             at + new Vector3((float)rng.NextDouble() * 6f - 3f, 0f, (float)rng.NextDouble() * 6f - 3f);
 
-        static string Names() => NationInfo.Name(Nation.Bozkur) + " - " + NationInfo.Name(Nation.Kizil);
+        static string Names() => NationInfo.Name(Nation.AllianceA) + " - " + NationInfo.Name(Nation.AllianceB);
 
         void OnPlayerDied(PlayerIdentity victim, NetworkObject killer)
         {
@@ -245,7 +245,7 @@ namespace Valberex.Server
                 return;
 
             // Karşı ulus puan alır
-            var opponent = monument.Nation == Nation.Bozkur ? Nation.Kizil : Nation.Bozkur;
+            var opponent = monument.Nation == Nation.AllianceA ? Nation.AllianceB : Nation.AllianceA;
             AddScore(opponent, 10);
             PlayerStats.ServerAnnounceAll(Data.Loc.Fmt("[Sınır Savaşı] {0} anıtı yıkıldı! +{1} puan {2} ulusuna.",
                 NationInfo.Name(monument.Nation), 10, NationInfo.Name(opponent)));
@@ -253,8 +253,8 @@ namespace Valberex.Server
 
         void AddScore(Nation nation, int points)
         {
-            // Any nation other than Kizil scores as side A (Bozkur).
-            if (nation == Nation.Kizil) _scoreB += points;
+            // Any nation other than AllianceB scores as side A.
+            if (nation == Nation.AllianceB) _scoreB += points;
             else _scoreA += points;
         }
 
@@ -277,13 +277,13 @@ namespace Valberex.Server
             PlayerStats.ServerAnnounceAll(winner == 0
                 ? Data.Loc.Fmt("[Sınır Savaşı] Bitti: berabere ({0} - {1}).", _scoreA, _scoreB)
                 : Data.Loc.Fmt("[Sınır Savaşı] {0} kazandı! ({1} - {2})",
-                    NationInfo.Name(winner == 1 ? Nation.Bozkur : Nation.Kizil), _scoreA, _scoreB));
+                    NationInfo.Name(winner == 1 ? Nation.AllianceA : Nation.AllianceB), _scoreA, _scoreB));
 
             foreach (var fighter in _fighters.Where(f => f != null && f.IsSpawned))
             {
                 var nation = fighter.GetComponent<PlayerIdentity>().Nation;
-                // Winner codes: 0 is a draw, 1 is Bozkur, 2 is Kizil.
-                bool winning = winner != 0 && winner == (nation == Nation.Bozkur ? 1 : 2);
+                // Winner codes: 0 is a draw, 1 is AllianceA, 2 is AllianceB.
+                bool winning = winner != 0 && winner == (nation == Nation.AllianceA ? 1 : 2);
                 var stats = fighter.GetComponent<PlayerStats>();
                 int points = BorderWarRules.NationalPoints(winning, winner == 0);
                 long gold = BorderWarRules.Gold(stats.Level, winning);
@@ -329,7 +329,7 @@ namespace Valberex.Server
 
             // The time shown to clients is the return time while finishing, the end of the
             // 20-minute war while active, and the start time otherwise.
-            var at = _finishing ? _finishedUntil : _phase == BorderWarPhase.Active ? _start.AddMinutes(20) : _start;
+            var at = _finishing ? _finishedUntil : _phase == BorderWarPhase.Running ? _start.AddMinutes(20) : _start;
             foreach (var identity in PlayerIdentity.ServerPlayers.Where(p => p != null && !p.IsBot).ToList())
             {
                 if (!identity.TryGetComponent<PlayerDungeon>(out var dungeon) || !dungeon.Owner.IsValid)
@@ -338,13 +338,13 @@ namespace Valberex.Server
                 bool fighting = (_running || _finishing) && _fighters.Contains(dungeon);
                 dungeon.TargetBorderWar(dungeon.Owner, new BorderWarState
                 {
-                    Phase = (byte)(_finishing ? BorderWarPhase.Ended
-                        : _running || _phase != BorderWarPhase.Active ? _phase : BorderWarPhase.Idle),
+                    Phase = (byte)(_finishing ? BorderWarPhase.Finished
+                        : _running || _phase != BorderWarPhase.Running ? _phase : BorderWarPhase.Idle),
                     AtTicks = at.Ticks,
                     ScoreA = _scoreA,
                     ScoreB = _scoreB,
-                    RegisteredA = RegisteredOf(Nation.Bozkur),
-                    RegisteredB = RegisteredOf(Nation.Kizil),
+                    RegisteredA = RegisteredOf(Nation.AllianceA),
+                    RegisteredB = RegisteredOf(Nation.AllianceB),
                     Registered = registered,
                     Fighting = fighting,
                 });

@@ -350,8 +350,8 @@ public sealed class BotBrain : MonoBehaviour
 
         // Nothing in reach: move with the squad along its lane of outposts.
         var squad = SquadOf(_identity.Nation);
-        // Nekrassovs walk the layout mirrored (-1). All other nations use +1.
-        var outpost = WarFieldLayout.Waypoint(_identity.Nation == Nation.Nekrassovs ? -1 : 1, squad.Lane, squad.Step);
+        // AllianceB walks the layout mirrored (-1). All other nations use +1.
+        var outpost = WarFieldLayout.Waypoint(_identity.Nation == Nation.AllianceB ? -1 : 1, squad.Lane, squad.Step);
         // ObjectId % 5 picks one of five slots 72° apart, which places squad mates on a 4-unit
         // ring around the outpost. Id 7 gives slot 2, at 144°.
         var spread = _identity.ObjectId % 5 * 72f * Mathf.Deg2Rad;

@@ -151,7 +151,7 @@ namespace Valberex.Server
             if (war == null) return;
 
             // Savaş botları iki ulus arasında sırayla dağıtılır.
-            Nation nation = index % 2 == 0 ? Nation.Yurtsever : Nation.Savasci;
+            Nation nation = index % 2 == 0 ? Nation.AllianceA : Nation.AllianceB;
             // _rng.Next(2) gives 0 or 1, so a war bot takes one of the two escort level choices
             // for the chosen fighter.
             int level = BotRules.EscortLevel(

@@ -66,8 +66,7 @@ namespace Valberex.Server
             Level = DungeonRules.Level(members.Select(m => m.GetComponent<PlayerStats>().Level).ToList(), kind);
             _layout = DungeonLayout.Generate(seed, kind);
             _kit = DungeonKit.Load(Theme);
-            _built = DungeonGeometry.Build(slot, _layout, _kit, seed, pressurePlates: false,
-                                           guardMerchant: true);
+            _built = DungeonGeometry.Build(slot, _layout, _kit, seed, visuals: false, navMesh: true);
             _aliveInRoom = new int[_layout.Rooms.Count];
             _endsAt = Time.time + DungeonRules.TimeLimit(kind);
 

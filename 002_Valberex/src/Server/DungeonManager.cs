@@ -142,7 +142,7 @@ namespace Valberex.Server
         {
             if (who.ServerCopy is DungeonInstance copy)
             {
-                copy.Remove(who, graceful: true);
+                copy.Remove(who, toTown: true);
             }
         }
 
@@ -151,7 +151,7 @@ namespace Valberex.Server
             RemoveFromQueue(who);
             if (who.ServerCopy is DungeonInstance copy)
             {
-                copy.Remove(who, graceful: false);
+                copy.Remove(who, toTown: false);
             }
         }
 

@@ -34,6 +34,7 @@ namespace Valberex.Server
         }
 
         [SerializeField] private MonsterDefinition _definition;
+        public MonsterDefinition Definition => _definition;
 
         private NavMeshAgent _agent;
         private Health _health;
@@ -66,6 +67,7 @@ namespace Valberex.Server
         private const float AwakeCheckInterval = 2f;
         private float _nextAwakeCheck;
         private bool _awake = true;
+        public bool ServerAwake => _awake;
 
         private const float SightScanInterval = 0.5f;
         private readonly List<TargetCandidate> _sightBuffer = new();
@@ -73,6 +75,7 @@ namespace Valberex.Server
 
         private readonly System.Random _rng = new();
         private static readonly List<MonsterBrain> _serverAll = new();
+        public static IReadOnlyList<MonsterBrain> ServerAll => _serverAll;
 
         /// <summary>Fixed at spawn — health, damage, exp and gold all scale off it.</summary>
         private const float HealthPerLevel = 0.15f;
@@ -81,15 +84,19 @@ namespace Valberex.Server
         public readonly SyncVar<int> _level = new();
         public int Level => _level.Value;
 
-        /// <summary>Pre-spawn configuration from <see cref="MonsterSpawner"/> — applied on start.</summary>
+        /// <summary>Pre-spawn configuration from <see cref="MonsterSpawner"/> and DungeonInstance — applied on start.</summary>
         private int _pendingLevel;
-        public void ServerPrepare(int level)
+        private float _damageScale = 1f;
+        private Action<MonsterBrain> _onDied;
+        public void ServerPrepare(int level, float hpScale = 1f, float dmgScale = 1f, Action<MonsterBrain> onDied = null)
         {
             // Levels below 1 are raised to 1, so the health scale never uses level 0 or a negative
             // level.
             _pendingLevel = Mathf.Max(1, level);
+            _damageScale = dmgScale;
+            _onDied = onDied;
             _health.Configure(
-                Mathf.RoundToInt(_definition.MaxHealth * _definition.Scale(_pendingLevel, HealthPerLevel)),
+                Mathf.RoundToInt(_definition.MaxHealth * _definition.Scale(_pendingLevel, HealthPerLevel) * hpScale),
                 _definition.Defense);
         }
 
@@ -440,7 +447,8 @@ namespace Valberex.Server
             _sightHealth.Clear();
             foreach (var identity in PlayerIdentity.ServerPlayers)
             {
-                if (identity == null || !identity.TryGetComponent<Health>(out var health))
+                // A hidden GM is never seen.
+                if (identity == null || !identity.TryGetComponent<Health>(out var health) || health.IsGmHidden)
                 {
                     continue;
                 }
@@ -505,6 +513,7 @@ namespace Valberex.Server
             _respawnTime = Time.time + _definition.RespawnDelay;
 
             GrantRewards();
+            _onDied?.Invoke(this);
         }
 
         /// <summary>Rewards follow this server's own damage ledger, not the killing blow. Each attacker's exp share is split again across their nearby party by the same share rules; an attacker with no party nearby keeps the whole share. Gold and loot go to the top damage dealer.</summary>
@@ -549,20 +558,25 @@ namespace Valberex.Server
             // listeners get every player with a share, not only those who hit.
             ServerKilled?.Invoke(_definition.TypeId, expPerAttacker.Keys);
 
+            // Live rates: the server's exp rate, lowered by the gap between each player's level
+            // and this monster's; the weapon tree takes the same share.
+            var rates = LiveConfig.Rates;
             foreach (var (stats, exp) in expPerAttacker)
             {
-                stats.ServerAddExp(exp);
+                var granted = (long)Math.Round(exp * rates.Exp * rates.ExpScale(stats.Level, Level));
+                stats.ServerAddExp(granted);
+                WeaponTreeServer.OnKill(stats, Level, granted);
             }
 
             // On a tie for most damage, whichever tied attacker comes first in the dictionary gets
             // the gold and loot.
             var hit = present.OrderByDescending(p => p.Value).First().Key;
             var gold = LootRules.RollGold(_definition.GoldMin, _definition.GoldMax, _rng);
-            hit.ServerAddGold(Mathf.RoundToInt(gold * scale));
+            hit.ServerAddGold(Mathf.RoundToInt(gold * scale * rates.Gold));
 
             var drops = LootRules.Roll(_definition.Loot
                 .Where(d => d.Item != null)
-                .Select(d => new LootEntry(d.Item.Id, d.Chance, d.Min, d.Max, d.Item.IsEquipment, (int)d.Item.Rarity)).ToList(), _rng);
+                .Select(d => new LootEntry(d.Item.Id, d.Chance * rates.Drop, d.Min, d.Max, d.Item.IsEquipment, (int)d.Item.Rarity)).ToList(), _rng);
             // Moving down by baseOffset puts the box at ground level instead of at the agent's
             // raised pivot.
             LootBox.ServerSpawn(transform.position + Vector3.down * _agent.baseOffset, drops, hit.GetComponent<PlayerIdentity>());
@@ -629,7 +643,7 @@ namespace Valberex.Server
                 return;
             }
 
-            var scale = _definition.Scale(Level, DamagePerLevel);
+            var scale = _definition.Scale(Level, DamagePerLevel) * _damageScale;
             var damage = CombatMath.RollDamage(
                 Mathf.RoundToInt(_definition.MinDamage * scale),
                 Mathf.RoundToInt(_definition.MaxDamage * scale),
@@ -679,6 +693,7 @@ namespace Valberex.Server
                     if (identity == null
                         || !identity.TryGetComponent<Health>(out var victim)
                         || !victim.IsAlive
+                        || victim.IsGmHidden
                         // Horizontal only — height doesn't take a player out of the blast.
                         || Geometry.HorizontalDistance(identity.transform.position, _slamCenter) > _definition.SlamRadius)
                     {
@@ -687,7 +702,7 @@ namespace Valberex.Server
 
                     // Example: SlamMinDamage 20 with a scale of 1.5 rolls from 30 upward before
                     // defense.
-                    var scale = _definition.Scale(Level, DamagePerLevel);
+                    var scale = _definition.Scale(Level, DamagePerLevel) * _damageScale;
                     var damage = CombatMath.RollDamage(
                         Mathf.RoundToInt(_definition.SlamMinDamage * scale),
                         Mathf.RoundToInt(_definition.SlamMaxDamage * scale),
@@ -780,7 +795,7 @@ namespace Valberex.Server
 
         private bool IsTargetValid()
         {
-            return _target != null && _target.IsAlive;
+            return _target != null && _target.IsAlive && !_target.IsGmHidden;
         }
 
         private bool IsLeashBroken()

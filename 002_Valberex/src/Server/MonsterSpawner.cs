@@ -1,9 +1,11 @@
+using System.Collections.Generic;
 using FishNet;
 using FishNet.Connection;
 using FishNet.Managing.Server;
 using FishNet.Object;
 using FishNet.Transporting;
 using UnityEngine;
+using Valberex.Data;
 
 namespace Valberex.Server
 {
@@ -19,6 +21,30 @@ namespace Valberex.Server
 
         private ServerManager _serverManager;
         private bool _spawned;
+
+        private static readonly List<MonsterSpawner> _all = new();
+        /// <summary>Every enabled spawner, in the order they were enabled.</summary>
+        public static IReadOnlyList<MonsterSpawner> All => _all;
+
+        private void OnEnable() => _all.Add(this);
+
+        private void OnDisable() => _all.Remove(this);
+
+        /// <summary>What each point spawns: the monster, its level and where it stands.</summary>
+        public IEnumerable<(MonsterDefinition, int, Vector3)> Points()
+        {
+            for (var i = 0; i < _points.Length; i++)
+            {
+                var definition = _monsterPrefabs[Kind(i)].GetComponent<MonsterBrain>().Definition;
+                yield return (definition, i < _levels.Length ? Mathf.Max(1, _levels[i]) : definition.Level, _points[i].position);
+            }
+        }
+
+        /// <summary>
+        /// A point uses its own prefab index when one is set, otherwise it cycles the prefabs.
+        /// With 3 prefabs, point 4 gets prefab 1.
+        /// </summary>
+        private int Kind(int i) => i < _prefabIndices.Length ? _prefabIndices[i] : i % _monsterPrefabs.Length;
 
         private void Start()
         {
@@ -60,10 +86,7 @@ namespace Valberex.Server
             for (var i = 0; i < _points.Length; i++)
             {
                 var point = _points[i];
-                // A point uses its own prefab index when one is set, otherwise it cycles the
-                // prefabs. With 3 prefabs, point 4 gets prefab 1.
-                var kind = i < _prefabIndices.Length ? _prefabIndices[i] : i % _monsterPrefabs.Length;
-                var monster = Instantiate(_monsterPrefabs[kind], point.position, point.rotation);
+                var monster = Instantiate(_monsterPrefabs[Kind(i)], point.position, point.rotation);
                 // Points beyond the levels array keep the prefab's own level. The level is
                 // prepared before Spawn so the first sync already carries it.
                 if (i < _levels.Length)
