@@ -66,6 +66,8 @@ namespace AccountService
         private readonly Dictionary<string, (long CharacterId, DateTimeOffset Expires)> _tickets =
             new Dictionary<string, (long, DateTimeOffset)>();
         private readonly List<AdminCommandState> _commands = new List<AdminCommandState>();
+        /// <summary>Ids are never reused, so a disbanded clan's id cannot name a new one.</summary>
+        private long _lastClanId;
 
         public AccountStore(Seed seed)
         {
@@ -73,6 +75,7 @@ namespace AccountService
             _characters = seed.Characters.ToDictionary(c => c.Id);
             _clans = seed.Clans.ToDictionary(c => c.Id);
             _config = seed.Config.ToDictionary(e => e.Key);
+            _lastClanId = _clans.Count == 0 ? 0 : _clans.Keys.Max();
             foreach (var c in _characters.Values) { c.ClanId = 0; c.ClanName = ""; }
             foreach (var clan in _clans.Values)
                 foreach (long id in clan.Members)
@@ -124,7 +127,7 @@ namespace AccountService
                 if (name.Length == 0) throw new ServiceError(400, "name_invalid");
                 if (_clans.Values.Any(c => string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase)))
                     throw new ServiceError(409, "name_taken");
-                var clan = new SeedClan { Id = _clans.Count == 0 ? 1 : _clans.Keys.Max() + 1, Name = name, LeaderCharacterId = characterId };
+                var clan = new SeedClan { Id = ++_lastClanId, Name = name, LeaderCharacterId = characterId };
                 _clans[clan.Id] = clan;
                 Enter(clan, founder);
                 return ToDto(clan);
