@@ -84,7 +84,7 @@ namespace Valberex.Core
             var oldStats = oldBase + UpgradeRules.StatBonus(oldBase, oldPlus);
             // Finds the smallest plus on the new base whose stats beat the old item, in 0 to 10.
             for (var value = 0; value < MasteryPerTier; value++)
-                if (newBase + UpgradeRules.StatBonus(newBase, value + 1) > oldStats) return value;
+                if (newBase + UpgradeRules.StatBonus(newBase, value) > oldStats) return value;
             return MasteryPerTier;
         }
         public static float MasteryDamage(int mastery) { return 1f + DamagePerMastery * System.Math.Max(0, mastery); }
