@@ -8,7 +8,7 @@ namespace Valberex.Core
     {
         // A point in a ring around the spawn: a random direction, at a distance
         // between a third of the radius and the full radius.
-        public static Vector3 PickPoint(Vector3 spawn, float radius, Random rng)
+        public static Vector3 PickPoint(Vector3 spawn, float radius, System.Random rng)
         {
             // Angle spans a full turn, so any direction on the ground plane is equally likely.
             var angle = rng.NextDouble() * Math.PI * 2;
@@ -20,7 +20,7 @@ namespace Valberex.Core
         /// <summary>
         /// A max below min yields exactly min rather than a shorter pause.
         /// </summary>
-        public static float NextPause(float min, float max, Random rng)
+        public static float NextPause(float min, float max, System.Random rng)
             => min + (float)rng.NextDouble() * Mathf.Max(0f, max - min);
     }
 }

@@ -89,7 +89,7 @@ namespace UnityEngine
             for (var type = src.GetType(); type != null && !IsEngineBase(type); type = type.BaseType)
                 foreach (var f in type.GetFields(Fields))
                 {
-                    if (f.IsInitOnly || f.IsNotSerialized || typeof(Delegate).IsAssignableFrom(f.FieldType)) continue;
+                    if (f.IsInitOnly || f.IsDefined(typeof(NonSerializedAttribute), false) || typeof(Delegate).IsAssignableFrom(f.FieldType)) continue;
                     bool serialized = f.IsPublic || f.IsDefined(typeof(SerializeField), false);
                     var value = f.GetValue(src);
                     if (value == null || value is string || f.FieldType.IsValueType) { f.SetValue(dst, value); continue; }

@@ -112,11 +112,14 @@ namespace UnityEngine
             s_coroutines.Clear();
             s_destroy.Clear();
             s_context.Clear();
-            ResetHooks?.Invoke();
+            Awaitable.Clear();
+            Resources.Reset();
+            PlayerPrefs.Reset();
+            Application.Reset();
+            Camera.Reset();
+            SceneManagement.SceneManager.Reset();
             Time.Reset();
         }
-
-        internal static event Action ResetHooks;
 
         /// <summary>Makes continuations of awaits started in the loop come back to the loop's thread.</summary>
         sealed class ContextScope : IDisposable

@@ -33,7 +33,18 @@ namespace UnityEngine
         public Transform transform => _transform;
         public GameObject gameObject => this;
         public bool activeSelf => _activeSelf;
-        public bool activeInHierarchy => _activeSelf && !destroyed && (_transform.parent == null || _transform.parent.gameObject.activeInHierarchy);
+        public bool activeInHierarchy => _activeSelf && !destroyed && !isAsset && (_transform.parent == null || _transform.parent.gameObject.activeInHierarchy);
+
+        /// <summary>A prefab registered with Resources: outside the world, so its scripts don't run; its clones do.</summary>
+        internal bool isAsset;
+
+        internal void MarkAsset()
+        {
+            if (isAsset) return;
+            bool was = activeInHierarchy;
+            isAsset = true;
+            if (was) Lifecycle.HierarchyChanged(this, false);
+        }
 
         internal List<Component> ComponentList() => _components;
         internal void Attach(Component c) { c.owner = this; _components.Add(c); }

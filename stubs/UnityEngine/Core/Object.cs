@@ -85,7 +85,7 @@ namespace UnityEngine
         {
             foreach (var go in EngineLoop.AllGameObjects())
             {
-                if (!includeInactive && !go.activeInHierarchy) continue;
+                if (go.transform.root.gameObject.isAsset || (!includeInactive && !go.activeInHierarchy)) continue;
                 if (go is T g) yield return g;
                 foreach (var c in go.ComponentList())
                     if (c is T t) yield return t;
