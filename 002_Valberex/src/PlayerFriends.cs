@@ -51,7 +51,7 @@ using System.Linq; using FishNet.Connection; using FishNet.Object; using UnityEn
         private void SendList() {
             if (!Owner.IsValid) { return; }
             var online = PlayerIdentity.ServerPlayers.Where(p => p != null)
-                .ToDictionary(p => p.DisplayName.ToLowerInvariant(), p => p);
+                .GroupBy(p => p.DisplayName.ToLowerInvariant()).ToDictionary(g => g.Key, g => g.First());
             var names = _friends.ToArray(); var levels = new int[names.Length];
             var classes = new byte[names.Length]; var on = new bool[names.Length];
             for (int i = 0; i < names.Length; i++)

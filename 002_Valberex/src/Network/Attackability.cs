@@ -13,27 +13,34 @@ namespace Valberex.Network
     public static class Attackability
     {
         /// <summary>
+        /// Server: a zone id where nobody may hit anybody (the border war's return), -1 for none.
+        /// </summary>
+        public static int ServerTruceZone = -1;
+
+        /// <summary>
         /// Whether the attacker&apos;s swing may land.
         /// </summary>
         public static AttackCheck Check(NetworkObject attacker, Health victim)
         {
-            // A missing attacker or victim is refused, never allowed.
-            if (attacker == null || victim == null) return AttackCheck.Refused;
+            // A missing attacker or victim is refused as if dead, never allowed.
+            if (attacker == null || victim == null) return AttackCheck.Dead;
+            if (ServerTruceZone >= 0 && (Zone.At(attacker.transform.position)?.Id == ServerTruceZone
+                || Zone.At(victim.transform.position)?.Id == ServerTruceZone)) return AttackCheck.SafeZone;
 
             var a = Describe(attacker, attacker.GetComponent<Health>());
             var v = Describe(victim.NetworkObject, victim);
-            return PvpRules.CanAttack(ref a, ref v);
+            return PvpRules.CanAttack(in a, in v);
         }
 
         public static bool CanAttack(NetworkObject attacker, Health victim)
-            => Check(attacker, victim) == AttackCheck.Allowed;
+            => Check(attacker, victim) == AttackCheck.Ok;
 
         public static string Explain(AttackCheck check)
         {
             switch (check)
             {
-                case AttackCheck.Ally: return "Dost oyuncuya saldıramazsın.";
-                case AttackCheck.NoPvpHere: return "Burada oyuncular birbirine saldıramaz (savaş sadece Savaş Alanı'nda).";
+                case AttackCheck.SameAlliance: return "Dost oyuncuya saldıramazsın.";
+                case AttackCheck.SafeZone: return "Burada oyuncular birbirine saldıramaz (savaş sadece Savaş Alanı'nda).";
                 case AttackCheck.Self: return "Kendine saldıramazsın.";
                 default: return null;
             }
@@ -55,8 +62,11 @@ namespace Valberex.Network
             if (obj.GetComponent<MonsterBrain>() != null)
                 return Combatant.Monster(obj.ObjectId, alive);
 
-            // Anything that is neither a player nor a monster is described as
-            // a monster that is not alive.
+            // A border monument stands for its nation: only the other nation may topple it.
+            if (obj.TryGetComponent(out BorderMonument monument))
+                return Combatant.Player(obj.ObjectId, (int)monument.Nation, false, alive);
+
+            // Anything else is described as a monster that is not alive.
             return Combatant.Monster(obj.ObjectId, false);
         }
     }

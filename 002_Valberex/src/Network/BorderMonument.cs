@@ -18,7 +18,7 @@ namespace Valberex.Network
         private static readonly List<BorderMonument> _all = new();
 
         [SerializeField]
-        private Nation _nation = Nation.Turan;
+        private Nation _nation = Nation.AllianceA;
 
         /// <summary>
         /// Negative means no rise is pending; Update and ServerRaise both rely on this.

@@ -40,6 +40,17 @@ namespace Valberex.Network
         public int Current => _current.Value;
         public bool IsAlive => _current.Value > 0;
 
+        public readonly SyncVar<bool> _gmHidden = new SyncVar<bool>();
+
+        /// <summary>A game master walking unseen: hidden from every player and from bots.</summary>
+        public bool IsGmHidden => _gmHidden.Value;
+
+        /// <summary>Hidden from enemies; a game master's hiding is the only hiding there is.</summary>
+        public bool IsHidden => _gmHidden.Value;
+
+        /// <summary>Server only.</summary>
+        public void ServerSetGmHidden(bool hidden) => _gmHidden.Value = hidden;
+
         /// <summary>When this was last struck, in game time.</summary>
         public float LastDamagedTime { get; private set; } = -999f;
 

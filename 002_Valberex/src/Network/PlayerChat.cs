@@ -4,6 +4,7 @@ using FishNet.Connection;
 using FishNet.Object;
 using UnityEngine;
 using Valberex.Core;
+using Valberex.Server;
 
 namespace Valberex.Network
 {
@@ -57,6 +58,9 @@ namespace Valberex.Network
             {
                 return;
             }
+            // A GM's slash command is run instead of said; a muted player's line goes nowhere.
+            if (text[0] == '/' && GmCommands.TryRun(_identity, text)) return;
+            if (GmCommands.IsMuted(_identity.CharacterId)) return;
             // The rate check runs only after empty or malformed lines are dropped, so those never
             // use up the sender's allowance.
             if (!_limiter.TryConsume(Time.timeAsDouble))
@@ -121,7 +125,7 @@ namespace Valberex.Network
                         return Enumerable.Empty<PlayerChat>();
                     }
                     return PlayerClan.OnlineMembers(clan.ServerClanId).Select(m => m.GetComponent<PlayerChat>());
-                case ChatChannel.Nation:
+                case ChatChannel.Alliance:
                     return PlayerIdentity.ServerPlayers
                         .Where(p => p.Nation == _identity.Nation)
                         .Select(p => p.GetComponent<PlayerChat>());

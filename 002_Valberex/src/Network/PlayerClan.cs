@@ -123,6 +123,9 @@ namespace Valberex.Network
 
         private async void CreateAsync(string name)
         {
+            // Gold is taken before the request, so it cannot be spent elsewhere while the service
+            // answers; a failed or rejected creation gives it back.
+            if (!_stats.ServerTrySpendGold(300)) return;
             _busy = true;
             var res = await Api.CreateClanAsync(name, _identity.CharacterId);
             // The flag is cleared before the spawn check so that it always resets, whatever the
@@ -133,12 +136,10 @@ namespace Valberex.Network
             if (!IsSpawned) return;
             if (!res.Ok)
             {
+                _stats.ServerAddGold(300);
                 _stats.ServerMessage(res.ErrorCode == "name_taken" ? "Bu klan adı alınmış." : "Klan kurulamadı.");
                 return;
             }
-            // Gold is taken only after the service confirms the clan, so a failed or rejected
-            // creation costs nothing.
-            _stats.ServerTrySpendGold(300);
             Join(res.Value);
             _stats.ServerMessage($"{res.Value.Name} klanı kuruldu!");
         }

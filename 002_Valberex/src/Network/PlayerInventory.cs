@@ -79,7 +79,7 @@ namespace Valberex.Network
 
         public List<ItemSlotDto> ServerSnapshot()
         {
-            return ServerInventory.NonEmpty().Select(e => new ItemSlotDto { Slot = e.Slot, ItemId = e.Stack.ItemId, Count = e.Stack.Count, Plus = e.Stack.Plus }).ToList();
+            return ServerInventory.NonEmpty().Select(e => new ItemSlotDto { Slot = e.slot, ItemId = e.stack.ItemId, Count = e.stack.Count, Plus = e.stack.Plus }).ToList();
         }
 
         public bool ServerCanAdd(int itemId, int count) => ServerInventory.CanAdd(itemId, count);
@@ -140,12 +140,12 @@ namespace Valberex.Network
             return true;
         }
 
-        public void ServerPetLoot(LootBox box)
+        public void ServerPetLoot(LootBox box, Func<LootSlot, bool> wanted)
         {
             if (box == null || !box.IsSpawned || !box.ServerCanLoot(_identity)) return;
             // Walks indices from last to first so that any entry the box drops once it is emptied
-            // does not shift the indices still to be visited.
-            for (var i = box.Items.Count - 1; i >= 0; i--) TakeFrom(box, i);
+            // does not shift the indices still to be visited. Only what the owner's filter wants is taken.
+            for (var i = box.Items.Count - 1; i >= 0; i--) if (wanted(box.Items[i])) TakeFrom(box, i);
         }
 
         public ItemStack ServerTakeBagStack(int slot)
@@ -232,7 +232,7 @@ namespace Valberex.Network
                 Changed(false);
                 return;
             }
-            if (item.Kind == ItemKind.Companion)
+            if (item.Kind == ItemKind.Pet)
             {
                 if (TryGetComponent<PlayerPet>(out var pet)) pet.ServerToggle(item.Id);
                 return;
@@ -253,6 +253,15 @@ namespace Valberex.Network
                 return;
             }
             Changed(true);
+        }
+
+        /// <summary>Evolves the held weapon along its tree (WeaponWindow).</summary>
+        [ServerRpc]
+        public void ServerEvolve(int targetItemId)
+        {
+            if (!PlayerGuard.Allow(this)) return;
+            if (Frozen()) return;
+            Valberex.Server.WeaponTreeServer.Evolve(this, _stats, targetItemId);
         }
 
         [ServerRpc]
@@ -390,7 +399,7 @@ namespace Valberex.Network
             var entries = ServerInventory.NonEmpty().ToList();
             // The snapshot goes out as four parallel arrays, one entry per non-empty slot at the
             // same index.
-            TargetSnapshot(Owner, entries.Select(e => e.Slot).ToArray(), entries.Select(e => e.Stack.ItemId).ToArray(), entries.Select(e => e.Stack.Count).ToArray(), entries.Select(e => e.Stack.Plus).ToArray());
+            TargetSnapshot(Owner, entries.Select(e => e.slot).ToArray(), entries.Select(e => e.stack.ItemId).ToArray(), entries.Select(e => e.stack.Count).ToArray(), entries.Select(e => e.stack.Plus).ToArray());
         }
 
         [TargetRpc]

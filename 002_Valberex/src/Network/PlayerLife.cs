@@ -17,6 +17,9 @@ namespace Valberex.Network
         /// </summary>
         [SerializeField] float _respawnDelay = 5f;
 
+        /// <summary>Server: a player died; the killer may be null.</summary>
+        public static event System.Action<PlayerIdentity, NetworkObject> ServerPlayerDied;
+
         Health _health;
         PlayerMotor _motor;
         MovementValidator _validator;
@@ -50,6 +53,7 @@ namespace Valberex.Network
             // credit the killing player, if any
             if (killer != null && killer != NetworkObject && killer.TryGetComponent(out PlayerStats stats))
                 stats.ServerPlayerKill(GetComponent<PlayerIdentity>());
+            ServerPlayerDied?.Invoke(GetComponent<PlayerIdentity>(), killer);
 
             StartCoroutine(RespawnAfterDelay());
         }

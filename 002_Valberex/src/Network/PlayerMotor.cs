@@ -45,11 +45,14 @@ namespace Valberex.Network
             _agent.Warp(transform.position);
         }
 
-        /// Owner: walk to a point (click-to-move).
-        public void MoveTo(Vector3 point)
+        /// Owner: walk to a point (click-to-move). A move the player orders ends a guided walk;
+        /// the guide itself passes false.
+        public void MoveTo(Vector3 point, bool byPlayer = true)
         {
-            if (!_agent.enabled)
+            if (!_agent.enabled || InStall)
                 return;
+            if (byPlayer)
+                Valberex.Client.QuestNavigator.Cancel();
             // Clicks further than SampleRadius (2 units) from the NavMesh are ignored rather than
             // moving the agent to some far point.
             if (NavMesh.SamplePosition(point, out NavMeshHit hit, SampleRadius, NavMesh.AllAreas))
@@ -59,8 +62,9 @@ namespace Valberex.Network
         /// Owner: move along a world direction (keyboard), turning to face it.
         public void MoveDirection(Vector3 worldDirection)
         {
-            if (!_agent.enabled)
+            if (!_agent.enabled || InStall)
                 return;
+            Valberex.Client.QuestNavigator.Cancel();
             _agent.ResetPath(); // otherwise the agent keeps following its old path
             // The step is speed times frame time; at 5 units per second and 0.02 s that is 0.1
             // units, with the agent keeping it on the mesh.
@@ -83,6 +87,13 @@ namespace Valberex.Network
             transform.rotation = Quaternion.Slerp(
                 transform.rotation, target, 1f - Mathf.Exp(-TurnSharpness * Time.deltaTime));
         }
+
+        /// An open stall keeps its owner in place.
+        bool InStall => TryGetComponent(out PlayerStats stats) && stats.InStall;
+
+        /// Owner: the corners of the current path, written into the buffer; returns how many.
+        public int PathCorners(Vector3[] buffer)
+            => _agent.enabled && _agent.hasPath ? _agent.path.GetCorners(buffer) : 0;
 
         /// Owner: halt pathing (used when an attack begins).
         public void Stop()

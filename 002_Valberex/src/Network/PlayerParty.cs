@@ -142,6 +142,19 @@ namespace Valberex.Network
             ServerRemove(this, "oyundan çıktı");
         }
 
+        /// Server: puts these characters into one new party without invites (the border war's
+        /// team per nation), the first as leader; each leaves any party it was in first.
+        public static void ServerFormTeam(List<PlayerParty> members)
+        {
+            members = members.Where(m => m != null && m.IsSpawned).Distinct().ToList();
+            foreach (PlayerParty m in members) ServerRemove(m, "partiden ayrıldı");
+            if (members.Count < 2) return;
+            var roster = new PartyRoster<PlayerParty>(members[0]);
+            foreach (PlayerParty m in members)
+                if (m == roster.Leader || roster.TryAdd(m)) _partyOf[m] = roster;
+            Broadcast(roster);
+        }
+
         static void ServerRemove(PlayerParty member, string reason)
         {
             // Solo players have no entry, so removing them does nothing.

@@ -3,6 +3,8 @@ using FishNet;
 using FishNet.Object;
 using FishNet.Object.Synchronizing;
 using UnityEngine;
+using Valberex.Core;
+using Valberex.Data;
 
 namespace Valberex.Network
 {
@@ -28,6 +30,43 @@ namespace Valberex.Network
         private float _nextCollect;
 
         public bool Summoned => _summoned.Value;
+
+        private static LootFilter _clientFilter = LootFilter.All;
+        private static PlayerPet _local;
+        /// <summary>Server: what this pet picks up, as its owner last set it.</summary>
+        private LootFilter _filter = LootFilter.All;
+
+        /// <summary>What the local player's pet picks up; setting it tells the server.</summary>
+        public static LootFilter ClientFilter
+        {
+            get => _clientFilter;
+            set
+            {
+                _clientFilter = value;
+                if (_local != null && _local.IsSpawned) _local.ServerSetFilter(value.Pack());
+            }
+        }
+
+        public override void OnStartClient()
+        {
+            base.OnStartClient();
+            if (!IsOwner) return;
+            _local = this;
+            ServerSetFilter(_clientFilter.Pack());
+        }
+
+        [ServerRpc]
+        private void ServerSetFilter(byte packed)
+        {
+            if (!PlayerGuard.Allow(this)) return;
+            _filter = LootFilter.Unpack(packed);
+        }
+
+        private bool Wanted(LootSlot slot)
+        {
+            var item = ItemCatalog.Instance.Get(slot.ItemId);
+            return item != null && _filter.Allows(item.Kind, (int)item.Rarity);
+        }
 
         public override void Awake()
         {
@@ -74,7 +113,7 @@ namespace Valberex.Network
             // The position is read before looting, so observers get the spot where the box stood
             // whatever looting does to it.
             var at = box.transform.position;
-            _inventory.ServerPetLoot(box);
+            _inventory.ServerPetLoot(box, Wanted);
             ObserversFetched(at);
         }
 
@@ -102,9 +141,9 @@ namespace Valberex.Network
 
         private bool HasRoomFor(LootBox box)
         {
-            // Space for one unit of any item in the box is enough to target it.
+            // Space for one unit of any wanted item in the box is enough to target it.
             foreach (var slot in box.Items)
-                if (_inventory.ServerCanAdd(slot.ItemId, 1)) return true;
+                if (Wanted(slot) && _inventory.ServerCanAdd(slot.ItemId, 1)) return true;
             return false;
         }
 

@@ -54,8 +54,8 @@ namespace Valberex.Network
         /// to the client.
         /// </summary>
         public List<QuestDto> ServerSnapshot() => _server.Entries
-            .Where(e => e.Value.State != QuestState.None)
-            .Select(e => new QuestDto { QuestId = e.Key, State = (int)e.Value.State, Progress = e.Value.Progress })
+            .Where(e => e.Value.state != QuestState.None)
+            .Select(e => new QuestDto { QuestId = e.Key, State = (int)e.Value.state, Progress = e.Value.progress })
             .ToList();
 
         public override void OnStartServer()
@@ -172,8 +172,8 @@ namespace Valberex.Network
             var all = _server.Entries.ToList();
             TargetSnapshot(Owner,
                 all.Select(e => e.Key).ToArray(),
-                all.Select(e => (byte)e.Value.State).ToArray(),
-                all.Select(e => e.Value.Progress).ToArray());
+                all.Select(e => (byte)e.Value.state).ToArray(),
+                all.Select(e => e.Value.progress).ToArray());
         }
 
         [TargetRpc]

@@ -39,7 +39,7 @@ namespace Valberex.Network
             if (entry == null) return;
             switch (ShopRules.CheckBuy(_stats.Gold, entry.Price, count))
             {
-                case ShopResult.InsufficientFunds:
+                case ShopResult.NotEnoughGold:
                     _stats.ServerMessage("Yeterli altının yok.");
                     return;
                 case ShopResult.InvalidCount:

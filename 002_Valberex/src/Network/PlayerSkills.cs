@@ -212,15 +212,15 @@ namespace Valberex.Network
                 skill.Range,
                 skill.NeedsTarget,
                 hasTarget);
-            return SkillRules.Check(ref request);
+            return SkillRules.Check(in request);
         }
 
         public static string Describe(CastResult result, SkillDefinition skill) => result switch
         {
-            CastResult.LevelTooLow => $"{skill.DisplayName} için seviye {skill.RequiredLevel} gerekli.",
+            CastResult.TooLowLevel => $"{skill.DisplayName} için seviye {skill.RequiredLevel} gerekli.",
             CastResult.NotEnoughMana => "Yeterli mana yok.",
             CastResult.OnCooldown => skill.DisplayName + " henüz hazır değil.",
-            CastResult.NeedsTarget => "Önce bir hedef seç (Z).",
+            CastResult.NoTarget => "Önce bir hedef seç (Z).",
             CastResult.OutOfRange => "Hedef çok uzakta.",
             _ => "",
         };
@@ -253,7 +253,7 @@ namespace Valberex.Network
                 skill.NeedsTarget,
                 target != null && target.IsAlive);
 
-            var result = SkillRules.Check(ref request);
+            var result = SkillRules.Check(in request);
             if (result != CastResult.Ok)
             {
                 _stats.ServerMessage(Describe(result, skill));

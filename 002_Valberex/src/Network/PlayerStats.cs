@@ -30,6 +30,16 @@ namespace Valberex.Network
         public int Defense => _defense.Value;
         public int NationalPoints => _nationalPoints.Value;
         public int ServerDailyBossDay { get; set; }
+        public readonly SyncVar<bool> _inStall = new SyncVar<bool>();
+        /// <summary>True while the player's stall is open; the player cannot walk away then.</summary>
+        public bool InStall => _inStall.Value;
+        /// <summary>One number for the basic attack: its average swing plus the damage bonus.</summary>
+        public int AttackPower => TryGetComponent(out PlayerCombat combat)
+            ? (combat.MinDamage + combat.MaxDamage) / 2 + DamageBonus : DamageBonus;
+        /// <summary>Weapon-tree masteries: the server's book, and the owner's copy of it.</summary>
+        public MasteryBook ServerMasteries { get; } = new MasteryBook();
+        public MasteryBook ClientMasteries { get; } = new MasteryBook();
+        public static event Action ClientMasteriesChanged;
         public readonly SyncVar<int> _mana = new SyncVar<int>();
         public readonly SyncVar<int> _maxMana = new SyncVar<int>();
         public int Mana => _mana.Value;
@@ -205,16 +215,28 @@ namespace Valberex.Network
             _gold.Value -= amount;
             return true;
         }
+        public void ServerAddNationalPoints(int points) => _nationalPoints.Value = Math.Max(0, _nationalPoints.Value + points);
+        public void ServerSetGold(long gold) => _gold.Value = Math.Max(0, Math.Min(MaxGold, gold));
+        public void ServerSetStall(bool open) => _inStall.Value = open;
+        /// <summary>Sets the level outright (GM tools); experience starts over and health and mana refill.</summary>
+        public void ServerSetLevel(int level)
+        {
+            _level.Value = Mathf.Clamp(level, 1, LevelRules.MaxLevel);
+            _exp.Value = 0;
+            ServerRecalculate();
+            _health.ServerRestoreFull();
+            ServerRestoreMana();
+        }
         public void ServerPlayerKill(PlayerIdentity victim)
         {
             _nationalPoints.Value += 1;
             var killer = GetComponent<PlayerIdentity>();
-            ServerAnnounce($"[PvP] {killer.DisplayName}, {victim.DisplayName} adlı düşmanı öldürdü!");
+            ServerAnnounceAll($"[PvP] {killer.DisplayName}, {victim.DisplayName} adlı düşmanı öldürdü!");
             ServerMessage("+1 Ulusal Puan");
         }
         [TargetRpc]
         private void TargetWorldMessage(NetworkConnection connection, string text) => ClientWorldMessage?.Invoke(text);
-        public void ServerAnnounce(string text)
+        public static void ServerAnnounceAll(string text)
         {
             // Each message is sent through the recipient's own PlayerStats, because a TargetRpc
             // must be sent to the owner of the object it is called on.
@@ -223,6 +245,26 @@ namespace Valberex.Network
                     stats.TargetWorldMessage(id.Owner, text);
         }
         public void ServerMessage(string text) { if (Owner.IsValid) TargetMessage(Owner, text); }
+        public void ServerWorldMessage(string text) { if (Owner.IsValid) TargetWorldMessage(Owner, text); }
+        public void ServerSendMasteries() { if (Owner.IsValid) TargetMasteries(Owner, ServerMasteries.Pack()); }
+        public override void OnStartClient()
+        {
+            base.OnStartClient();
+            // Only the owner holds its masteries, so only the owner asks for them.
+            if (IsOwner) ServerRequestMasteries();
+        }
+        [ServerRpc]
+        private void ServerRequestMasteries()
+        {
+            if (!PlayerGuard.Allow(this)) return;
+            ServerSendMasteries();
+        }
+        [TargetRpc]
+        private void TargetMasteries(NetworkConnection connection, string packed)
+        {
+            ClientMasteries.Load(packed);
+            ClientMasteriesChanged?.Invoke();
+        }
         private void Update()
         {
             if (!IsServerInitialized) return;

@@ -118,7 +118,7 @@ namespace Valberex.Network
 
                 if (plus >= AnnounceFrom)
                 {
-                    _stats.ServerAnnounce($"{_identity.DisplayName}, {item.DisplayName} eşyasını +{plus} yaptı!");
+                    PlayerStats.ServerAnnounceAll($"{_identity.DisplayName}, {item.DisplayName} eşyasını +{plus} yaptı!");
                 }
 
                 TargetResult(Owner, true, false, plus);

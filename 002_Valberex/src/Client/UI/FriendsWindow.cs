@@ -70,7 +70,7 @@ namespace Valberex.Client.UI
 
             // The signature covers name, online state and level only, so the rows are rebuilt only
             // when one of these changes; a class change alone does not redraw the list.
-            string signature = string.Join(",", friends.ClientFriends.Select(f => $"{f.Name}:{f.Online}:{f.Level}"));
+            string signature = string.Join(",", friends.ClientFriends.Select(f => $"{f.Name}:{f.IsOnline}:{f.Level}"));
             if (signature == _signature) return;
             _signature = signature;
 
