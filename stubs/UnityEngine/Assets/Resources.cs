@@ -35,11 +35,21 @@ namespace UnityEngine
 
         public static Object Load(string path, Type systemTypeInstance)
         {
-            if (s_registered.TryGetValue(path, out var reg) && reg && systemTypeInstance.IsInstanceOfType(reg)) return reg;
+            var reg = Registered(path, systemTypeInstance);
+            if (reg) return reg;
             if (s_loaded.TryGetValue((path, systemTypeInstance), out var cached) && cached) return cached;
             var loaded = ReadAsset(path, systemTypeInstance);
             if (loaded) s_loaded[(path, systemTypeInstance)] = loaded;
             return loaded;
+        }
+
+        static Object Registered(string name, Type type)
+        {
+            if (!s_registered.TryGetValue(name, out var reg) || !reg) return null;
+            if (type.IsInstanceOfType(reg)) return reg;
+            if (reg is GameObject go && typeof(Component).IsAssignableFrom(type)) return go.GetComponent(type);
+            if (reg is Component c && type == typeof(GameObject)) return c.gameObject;
+            return null;
         }
 
         static Object ReadAsset(string path, Type type)
@@ -67,7 +77,6 @@ namespace UnityEngine
         internal static Object Resolve(string name, Type type)
         {
             if (string.IsNullOrEmpty(name)) return null;
-            if (s_registered.TryGetValue(name, out var reg) && reg && type.IsInstanceOfType(reg)) return reg;
             var asset = Load(name, type);
             if (asset) return asset;
             if (!IsArt(type)) return null;

@@ -83,8 +83,9 @@ namespace UnityEngine
         static bool IsEngineBase(Type t) => t == typeof(Object) || t == typeof(Component) || t == typeof(Behaviour)
             || t == typeof(MonoBehaviour) || t == typeof(ScriptableObject) || t == typeof(object);
 
-        /// <summary>Copies the instance fields (serialized and private), remapping references that point inside the clone.</summary>
-        internal static void CopyFields(object src, object dst, Dictionary<object, object> map)
+        /// <summary>Copies the instance fields (serialized and private), remapping references that point inside the clone.
+        /// Serialized [Serializable] class values are copied too; other objects stay the clone's own.</summary>
+        internal static void CopyFields(object src, object dst, Dictionary<object, object> map, int depth = 0)
         {
             for (var type = src.GetType(); type != null && !IsEngineBase(type); type = type.BaseType)
                 foreach (var f in type.GetFields(Fields))
@@ -92,13 +93,20 @@ namespace UnityEngine
                     if (f.IsInitOnly || f.IsDefined(typeof(NonSerializedAttribute), false) || typeof(Delegate).IsAssignableFrom(f.FieldType)) continue;
                     bool serialized = f.IsPublic || f.IsDefined(typeof(SerializeField), false);
                     var value = f.GetValue(src);
-                    if (value == null || value is string || f.FieldType.IsValueType) { f.SetValue(dst, value); continue; }
-                    if (value is Object o) { f.SetValue(dst, map.TryGetValue(o, out var mapped) ? mapped : o); continue; }
-                    if (value is Array arr) { f.SetValue(dst, CopyArray(arr, map)); continue; }
-                    if (value is IList list && value.GetType().IsGenericType) { f.SetValue(dst, CopyList(list, map)); continue; }
-                    if (serialized) f.SetValue(dst, value);
+                    if (value == null || value is string || f.FieldType.IsValueType) f.SetValue(dst, value);
+                    else if (value is Object o) f.SetValue(dst, map.TryGetValue(o, out var mapped) ? mapped : o);
+                    else if (value is Array arr) f.SetValue(dst, CopyArray(arr, map));
+                    else if (value is IList list && value.GetType().IsGenericType) f.SetValue(dst, CopyList(list, map));
+                    else if (serialized && depth < 8 && value.GetType().IsDefined(typeof(SerializableAttribute), false))
+                    {
+                        var copy = s_memberwiseClone.Invoke(value, null);
+                        CopyFields(value, copy, map, depth + 1);
+                        f.SetValue(dst, copy);
+                    }
                 }
         }
+
+        static readonly MethodInfo s_memberwiseClone = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
 
         static object Remap(object v, Dictionary<object, object> map)
             => v is Object o && map.TryGetValue(o, out var mapped) ? mapped : v;

@@ -58,7 +58,15 @@ namespace UnityEngine
 
         static IEnumerable<Behaviour> Ordered() => s_behaviours.ToArray().OrderBy(ExecutionOrder);
 
-        static int ExecutionOrder(Behaviour b) => b.GetType().GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0;
+        static readonly Dictionary<Type, int> s_order = new Dictionary<Type, int>();
+
+        static int ExecutionOrder(Behaviour b)
+        {
+            var t = b.GetType();
+            if (!s_order.TryGetValue(t, out int order))
+                s_order[t] = order = t.GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0;
+            return order;
+        }
 
         static bool Live(Behaviour b) => !b.destroyed && b.onEnabledCalled;
 

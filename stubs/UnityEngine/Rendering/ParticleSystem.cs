@@ -6,6 +6,7 @@ namespace UnityEngine
     [RequireComponent(typeof(ParticleSystemRenderer))]
     public sealed class ParticleSystem : Behaviour
     {
+        [Serializable]
         sealed class Settings
         {
             public bool playOnAwake = true, loop = true;
@@ -27,7 +28,7 @@ namespace UnityEngine
             public ParticleSystemSimulationSpace velocitySpace;
         }
 
-        readonly Settings _s = new Settings();
+        [SerializeField] Settings _s = new Settings();
         double _playedAt = -1;
         bool _emitting;
 
