@@ -113,9 +113,14 @@ namespace UnityEngine.UIElements
         }
     }
 
-    /// <summary>The component that shows a tree on screen: its root is created on demand in a panel of its own.</summary>
+    /// <summary>
+    /// The component that shows a tree on screen: its root is created on demand in a panel of its
+    /// own, taken out of the panel while the component is disabled (its scheduled items wait) and
+    /// put back when it is enabled again.
+    /// </summary>
     public sealed class UIDocument : MonoBehaviour
     {
+        private readonly Panel _panel = new Panel();
         private VisualElement _root;
 
         public PanelSettings panelSettings { get; set; }
@@ -127,11 +132,18 @@ namespace UnityEngine.UIElements
                 if (_root == null)
                 {
                     _root = new VisualElement { name = "document-root" };
-                    new Panel().visualTree.Add(_root);
+                    _panel.visualTree.Add(_root);
                 }
                 return _root;
             }
         }
+
+        private void OnEnable()
+        {
+            if (_root != null && _root.parent == null) _panel.visualTree.Add(_root);
+        }
+
+        private void OnDisable() => _root?.RemoveFromHierarchy();
     }
 
     public sealed class MeshGenerationContext
