@@ -19,9 +19,9 @@ namespace FishNet.Managing.Client
     /// <summary>
     /// All local connections share one client side (one set of objects, one OnStartClient each).
     /// Connection is "the current local connection": client calls (Broadcast, StopConnection) go
-    /// out through it and IsOwner compares against it. It is the newest connection; set it to
-    /// switch. While the server delivers to a connection (a broadcast, its state events, the
-    /// authentication result, OnStartClient/OnStopClient of an object it owns) that connection is
+    /// out through it and IsOwner compares against it. It is the newest connection; set it to one
+    /// of Connections to switch. While the server delivers to a connection (a broadcast, its state
+    /// events, the authentication result, OnStartClient/OnStopClient of an object it owns) that connection is
     /// the current one, then the previous one comes back.
     /// </summary>
     public sealed class ClientManager
@@ -42,7 +42,7 @@ namespace FishNet.Managing.Client
         public NetworkConnection Connection
         {
             get => _current ?? NetworkConnection.Empty;
-            set => _current = value != null && value.IsValid ? value : null;
+            set => _current = _connections.Contains(value) ? value : null;
         }
 
         /// <summary>The open local connections, oldest first.</summary>
@@ -157,11 +157,6 @@ namespace FishNet.Managing.Client
             _connections.Remove(connection);
             Raise(LocalConnectionState.Stopped);
             _current = previous != null && previous.IsActive ? previous : Newest();
-        }
-
-        internal void StopAll()
-        {
-            foreach (NetworkConnection connection in _connections.ToArray()) connection.Disconnect(immediately: true);
         }
 
         private NetworkConnection Newest() => _connections.Count > 0 ? _connections[_connections.Count - 1] : null;

@@ -28,10 +28,9 @@ namespace FishNet.Managing
 
         private void Awake() => Current = this;
 
+        /// <summary>The world goes with it: no state events are raised to objects being destroyed.</summary>
         private void OnDestroy()
         {
-            ClientManager.StopAll();
-            ServerManager.StopConnection(true);
             if (ReferenceEquals(Current, this)) Current = null;
         }
     }
