@@ -18,6 +18,7 @@ namespace Valberex.Core
         Ring = 10,
         Belt = 11,
         Pet = 12,
+        Ticket = 13,
     }
 
     /// <summary>

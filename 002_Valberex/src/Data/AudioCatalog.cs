@@ -60,12 +60,10 @@ namespace Valberex.Data
             return (found.Clips[rng.Next(found.Clips.Length)], found.Volume);
         }
 
-        public AudioClip MusicForBiome(Biome biome) => biome switch
-        {
-            Biome.Dungeon => DungeonMusic,
-            Biome.War => WarMusic,
-            _ => FieldsMusic
-        };
+        /// <summary>
+        /// Every field biome shares the fields music; war and dungeon music go by zone in MusicFor.
+        /// </summary>
+        public AudioClip MusicForBiome(Biome biome) => FieldsMusic;
 
         /// <summary>
         /// Any zone id not listed, including 0 or negative ids, falls back to the login music.

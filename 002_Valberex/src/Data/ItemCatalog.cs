@@ -84,4 +84,14 @@ namespace Valberex.Data
         // Keeps the dictionary honest in the editor if ids are changed.
         private void OnValidate() => _byId = null;
     }
+
+    /// <summary>Item ids the code asks for by role, read from the catalog.</summary>
+    public static class ItemIds
+    {
+        private static int[] _guardianPieces;
+
+        /// <summary>The pieces of SetRules.GuardianSet in catalog order, gathered on first use.</summary>
+        public static int[] GuardianPieces => _guardianPieces ??= ItemCatalog.Instance.Items
+            .Where(i => i != null && i.SetId == SetRules.GuardianSet).Select(i => i.Id).ToArray();
+    }
 }

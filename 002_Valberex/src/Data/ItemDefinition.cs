@@ -1,8 +1,19 @@
 using UnityEngine;
 using Valberex.Core;
+using Valberex.Shared;
 
 namespace Valberex.Data
 {
+    /// <summary>
+    /// Rarity tiers in order; (int)Rarity is the loot tier 0..2 that LootRules and LootFilter read.
+    /// </summary>
+    public enum ItemRarity : byte
+    {
+        Normal = 0,
+        Magic = 1,
+        Rare = 2,
+    }
+
     [CreateAssetMenu(menuName = "Valberex/Item")]
     public sealed class ItemDefinition : ScriptableObject
     {
@@ -25,6 +36,15 @@ namespace Valberex.Data
         public int Heal;
         public int SellValue;
         public Texture2D Icon;
+
+        /// <summary>Equipment: the character level needed to wear it.</summary>
+        public int RequiredLevel = 1;
+
+        /// <summary>Equipment: the set it belongs to (SetRules); 0 = not part of a set.</summary>
+        public int SetId;
+
+        /// <summary>Weapons and off-hand pieces: decides which classes may hold it (ClassRules.CanUse).</summary>
+        public WeaponType WeaponType;
 
         /// <summary>Weapons: needs both hands (nothing in the left hand).</summary>
         [Tooltip("Weapons: needs both hands (nothing in the left hand).")]
@@ -56,5 +76,11 @@ namespace Valberex.Data
         /// Ticket, so a new kind added after Weapon becomes equipment unless it is excluded here.
         /// </summary>
         public bool IsEquipment => Kind >= ItemKind.Weapon && Kind != ItemKind.Ticket;
+
+        /// <summary>
+        /// Level reached and a weapon type the class may use; pieces with no weapon type fit everyone.
+        /// </summary>
+        public bool CanEquip(CharacterClass characterClass, int level) =>
+            level >= RequiredLevel && ClassRules.CanUse(characterClass, WeaponType);
     }
 }

@@ -60,6 +60,9 @@ namespace Valberex.Data
         public int SlamMinDamage;
         public int SlamMaxDamage;
 
+        /// <summary>World-boss attacks (BossRules); a monster with any counts as a boss.</summary>
+        public List<BossAttack> BossAttacks = new List<BossAttack>();
+
         [Header("Rewards (at Level; spawn points may scale the level)")]
         public int Level = 1;
         public int ExpReward = 20;

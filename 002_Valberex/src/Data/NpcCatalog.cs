@@ -28,6 +28,15 @@ namespace Valberex.Data
         public QuestDefinition Quest(int id) => _quests.FirstOrDefault(q => q != null && q.Id == id);
     }
 
+    /// <summary>The service an NPC offers; Npc.InReach checks it before a shop, upgrade, storage or quest call.</summary>
+    public enum NpcRole
+    {
+        Merchant,
+        Blacksmith,
+        Warehouse,
+        QuestGiver
+    }
+
     [CreateAssetMenu(menuName = "Valberex/NPC")]
     public sealed class NpcDefinition : ScriptableObject
     {

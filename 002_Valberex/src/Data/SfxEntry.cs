@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace Valberex.Data
 {
-    /// <summary>One sound in <see cref="SfxLibrary"/>: the key the game plays it under and its clips.</summary>
+    /// <summary>One sound in <see cref="AudioCatalog"/>: the key the game plays it under and its clips.</summary>
     [Serializable]
     public sealed class SfxEntry
     {

@@ -3,10 +3,14 @@ using Valberex.Shared;
 
 namespace Valberex.Data
 {
+    /// <summary>
+    /// What a cast does; PlayerSkills carries out Strike, Projectile, Area, Heal and Buff, and
+    /// SkillText describes every kind. Values are stored in the skill assets: append new kinds.
+    /// </summary>
     public enum SkillKind
     {
         /// <summary>Strike on one marked monster.</summary>
-        SingleTarget,
+        Strike,
 
         /// <summary>Burst around the caster or the target's position.</summary>
         Area,
@@ -14,8 +18,72 @@ namespace Valberex.Data
         /// <summary>Heal the caster.</summary>
         Heal,
 
-        /// <summary>Self buff (defense or damage) for a while.</summary>
-        Buff
+        /// <summary>Self buff (the skill's BuffKind) for a while.</summary>
+        Buff,
+
+        /// <summary>Shot at one marked target; it lands after a flight time.</summary>
+        Projectile,
+
+        /// <summary>Weakens the target (DefenseDown, DamageDown, StunSeconds).</summary>
+        Debuff,
+
+        /// <summary>Always on: the skill's BuffKind raised by BuffAmount.</summary>
+        Passive,
+
+        /// <summary>Hides the caster for BuffSeconds.</summary>
+        Stealth
+    }
+
+    /// <summary>The stat a buff raises. Stored as a byte SyncVar by PlayerStats.</summary>
+    public enum BuffKind : byte
+    {
+        None,
+        Damage,
+        Defense,
+        AttackSpeed,
+        MaxHealth,
+        MaxMana,
+        Speed
+    }
+
+    /// <summary>The shapes SkillVfx draws, grouped by the class that mostly uses them.</summary>
+    public enum SkillVfxKind
+    {
+        Slash,
+        Whirlwind,
+        Shout,
+        Bless,
+        Quake,
+        Charge,
+        BladeStorm,
+        Stab,
+        Poison,
+        Bleed,
+        Shadow,
+        Smoke,
+        DeathDance,
+        Fireball,
+        Frost,
+        Meteor,
+        Lightning,
+        FireRing,
+        IceLance,
+        Heal,
+        Renew,
+        Holy,
+        HolyHammer,
+        Nova
+    }
+
+    /// <summary>The cast take; its value goes to the Animator's "SkillAnim" integer.</summary>
+    public enum SkillAnim
+    {
+        Slash,
+        Spin,
+        Stab,
+        Shoot,
+        Cast,
+        Pray
     }
 
     [CreateAssetMenu(menuName = "Valberex/Skill")]
@@ -100,6 +168,23 @@ namespace Valberex.Data
         public Color Color = Color.white;
 
         public Texture2D Icon;
+
+        /// <summary>Skill tree: -1 the basic tree, 0..2 the class's own trees, 3 the master tree.</summary>
+        [Tooltip("-1 = basic tree, 0..2 = the class's trees, 3 = master tree.")]
+        public int Tree = -1;
+
+        /// <summary>Points spent in Tree that unlock this skill.</summary>
+        public int TreePoints;
+
+        /// <summary>Heal / Buff: reaches the party members nearby too.</summary>
+        public bool Party;
+
+        /// <summary>Debuff: fraction taken off the target's damage / defense for DebuffSeconds.</summary>
+        public float DamageDown;
+        public float DefenseDown;
+        public float DebuffSeconds;
+
+        public float StunSeconds;
 
         /// <summary>
         /// A Range of 0 or less means the skill is cast without a target.
