@@ -189,5 +189,17 @@ namespace Valberex.Network
 
         public QuestState ClientState(int questId) =>
             _client.TryGetValue(questId, out var e) ? e.State : QuestState.None;
+
+        /// <summary>
+        /// Client: the quest's current step (a quest here is one kill step) and the count made on it.
+        /// </summary>
+        public (QuestStep, int) ClientStep(QuestDefinition quest)
+        {
+            var step = new QuestStep { Kind = QuestStepKind.Kill, Target = quest.TargetType, TargetName = quest.TargetName, Required = quest.Required };
+            return (step, _client.TryGetValue(quest.Id, out var e) ? e.Progress : 0);
+        }
+
+        /// <summary>The line a step shows: its objective, else the name of what it is about.</summary>
+        public static string StepText(QuestStep step) => Loc.T(string.IsNullOrEmpty(step.Objective) ? step.TargetName : step.Objective);
     }
 }
