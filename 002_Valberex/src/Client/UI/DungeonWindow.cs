@@ -61,7 +61,7 @@ namespace Valberex.Client.UI
             bool copy = me != null && me.ClientInCopy;
             // Phase is checked as well as Fighting because the finished result shown below also
             // needs Fighting to be set.
-            bool warVisible = me != null && me.ClientBorderWar.Fighting && (BorderWarPhase)me.ClientBorderWar.Phase == BorderWarPhase.Fighting;
+            bool warVisible = me != null && me.ClientBorderWar.Fighting && (BorderWarPhase)me.ClientBorderWar.Phase == BorderWarPhase.Running;
 
             _status.Show(copy || warVisible);
             // Copy time uses Time.time against ClientEndsAt, while war times use UTC ticks against
@@ -70,7 +70,7 @@ namespace Valberex.Client.UI
             else if (warVisible)
             {
                 var war = me.ClientBorderWar;
-                _status.text = Loc.F("Sınır Savaşı · {0} {1} - {2} {3} · {4}", NationInfo.Name(Nation.Asimus), war.ScoreA, war.ScoreB, NationInfo.Name(Nation.Kamanitu), Clock(SecondsUntil(war.AtTicks)));
+                _status.text = Loc.F("Sınır Savaşı · {0} {1} - {2} {3} · {4}", NationInfo.Name(Nation.AllianceA), war.ScoreA, war.ScoreB, NationInfo.Name(Nation.AllianceB), Clock(SecondsUntil(war.AtTicks)));
             }
 
             bool resultVisible = me != null && me.ClientBorderWar.Fighting && (BorderWarPhase)me.ClientBorderWar.Phase == BorderWarPhase.Finished;
@@ -87,12 +87,12 @@ namespace Valberex.Client.UI
             var war = me.ClientBorderWar;
             // Winner is 0 for a draw, 1 for Asimus and 2 for Kamanitu; score A belongs to Asimus.
             int winner = BorderWarRules.Winner(war.ScoreA, war.ScoreB);
-            string score = Loc.F("{0} {1} - {2} {3}", NationInfo.Name(Nation.Asimus), war.ScoreA, war.ScoreB, NationInfo.Name(Nation.Kamanitu));
+            string score = Loc.F("{0} {1} - {2} {3}", NationInfo.Name(Nation.AllianceA), war.ScoreA, war.ScoreB, NationInfo.Name(Nation.AllianceB));
             if (winner == 0) return Loc.T("BERABERE") + "\n" + score;
 
             var mine = me.GetComponent<PlayerIdentity>().Nation;
-            bool won = winner == (mine == Nation.Asimus ? 1 : 2);
-            string name = NationInfo.Name(winner == 1 ? Nation.Asimus : Nation.Kamanitu);
+            bool won = winner == (mine == Nation.AllianceA ? 1 : 2);
+            string name = NationInfo.Name(winner == 1 ? Nation.AllianceA : Nation.AllianceB);
             return (won ? Loc.F("ZAFER! {0} kazandı", name) : Loc.F("YENİLGİ · {0} kazandı", name)) + "\n" + score;
         }
 
@@ -173,8 +173,8 @@ namespace Valberex.Client.UI
             string start = BorderWarRules.NextStart(now).ToLocalTime().ToString("HH:mm");
             card.Add(new Label(Loc.F("Her gün {0} · Lv {1}+ · {2} dakika. Ulus başına ilk 4 kayıtlı girer, eksikleri bot tamamlar. Öldürme 1, karşı anıtı yıkmak 10 puan.", start, 30, 20)), "v-muted", "v-dungeon__text");
 
-            string asimus = NationInfo.Name(Nation.Asimus);
-            string kamanitu = NationInfo.Name(Nation.Kamanitu);
+            string asimus = NationInfo.Name(Nation.AllianceA);
+            string kamanitu = NationInfo.Name(Nation.AllianceB);
 
             switch (phase)
             {
@@ -184,7 +184,7 @@ namespace Valberex.Client.UI
                         : new Button(() => me.ServerToggleBorderWar()) { text = Loc.T("Kaydol") },
                         "v-button", war.Registered ? "v-button--danger" : "v-button--primary");
                     break;
-                case BorderWarPhase.Fighting:
+                case BorderWarPhase.Running:
                     card.Add(new Label(Loc.F("Sürüyor: {0} {1} - {2} {3} · {4} kaldı", asimus, war.ScoreA, war.ScoreB, kamanitu, Clock(SecondsUntil(war.AtTicks)))), "v-dungeon__text");
                     break;
                 default:

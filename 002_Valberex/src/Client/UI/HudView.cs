@@ -411,7 +411,7 @@ namespace Valberex.Client.UI
             _playerName.text = playerName;
             // playerName is never empty here ("..." at minimum), so Substring(0, 1) cannot throw.
             _portraitLetter.text = UiKit.Upper(playerName.Substring(0, 1));
-            _playerMeta.text = $"Lv.{stats.Level}  ·  {identity.Class}";
+            _playerMeta.text = $"Lv.{stats.Level}  ·  {UiKit.ClassName(identity.Class)}";
             _playerHp.Set(player.Health.Current, player.Health.Max);
             _playerMana.Set(stats.Mana, stats.MaxMana);
 
@@ -558,7 +558,8 @@ namespace Valberex.Client.UI
                 // Ayarlar menüsü açılır.
                 var anyOpen = _inventory.IsOpen || _skills.IsOpen || _clan.IsOpen ||
                               _worldMap.IsOpen || _shop.IsOpen || _upgrade.IsOpen ||
-                              _warehouse.IsOpen || _waystone.IsOpen || _settings.IsOpen;
+                              _warehouse.IsOpen || _waystone.IsOpen || _settings.IsOpen ||
+                              _loot.IsOpen || _questDialog.IsOpen;
 
                 // An open confirm dialog is cancelled first and the other windows are left
                 // untouched.
@@ -784,7 +785,7 @@ namespace Valberex.Client.UI
                         return "Sağ tık: Kuşan";
                     }
 
-                    if (item.Kind == ItemKind.Consumable)
+                    if (item.Kind == ItemKind.Potion)
                     {
                         return "Sağ tık: İç  ·  Kısayola sürükle";
                     }
@@ -841,7 +842,7 @@ namespace Valberex.Client.UI
         {
             switch (npc.Definition.Role)
             {
-                case NpcRole.Shop:
+                case NpcRole.Merchant:
                     _shop.Open(npc);
                     _inventory.SetOpen(true);   // Eşyaları satmak/seçmek için envanter de açılır.
                     break;

@@ -146,10 +146,10 @@ namespace Valberex.Client.UI
 
         private static string StatHint(StatKind kind) => kind switch
         {
-            StatKind.Attack   => "+1 saldırı",
-            StatKind.Health   => "+10 can",
-            StatKind.Defense  => "2 puan = +1 savunma",
-            StatKind.Wisdom   => "+%2 skill gücü",
+            StatKind.Strength => "+1 saldırı",
+            StatKind.Vitality => "+10 can",
+            StatKind.Dexterity => "2 puan = +1 savunma",
+            StatKind.Intelligence => "+%2 skill gücü",
             _                 => "+8 mana",
         };
 

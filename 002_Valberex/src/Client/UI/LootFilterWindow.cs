@@ -13,8 +13,8 @@ namespace Valberex.Client.UI
         /// <summary>Ekipman seçenekleri; düğme bunlar arasında sırayla döner.</summary>
         private static readonly (LootGear Mode, string Label)[] GearChoices =
         {
-            (LootGear.All, "Ekipman: hepsi"),
-            (LootGear.Magical, "Ekipman: büyülü ve üstü"),
+            (LootGear.Normal, "Ekipman: hepsi"),
+            (LootGear.Magic, "Ekipman: büyülü ve üstü"),
             (LootGear.Rare, "Ekipman: sadece nadir"),
             (LootGear.None, "Ekipman: hiçbiri"),
         };

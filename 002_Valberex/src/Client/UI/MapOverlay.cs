@@ -69,7 +69,7 @@ namespace Valberex.Client.UI
                 ChatChannel.Alliance => "[Alliance] ",
                 ChatChannel.Party => "[Parti] ",
                 ChatChannel.Whisper => "[Fısıltı] ",
-                ChatChannel.Guild => "[Klan] ",
+                ChatChannel.Clan => "[Klan] ",
                 _ => ""
             };
             var line = new Label(tag + sender + ": " + text);

@@ -47,7 +47,7 @@ namespace Valberex.Client.UI
                 // A negative z means the point is behind the camera, where WorldToScreenPoint
                 // still returns mirrored coordinates.
                 if (p.z < 0f || HudView.IsScreenPointOverUi(p)) continue;
-                _style.normal.textColor = player.Nation == Nation.B
+                _style.normal.textColor = player.Nation == Nation.AllianceB
                     ? AllianceBColor
                     : AllianceAColor;
                 // Screen space counts y from the bottom and GUI space from the top, hence
@@ -125,11 +125,11 @@ namespace Valberex.Client.UI
             int level = player.GetComponent<PlayerStats>().Level;
             // A waiting turn-in outranks a new quest, so an NPC with both shows "?".
             if (npc.Quests.Any(q => q != null
-                && quests.ClientState(q.Id) == Valberex.Core.QuestState.Complete))
+                && quests.ClientState(q.Id) == Valberex.Core.QuestState.Completed))
                 return "?";
             // A quest that is available but above the player's level gets no marker.
             if (npc.Quests.Any(q => q != null
-                && quests.ClientState(q.Id) == Valberex.Core.QuestState.Available
+                && quests.ClientState(q.Id) == Valberex.Core.QuestState.None
                 && level >= q.MinLevel))
                 return "!";
             return null;

@@ -101,7 +101,7 @@ namespace Valberex.Client.UI
                 string tag = s switch
                 {
                     QuestState.Active => "  (devam ediyor)",
-                    QuestState.Complete => "  (TESLİM ET)",
+                    QuestState.Completed => "  (TESLİM ET)",
                     QuestState.TurnedIn => "  (bitti)",
                     _ => level < task.MinLevel ? $"  (Lv.{task.MinLevel})" : "  (yeni)",
                 };
@@ -129,15 +129,15 @@ namespace Valberex.Client.UI
                 + $"{UiKit.Thousands(_selected.RewardGold)} altın" + item;
 
             // Accept needs both availability and level. Turn-in needs only a Complete state.
-            bool canAccept = state == QuestState.Available && level >= _selected.MinLevel;
-            bool canTurnIn = state == QuestState.Complete;
+            bool canAccept = state == QuestState.None && level >= _selected.MinLevel;
+            bool canTurnIn = state == QuestState.Completed;
             UiKit.Show(_action, canAccept || canTurnIn);
             _action.text = canTurnIn ? "Teslim Et" : "Kabul Et";
             _status.text = state switch
             {
                 QuestState.Active => "Görev devam ediyor.",
                 QuestState.TurnedIn => "Bu görevi tamamladın.",
-                QuestState.Available when level < _selected.MinLevel => $"Seviye {_selected.MinLevel} gerekli.",
+                QuestState.None when level < _selected.MinLevel => $"Seviye {_selected.MinLevel} gerekli.",
                 _ => "",
             };
         }
@@ -156,7 +156,7 @@ namespace Valberex.Client.UI
             PlayerQuests quests = player.GetComponent<PlayerQuests>();
             // The choice follows the client's current state. Accepting or turning in is requested
             // on the server.
-            if (quests.ClientState(_selected.Id) == QuestState.Complete)
+            if (quests.ClientState(_selected.Id) == QuestState.Completed)
                 quests.ServerTurnIn(_npc.Definition.Id, _selected.Id);
             else
                 quests.ServerAccept(_npc.Definition.Id, _selected.Id);

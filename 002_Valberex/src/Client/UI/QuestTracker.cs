@@ -43,7 +43,7 @@ namespace Valberex.Client.UI
                     ? Enumerable.Empty<(QuestDefinition Definition, QuestState State, int Progress)>()
                     : quests.ClientQuests
                         .Where(q => q.Value.Item1 == QuestState.Active
-                                 || q.Value.Item1 == QuestState.Complete)
+                                 || q.Value.Item1 == QuestState.Completed)
                         .Select(q => (Definition: NpcCatalog.Instance.Quest(q.Key),
                             State: q.Value.Item1, Progress: q.Value.Item2))
                         .Where(q => q.Definition != null)
@@ -65,10 +65,10 @@ namespace Valberex.Client.UI
             foreach (var quest in shown)
             {
                 UiKit.Add(_panel, new Label(quest.Definition.Title), "v-tracker__title");
-                UiKit.Add(_panel, new Label(quest.State == QuestState.Complete
+                UiKit.Add(_panel, new Label(quest.State == QuestState.Completed
                         ? "Tamamlandı — ödül için geri dön"
                         : $"{quest.Definition.TargetName}: {quest.Progress}/{quest.Definition.Required}"),
-                    quest.State == QuestState.Complete ? "v-tracker__done" : "v-tracker__line");
+                    quest.State == QuestState.Completed ? "v-tracker__done" : "v-tracker__line");
             }
             // Applied after the rebuild so the freshly added labels also let clicks pass through.
             UiKit.IgnorePicking(_panel);

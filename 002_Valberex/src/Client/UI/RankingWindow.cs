@@ -137,7 +137,7 @@ namespace Valberex.Client.UI
         {
             // Any nation other than Beta gets the A style.
             VisualElement row = UiKit.Add(_list, new VisualElement(), "v-ranking__row",
-                nation == Nation.Beta ? "v-alliance-b" : "v-alliance-a");
+                nation == Nation.AllianceB ? "v-alliance-b" : "v-alliance-a");
             UiKit.Add(row, new Label($"{index + 1}."), "v-ranking__place");
             UiKit.Add(row, new Label(name), "v-ranking__name");
             UiKit.Add(row, new Label(value), "v-muted", "v-ranking__value");

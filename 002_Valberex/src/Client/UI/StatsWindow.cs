@@ -145,9 +145,9 @@ namespace Valberex.Client.UI
             return kind switch
             {
                 StatKind.Strength => main ?? Loc.T("Bu sınıfa saldırı / skill gücü vermez"),
-                StatKind.Health => Loc.F("+{0} maks can", 15),
-                StatKind.Agility => main == null ? Loc.T("2 puan = +1 savunma") : main + Loc.T(" · 2 puan = +1 savunma"),
-                StatKind.Healing => main == null ? Loc.F("+%{0:0} iyileştirme gücü", 2f)
+                StatKind.Vitality => Loc.F("+{0} maks can", 15),
+                StatKind.Dexterity => main == null ? Loc.T("2 puan = +1 savunma") : main + Loc.T(" · 2 puan = +1 savunma"),
+                StatKind.Intelligence => main == null ? Loc.F("+%{0:0} iyileştirme gücü", 2f)
                     : main + " · " + Loc.F("+%{0:0} iyileştirme gücü", 2f),
                 _ => Loc.F("+{0} maks mana", 10),
             };
