@@ -11,7 +11,7 @@ namespace UnityEngine.AI
 
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
         {
-            hit = new NavMeshHit { position = sourcePosition, normal = Vector3.up, distance = 0f, mask = areaMask, hit = true };
+            hit = new NavMeshHit { position = sourcePosition };
             return true;
         }
 
@@ -21,13 +21,7 @@ namespace UnityEngine.AI
             return true;
         }
 
-        public static bool Raycast(Vector3 sourcePosition, Vector3 targetPosition, out NavMeshHit hit, int areaMask)
-        {
-            hit = new NavMeshHit { position = targetPosition, normal = Vector3.up, distance = Vector3.Distance(sourcePosition, targetPosition), mask = areaMask };
-            return false;
-        }
-
-        public static NavMeshBuildSettings GetSettingsByID(int agentTypeID) => new NavMeshBuildSettings { agentTypeID = agentTypeID };
+        public static NavMeshBuildSettings GetSettingsByID(int agentTypeID) => new NavMeshBuildSettings();
 
         public static NavMeshDataInstance AddNavMeshData(NavMeshData navMeshData)
         {
@@ -36,10 +30,6 @@ namespace UnityEngine.AI
             return new NavMeshDataInstance(id);
         }
 
-        public static NavMeshDataInstance AddNavMeshData(NavMeshData navMeshData, Vector3 position, Quaternion rotation) => AddNavMeshData(navMeshData);
-
-        public static void RemoveNavMeshData(NavMeshDataInstance handle) => handle.Remove();
-
         internal static bool IsValid(int id) => s_instances.Contains(id);
         internal static void Remove(int id) => s_instances.Remove(id);
     }
@@ -47,20 +37,15 @@ namespace UnityEngine.AI
     public struct NavMeshHit
     {
         public Vector3 position { get; set; }
-        public Vector3 normal { get; set; }
-        public float distance { get; set; }
-        public int mask { get; set; }
-        public bool hit { get; set; }
     }
 
-    public enum NavMeshPathStatus { PathComplete, PathPartial, PathInvalid }
+    public enum NavMeshPathStatus { PathComplete, PathInvalid = 2 }
 
     public sealed class NavMeshPath
     {
         Vector3[] _corners = new Vector3[0];
 
         public NavMeshPathStatus status { get; private set; } = NavMeshPathStatus.PathInvalid;
-        public Vector3[] corners => (Vector3[])_corners.Clone();
 
         internal void Set(Vector3[] corners)
         {
@@ -75,18 +60,9 @@ namespace UnityEngine.AI
             System.Array.Copy(_corners, results, n);
             return n;
         }
-
-        public int GetCornersNonAlloc(Vector3[] results) => GetCorners(results);
-
-        public void ClearCorners() => Set(new Vector3[0]);
     }
 
-    public sealed class NavMeshData : Object
-    {
-        public Bounds sourceBounds { get; internal set; }
-        public Vector3 position { get; set; }
-        public Quaternion rotation { get; set; } = Quaternion.identity;
-    }
+    public sealed class NavMeshData : Object { }
 
     public struct NavMeshDataInstance
     {
@@ -96,16 +72,9 @@ namespace UnityEngine.AI
         public void Remove() => NavMesh.Remove(_id);
     }
 
-    public struct NavMeshBuildSettings
-    {
-        public int agentTypeID { get; set; }
-        public float agentRadius { get; set; }
-        public float agentHeight { get; set; }
-        public float agentSlope { get; set; }
-        public float agentClimb { get; set; }
-    }
+    public struct NavMeshBuildSettings { }
 
-    public enum NavMeshBuildSourceShape { Mesh, Terrain, Box, Sphere, Capsule, ModifierBox }
+    public enum NavMeshBuildSourceShape { Box = 2 }
 
     public struct NavMeshBuildSource
     {
@@ -113,13 +82,11 @@ namespace UnityEngine.AI
         public Vector3 size { get; set; }
         public NavMeshBuildSourceShape shape { get; set; }
         public int area { get; set; }
-        public Object sourceObject { get; set; }
-        public Component component { get; set; }
     }
 
     public static class NavMeshBuilder
     {
         public static NavMeshData BuildNavMeshData(NavMeshBuildSettings buildSettings, List<NavMeshBuildSource> sources, Bounds localBounds, Vector3 position, Quaternion rotation)
-            => new NavMeshData { sourceBounds = localBounds, position = position, rotation = rotation };
+            => new NavMeshData();
     }
 }

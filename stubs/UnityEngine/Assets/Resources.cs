@@ -11,22 +11,14 @@ namespace UnityEngine
         static readonly Dictionary<string, Object> s_registered = new Dictionary<string, Object>();
         static readonly Dictionary<(string, Type), Object> s_loaded = new Dictionary<(string, Type), Object>();
         static readonly Dictionary<(string, Type), Object> s_placeholders = new Dictionary<(string, Type), Object>();
-        static string s_root;
-
-        /// <summary>Stand-in only: the folder assets are read from (default: program folder/Resources).</summary>
-        public static string RootPath
-        {
-            get => s_root ?? Path.Combine(AppContext.BaseDirectory, "Resources");
-            set { s_root = value; s_loaded.Clear(); }
-        }
 
         /// <summary>Stand-in only: makes an object (prefab, material, clip...) known under a name, for Load and for asset references in JSON.
         /// A GameObject (or a component's GameObject) registered here becomes a prefab: its scripts stop running, its clones run.</summary>
         public static void Register(string name, Object obj)
         {
             if (obj && string.IsNullOrEmpty(obj.name)) obj.name = name;
-            if (obj is Component c && c) c.gameObject.transform.root.gameObject.MarkAsset();
-            if (obj is GameObject go && go) go.transform.root.gameObject.MarkAsset();
+            if (obj is Component c && c) Root(c.gameObject).MarkAsset();
+            if (obj is GameObject go && go) Root(go).MarkAsset();
             s_registered[name] = obj;
         }
 
@@ -43,6 +35,12 @@ namespace UnityEngine
             return loaded;
         }
 
+        static GameObject Root(GameObject go)
+        {
+            while (go.transform.parent != null) go = go.transform.parent.gameObject;
+            return go;
+        }
+
         static Object Registered(string name, Type type)
         {
             if (!s_registered.TryGetValue(name, out var reg) || !reg) return null;
@@ -54,7 +52,7 @@ namespace UnityEngine
 
         static Object ReadAsset(string path, Type type)
         {
-            string file = Path.Combine(RootPath, path);
+            string file = Path.Combine(AppContext.BaseDirectory, "Resources", path);
             if (File.Exists(file + ".txt") && type.IsAssignableFrom(typeof(TextAsset)))
                 return new TextAsset(File.ReadAllText(file + ".txt")) { name = Path.GetFileName(path) };
             if (File.Exists(file + ".json"))
@@ -87,8 +85,6 @@ namespace UnityEngine
         }
 
         static bool IsArt(Type t) => t == typeof(Texture2D) || t == typeof(AudioClip) || t == typeof(Material) || t == typeof(Mesh);
-
-        public static void UnloadUnusedAssets() { }
 
         internal static void Reset()
         {

@@ -80,7 +80,6 @@ namespace UnityEngine
     {
         public static T FromJson<T>(string json) => JsonConvert.DeserializeObject<T>(json, Serialization.Settings);
         public static object FromJson(string json, Type type) => JsonConvert.DeserializeObject(json, type, Serialization.Settings);
-        public static void FromJsonOverwrite(string json, object objectToOverwrite) => JsonConvert.PopulateObject(json, objectToOverwrite, Serialization.Settings);
         public static string ToJson(object obj) => ToJson(obj, false);
         public static string ToJson(object obj, bool prettyPrint)
             => JsonConvert.SerializeObject(obj, prettyPrint ? Formatting.Indented : Formatting.None, Serialization.Settings);

@@ -11,28 +11,16 @@ namespace UnityEngine
         public static bool isBatchMode => Array.Exists(Environment.GetCommandLineArgs(), a => a.Equals("-batchmode", StringComparison.OrdinalIgnoreCase));
         public static bool isEditor => false;
         public static bool isMobilePlatform => false;
-        public static bool isPlaying => true;
         public static bool isFocused { get; private set; } = true;
         public static int targetFrameRate { get; set; } = -1;
-        public static bool runInBackground { get; set; } = true;
         public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
         public static SystemLanguage systemLanguage { get; set; } = SystemLanguage.English;
         public static string version { get; set; } = "1.0";
-        public static string productName { get; set; } = "Valberex";
+        const string productName = "Valberex";
         public static string dataPath => AppContext.BaseDirectory.TrimEnd('/', '\\');
-        public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
 
-        public static string persistentDataPath
-        {
-            get => s_persistent ??= Made(Path.Combine(Path.GetTempPath(), productName, "persistent"));
-            set => s_persistent = Made(value);
-        }
-
-        public static string temporaryCachePath
-        {
-            get => s_cache ??= Made(Path.Combine(Path.GetTempPath(), productName, "cache"));
-            set => s_cache = Made(value);
-        }
+        public static string persistentDataPath => s_persistent ??= Made(Path.Combine(Path.GetTempPath(), productName, "persistent"));
+        public static string temporaryCachePath => s_cache ??= Made(Path.Combine(Path.GetTempPath(), productName, "cache"));
 
         static string Made(string dir) { Directory.CreateDirectory(dir); return dir; }
 
@@ -69,21 +57,9 @@ namespace UnityEngine
             targetFrameRate = -1;
         }
 
-        public static void OpenURL(string url) { }
     }
 
-    public enum RuntimePlatform
-    {
-        OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, IPhonePlayer = 8, Android = 11,
-        LinuxPlayer = 13, LinuxEditor = 16, WebGLPlayer = 17
-    }
+    public enum RuntimePlatform { OSXPlayer = 1, WindowsPlayer = 2, Android = 11, LinuxPlayer = 13 }
 
-    public enum SystemLanguage
-    {
-        Afrikaans, Arabic, Basque, Belarusian, Bulgarian, Catalan, Chinese, Czech, Danish, Dutch, English, Estonian,
-        Faroese, Finnish, French, German, Greek, Hebrew, Hungarian = 18, Icelandic, Indonesian, Italian, Japanese,
-        Korean, Latvian, Lithuanian, Norwegian, Polish, Portuguese, Romanian, Russian, SerboCroatian, Slovak,
-        Slovenian, Spanish, Swedish, Thai, Turkish, Ukrainian, Vietnamese, ChineseSimplified, ChineseTraditional,
-        Unknown
-    }
+    public enum SystemLanguage { English = 10, Turkish = 37 }
 }

@@ -27,12 +27,6 @@ namespace UnityEngine
             return Until(() => Time.timeAsDouble >= at);
         }
 
-        public static Awaitable NextFrameAsync()
-        {
-            int frame = Time.frameCount;
-            return Until(() => Time.frameCount > frame);
-        }
-
         /// <summary>Called by the frame loop: finishes the waits whose time has come and runs what awaited them.</summary>
         internal static void Resume()
         {

@@ -13,12 +13,6 @@ namespace UnityEngine
         public WaitForSeconds(float seconds) { this.seconds = seconds; }
     }
 
-    public sealed class WaitForSecondsRealtime : YieldInstruction
-    {
-        internal readonly float seconds;
-        public WaitForSecondsRealtime(float time) { seconds = time; }
-    }
-
     public sealed class WaitForEndOfFrame : YieldInstruction { }
 
     internal enum CoroutinePhase { Start, Update, EndOfFrame }
@@ -51,7 +45,6 @@ namespace UnityEngine
             {
                 case WaitForEndOfFrame _: return phase == CoroutinePhase.EndOfFrame;
                 case WaitForSeconds _: return phase == CoroutinePhase.Update && Time.timeAsDouble >= _resumeAt;
-                case WaitForSecondsRealtime _: return phase == CoroutinePhase.Update && Time.realtimeSinceStartupAsDouble >= _resumeAt;
                 case Coroutine c: return phase == CoroutinePhase.Update && c.done;
                 case AsyncOperation op: return phase == CoroutinePhase.Update && op.isDone;
                 default: return phase == CoroutinePhase.Update && _steppedFrame != Time.frameCount;
@@ -77,7 +70,6 @@ namespace UnityEngine
                 if (current is IEnumerator nested) { _stack.Push(nested); continue; }
                 _waiting = current;
                 if (current is WaitForSeconds w) _resumeAt = Time.timeAsDouble + w.seconds;
-                else if (current is WaitForSecondsRealtime r) _resumeAt = Time.realtimeSinceStartupAsDouble + r.seconds;
                 return;
             }
             Finish();
@@ -85,31 +77,8 @@ namespace UnityEngine
         }
     }
 
-    public class AsyncOperation : YieldInstruction
+    public abstract class AsyncOperation : YieldInstruction
     {
-        public virtual bool isDone { get; protected set; }
-        public virtual float progress => isDone ? 1f : 0f;
-    }
-
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public void Reset() { }
-    }
-
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> _predicate;
-        public WaitUntil(Func<bool> predicate) { _predicate = predicate; }
-        public override bool keepWaiting => !_predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> _predicate;
-        public WaitWhile(Func<bool> predicate) { _predicate = predicate; }
-        public override bool keepWaiting => _predicate();
+        public abstract bool isDone { get; }
     }
 }

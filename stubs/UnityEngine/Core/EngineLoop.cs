@@ -56,17 +56,7 @@ namespace UnityEngine
             catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null); }
         }
 
-        static IEnumerable<Behaviour> Ordered() => s_behaviours.ToArray().OrderBy(ExecutionOrder);
-
-        static readonly Dictionary<Type, int> s_order = new Dictionary<Type, int>();
-
-        static int ExecutionOrder(Behaviour b)
-        {
-            var t = b.GetType();
-            if (!s_order.TryGetValue(t, out int order))
-                s_order[t] = order = t.GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0;
-            return order;
-        }
+        static Behaviour[] Ordered() => s_behaviours.ToArray();
 
         static bool Live(Behaviour b) => !b.destroyed && b.onEnabledCalled;
 

@@ -8,7 +8,6 @@ namespace UnityEngine
     public sealed class GUIStyleState
     {
         public Color textColor = Color.white;
-        public Texture2D background;
     }
 
     public sealed class GUIStyle
@@ -17,7 +16,6 @@ namespace UnityEngine
         public FontStyle fontStyle;
         public TextAnchor alignment;
         public bool richText = true;
-        public bool wordWrap;
         public GUIStyleState normal = new GUIStyleState();
 
         public GUIStyle() { }
@@ -28,24 +26,19 @@ namespace UnityEngine
             fontStyle = other.fontStyle;
             alignment = other.alignment;
             richText = other.richText;
-            wordWrap = other.wordWrap;
-            normal = new GUIStyleState { textColor = other.normal.textColor, background = other.normal.background };
+            normal = new GUIStyleState { textColor = other.normal.textColor };
         }
     }
 
     public sealed class GUISkin
     {
         public GUIStyle label = new GUIStyle();
-        public GUIStyle box = new GUIStyle();
-        public GUIStyle button = new GUIStyle();
     }
 
     public static class GUI
     {
         public static GUISkin skin { get; set; } = new GUISkin();
-        public static Color color { get; set; } = Color.white;
         public static void Label(Rect position, string text) { }
         public static void Label(Rect position, string text, GUIStyle style) { }
-        public static void Box(Rect position, string text) { }
     }
 }

@@ -13,7 +13,6 @@ namespace UnityEngine
 
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public bool isStatic { get; set; }
 
         public GameObject() : this("New Game Object") { }
 
@@ -37,6 +36,7 @@ namespace UnityEngine
 
         /// <summary>A prefab registered with Resources: outside the world, so its scripts don't run; its clones do.</summary>
         internal bool isAsset;
+        internal bool InAsset => isAsset || (_transform.parent != null && _transform.parent.gameObject.InAsset);
 
         internal void MarkAsset()
         {
@@ -125,32 +125,18 @@ namespace UnityEngine
             return list.ToArray();
         }
 
-        public static GameObject Find(string name)
-            => EngineLoop.AllGameObjects().FirstOrDefault(g => g.activeInHierarchy && g.name == name);
-
-        public static GameObject FindWithTag(string tag)
-            => EngineLoop.AllGameObjects().FirstOrDefault(g => g.activeInHierarchy && g.tag == tag);
-
-        public static GameObject[] FindGameObjectsWithTag(string tag)
-            => EngineLoop.AllGameObjects().Where(g => g.activeInHierarchy && g.tag == tag).ToArray();
-
         /// <summary>A plain object with a mesh holder, a renderer and a collider of the shape.</summary>
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             var go = new GameObject(type.ToString());
             go.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = type.ToString() };
             go.AddComponent<MeshRenderer>();
-            switch (type)
-            {
-                case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); break;
-                case PrimitiveType.Capsule: go.AddComponent<CapsuleCollider>(); break;
-                case PrimitiveType.Plane:
-                case PrimitiveType.Quad: go.AddComponent<MeshCollider>(); break;
-                default: go.AddComponent<BoxCollider>(); break;
-            }
+            if (type == PrimitiveType.Sphere) go.AddComponent<SphereCollider>();
+            else if (type == PrimitiveType.Capsule) go.AddComponent<CapsuleCollider>();
+            else go.AddComponent<BoxCollider>();
             return go;
         }
     }
 
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+    public enum PrimitiveType { Sphere, Capsule, Cube = 3 }
 }

@@ -106,7 +106,7 @@ namespace UnityEngine
         internal static void AddRequired(GameObject go, Type type)
         {
             foreach (RequireComponent req in type.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (var t in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
+                foreach (var t in req.types)
                     if (t != null && t != typeof(Transform) && go.GetComponent(t) == null) go.AddComponent(t);
         }
 

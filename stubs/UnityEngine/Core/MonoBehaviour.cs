@@ -38,6 +38,5 @@ namespace UnityEngine
             coroutines.Clear();
         }
 
-        public static void print(object message) => Debug.Log(message);
     }
 }

@@ -24,7 +24,6 @@ namespace UnityEngine
             return copy;
         }
         public HideFlags hideFlags { get; set; }
-        public int GetInstanceID() => _id;
 
         static bool IsNull(Object o) => (object)o == null || o.destroyed;
 
@@ -59,33 +58,19 @@ namespace UnityEngine
             EngineLoop.QueueDestroy(obj, Time.time + t);
         }
 
-        public static void DestroyImmediate(Object obj)
-        {
-            if (IsNull(obj)) return;
-            Lifecycle.DestroyNow(obj);
-        }
-
         public static void DontDestroyOnLoad(Object target)
         {
             if (target is Component c) target = c.gameObject;
-            if (target is GameObject go) go.transform.root.gameObject.dontDestroyOnLoad = true;
+            if (target is GameObject go) go.dontDestroyOnLoad = true;
         }
 
-        public static T FindObjectOfType<T>() where T : Object => FindAll<T>(false).FirstOrDefault();
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => FindAll<T>(includeInactive).FirstOrDefault();
-        public static T FindFirstObjectByType<T>() where T : Object => FindAll<T>(false).FirstOrDefault();
         public static T FindAnyObjectByType<T>() where T : Object => FindAll<T>(false).FirstOrDefault();
-        public static T[] FindObjectsOfType<T>() where T : Object => FindAll<T>(false).ToArray();
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => FindAll<T>(includeInactive).ToArray();
-        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindAll<T>(false).ToArray();
-        public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
-            => FindAll<T>(findObjectsInactive == FindObjectsInactive.Include).ToArray();
 
         static IEnumerable<T> FindAll<T>(bool includeInactive) where T : Object
         {
             foreach (var go in EngineLoop.AllGameObjects())
             {
-                if (go.transform.root.gameObject.isAsset || (!includeInactive && !go.activeInHierarchy)) continue;
+                if (go.InAsset || (!includeInactive && !go.activeInHierarchy)) continue;
                 if (go is T g) yield return g;
                 foreach (var c in go.ComponentList())
                     if (c is T t) yield return t;
@@ -95,13 +80,5 @@ namespace UnityEngine
         }
     }
 
-    [Flags]
-    public enum HideFlags
-    {
-        None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8,
-        DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61
-    }
-
-    public enum FindObjectsSortMode { None, InstanceID }
-    public enum FindObjectsInactive { Exclude, Include }
+    public enum HideFlags { None = 0, HideAndDontSave = 61 }
 }

@@ -5,17 +5,14 @@ namespace UnityEngine
     {
         public static int width { get; private set; } = 1920;
         public static int height { get; private set; } = 1080;
-        public static float dpi => 96f;
         public static bool fullScreen { get; set; }
         public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.Windowed;
-        public static Resolution currentResolution => new Resolution { width = width, height = height, refreshRate = 60 };
-        public static Resolution[] resolutions => new[]
-        {
-            new Resolution { width = 1280, height = 720, refreshRate = 60 },
-            new Resolution { width = 1920, height = 1080, refreshRate = 60 },
-        };
+        /// <summary>A 60 Hz display.</summary>
+        public static Resolution currentResolution => At(width, height);
+        public static Resolution[] resolutions => new[] { At(1280, 720), At(1920, 1080) };
+        static Resolution At(int w, int h) => new Resolution { width = w, height = h, refreshRateRatio = new RefreshRate { numerator = 60, denominator = 1 } };
         public static Rect safeArea => new Rect(0f, 0f, width, height);
-        public static int sleepTimeout { get; set; } = SleepTimeout.SystemSetting;
+        public static int sleepTimeout { get; set; } = -2;
         public static ScreenOrientation orientation { get; set; } = ScreenOrientation.LandscapeLeft;
         public static bool autorotateToPortrait { get; set; }
         public static bool autorotateToPortraitUpsideDown { get; set; }
@@ -29,35 +26,36 @@ namespace UnityEngine
             fullScreenMode = fullscreenMode;
             fullScreen = fullscreenMode != FullScreenMode.Windowed;
         }
-
-        public static void SetResolution(int width, int height, bool fullscreen)
-            => SetResolution(width, height, fullscreen ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed);
     }
 
     public struct Resolution
     {
         public int width;
         public int height;
-        public int refreshRate;
-        public override string ToString() => $"{width} x {height} @ {refreshRate}Hz";
+        public RefreshRate refreshRateRatio;
     }
 
-    public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
-    public enum ScreenOrientation { Portrait = 1, PortraitUpsideDown = 2, LandscapeLeft = 3, LandscapeRight = 4, AutoRotation = 5 }
+    public struct RefreshRate
+    {
+        public uint numerator;
+        public uint denominator;
+        public double value => denominator == 0 ? 0 : (double)numerator / denominator;
+    }
+
+    public enum FullScreenMode { FullScreenWindow = 1, Windowed = 3 }
+    public enum ScreenOrientation { LandscapeLeft = 3, AutoRotation = 5 }
 
     public static class SleepTimeout
     {
         public const int NeverSleep = -1;
-        public const int SystemSetting = -2;
     }
 
-    public enum TouchScreenKeyboardType { Default, ASCIICapable, NumbersAndPunctuation, URL, NumberPad, PhonePad, NamePhonePad, EmailAddress, Social, Search }
+    public enum TouchScreenKeyboardType { Default }
 
     /// <summary>No on-screen keyboard exists here: it is never visible.</summary>
     public sealed class TouchScreenKeyboard
     {
         public static bool visible => false;
-        public static bool isSupported => false;
         public string text { get; set; }
         public bool active { get; set; }
 

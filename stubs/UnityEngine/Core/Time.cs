@@ -12,14 +12,10 @@ namespace UnityEngine
         public static double timeAsDouble => s_time;
         public static float deltaTime { get; private set; }
         public static float unscaledTime => (float)s_unscaled;
-        public static double unscaledTimeAsDouble => s_unscaled;
         public static float unscaledDeltaTime { get; private set; }
         public static float timeScale { get; set; } = 1f;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float smoothDeltaTime => deltaTime;
         public static int frameCount { get; private set; }
         public static float realtimeSinceStartup => (float)s_clock.Elapsed.TotalSeconds;
-        public static double realtimeSinceStartupAsDouble => s_clock.Elapsed.TotalSeconds;
 
         internal static void Advance(float dt)
         {

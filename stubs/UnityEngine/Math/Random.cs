@@ -1,11 +1,9 @@
-// Stand-in of the engine's Random: a seedable generator for the game's rolls.
+// Stand-in of the engine's Random: one generator for the game's rolls.
 namespace UnityEngine
 {
     public static class Random
     {
-        static System.Random s_rng = new System.Random();
-
-        public static void InitState(int seed) => s_rng = new System.Random(seed);
+        static readonly System.Random s_rng = new System.Random();
 
         public static float value => (float)s_rng.NextDouble();
 
@@ -23,18 +21,5 @@ namespace UnityEngine
                 return new Vector2(Mathf.Cos(a) * r, Mathf.Sin(a) * r);
             }
         }
-
-        public static Vector3 onUnitSphere
-        {
-            get
-            {
-                float z = Range(-1f, 1f), a = value * Mathf.PI * 2f, r = Mathf.Sqrt(1f - z * z);
-                return new Vector3(Mathf.Cos(a) * r, Mathf.Sin(a) * r, z);
-            }
-        }
-
-        public static Vector3 insideUnitSphere => onUnitSphere * Mathf.Pow(value, 1f / 3f);
-
-        public static Quaternion rotation => Quaternion.Euler(Range(0f, 360f), Range(0f, 360f), Range(0f, 360f));
     }
 }

@@ -7,37 +7,31 @@ namespace UnityEngine
     public sealed class Mesh : Object
     {
         Vector3[] _vertices = new Vector3[0];
+        Vector3[] _normals = new Vector3[0];
+        Color[] _colors = new Color[0];
+        Vector2[] _uv = new Vector2[0];
         int[] _triangles = new int[0];
 
-        public Vector3[] vertices { get => (Vector3[])_vertices.Clone(); set => _vertices = (Vector3[])value.Clone(); }
-        public int[] triangles { get => (int[])_triangles.Clone(); set => _triangles = (int[])value.Clone(); }
-        public Vector3[] normals { get; set; } = new Vector3[0];
-        public Color[] colors { get; set; } = new Color[0];
-        public Vector2[] uv { get; set; } = new Vector2[0];
         public int vertexCount => _vertices.Length;
-        public Bounds bounds { get; set; }
-        public bool isDynamic { get; private set; }
+        public Bounds bounds { get; private set; }
 
-        public void MarkDynamic() => isDynamic = true;
+        public void MarkDynamic() { }
 
         public void Clear()
         {
             _vertices = new Vector3[0];
+            _normals = new Vector3[0];
+            _colors = new Color[0];
+            _uv = new Vector2[0];
             _triangles = new int[0];
-            normals = new Vector3[0];
-            colors = new Color[0];
-            uv = new Vector2[0];
         }
 
         public void SetVertices(List<Vector3> inVertices) => _vertices = inVertices.ToArray();
-        public void SetVertices(Vector3[] inVertices) => _vertices = (Vector3[])inVertices.Clone();
-        public void SetColors(List<Color> inColors) => colors = inColors.ToArray();
-        public void SetUVs(int channel, List<Vector2> uvs) { if (channel == 0) uv = uvs.ToArray(); }
+        public void SetColors(List<Color> inColors) => _colors = inColors.ToArray();
+        public void SetUVs(int channel, List<Vector2> uvs) { if (channel == 0) _uv = uvs.ToArray(); }
         public void SetTriangles(List<int> triangles, int submesh) => _triangles = triangles.ToArray();
-        public void SetTriangles(int[] triangles, int submesh) => _triangles = (int[])triangles.Clone();
-        public void SetNormals(List<Vector3> inNormals) => normals = inNormals.ToArray();
 
-        /// <summary>Flat normals summed per vertex from the triangles.</summary>
+        /// <summary>Face normals summed per vertex from the triangles.</summary>
         public void RecalculateNormals()
         {
             var n = new Vector3[_vertices.Length];
@@ -47,7 +41,7 @@ namespace UnityEngine
                 var face = Vector3.Cross(_vertices[b] - _vertices[a], _vertices[c] - _vertices[a]);
                 n[a] += face; n[b] += face; n[c] += face;
             }
-            normals = n.Select(v => v.normalized).ToArray();
+            _normals = n.Select(v => v.normalized).ToArray();
         }
 
         public void RecalculateBounds()
@@ -62,6 +56,5 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 }

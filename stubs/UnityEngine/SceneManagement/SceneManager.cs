@@ -10,10 +10,6 @@ namespace UnityEngine.SceneManagement
         internal Scene(int handle, string name) { _handle = handle; _name = name; }
 
         public string name => _name;
-        public int handle => _handle;
-        public int buildIndex => -1;
-        public bool isLoaded => _handle != 0;
-        public bool IsValid() => _handle != 0;
 
         public bool Equals(Scene other) => _handle == other._handle;
         public override bool Equals(object obj) => obj is Scene s && Equals(s);
@@ -23,29 +19,15 @@ namespace UnityEngine.SceneManagement
         public override string ToString() => _name;
     }
 
-    public enum LoadSceneMode { Single, Additive }
-
     public static class SceneManager
     {
         static int s_handles;
         static Scene s_active = new Scene(++s_handles, "Main");
 
-        public static int sceneCount => 1;
-        public static event Action<Scene, LoadSceneMode> sceneLoaded;
-        public static event Action<Scene, Scene> activeSceneChanged;
-
         public static Scene GetActiveScene() => s_active;
 
-        /// <summary>Records the scene as the active one and raises the load events.</summary>
-        public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
-
-        public static void LoadScene(string sceneName, LoadSceneMode mode)
-        {
-            var previous = s_active;
-            s_active = new Scene(++s_handles, sceneName);
-            sceneLoaded?.Invoke(s_active, mode);
-            activeSceneChanged?.Invoke(previous, s_active);
-        }
+        /// <summary>Records the scene as the active one.</summary>
+        public static void LoadScene(string sceneName) => s_active = new Scene(++s_handles, sceneName);
 
         internal static void Reset() => s_active = new Scene(++s_handles, "Main");
     }
