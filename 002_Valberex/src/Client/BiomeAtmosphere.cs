@@ -63,31 +63,31 @@ namespace Valberex.Client
 
         private static Air For(Biome biome) => biome switch
         {
-            // Greweg: leaf-green canopy light, soft mist.
-            Biome.Greweg => new Air
+            // Forest: leaf-green canopy light, soft mist.
+            Biome.Forest => new Air
             {
                 Fog = new Color(0.36f, 0.46f, 0.40f), Ambient = new Color(0.45f, 0.55f, 0.50f),
                 Sun = new Color(0.90f, 0.95f, 0.80f), FogStart = 45f, FogEnd = 250f, SunIntensity = 1.05f,
             },
-            // Grimetown: hazy warm dust under a bright sun.
-            Biome.Grimetown => new Air
+            // Desert: hazy warm dust under a bright sun.
+            Biome.Desert => new Air
             {
                 Fog = new Color(0.88f, 0.76f, 0.58f), Ambient = new Color(0.80f, 0.70f, 0.56f),
                 Sun = new Color(1.00f, 0.88f, 0.70f), FogStart = 90f, FogEnd = 430f, SunIntensity = 1.55f,
             },
-            // Valshrod: cold pale blue air.
-            Biome.Valshrod => new Air
+            // Snow: cold pale blue air.
+            Biome.Snow => new Air
             {
                 Fog = new Color(0.84f, 0.88f, 0.95f), Ambient = new Color(0.72f, 0.80f, 0.92f),
                 Sun = new Color(0.92f, 0.96f, 1.00f), FogStart = 55f, FogEnd = 300f, SunIntensity = 1.25f,
             },
-            // Dreadasylum: rust-red light and dark fog.
-            Biome.Dreadasylum => new Air
+            // Volcano: rust-red light and dark fog.
+            Biome.Volcano => new Air
             {
                 Fog = new Color(0.48f, 0.32f, 0.26f), Ambient = new Color(0.78f, 0.58f, 0.52f),
                 Sun = new Color(1.00f, 0.72f, 0.55f), FogStart = 60f, FogEnd = 320f, SunIntensity = 1.30f,
             },
-            // Verr: crisp clear heights.
+            // Meadow: crisp clear heights.
             _ => new Air
             {
                 Fog = new Color(0.68f, 0.75f, 0.83f), Ambient = new Color(0.62f, 0.70f, 0.82f),
@@ -116,15 +116,15 @@ namespace Valberex.Client
                 var local = player.transform.position - zone.transform.position;
                 Current = AvlakLayout.BiomeAt(local.x, local.z);
                 // Blend by weight so ring borders and the centre mix instead of stepping.
-                target = For(Biome.Verr);
-                float total = AvlakLayout.Weight(Biome.Verr, local.x, local.z);
-                foreach (var biome in new[] { Biome.Greweg, Biome.Grimetown, Biome.Valshrod, Biome.Dreadasylum })
+                target = For(Biome.Meadow);
+                float total = AvlakLayout.Weight(Biome.Meadow, local.x, local.z);
+                foreach (var biome in new[] { Biome.Forest, Biome.Desert, Biome.Snow, Biome.Volcano })
                 {
                     float w = AvlakLayout.Weight(biome, local.x, local.z);
                     if (w <= 0) continue;
                     total += w;
                     // Running weighted average: each biome pulls the blend by its share of the
-                    // weight seen so far. With Verr at 1 and Greweg at 1, t is 1/2, an even mix.
+                    // weight seen so far. With Meadow at 1 and Forest at 1, t is 1/2, an even mix.
                     // The 0.0001 floor keeps a zero total from dividing by zero.
                     target = Air.Lerp(target, For(biome), w / Mathf.Max(0.0001f, total));
                 }

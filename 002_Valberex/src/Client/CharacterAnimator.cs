@@ -102,8 +102,8 @@ namespace Valberex.Client
             if (playing.tagHash == SkillTag && playing.normalizedTime < 0.8f) return;
             // Alternate between the model's two slash takes so rapid swings read as a combo.
             if (HasParameter(AttackIndexId)) _animator.SetInteger(AttackIndexId, _swing);
-            // A feral draws no swing arc.
-            if (_identity != null && _identity.Class != Shared.CharacterClass.Feral)
+            // A mage draws no swing arc.
+            if (_identity != null && _identity.Class != Shared.CharacterClass.Mage)
                 SkillVfx.Swing(transform, SwingColor(_identity.Class), _swing, 2.1f);
             // Toggles between 0 and 1 for the next swing.
             _swing = 1 - _swing;
@@ -113,9 +113,9 @@ namespace Valberex.Client
         /// <summary>Swing arc colour per class; white for any other.</summary>
         private static Color SwingColor(Shared.CharacterClass characterClass) => characterClass switch
         {
-            Shared.CharacterClass.Forgemaster => new Color(1f, 0.85f, 0.60f),
-            Shared.CharacterClass.Shadowblade => new Color(0.85f, 0.60f, 1f),
-            Shared.CharacterClass.Invoker => new Color(1f, 0.95f, 0.60f),
+            Shared.CharacterClass.Warrior => new Color(1f, 0.85f, 0.60f),
+            Shared.CharacterClass.Rogue => new Color(0.85f, 0.60f, 1f),
+            Shared.CharacterClass.Priest => new Color(1f, 0.95f, 0.60f),
             _ => Color.white,
         };
 

@@ -3,8 +3,8 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.EventSystems;
 using Valberex.Client.UI;
+using Valberex.Core;
 using Valberex.Network;
-using Valberex.Shared.Enums;
 
 namespace Valberex.Client
 {
@@ -37,6 +37,16 @@ namespace Valberex.Client
 
         /// <summary>Local signal raised when a walked-to NPC should be talked to.</summary>
         public static event System.Action<Npc> NpcOpened;
+
+        /// <summary>Raised when the nearest-target key's preference changes.</summary>
+        public static event System.Action TargetPreferenceChanged;
+
+        /// <summary>Steps the nearest-target preference on: any, players, monsters, any...</summary>
+        public static void CycleTargetPreference()
+        {
+            TargetSelector.Preference = (TargetPreference)(((int)TargetSelector.Preference + 1) % 3);
+            TargetPreferenceChanged?.Invoke();
+        }
 
         [SerializeField] private LayerMask _clickMask = ~0;
 
@@ -317,7 +327,7 @@ namespace Valberex.Client
         /// Talk intent: select the NPC and walk to it; the controller opens its
         /// panel when in range (the same walk-then-open flow as loot boxes).
         /// </summary>
-        private void TalkTo(Npc npc)
+        public void TalkTo(Npc npc)
         {
             Combat.RequestStop();
             Selector.SelectNpc(npc);

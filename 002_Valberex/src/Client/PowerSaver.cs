@@ -82,7 +82,7 @@ namespace Valberex.Client
             {
                 // Fifteen frames a second is enough while nothing moves.
                 QualitySettings.vSyncCount = 0;
-                Application.targetFrameRate = 15;
+                Application.targetFrameRate = GraphicsRules.IdleFps;
             }
             else
             {

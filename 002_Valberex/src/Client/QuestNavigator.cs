@@ -43,7 +43,7 @@ namespace Valberex.Client
         {
             // Teslim edilecekse o NPC'nin yanına, konuşulacak biri varsa en yakın o NPC'ye, gezilecek bir yer
             // varsa o noktaya, aksi halde canavarın avlanma alanına yürünür.
-            if (state == QuestState.ReadyToTurnIn)
+            if (state == QuestState.Completed)
             {
                 // The first NPC whose definition lists the quest is used, with no distance
                 // ordering. If none is found, nothing starts.
@@ -67,7 +67,7 @@ namespace Valberex.Client
                     else PlayerStats.ShowLocalMessage("Bu kişi bu bölgede yok.");
                     break;
 
-                case QuestStepKind.Visit:
+                case QuestStepKind.GoTo:
                     Start(player, step.Place, null, PlayerQuests.StepText(step));
                     break;
 

@@ -1,6 +1,7 @@
 using System;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using Valberex.Core;
 
 namespace Valberex.Client
 {
@@ -21,6 +22,12 @@ namespace Valberex.Client
 		public static bool VSync { get; private set; }
 		public static bool Fullscreen { get; private set; }
 		public static int Resolution { get; private set; } = -1; // -1 = kayitli cozunurluk yok
+		/// <summary>Index into GraphicsRules.ViewDistances; the defaults are the High preset's.</summary>
+		public static int ViewDistance { get; private set; } = GraphicsRules.Preset(GraphicsRules.High).ViewDistance;
+		public static bool IdleSaver { get; private set; } = GraphicsRules.Preset(GraphicsRules.High).IdleSaver;
+		public static bool MinimizeToTray { get; private set; } = true;
+		public static bool ShowFps { get; private set; }
+		public static bool ShowPing { get; private set; }
 
 		public static event Action Changed;
 
@@ -44,6 +51,11 @@ namespace Valberex.Client
 			// With no saved value, the current screen state is kept.
 			Fullscreen = PlayerPrefs.GetInt(Prefix + "fullscreen", Screen.fullScreen ? 1 : 0) == 1;
 			Resolution = PlayerPrefs.GetInt(Prefix + "resolution", -1);
+			ViewDistance = PlayerPrefs.GetInt(Prefix + "viewDistance", ViewDistance);
+			IdleSaver = PlayerPrefs.GetInt(Prefix + "idleSaver", IdleSaver ? 1 : 0) == 1;
+			MinimizeToTray = PlayerPrefs.GetInt(Prefix + "minimizeToTray", MinimizeToTray ? 1 : 0) == 1;
+			ShowFps = PlayerPrefs.GetInt(Prefix + "showFps", 0) == 1;
+			ShowPing = PlayerPrefs.GetInt(Prefix + "showPing", 0) == 1;
 			ApplyGraphics();
 		}
 
@@ -85,7 +97,7 @@ namespace Valberex.Client
 			Save();
 		}
 
-		private static void ApplyGraphics()
+		public static void ApplyGraphics()
 		{
 			if (QualitySettings.GetQualityLevel() != Quality)
 			{
@@ -94,12 +106,30 @@ namespace Valberex.Client
 			// Shadows and vSync are written after the level switch, because switching quality
 			// level replaces them with that level's own values.
 			QualitySettings.shadows = Shadows ? ShadowQuality.All : ShadowQuality.Disable;
-			QualitySettings.vSyncCount = VSync ? 1 : 0;
-			// VSync wins over the cap. A target of -1 leaves pacing to vSync, and the 0 entry in
-			// FrameLimits also maps to -1, meaning uncapped.
-			Application.targetFrameRate = VSync
-				? -1
-				: (FrameLimits[FrameLimit] == 0 ? -1 : FrameLimits[FrameLimit]);
+			ApplyFramePacing();
+		}
+
+		/// <summary>VSync and the frame cap for the current screen: a cap below its refresh rate
+		/// turns vSync off so the cap holds; a target of -1 means uncapped or paced by vSync.</summary>
+		public static void ApplyFramePacing()
+		{
+			GraphicsRules.FramePacing(VSync, FrameLimits[FrameLimit], Screen.currentResolution.refreshRateRatio.value,
+				out int vSyncCount, out int targetFps);
+			QualitySettings.vSyncCount = vSyncCount;
+			Application.targetFrameRate = targetFps;
+		}
+
+		private static double _refresh;
+
+		/// <summary>Called every frame. When the window moves to a screen with another refresh
+		/// rate, the frame pacing is worked out again so the cap stays steady; a throttled or idle
+		/// game keeps its lower rate.</summary>
+		public static void TickStability()
+		{
+			double refresh = Screen.currentResolution.refreshRateRatio.value;
+			if (refresh == _refresh) return;
+			_refresh = refresh;
+			if (Application.isFocused && !PowerSaver.Idle) ApplyFramePacing();
 		}
 
 		private static void ApplyDisplay()

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Rendering;
 using Valberex.Core;
+using Valberex.Data;
 using Valberex.Network;
 
 namespace Valberex.Client
@@ -19,6 +20,16 @@ namespace Valberex.Client
         [SerializeField] private Material _ringMaterial;
 
         public static Material SharedRingMaterial { get; private set; }
+
+        /// <summary>Which kind of target <see cref="SelectNearest"/> picks; shared by every selector.</summary>
+        public static TargetPreference Preference { get; set; }
+
+        public static string PreferenceName(TargetPreference preference) => preference switch
+        {
+            TargetPreference.Players => Loc.T("Oyuncu"),
+            TargetPreference.Monsters => Loc.T("Canavar"),
+            _ => Loc.T("Hepsi"),
+        };
 
         public Targetable Current { get; private set; }
         public Npc CurrentNpc { get; private set; }
@@ -110,7 +121,8 @@ namespace Valberex.Client
             _markerStart = Time.time;
         }
 
-        /// <summary>40 m içindeki en yakın hedefi seçer; kendisi ve aynı ulustan oyuncular hariç.</summary>
+        /// <summary>40 m içindeki en yakın hedefi seçer; kendisi ve aynı ulustan oyuncular hariç,
+        /// <see cref="Preference"/> yalnız oyuncu ya da yalnız canavar isteyebilir.</summary>
         public void SelectNearest(Vector3 origin)
         {
             _buffer.Clear();
@@ -118,9 +130,10 @@ namespace Valberex.Client
             foreach (Targetable target in Targetable.All)
             {
                 // Skips self, same-nation players, and every player when this object has no
-                // PlayerIdentity; non-player targetables are always candidates.
-                if (target.TryGetComponent(out PlayerIdentity id)
-                    && (id == me || me == null || id.Nation == me.Nation)) continue;
+                // PlayerIdentity; then the preference may leave out players or monsters.
+                bool player = target.TryGetComponent(out PlayerIdentity id);
+                if (player && (id == me || me == null || id.Nation == me.Nation)) continue;
+                if (Preference == (player ? TargetPreference.Monsters : TargetPreference.Players)) continue;
                 // Dead targets stay in the buffer with the alive flag false, so TargetingRules
                 // decides whether they are skipped.
                 _buffer.Add(new TargetCandidate(target.Id, target.transform.position, target.Health.IsAlive));

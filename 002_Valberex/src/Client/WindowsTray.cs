@@ -33,14 +33,14 @@ namespace Valberex.Client
 
         /// <summary>
         /// Cached after the first successful lookup; while zero, every access searches the window
-        /// list again.
+        /// list again. Off Windows it stays zero, so every call below does nothing.
         /// </summary>
         private static nint _window;
         private static nint WindowHandle
         {
             get
             {
-                if (_window != IntPtr.Zero) return _window;
+                if (_window != IntPtr.Zero || Application.platform != RuntimePlatform.WindowsPlayer) return _window;
                 uint self = (uint)GetCurrentProcessId();
                 var name = new StringBuilder(64);
 
