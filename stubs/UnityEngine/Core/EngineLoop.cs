@@ -18,7 +18,6 @@ namespace UnityEngine
 
         /// <summary>Raised once per frame after LateUpdate and the end-of-frame coroutines.</summary>
         public static event Action FrameEnded;
-        internal static event Action BeforeUpdate;
 
         internal static void Register(GameObject go) => s_objects.Add(go);
         internal static void Unregister(GameObject go) => s_objects.Remove(go);
@@ -30,13 +29,11 @@ namespace UnityEngine
         internal static void RemoveBehaviour(Behaviour b) => s_behaviours.Remove(b);
         internal static void AddCoroutine(Coroutine c) => s_coroutines.Add(c);
         internal static void QueueDestroy(Object obj, double at) => s_destroy.Add((obj, at));
-        /// <summary>Runs an action on the loop's thread during the next frame.</summary>
-        internal static void Post(Action action) => s_context.Post(_ => action(), null);
 
         /// <summary>Runs the static methods marked [RuntimeInitializeOnLoadMethod] of the given load type.</summary>
         public static void RunLoadHooks(RuntimeInitializeLoadType type, params Assembly[] assemblies)
         {
-            using (new ContextScope())
+            using (ContextScope.Enter())
             {
                 foreach (var asm in assemblies)
                     foreach (var t in SafeTypes(asm))
@@ -56,25 +53,22 @@ namespace UnityEngine
             catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null); }
         }
 
-        static Behaviour[] Ordered() => s_behaviours.ToArray();
-
         static bool Live(Behaviour b) => !b.destroyed && b.onEnabledCalled;
 
         /// <summary>One frame: time, Start, Update, coroutines, LateUpdate, end of frame, then pending destruction.</summary>
         public static void Frame(float deltaTime)
         {
-            using (new ContextScope())
+            using (ContextScope.Enter())
             {
                 Time.Advance(deltaTime);
                 s_context.RunPending();
-                foreach (var b in Ordered())
+                foreach (var b in s_behaviours.ToArray())
                     if (Live(b) && !b.started) { b.started = true; Lifecycle.Send(b, "Start"); }
-                BeforeUpdate?.Invoke();
-                foreach (var b in Ordered())
+                foreach (var b in s_behaviours.ToArray())
                     if (Live(b) && b.started) Lifecycle.Send(b, "Update");
                 StepCoroutines(CoroutinePhase.Update);
                 Awaitable.Resume();
-                foreach (var b in Ordered())
+                foreach (var b in s_behaviours.ToArray())
                     if (Live(b) && b.started) Lifecycle.Send(b, "LateUpdate");
                 StepCoroutines(CoroutinePhase.EndOfFrame);
                 FrameEnded?.Invoke();
@@ -90,15 +84,16 @@ namespace UnityEngine
 
         static void DestroyDue()
         {
-            var due = s_destroy.Where(d => d.at <= Time.timeAsDouble).ToList();
-            s_destroy.RemoveAll(d => d.at <= Time.timeAsDouble);
+            double now = Time.timeAsDouble + 1e-6;
+            var due = s_destroy.Where(d => d.at <= now).ToList();
+            s_destroy.RemoveAll(d => d.at <= now);
             foreach (var d in due) Lifecycle.DestroyNow(d.obj);
         }
 
         /// <summary>Destroys every object and clears the stand-in's statics.</summary>
         public static void Reset()
         {
-            using (new ContextScope())
+            using (ContextScope.Enter())
             {
                 foreach (var go in s_objects.ToArray())
                     if (go.transform.parent == null) Lifecycle.DestroyNow(go);
@@ -119,18 +114,24 @@ namespace UnityEngine
             Time.Reset();
         }
 
-        /// <summary>Makes continuations of awaits started in the loop come back to the loop's thread.</summary>
-        sealed class ContextScope : IDisposable
+        /// <summary>While it lasts, awaits begun on this thread come back to the loop; the caller's context is restored after.</summary>
+        internal readonly struct ContextScope : IDisposable
         {
             readonly SynchronizationContext _previous;
-            public ContextScope()
+            readonly bool _swapped;
+
+            ContextScope(SynchronizationContext previous)
             {
-                _previous = SynchronizationContext.Current;
-                SynchronizationContext.SetSynchronizationContext(s_context);
+                _previous = previous;
+                _swapped = previous != s_context;
+                if (_swapped) SynchronizationContext.SetSynchronizationContext(s_context);
             }
+
+            internal static ContextScope Enter() => new ContextScope(SynchronizationContext.Current);
+
             public void Dispose()
             {
-                if (_previous != null) SynchronizationContext.SetSynchronizationContext(_previous);
+                if (_swapped) SynchronizationContext.SetSynchronizationContext(_previous);
             }
         }
 

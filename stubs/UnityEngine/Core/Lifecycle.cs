@@ -33,6 +33,7 @@ namespace UnityEngine
         {
             var m = Find(target.GetType(), message);
             if (m == null) return;
+            using var scope = EngineLoop.ContextScope.Enter();
             try
             {
                 var result = m.Invoke(target, null);

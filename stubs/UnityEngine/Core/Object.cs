@@ -55,7 +55,7 @@ namespace UnityEngine
         public static void Destroy(Object obj, float t = 0f)
         {
             if (IsNull(obj)) return;
-            EngineLoop.QueueDestroy(obj, Time.time + t);
+            EngineLoop.QueueDestroy(obj, Time.timeAsDouble + t);
         }
 
         public static void DontDestroyOnLoad(Object target)
