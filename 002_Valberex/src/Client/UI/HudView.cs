@@ -639,6 +639,10 @@ namespace Valberex.Client.UI
                         var label = source.Count > 1 ? $"{source.Item.DisplayName} x{source.Count}" : source.Item.DisplayName;
                         _confirm.Open(label + " kalıcı olarak silinsin mi?", () => inventory.ServerDestroy(destroy), "Sil");
                     }
+                    else if (target.Area == SlotArea.Trade && _trade.IsOpen)
+                    {
+                        _trade.Offer(source);
+                    }
                     else if (target.Area == SlotArea.Sell && _shop.IsOpen && Inventory.IsBagSlot(source.Tag.Index))
                     {
                         // Yuvadaki adedin tamamı satılır.
@@ -662,6 +666,14 @@ namespace Valberex.Client.UI
                         // Dragging between hotbar slots copies the binding; the source slot keeps
                         // its own binding.
                         _hotbar.Bind(target.Index, _hotbar.CodeAt(source.Tag.Index));
+                    }
+                    break;
+
+                case SlotArea.Trade:
+                    // Dragged out of the own offer, into the bag or anywhere outside: taken back.
+                    if (target == null || target.Area == SlotArea.Inventory)
+                    {
+                        _trade.Withdraw(source.Tag.Index);
                     }
                     break;
 
@@ -765,11 +777,6 @@ namespace Valberex.Client.UI
                         return "Sağ tık: Depoya koy";
                     }
 
-                    if (_instance != null && _instance._trade.IsOpen && Inventory.IsBagSlot(view.Tag.Index))
-                    {
-                        return "Tıkla: Takasa koy";
-                    }
-
                     if (_instance != null && _instance._shop.SellMode)
                     {
                         return "Tıkla: Satış için seç / bırak";
@@ -778,6 +785,11 @@ namespace Valberex.Client.UI
                     if (_instance != null && _instance._upgrade.IsOpen && item.IsEquipment)
                     {
                         return "Tıkla: Yükseltmeye koy";
+                    }
+
+                    if (_instance != null && _instance._trade.IsOpen && Inventory.IsBagSlot(view.Tag.Index))
+                    {
+                        return "Tıkla: Takasa koy";
                     }
 
                     if (item.IsEquipment)
