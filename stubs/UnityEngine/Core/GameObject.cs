@@ -38,6 +38,9 @@ namespace UnityEngine
         internal bool isAsset;
         internal bool InAsset => isAsset || (_transform.parent != null && _transform.parent.gameObject.InAsset);
 
+        /// <summary>Active along its parents, counting a prefab as active: what component searches look at.</summary>
+        bool ActiveInTree => _activeSelf && !destroyed && (_transform.parent == null || _transform.parent.gameObject.ActiveInTree);
+
         internal void MarkAsset()
         {
             if (isAsset) return;
@@ -110,7 +113,7 @@ namespace UnityEngine
 
         static void CollectChildren<T>(GameObject go, bool includeInactive, List<T> list)
         {
-            if (!includeInactive && !go.activeInHierarchy) return;
+            if (!includeInactive && !go.ActiveInTree) return;
             list.AddRange(go.GetComponents<T>());
             foreach (var child in go._transform.ChildList()) CollectChildren(child.gameObject, includeInactive, list);
         }
@@ -121,7 +124,7 @@ namespace UnityEngine
         {
             var list = new List<T>();
             for (var t = _transform; t != null; t = t.parent)
-                if (includeInactive || t.gameObject.activeInHierarchy) list.AddRange(t.gameObject.GetComponents<T>());
+                if (includeInactive || t.gameObject.ActiveInTree) list.AddRange(t.gameObject.GetComponents<T>());
             return list.ToArray();
         }
 

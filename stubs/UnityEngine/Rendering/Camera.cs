@@ -73,7 +73,6 @@ namespace UnityEngine
         public static int vSyncCount { get; set; } = 1;
         public static ShadowQuality shadows { get; set; } = ShadowQuality.All;
         public static int GetQualityLevel() => s_level;
-        public static void SetQualityLevel(int index) => SetQualityLevel(index, true);
         public static void SetQualityLevel(int index, bool applyExpensiveChanges) => s_level = Mathf.Clamp(index, 0, names.Length - 1);
     }
 
