@@ -20,7 +20,6 @@ namespace UnityEngine
     public sealed class Coroutine : YieldInstruction
     {
         readonly MonoBehaviour _owner;
-        readonly IEnumerator _root;
         readonly Stack<IEnumerator> _stack = new Stack<IEnumerator>();
         object _waiting;
         double _resumeAt;
@@ -30,11 +29,9 @@ namespace UnityEngine
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
             _owner = owner;
-            _root = routine;
             _stack.Push(routine);
         }
 
-        internal bool Runs(IEnumerator routine) => ReferenceEquals(_root, routine);
         internal void Finish() { done = true; _stack.Clear(); }
 
         bool OwnerAlive => _owner != null && !_owner.destroyed && _owner.gameObject != null && _owner.gameObject.activeInHierarchy;

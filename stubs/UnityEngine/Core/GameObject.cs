@@ -93,8 +93,7 @@ namespace UnityEngine
             return component != null;
         }
 
-        public T[] GetComponents<T>() => _components.Where(c => !c.destroyed).OfType<T>().ToArray();
-        public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(GetComponents<T>()); }
+        T[] Own<T>() => _components.Where(c => !c.destroyed).OfType<T>().ToArray();
 
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
 
@@ -105,27 +104,22 @@ namespace UnityEngine
             return list.ToArray();
         }
 
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
-        {
-            results.Clear();
-            CollectChildren(this, includeInactive, results);
-        }
-
         static void CollectChildren<T>(GameObject go, bool includeInactive, List<T> list)
         {
             if (!includeInactive && !go.ActiveInTree) return;
-            list.AddRange(go.GetComponents<T>());
+            list.AddRange(go.Own<T>());
             foreach (var child in go._transform.ChildList()) CollectChildren(child.gameObject, includeInactive, list);
         }
 
-        public T GetComponentInParent<T>(bool includeInactive = false) => GetComponentsInParent<T>(includeInactive).FirstOrDefault();
-
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
+        public T GetComponentInParent<T>(bool includeInactive = false)
         {
-            var list = new List<T>();
             for (var t = _transform; t != null; t = t.parent)
-                if (includeInactive || t.gameObject.ActiveInTree) list.AddRange(t.gameObject.GetComponents<T>());
-            return list.ToArray();
+                if (includeInactive || t.gameObject.ActiveInTree)
+                {
+                    var found = t.gameObject.Own<T>();
+                    if (found.Length > 0) return found[0];
+                }
+            return default;
         }
 
         /// <summary>A plain object with a mesh holder, a renderer and a collider of the shape.</summary>

@@ -11,8 +11,6 @@ namespace UnityEngine
         static readonly Dictionary<(Type, string), MethodInfo> s_methods = new Dictionary<(Type, string), MethodInfo>();
         const BindingFlags Flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
 
-        internal static bool Has(object target, string message) => Find(target.GetType(), message) != null;
-
         static MethodInfo Find(Type type, string message)
         {
             lock (s_methods)

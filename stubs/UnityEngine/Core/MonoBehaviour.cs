@@ -26,17 +26,10 @@ namespace UnityEngine
             coroutines.Remove(routine);
         }
 
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (var co in coroutines.ToArray())
-                if (co.Runs(routine)) StopCoroutine(co);
-        }
-
         public void StopAllCoroutines()
         {
             foreach (var co in coroutines.ToArray()) co.Finish();
             coroutines.Clear();
         }
-
     }
 }
