@@ -11,8 +11,6 @@ namespace UnityEngine
         public Rect(float x, float y, float width, float height) { _x = x; _y = y; _w = width; _h = height; }
         public Rect(Vector2 position, Vector2 size) : this(position.x, position.y, size.x, size.y) { }
 
-        public static Rect zero => new Rect(0f, 0f, 0f, 0f);
-
         public float x { get => _x; set => _x = value; }
         public float y { get => _y; set => _y = value; }
         public float width { get => _w; set => _w = value; }

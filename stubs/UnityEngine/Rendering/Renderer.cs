@@ -53,7 +53,7 @@ namespace UnityEngine
         public bool useWorldSpace { get; set; } = true;
         public LineAlignment alignment { get; set; }
         public LineTextureMode textureMode { get; set; }
-        public Vector2 textureScale { get; set; } = Vector2.one;
+        public Vector2 textureScale { get; set; } = new Vector2(1f, 1f);
         public float widthMultiplier { get; set; } = 1f;
         public Color startColor { get; set; } = Color.white;
         public Color endColor { get; set; } = Color.white;
