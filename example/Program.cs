@@ -1,0 +1,67 @@
+// The example: plays the engine's part and starts the game.
+//   -server       a dedicated server (the account service must be reachable at ServerConfig's URL)
+//   -host NAME    also stands in for the Login scene: a join ticket for NAME, then server and client in one process
+using System;
+using Stopwatch = System.Diagnostics.Stopwatch;
+using System.Threading;
+using UnityEngine;
+using Valberex.Client;
+using Valberex.Network;
+using Valberex.Services;
+
+namespace Valberex.Example
+{
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            int host = Array.IndexOf(args, "-host");
+            bool client = host >= 0;
+            if (Array.IndexOf(args, "-server") < 0 && (!client || host + 1 >= args.Length))
+            {
+                Console.Error.WriteLine("Usage: -server | -host NAME");
+                return 2;
+            }
+
+            if (client)
+            {
+                try
+                {
+                    GameSession.Join = World.Ticket(args[host + 1]);
+                }
+                catch (Exception e) when (e is InvalidOperationException || e is System.Net.Http.HttpRequestException)
+                {
+                    Console.Error.WriteLine(e.Message);
+                    return 1;
+                }
+            }
+
+            World.Build(client);
+            bool stop = false, announced = false;
+            Console.CancelKeyPress += (_, e) =>
+            {
+                e.Cancel = true;
+                stop = true;
+            };
+
+            var clock = Stopwatch.StartNew();
+            long frame = 0;
+            while (!stop && !Application.quitRequested)
+            {
+                EngineLoop.Frame(World.FrameSeconds);
+                frame++;
+                if (client && !announced && PlayerController.Local != null)
+                {
+                    announced = true;
+                    var me = PlayerController.Local.GetComponent<PlayerIdentity>();
+                    Debug.Log($"[Valberex] Local player spawned: {me.DisplayName}, {me.Class}, level {me.GetComponent<PlayerStats>().Level}.");
+                }
+                double ahead = frame * World.FrameSeconds - clock.Elapsed.TotalSeconds;
+                if (ahead > 0) Thread.Sleep(TimeSpan.FromSeconds(ahead));
+            }
+
+            EngineLoop.Reset();
+            return 0;
+        }
+    }
+}
