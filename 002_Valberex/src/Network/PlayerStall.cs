@@ -157,6 +157,7 @@ namespace Valberex.Network
         [ServerRpc(RequireOwnership = false)]
         public void ServerBrowse(NetworkConnection sender = null)
         {
+            sender ??= LocalConnection;
             var buyer = Buyer(sender);
             if (buyer != null && PlayerGuard.Allow(buyer)) SendEntries(sender);
         }
@@ -165,6 +166,7 @@ namespace Valberex.Network
         [ServerRpc(RequireOwnership = false)]
         public void ServerBuy(int index, int itemId, long price, NetworkConnection sender = null)
         {
+            sender ??= LocalConnection;
             var buyer = Buyer(sender);
             if (buyer == null || !PlayerGuard.Allow(buyer)) return;
             var buyerStats = buyer.GetComponent<PlayerStats>();
