@@ -71,7 +71,11 @@ namespace UnityEngine
                 foreach (var b in s_behaviours.ToArray())
                     if (Live(b) && b.started) Lifecycle.Send(b, "LateUpdate");
                 StepCoroutines(CoroutinePhase.EndOfFrame);
-                FrameEnded?.Invoke();
+                foreach (Action handler in FrameEnded?.GetInvocationList() ?? Array.Empty<Delegate>())
+                {
+                    try { handler(); }
+                    catch (Exception e) { Debug.LogException(e); }
+                }
                 DestroyDue();
             }
         }
