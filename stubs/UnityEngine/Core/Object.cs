@@ -11,7 +11,6 @@ namespace UnityEngine
         int _id = System.Threading.Interlocked.Increment(ref s_nextId);
         string _name = "";
         internal bool destroyed;
-        internal bool dontDestroyOnLoad;
 
         public virtual string name { get => _name; set => _name = value; }
 
@@ -58,11 +57,8 @@ namespace UnityEngine
             EngineLoop.QueueDestroy(obj, Time.timeAsDouble + t);
         }
 
-        public static void DontDestroyOnLoad(Object target)
-        {
-            if (target is Component c) target = c.gameObject;
-            if (target is GameObject go) go.dontDestroyOnLoad = true;
-        }
+        /// <summary>Scenes are never unloaded here, so every object already outlives a scene load.</summary>
+        public static void DontDestroyOnLoad(Object target) { }
 
         public static T FindAnyObjectByType<T>() where T : Object => FindAll<T>(false).FirstOrDefault();
 

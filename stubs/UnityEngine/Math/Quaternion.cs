@@ -21,7 +21,6 @@ namespace UnityEngine
             return m < 1e-9f ? identity : new Quaternion(x / m, y / m, z / m, w / m);
         }
 
-        public Quaternion normalized => Normalized();
 
         public static Quaternion AngleAxis(float angle, Vector3 axis)
         {
