@@ -3,6 +3,7 @@
 //   -host NAME    also stands in for the Login scene: a join ticket for NAME, then server and client in one process
 using System;
 using Stopwatch = System.Diagnostics.Stopwatch;
+using System.Runtime.InteropServices;
 using System.Threading;
 using UnityEngine;
 using Valberex.Client;
@@ -37,16 +38,22 @@ namespace Valberex.Example
             }
 
             World.Build(client);
-            bool stop = false, announced = false;
+            bool announced = false;
+            using var stop = new CancellationTokenSource();
             Console.CancelKeyPress += (_, e) =>
             {
                 e.Cancel = true;
-                stop = true;
+                stop.Cancel();
             };
+            using var term = PosixSignalRegistration.Create(PosixSignal.SIGTERM, context =>
+            {
+                context.Cancel = true;
+                stop.Cancel();
+            });
 
             var clock = Stopwatch.StartNew();
             long frame = 0;
-            while (!stop && !Application.quitRequested)
+            while (!stop.IsCancellationRequested && !Application.quitRequested)
             {
                 EngineLoop.Frame(World.FrameSeconds);
                 frame++;

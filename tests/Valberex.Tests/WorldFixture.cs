@@ -2,6 +2,7 @@
 // started as -server would, frames run on demand and characters logged in by ticket.
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
@@ -30,6 +31,7 @@ namespace Valberex.Tests
         public WorldFixture()
         {
             World.AccountServiceUrl = Service.Value;
+            PlayerPrefs.FilePath = Path.Combine(Path.GetTempPath(), $"valberex-tests-{Environment.ProcessId}.json");
             GameSession.Join = null;
             World = World.Build(client: true);
             World.Network.ServerManager.StartConnection();
