@@ -86,7 +86,7 @@ namespace Valberex.Network
                 }
                 // Whispering yourself delivers exactly one copy, because the echo below is skipped
                 // when the target is the sender.
-                target2.TargetReceive(target2.Owner, channelValue, sender, text);
+                if (target2.Owner.IsValid) target2.TargetReceive(target2.Owner, channelValue, sender, text);
                 if (target2 != this)
                 {
                     // The sender's own copy shows the target's stored display name, not the text
@@ -96,7 +96,8 @@ namespace Valberex.Network
                 return;
             }
 
-            foreach (var recipient in Recipients(channel))
+            // Bots have no owner connection to deliver to.
+            foreach (var recipient in Recipients(channel).Where(r => r.Owner.IsValid))
             {
                 recipient.TargetReceive(recipient.Owner, channelValue, sender, text);
             }

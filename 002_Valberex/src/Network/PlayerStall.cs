@@ -101,8 +101,8 @@ namespace Valberex.Network
             // current stall is closed.
             if (IsOpen) return;   // önce pazarı kapat
             title = ChatRules.Clean(title ?? "");
-            if (string.IsNullOrWhiteSpace(title)) title = Loc.Fmt("{0} pazarı", _identity.DisplayName);
             if (title.Length > TitleMax) title = title.Substring(0, TitleMax);
+            if (string.IsNullOrWhiteSpace(title)) title = Loc.Fmt("{0} pazarı", _identity.DisplayName);
             // An empty list, mismatched slot and price arrays, or more than MaxEntries slots
             // rejects the whole request without a message.
             if (slots == null || prices == null || slots.Length == 0 || slots.Length != prices.Length || slots.Length > MaxEntries) return;
