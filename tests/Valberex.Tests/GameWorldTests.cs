@@ -274,6 +274,25 @@ namespace Valberex.Tests
             Assert.All(Bots.Where(b => b.WarBot && !b.ArenaBot), b => Assert.Equal(3, Zone.At(b.transform.position)?.Id));
         }
 
+        [Fact]
+        public void War_bots_leave_a_minute_after_the_war_zone_empties_and_escorts_leave_with_their_player()
+        {
+            PlayerIdentity ece = _w.Login("Ece");
+            Place(ece, 150, 2650);
+            Assert.True(Until(() => Bots.Count(b => b.Anchor == ece) == 2 && Bots.Any(b => b.WarBot && !b.ArenaBot), step: 1f));
+            var escorts = Bots.Where(b => b.Anchor == ece).ToList();
+            foreach (var p in PlayerIdentity.ServerPlayers.Where(p => !p.IsBot && Zone.At(p.transform.position)?.Id == 3).ToList()) Place(p, 0, 0);
+
+            Advance(45, step: 1f);
+            Assert.Contains(Bots, b => b.WarBot && !b.ArenaBot);
+            Advance(25, step: 1f);
+            Assert.DoesNotContain(Bots, b => b.WarBot && !b.ArenaBot);
+
+            ece.Owner.Disconnect(false);
+            Advance(4, step: 1f);
+            Assert.All(escorts, b => Assert.True(b == null));
+        }
+
         // ---- staff tools --------------------------------------------------------------------------
 
         static HttpClient Staff()
@@ -295,8 +314,8 @@ namespace Valberex.Tests
 
         sealed class CommandState
         {
-            public bool Done;
-            public bool Applied;
+            public bool Done { get; set; }
+            public bool Applied { get; set; }
         }
 
         [Fact]
