@@ -145,9 +145,9 @@ namespace Valberex.Tests
             Assert.True(monsters.Count > 4);
             var boss = monsters.Single(m => m.Definition == Resources.Load<MonsterDefinition>("Monsters/DungeonLord"));
 
-            long gold = arda.GetComponent<PlayerStats>().Gold;
+            long gold = selin.GetComponent<PlayerStats>().Gold;
             boss.GetComponent<Health>().ServerApplyDamage(int.MaxValue, arda.NetworkObject);
-            Assert.True(arda.GetComponent<PlayerStats>().Gold > gold);
+            Assert.True(selin.GetComponent<PlayerStats>().Gold > gold);
             Assert.Contains(LootBox.All, b => b.OwnerName == "Selin" && b.Items.Any(i => i.ItemId == 130));
 
             second.ServerLeave();
