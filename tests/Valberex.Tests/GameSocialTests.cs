@@ -88,7 +88,8 @@ namespace Valberex.Tests
         [Fact]
         public void Party_invite_refuse_accept_and_leave_keep_each_members_roster()
         {
-            var (arda, selin, tuna) = Three(Only("Arda", "Selin", "Tuna"));
+            var b = Only("Arda", "Selin", "Tuna");
+            var (arda, selin, tuna) = (b[0], b[1], b[2]);
             var party = arda.GetComponent<PlayerParty>();
 
             party.ServerInvite(tuna.NetworkObject);
@@ -173,6 +174,10 @@ namespace Valberex.Tests
                 Assert.Equal(new[] { selin.CharacterId, gozcu.CharacterId }, c.ClientOnline.OrderBy(id => id));
             }
             Assert.Equal(2, Said(gozcu, "/c klan toplantısı").Count(l => l == (ChatChannel.Clan, "Gozcu", "klan toplantısı")));
+            gozcu = _w.Login("Gozcu");
+            gc = gozcu.GetComponent<PlayerClan>();
+            Assert.Equal(("Yildiz", 2), (gc.ClientRoster.Name, gc.ClientRoster.Members.Count));
+            Assert.Contains(gozcu.CharacterId, gc.ClientOnline);
 
             Await(() => sc.ServerKick(gozcu.CharacterId), () => gc.ServerClanId == 0);
             Assert.Null(gc.ClientRoster);
@@ -486,7 +491,5 @@ namespace Valberex.Tests
             Assert.Equal(new[] { "Selin arkadaş listene eklendi.", "Defne arkadaş listene eklendi.", "Yokkisi adında bir karakter yok.",
                 "SELIN zaten arkadaş listende.", "selin arkadaş listenden çıkarıldı." }, _said);
         }
-
-        static (PlayerIdentity, PlayerIdentity, PlayerIdentity) Three(PlayerIdentity[] b) => (b[0], b[1], b[2]);
     }
 }
