@@ -16,13 +16,8 @@ namespace Valberex.Tests
     {
         public GameItemTests(WorldFixture world) : base(world) { }
 
-        /// <summary>Arda by the town's traders and warehouse, with a known bag (the account's potions and scrolls in 0..3).</summary>
-        PlayerInventory Arda(float x = 0, float z = -8)
-        {
-            var bag = Login<PlayerInventory>("Arda", x, z);
-            for (int slot = 4; slot < Inventory.BagSize; slot++) bag.ServerSetSlot(slot, ItemStack.Empty);
-            return bag;
-        }
+        /// <summary>Arda by the town's traders and warehouse, with the account's bag: potions 10, 11, 12 and scrolls in 0..3.</summary>
+        PlayerInventory Arda(float x = 0, float z = -8) => Login<PlayerInventory>("Arda", x, z);
 
         [Fact]
         public void The_bag_moves_equips_drinks_drops_takes_back_and_destroys()
@@ -44,11 +39,11 @@ namespace Valberex.Tests
             Assert.Equal((0, 61), (bag.HelmetItemId, bag.ServerGet(0).ItemId));
 
             bag.ServerDrop(0);
-            var box = LootBox.All.Single(b => b.Items.Any(i => i.ItemId == 61));
+            var box = LootBox.All.Last(b => b.Items.Any(i => i.ItemId == 61));
             bag.ServerTakeLoot(box.NetworkObject, 0);
             Assert.Equal(61, bag.ServerGet(0).ItemId);
             bag.ServerDrop(3);
-            bag.ServerTakeAllLoot(LootBox.All.Single(b => b.Items.Any(i => i.ItemId == 130)).NetworkObject);
+            bag.ServerTakeAllLoot(LootBox.All.Last(b => b.Items.Any(i => i.ItemId == 130)).NetworkObject);
             Assert.Equal(3, bag.ServerCountInBag(130));
             W.Run(1);
             Assert.DoesNotContain(LootBox.All, b => b.Items.Count == 0);

@@ -44,9 +44,13 @@ namespace Valberex.Tests
             W.Run(1);
         }
 
-        /// <summary>Logs the character in and sends it to the spot as a server teleport does.</summary>
+        /// <summary>
+        /// Logs the character in from its account data (a body left by an earlier test goes first)
+        /// and sends it to the spot as a server teleport does.
+        /// </summary>
         protected T Login<T>(string name, float x, float z) where T : Component
         {
+            PlayerIdentity.ServerPlayers.FirstOrDefault(p => p.DisplayName == name && !p.IsBot)?.Owner.Disconnect(true);
             var player = W.Login(name, out var connection);
             _connections.Add(connection);
             Teleport(player, x, z);
@@ -110,10 +114,10 @@ namespace Valberex.Tests
             Assert.True(W.RunUntil(() => !wolfHealth.IsAlive, 30));
             Assert.True(health.Current < health.Max);
             Assert.True(stats.Exp > exp && stats.Gold > gold);
-            Assert.Contains(LootBox.All.Single(b => b.OwnerName == "Kerem").Items, i => i.ItemId == 1150);
+            Assert.Contains(LootBox.All.Last(b => b.OwnerName == "Kerem").Items, i => i.ItemId == 1150);
             Assert.Equal(1, quests.ClientQuests[1].Progress);
 
-            Seconds(wolf.Definition.RespawnDelay);
+            Seconds(wolf.Definition.RespawnDelay + 1);
             Assert.Equal(wolfHealth.Max, wolfHealth.Current);
         }
 
@@ -137,7 +141,7 @@ namespace Valberex.Tests
             Assert.Equal((10L, 10L, 5L), (arda.Exp, selin.Exp, kerem.Exp));
             Assert.True(arda.Gold > ardaGold);
             Assert.Equal(keremGold, kerem.Gold);
-            var box = LootBox.All.Single(b => b.OwnerName == "Arda");
+            var box = LootBox.All.Last(b => b.OwnerName == "Arda");
             int items = box.Items.Count;
             kerem.GetComponent<PlayerInventory>().ServerTakeLoot(box.NetworkObject, 0);
             Assert.Equal("Bu ganimet Arda için ayrıldı.", Messages.Last());
@@ -193,7 +197,7 @@ namespace Valberex.Tests
         [Fact]
         public void Strike_area_buff_projectile_and_heal_each_land_for_their_mana()
         {
-            var boss = MonsterBrain.ServerAll.Single(m => m.Definition.TypeId == 40);
+            var boss = Boss();
             var target = boss.GetComponent<Targetable>();
             var life = boss.GetComponent<Health>();
             var at = boss.transform.position;
@@ -225,10 +229,37 @@ namespace Valberex.Tests
         }
 
         [Fact]
+        public void A_dash_lands_by_the_target_a_poison_ticks_and_delayed_and_lingering_areas_strike_later()
+        {
+            var boss = Boss();
+            var target = boss.GetComponent<Targetable>();
+            var life = boss.GetComponent<Health>();
+            var at = boss.transform.position;
+            var warrior = Login<PlayerSkills>("Arda", at.x + 8, at.z);
+            warrior.RequestCast(104, target);
+            Assert.InRange(Vector3.Distance(warrior.transform.position, at), 1.3f, 1.5f);
+            int hp = life.Current;
+            warrior.RequestCast(105, null);
+            Assert.Equal(hp, life.Current);
+            W.Run(20);
+            Assert.True(life.Current < hp);
+
+            var rogue = Login<PlayerSkills>("Tuna", at.x - 2, at.z);
+            rogue.RequestCast(202, target);
+            hp = life.Current;
+            W.Run(40);
+            Assert.True(life.Current < hp);
+            rogue.RequestCast(206, null);
+            hp = life.Current;
+            W.Run(15);
+            Assert.True(life.Current < hp);
+        }
+
+        [Fact]
         public void Casts_without_level_target_range_mana_or_a_ready_cooldown_are_refused()
         {
             var wolf = Wolf(0).GetComponent<Targetable>();
-            var boss = MonsterBrain.ServerAll.Single(m => m.Definition.TypeId == 40).GetComponent<Targetable>();
+            var boss = Boss().GetComponent<Targetable>();
             var skills = Login<PlayerSkills>("Arda", boss.transform.position.x + 2, boss.transform.position.z);
             var stats = skills.GetComponent<PlayerStats>();
 
@@ -341,6 +372,13 @@ namespace Valberex.Tests
             quests.ServerTurnIn(4, 1);
             Assert.Equal("Ödül için çantanda yer aç.", Messages.Last());
             Assert.Equal(QuestState.Completed, quests.ClientState(1));
+        }
+
+        /// <summary>The tomb lord, once it has gone home from a fight with an earlier test's player (and healed there).</summary>
+        MonsterBrain Boss()
+        {
+            W.Run(3);
+            return MonsterBrain.ServerAll.Single(m => m.Definition.TypeId == 40);
         }
 
         /// <summary>Kills living wolves for the player, waiting out their respawn between rounds.</summary>
