@@ -184,6 +184,17 @@ namespace Valberex.Tests
                 Assert.True(bag.ServerGet(5).IsEmpty);
                 Assert.Equal((0, 0), (bag.ServerCountInBag(3), bag.ServerCountInBag(130)));
                 Assert.Equal(new[] { (true, false, 1), (false, false, 1), (false, true, 0) }, results);
+
+                var world = new List<string>();
+                PlayerStats.ClientWorldMessage += world.Add;
+                Rig(smith, 0);
+                bag.ServerSetSlot(5, new ItemStack(21, 1, 6));
+                bag.ServerSetSlot(6, new ItemStack(3));
+                bag.ServerSetSlot(7, new ItemStack(130));
+                smith.ServerUpgrade(2, 5);
+                PlayerStats.ClientWorldMessage -= world.Add;
+                Assert.Equal(7, bag.ServerGet(5).Plus);
+                Assert.Contains("Arda, Demir Kılıç eşyasını +7 yaptı!", world);
             }
             finally
             {

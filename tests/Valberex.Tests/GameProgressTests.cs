@@ -160,6 +160,7 @@ namespace Valberex.Tests
 
             kerem.RequestAttack(arda);
             Assert.True(W.RunUntil(() => !arda.IsAlive));
+            W.Run(1);
             Assert.Equal(points + 1, stats.NationalPoints);
             Assert.Null(kerem.ServerTarget);
 
@@ -226,6 +227,8 @@ namespace Valberex.Tests
             hp = own.Current;
             priest.RequestCast(402, null);
             Assert.True(own.Current > hp);
+            Seconds(20);
+            Assert.Equal(bonus, stats.DamageBonus);
         }
 
         [Fact]
