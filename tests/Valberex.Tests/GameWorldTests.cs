@@ -146,7 +146,7 @@ namespace Valberex.Tests
             var boss = monsters.Single(m => m.Definition == Resources.Load<MonsterDefinition>("Monsters/DungeonLord"));
 
             long gold = selin.GetComponent<PlayerStats>().Gold;
-            boss.GetComponent<Health>().ServerApplyDamage(int.MaxValue, arda.NetworkObject);
+            boss.GetComponent<Health>().ServerApplyDamage(int.MaxValue, null);
             Assert.True(selin.GetComponent<PlayerStats>().Gold > gold);
             Assert.Contains(LootBox.All, b => b.OwnerName == "Selin" && b.Items.Any(i => i.ItemId == 130));
 
