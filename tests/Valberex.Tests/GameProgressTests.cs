@@ -147,6 +147,11 @@ namespace Valberex.Tests
             Assert.Equal("Bu ganimet Arda için ayrıldı.", Messages.Last());
             selin.GetComponent<PlayerInventory>().ServerTakeLoot(box.NetworkObject, 0);
             Assert.Equal(items - 1, box.Items.Count);
+            Seconds(LootBox.OwnerOnlySeconds + 1);
+            kerem.GetComponent<PlayerInventory>().ServerTakeLoot(box.NetworkObject, 0);
+            Assert.Equal(items - 2, box.Items.Count);
+            Seconds(LootBox.LifetimeSeconds - LootBox.OwnerOnlySeconds);
+            Assert.DoesNotContain(box, LootBox.All);
         }
 
         [Fact]
