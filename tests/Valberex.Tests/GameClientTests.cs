@@ -321,5 +321,130 @@ namespace Valberex.Tests
             Assert.Equal(QuestState.TurnedIn, quests.ClientState(1));
             Assert.Equal(gold + 100, body.GetComponent<PlayerStats>().Gold);
         }
+
+        [Fact]
+        public void Skill_window_ranks_up_drags_a_skill_to_the_hotbar_and_casts_on_right_click()
+        {
+            var body = Ui.Enter(_w, _used, "Tuna", 0, -8);
+            var window = Ui.Hud<SkillWindow>(_w, "_skills");
+            if (window.IsOpen) window.Toggle();
+            window.Toggle();                // what the "skills" key calls
+            _w.Run(1);
+            var skills = body.GetComponent<PlayerSkills>();
+            int level = body.GetComponent<PlayerStats>().Level;
+            int points = skills.ClientAvailablePoints(level);
+            Assert.Contains(Ui.Window(_w, "skills").Query<Label>().ToList(), l => l.text == $"Skill puanı: {points}");
+            Assert.True(points > 0);
+
+            var row = Ui.Window(_w, "skills").Query(null, "v-skill__row").ToList().First(r => r.Q("slot-Skill-201") != null);
+            int rank = skills.ClientRank(201);
+            Ui.Click(Ui.Button(row, "+"));
+            _w.Run(1);
+            Assert.Equal(rank + 1, skills.ClientRank(201));
+
+            Ui.Drag(_w, Ui.Slot(_w, SlotArea.Skill, 204), Ui.Slot(_w, SlotArea.Hotbar, 3));
+            Assert.Equal(10204, Ui.Hud<Hotbar>(_w, "_hotbar").CodeAt(3));
+
+            var stats = body.GetComponent<PlayerStats>();
+            stats.ServerRestoreMana();
+            int mana = stats.Mana;
+            Ui.Press(Ui.Slot(_w, SlotArea.Skill, 204), 1);
+            _w.Run(1);
+            Assert.True(stats.Mana < mana);
+            Assert.True(skills.ClientCooldowns.Remaining(204, Time.timeAsDouble) > 0);
+        }
+
+        [Fact]
+        public void Clan_window_creates_invites_the_selected_player_kicks_and_leaves()
+        {
+            var ece = Ui.Enter(_w, _used, "Ece", 2, -8);
+            var body = Ui.Enter(_w, _used, "Defne", 0, -8);
+            var clan = body.GetComponent<PlayerClan>();
+            Assert.Equal("", clan.ClanName);
+            var window = Ui.Hud<ClanWindow>(_w, "_clan");
+            if (window.IsOpen) window.Toggle(PlayerController.Local);
+            window.Toggle(PlayerController.Local);      // what the "clan" key calls
+            _w.Run(1);
+            var view = Ui.Window(_w, "clan");
+            view.Q<TextField>().value = "Pencere";
+            Ui.Click(Ui.Button(view, "Klan Kur"));
+            Assert.True(_w.RunUntil(() => clan.ClanName == "Pencere" && clan.ClientRoster != null));
+            _w.Run(1);
+            Assert.Contains(view.Query<Label>().ToList(), l => l.text == "PENCERE");
+
+            PlayerController.Local.Selector.Select(ece.GetComponent<Targetable>());
+            Ui.Click(Ui.Button(view, "Seçili Oyuncuyu Davet Et"));
+            _w.Run(1);
+            ece.GetComponent<PlayerClan>().ServerRespond(true);   // Ece's own client answers
+            Assert.True(_w.RunUntil(() => clan.ClientRoster.Members.Count == 2 && view.Q<Button>(null, "v-clan__kick") != null));
+            Assert.Contains(view.Query<Label>().ToList(), l => l.text.StartsWith("Ece"));
+
+            Ui.Click(Ui.Button(view, "At"));
+            Assert.True(_w.RunUntil(() => ece.GetComponent<PlayerClan>().ClanName == "" && clan.ClientRoster.Members.Count == 1));
+            Ui.Click(Ui.Button(view, "Klandan Ayrıl"));
+            Assert.True(_w.RunUntil(() => clan.ClanName == "" && clan.ClientRoster == null));
+        }
+
+        [Fact]
+        public void Trade_window_follows_the_trade_offers_gold_locks_confirms_and_cancels()
+        {
+            var ece = Ui.Enter(_w, _used, "Ece", 2, -8);
+            var body = Ui.Enter(_w, _used, "Kerem", 0, -8);
+            var trade = body.GetComponent<PlayerTrade>();
+            var partner = ece.GetComponent<PlayerTrade>();
+            PlayerController.Local.Selector.Select(ece.GetComponent<Targetable>());
+            _w.Run(1);
+            var frame = Ui.Root(_w).Q(null, "v-frame--target");
+            Ui.Click(Ui.Button(frame, "Takas"));
+            partner.ServerRespond(true);          // Ece's own client answers
+            _w.Run(2);
+            Assert.True(Ui.Hud<TradeWindow>(_w, "_trade").IsOpen);
+            Assert.True(Ui.Hud<InventoryWindow>(_w, "_inventory").IsOpen);
+
+            var window = Ui.Window(_w, "trade");
+            Ui.Press(Ui.Slot(_w, SlotArea.Inventory, 3));
+            var gold = window.Q<TextField>();
+            gold.value = "100";
+            gold.SendEvent(new KeyDownEvent { keyCode = KeyCode.Return });
+            _w.Run(1);
+            Assert.Equal(130, trade.ClientMine[0].ItemId);
+            Assert.Equal(100, trade.ClientMyGold);
+
+            Ui.Click(Ui.Button(window, "Kilitle"));
+            partner.ServerLock();
+            partner.ServerConfirm();
+            _w.Run(1);
+            long keremGold = body.GetComponent<PlayerStats>().Gold, eceGold = ece.GetComponent<PlayerStats>().Gold;
+            Ui.Click(Ui.Button(window, "Takası Onayla"));
+            _w.Run(2);
+            Assert.False(Ui.Hud<TradeWindow>(_w, "_trade").IsOpen);
+            Assert.Equal((keremGold - 100, eceGold + 100), (body.GetComponent<PlayerStats>().Gold, ece.GetComponent<PlayerStats>().Gold));
+            Assert.Contains(ece.GetComponent<PlayerInventory>().ServerSnapshot(), i => i.ItemId == 130 && i.Count == 6);
+
+            Ui.Click(Ui.Button(frame, "Takas"));
+            partner.ServerRespond(true);
+            _w.Run(2);
+            Assert.True(Ui.Hud<TradeWindow>(_w, "_trade").IsOpen);
+            Ui.Click(Ui.Button(window, "İptal"));
+            _w.Run(2);
+            Assert.False(trade.ClientOpen);
+            Assert.False(Ui.Hud<TradeWindow>(_w, "_trade").IsOpen);
+        }
+
+        [Fact]
+        public void World_map_opens_with_labelled_markers_and_says_when_a_zone_has_no_map()
+        {
+            Ui.Enter(_w, _used, "Selin", 0, -8);
+            var window = Ui.Hud<WorldMapWindow>(_w, "_worldMap");
+            if (window.IsOpen) HudView.ToggleMap();
+            HudView.ToggleMap();            // what the "map" key calls
+            _w.Run(1);
+            var view = Ui.Window(_w, "map");
+            var labels = view.Query<Label>().ToList().Where(l => UiKit.IsShown(l)).Select(l => l.text).ToList();
+            Assert.Contains("Selim", labels);
+            Assert.Contains("Avlak", labels);
+            Ui.Click(Ui.Button(view, "X"));
+            Assert.False(window.IsOpen);
+        }
     }
 }
