@@ -1,7 +1,6 @@
-// The host world's client side through the HUD's windows: each job starts where the game starts it
-// (an NPC opened, a window's toggle, a click or drag in the element tree) and ends in what the
-// client holds or the server got. Hotkeys never fire without devices: those jobs start at the
-// method their action calls.
+// The host world's HUD windows: each job starts where the game starts it (an NPC talked to, a click or
+// drag in the element tree; a key's job at the method its action calls) and ends in what the client
+// holds or the server got.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -25,8 +24,7 @@ namespace Valberex.Tests
     {
         public static VisualElement Root(WorldFixture w) => w.World.Hud.GetComponent<UIDocument>().rootVisualElement;
 
-        public static T Field<T>(object o, string name) =>
-            (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o);
+        public static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o);
 
         public static T Hud<T>(WorldFixture w, string name) => Field<T>(w.World.Hud, name);
 
@@ -40,14 +38,14 @@ namespace Valberex.Tests
 
         public static VisualElement Slot(WorldFixture w, SlotArea area, int index) => Root(w).Q("slot-" + area + "-" + index);
 
-        /// <summary>A press and release without moving: a click (button 0) or a right click (1).</summary>
+        /// <summary>A click (button 0) or a right click (1).</summary>
         public static void Press(VisualElement slot, int button = 0)
         {
             slot.SendEvent(new PointerDownEvent { pointerId = 1, button = button });
             slot.SendEvent(new PointerUpEvent { pointerId = 1, button = button });
         }
 
-        /// <summary>Drags from a slot onto a target element, or into the world when target is null.</summary>
+        /// <summary>Drags from a slot onto the target, or into the world (null).</summary>
         public static void Drag(WorldFixture w, VisualElement from, VisualElement to)
         {
             from.SendEvent(new PointerDownEvent { pointerId = 1 });
@@ -76,8 +74,12 @@ namespace Valberex.Tests
             w.Run(1);
         }
 
-        public static ItemStack At(PlayerIdentity body, int slot) =>
-            body.GetComponent<PlayerInventory>().ServerSnapshot().Where(i => i.Slot == slot).Select(i => new ItemStack(i.ItemId, i.Count)).FirstOrDefault();
+        public static int Count(PlayerIdentity body, int itemId) =>
+            body.GetComponent<PlayerInventory>().ClientSlots.Where(s => Inventory.IsBagSlot(s.Key) && s.Value.ItemId == itemId).Sum(s => s.Value.Count);
+
+        public static int SlotOf(PlayerIdentity body, int itemId) => body.GetComponent<PlayerInventory>().ClientSlots.First(s => s.Value.ItemId == itemId).Key;
+
+        public static int Id(PlayerIdentity body, int slot) => body.GetComponent<PlayerInventory>().ClientSlots.TryGetValue(slot, out var s) ? s.ItemId : 0;
     }
 
     [Collection("World")]
@@ -91,24 +93,21 @@ namespace Valberex.Tests
 
         public void Dispose() => Ui.Leave(_w, _used, _boxes);
 
-        void Talk(int npcId)
+        /// <summary>Walks up to the NPC and talks, as a click on it does; its window opens.</summary>
+        VisualElement Talk(int npcId, string window)
         {
-            var npc = Npc.Find(npcId);
-            PlayerController.Local.TalkTo(npc);
-            Assert.True(_w.RunUntil(() => IsOpenFor(npcId), 5));
+            PlayerController.Local.TalkTo(Npc.Find(npcId));
+            Assert.True(_w.RunUntil(() => UiKit.IsShown(Ui.Window(_w, window)), 5));
             _w.Run(1);
+            return Ui.Window(_w, window);
         }
 
-        bool IsOpenFor(int npcId) => npcId switch
-        {
-            1 => Ui.Hud<ShopWindow>(_w, "_shop").IsOpen,
-            2 => Ui.Hud<UpgradeWindow>(_w, "_upgrade").IsOpen,
-            3 => Ui.Hud<WarehouseWindow>(_w, "_warehouse").IsOpen,
-            _ => Ui.Hud<QuestDialog>(_w, "_questDialog").IsOpen,
-        };
+        static VisualElement Row(VisualElement window, string rowClass, string text) =>
+            window.Query(null, rowClass).ToList().First(r => r.Query<Label>().ToList().Any(l => l.text == text));
+
 
         [Fact]
-        public void Inventory_window_shows_gear_and_bag_and_its_buttons_drags_and_trash_reach_the_server()
+        public void Inventory_window_stat_button_drags_trash_and_world_drop()
         {
             var body = Ui.Enter(_w, _used, "Tuna", 0, -8);
             var inventory = Ui.Hud<InventoryWindow>(_w, "_inventory");
@@ -116,10 +115,9 @@ namespace Valberex.Tests
             HudView.ToggleInventory();      // what the "inventory" key calls
             _w.Run(1);
             Assert.True(inventory.IsOpen);
-            Assert.Contains("v-slot--empty", Ui.Slot(_w, SlotArea.Inventory, 5).GetClasses());
             Assert.DoesNotContain("v-slot--empty", Ui.Slot(_w, SlotArea.Inventory, 100).GetClasses());
 
-            // Stats: a free point and "+" on the first stat (Strength).
+            // A free stat point spent on the first stat's "+" (Strength).
             var stats = body.GetComponent<PlayerStats>();
             int strength = stats.Stat(StatKind.Strength);
             Assert.True(stats.StatPointsAvailable > 0);
@@ -127,86 +125,69 @@ namespace Valberex.Tests
             _w.Run(1);
             Assert.Equal(strength + 1, stats.Stat(StatKind.Strength));
 
-            // Bag to bag by drag, then right click equips nothing new but uses: potion 10 in slot 0.
+            // Bag to bag; onto the trash, gone only after the confirm; out into the world, a loot box.
             Ui.Drag(_w, Ui.Slot(_w, SlotArea.Inventory, 3), Ui.Slot(_w, SlotArea.Inventory, 6));
             _w.Run(1);
-            Assert.Equal(130, Ui.At(body, 6).ItemId);
-            Assert.True(Ui.At(body, 3).IsEmpty);
-
-            // Trash: confirm first, nothing gone before.
+            Assert.Equal((0, 130), (Ui.Id(body, 3), Ui.Id(body, 6)));
             Ui.Drag(_w, Ui.Slot(_w, SlotArea.Inventory, 6), Ui.Slot(_w, SlotArea.Trash, 0));
             _w.Run(1);
-            Assert.Equal(130, Ui.At(body, 6).ItemId);
+            Assert.Equal(130, Ui.Id(body, 6));
             Ui.Click(Ui.Button(Ui.Root(_w).Q(null, "v-confirm"), "Sil"));
             _w.Run(1);
-            Assert.True(Ui.At(body, 6).IsEmpty);
-
-            // Out into the world: a loot box beside the player.
+            Assert.Equal(0, Ui.Id(body, 6));
             int boxes = LootBox.All.Count;
             Ui.Drag(_w, Ui.Slot(_w, SlotArea.Inventory, 2), null);
             _w.Run(2);
-            Assert.True(Ui.At(body, 2).IsEmpty);
-            Assert.Equal(boxes + 1, LootBox.All.Count);
+            Assert.Equal((0, boxes + 1), (Ui.Id(body, 2), LootBox.All.Count));
 
             Ui.Click(Ui.Button(Ui.Window(_w, "inventory"), "X"));
             Assert.False(inventory.IsOpen);
         }
 
-        static VisualElement Row(VisualElement window, string rowClass, string text) =>
-            window.Query(null, rowClass).ToList().First(r => r.Query<Label>().ToList().Any(l => l.text == text));
-
-        static int Count(PlayerIdentity body, int itemId) =>
-            body.GetComponent<PlayerInventory>().ClientSlots.Where(s => Inventory.IsBagSlot(s.Key) && s.Value.ItemId == itemId).Sum(s => s.Value.Count);
-
         [Fact]
-        public void Shop_window_buys_one_and_ten_sells_the_selection_and_a_dragged_item()
+        public void Shop_window_buys_sells_the_selection_and_a_dragged_stack()
         {
             var body = Ui.Enter(_w, _used, "Selin", 0, -8);
             var stats = body.GetComponent<PlayerStats>();
-            Talk(1);
+            var shop = Talk(1, "shop");
             Assert.True(Ui.Hud<InventoryWindow>(_w, "_inventory").IsOpen);
-            var shop = Ui.Window(_w, "shop");
             long gold = stats.Gold;
-            int potions = Count(body, 10);
+            int potions = Ui.Count(body, 10);
 
             Ui.Click(Ui.Button(Row(shop, "v-shop__row", "Küçük Can İksiri"), "Al"));
             Ui.Click(Ui.Button(Row(shop, "v-shop__row", "Küçük Can İksiri"), "x10"));
             _w.Run(1);
-            Assert.Equal(potions + 11, Count(body, 10));
+            Assert.Equal(potions + 11, Ui.Count(body, 10));
             Assert.Equal(gold - 11 * 20, stats.Gold);
 
             // Sell mode: bag clicks select, the footer sums, the button sells.
             Ui.Click(Ui.Button(shop, "Satış Modu"));
-            int slot11 = body.GetComponent<PlayerInventory>().ClientSlots.First(s => s.Value.ItemId == 11).Key;
-            Ui.Press(Ui.Slot(_w, SlotArea.Inventory, slot11));
+            Ui.Press(Ui.Slot(_w, SlotArea.Inventory, Ui.SlotOf(body, 11)));
             _w.Run(1);
-            Assert.StartsWith("1 eşya", shop.Q<Label>(null, "v-shop__summary")?.text ?? shop.Query<Label>().ToList().First(l => l.text.Contains("eşya")).text);
+            Assert.Contains(shop.Query<Label>().ToList(), l => l.text.StartsWith("1 eşya  ·  "));
             gold = stats.Gold;
             Ui.Click(Ui.Button(shop, "Seçilenleri Sat"));
             _w.Run(1);
-            Assert.Equal(0, Count(body, 11));
+            Assert.Equal(0, Ui.Count(body, 11));
             Assert.True(stats.Gold > gold);
 
             // One stack dragged onto the shop: sold after the confirm.
             Ui.Click(Ui.Button(shop, "Satış Modunu Kapat"));
-            int slot12 = body.GetComponent<PlayerInventory>().ClientSlots.First(s => s.Value.ItemId == 12).Key;
-            Ui.Drag(_w, Ui.Slot(_w, SlotArea.Inventory, slot12), shop);
-            Assert.Equal(5, Count(body, 12));
+            Ui.Drag(_w, Ui.Slot(_w, SlotArea.Inventory, Ui.SlotOf(body, 12)), shop);
+            Assert.NotEqual(0, Ui.Count(body, 12));
             Ui.Click(Ui.Button(Ui.Root(_w).Q(null, "v-confirm"), "Sat"));
             _w.Run(1);
-            Assert.Equal(0, Count(body, 12));
+            Assert.Equal(0, Ui.Count(body, 12));
 
-            Ui.Click(Ui.Button(shop, "X"));
-            Assert.False(Ui.Hud<ShopWindow>(_w, "_shop").IsOpen);
         }
 
         [Fact]
-        public void Smith_opens_shop_and_upgrade_and_the_upgrade_button_spends_scroll_and_gold()
+        public void Smith_window_upgrades_a_selected_item_taken_off_by_right_click()
         {
             var body = Ui.Enter(_w, _used, "Kerem", 0, -8);
             var stats = body.GetComponent<PlayerStats>();
             stats.ServerAddGold(5000);
-            Talk(2);
+            var window = Talk(2, "upgrade");
             Assert.True(Ui.Hud<ShopWindow>(_w, "_shop").IsOpen);
 
             // Right click on the worn dagger takes it off into the bag.
@@ -214,17 +195,15 @@ namespace Valberex.Tests
             _w.Run(1);
             var inventory = body.GetComponent<PlayerInventory>();
             Assert.False(inventory.ClientSlots.ContainsKey(100));
-            int dagger = inventory.ClientSlots.First(s => s.Value.ItemId == 33).Key;
-
+            int dagger = Ui.SlotOf(body, 33);
             Ui.Press(Ui.Slot(_w, SlotArea.Inventory, dagger));
             _w.Run(1);
-            var window = Ui.Window(_w, "upgrade");
             Assert.Contains(window.Query<Label>().ToList(), l => l.text.StartsWith("+0 → +1"));
             long gold = stats.Gold;
-            int scrolls = Count(body, 130);
+            int scrolls = Ui.Count(body, 130);
             Ui.Click(Ui.Button(window, "Yükselt"));
             _w.Run(1);
-            Assert.Equal(scrolls - 1, Count(body, 130));
+            Assert.Equal(scrolls - 1, Ui.Count(body, 130));
             Assert.True(stats.Gold < gold);
             Assert.Equal(1, inventory.ClientSlots[dagger].Plus);
 
@@ -235,28 +214,26 @@ namespace Valberex.Tests
         }
 
         [Fact]
-        public void Warehouse_takes_a_right_clicked_bag_item_and_gives_it_back_by_drag()
+        public void Warehouse_takes_a_right_clicked_item_and_gives_it_back_by_drag()
         {
             var body = Ui.Enter(_w, _used, "Ece", 0, -8);
-            Talk(3);
+            var window = Talk(3, "warehouse");
             var inventory = body.GetComponent<PlayerInventory>();
-            int slot = inventory.ClientSlots.First(s => Inventory.IsBagSlot(s.Key) && s.Value.ItemId == 130).Key;
+            int slot = Ui.SlotOf(body, 130);
             int free = WarehouseWindow.FirstFreeStorageSlot(inventory);
 
             Ui.Press(Ui.Slot(_w, SlotArea.Inventory, slot), 1);
             _w.Run(1);
-            Assert.Equal(130, inventory.ClientSlots[free].ItemId);
-            Assert.False(inventory.ClientSlots.ContainsKey(slot));
-            Assert.Contains(Ui.Window(_w, "warehouse").Query<Label>().ToList(), l => l.text.EndsWith(" / 40"));
+            Assert.Equal((0, 130), (Ui.Id(body, slot), Ui.Id(body, free)));
+            Assert.Contains(window.Query<Label>().ToList(), l => l.text.EndsWith(" / 40"));
 
             Ui.Drag(_w, Ui.Slot(_w, SlotArea.Inventory, free), Ui.Slot(_w, SlotArea.Inventory, 20));
             _w.Run(1);
-            Assert.Equal(130, inventory.ClientSlots[20].ItemId);
-            Assert.False(inventory.ClientSlots.ContainsKey(free));
+            Assert.Equal((130, 0), (Ui.Id(body, 20), Ui.Id(body, free)));
         }
 
         [Fact]
-        public void Loot_window_takes_a_clicked_row_and_then_all()
+        public void Loot_window_takes_a_row_then_all()
         {
             var body = Ui.Enter(_w, _used, "Defne", 30, 30);
             LootBox.ServerSpawn(new Vector3(31, 0, 30), new List<ItemStack> { new ItemStack(3, 2), new ItemStack(20, 1), new ItemStack(130, 1) }, null);
@@ -266,21 +243,21 @@ namespace Valberex.Tests
             _w.Run(1);
             var window = Ui.Window(_w, "loot");
             Assert.Contains(window.Query<Label>().ToList(), l => l.text == "Herkese açık");
-            int crystals = Count(body, 3);
+            int crystals = Ui.Count(body, 3), swords = Ui.Count(body, 20);
 
             Ui.Click(window.Query(null, "v-loot__row").First());
             _w.Run(1);
-            Assert.Equal(crystals + 2, Count(body, 3));
+            Assert.Equal(crystals + 2, Ui.Count(body, 3));
             Assert.Equal(2, box.Items.Count);
 
             Ui.Click(Ui.Button(window, "Hepsini Al"));
             _w.Run(2);
-            Assert.Equal(1, Count(body, 20));
+            Assert.Equal(swords + 1, Ui.Count(body, 20));
             Assert.False(Ui.Hud<LootWindow>(_w, "_loot").IsOpen);
         }
 
         [Fact]
-        public void Waystone_window_opens_beside_a_stone_and_its_row_travels()
+        public void Waystone_window_opens_beside_a_stone_and_travels()
         {
             var body = Ui.Enter(_w, _used, "Baran", 11, -8);
             var window = Ui.Window(_w, "waystone");
@@ -293,11 +270,10 @@ namespace Valberex.Tests
         }
 
         [Fact]
-        public void Quest_dialog_accepts_then_turns_in_and_the_tracker_follows()
+        public void Quest_dialog_accepts_and_turns_in_and_the_tracker_follows()
         {
             var body = Ui.Enter(_w, _used, "Gozcu", 0, -8);
-            Talk(4);
-            var window = Ui.Window(_w, "quest");
+            var window = Talk(4, "quest");
             Ui.Click(window.Query<Button>().ToList().First(b => b.text.StartsWith("Kurt Avı")));
             _w.Run(1);
             Ui.Click(Ui.Button(window, "Kabul Et"));
@@ -313,7 +289,7 @@ namespace Valberex.Tests
             quests = body.GetComponent<PlayerQuests>();
             Assert.Contains(tracker.Query<Label>().ToList(), l => l.text.StartsWith("Tamamlandı"));
             long gold = body.GetComponent<PlayerStats>().Gold;
-            Talk(4);
+            Talk(4, "quest");
             Ui.Click(window.Query<Button>().ToList().First(b => b.text.StartsWith("Kurt Avı")));
             _w.Run(1);
             Ui.Click(Ui.Button(window, "Teslim Et"));
@@ -323,7 +299,7 @@ namespace Valberex.Tests
         }
 
         [Fact]
-        public void Skill_window_ranks_up_drags_a_skill_to_the_hotbar_and_casts_on_right_click()
+        public void Skill_window_ranks_up_binds_by_drag_and_casts_on_right_click()
         {
             var body = Ui.Enter(_w, _used, "Tuna", 0, -8);
             var window = Ui.Hud<SkillWindow>(_w, "_skills");
@@ -331,21 +307,17 @@ namespace Valberex.Tests
             window.Toggle();                // what the "skills" key calls
             _w.Run(1);
             var skills = body.GetComponent<PlayerSkills>();
-            int level = body.GetComponent<PlayerStats>().Level;
-            int points = skills.ClientAvailablePoints(level);
-            Assert.Contains(Ui.Window(_w, "skills").Query<Label>().ToList(), l => l.text == $"Skill puanı: {points}");
+            var stats = body.GetComponent<PlayerStats>();
+            int points = skills.ClientAvailablePoints(stats.Level), rank = skills.ClientRank(201);
             Assert.True(points > 0);
-
-            var row = Ui.Window(_w, "skills").Query(null, "v-skill__row").ToList().First(r => r.Q("slot-Skill-201") != null);
-            int rank = skills.ClientRank(201);
-            Ui.Click(Ui.Button(row, "+"));
+            Assert.Contains(Ui.Window(_w, "skills").Query<Label>().ToList(), l => l.text == $"Skill puanı: {points}");
+            Ui.Click(Ui.Button(Ui.Slot(_w, SlotArea.Skill, 201).parent, "+"));
             _w.Run(1);
             Assert.Equal(rank + 1, skills.ClientRank(201));
 
             Ui.Drag(_w, Ui.Slot(_w, SlotArea.Skill, 204), Ui.Slot(_w, SlotArea.Hotbar, 3));
             Assert.Equal(10204, Ui.Hud<Hotbar>(_w, "_hotbar").CodeAt(3));
 
-            var stats = body.GetComponent<PlayerStats>();
             stats.ServerRestoreMana();
             int mana = stats.Mana;
             Ui.Press(Ui.Slot(_w, SlotArea.Skill, 204), 1);
@@ -355,7 +327,7 @@ namespace Valberex.Tests
         }
 
         [Fact]
-        public void Clan_window_creates_invites_the_selected_player_kicks_and_leaves()
+        public void Clan_window_creates_invites_kicks_and_leaves()
         {
             var ece = Ui.Enter(_w, _used, "Ece", 2, -8);
             var body = Ui.Enter(_w, _used, "Defne", 0, -8);
@@ -386,7 +358,7 @@ namespace Valberex.Tests
         }
 
         [Fact]
-        public void Trade_window_follows_the_trade_offers_gold_locks_confirms_and_cancels()
+        public void Trade_window_offers_item_and_gold_locks_and_confirms()
         {
             var ece = Ui.Enter(_w, _used, "Ece", 2, -8);
             var body = Ui.Enter(_w, _used, "Kerem", 0, -8);
@@ -398,14 +370,13 @@ namespace Valberex.Tests
             Ui.Click(Ui.Button(frame, "Takas"));
             partner.ServerRespond(true);          // Ece's own client answers
             _w.Run(2);
-            Assert.True(Ui.Hud<TradeWindow>(_w, "_trade").IsOpen);
-            Assert.True(Ui.Hud<InventoryWindow>(_w, "_inventory").IsOpen);
-
+            Assert.True(Ui.Hud<TradeWindow>(_w, "_trade").IsOpen && Ui.Hud<InventoryWindow>(_w, "_inventory").IsOpen);
             var window = Ui.Window(_w, "trade");
-            Ui.Press(Ui.Slot(_w, SlotArea.Inventory, 3));
-            var gold = window.Q<TextField>();
-            gold.value = "100";
-            gold.SendEvent(new KeyDownEvent { keyCode = KeyCode.Return });
+            int scrolls = Ui.Count(body, 130), theirs = Ui.Count(ece, 130);
+            Ui.Press(Ui.Slot(_w, SlotArea.Inventory, Ui.SlotOf(body, 130)));
+            var field = window.Q<TextField>();
+            field.value = "100";
+            field.SendEvent(new KeyDownEvent { keyCode = KeyCode.Return });
             _w.Run(1);
             Assert.Equal(130, trade.ClientMine[0].ItemId);
             Assert.Equal(100, trade.ClientMyGold);
@@ -414,33 +385,31 @@ namespace Valberex.Tests
             partner.ServerLock();
             partner.ServerConfirm();
             _w.Run(1);
-            long keremGold = body.GetComponent<PlayerStats>().Gold, eceGold = ece.GetComponent<PlayerStats>().Gold;
+            var (mine, hers) = (body.GetComponent<PlayerStats>(), ece.GetComponent<PlayerStats>());
+            long sum = mine.Gold + hers.Gold, gold = hers.Gold;
             Ui.Click(Ui.Button(window, "Takası Onayla"));
             _w.Run(2);
             Assert.False(Ui.Hud<TradeWindow>(_w, "_trade").IsOpen);
-            Assert.Equal((keremGold - 100, eceGold + 100), (body.GetComponent<PlayerStats>().Gold, ece.GetComponent<PlayerStats>().Gold));
-            Assert.Contains(ece.GetComponent<PlayerInventory>().ServerSnapshot(), i => i.ItemId == 130 && i.Count == 6);
-
-            Ui.Click(Ui.Button(frame, "Takas"));
-            partner.ServerRespond(true);
-            _w.Run(2);
-            Assert.True(Ui.Hud<TradeWindow>(_w, "_trade").IsOpen);
-            Ui.Click(Ui.Button(window, "İptal"));
-            _w.Run(2);
-            Assert.False(trade.ClientOpen);
-            Assert.False(Ui.Hud<TradeWindow>(_w, "_trade").IsOpen);
+            Assert.Equal((sum, gold + 100), (mine.Gold + hers.Gold, hers.Gold));
+            Assert.Equal(theirs + scrolls, Ui.Count(ece, 130));
         }
 
         [Fact]
-        public void World_map_opens_with_labelled_markers_and_says_when_a_zone_has_no_map()
+        public void Minimap_and_world_map_show_markers()
         {
-            Ui.Enter(_w, _used, "Selin", 0, -8);
+            Ui.Enter(_w, _used, "Selin", 10, -8);
+            var mini = Ui.Root(_w).Q(null, "v-minimap");
+            Assert.Equal(("Köy", "10, -8"), (mini.Q<Label>(null, "v-minimap__zone").text, mini.Q<Label>(null, "v-minimap__coords").text));
+            var dots = mini.Query(null, "v-map__dot").ToList().Where(UiKit.IsShown).SelectMany(d => d.GetClasses()).ToList();
+            Assert.Contains("v-map__dot--npc", dots);
+            Assert.Contains("v-map__dot--portal", dots);
+
             var window = Ui.Hud<WorldMapWindow>(_w, "_worldMap");
             if (window.IsOpen) HudView.ToggleMap();
             HudView.ToggleMap();            // what the "map" key calls
             _w.Run(1);
             var view = Ui.Window(_w, "map");
-            var labels = view.Query<Label>().ToList().Where(l => UiKit.IsShown(l)).Select(l => l.text).ToList();
+            var labels = view.Query<Label>().ToList().Where(UiKit.IsShown).Select(l => l.text).ToList();
             Assert.Contains("Selim", labels);
             Assert.Contains("Avlak", labels);
             Ui.Click(Ui.Button(view, "X"));

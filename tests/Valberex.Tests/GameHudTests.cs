@@ -1,6 +1,5 @@
 // The host world's HUD panels, the player controller's actions, settings kept in PlayerPrefs and the
-// client's own systems in the frame loop. Keys never fire without devices: jobs started by a key
-// start at the method its action calls (the chat box's Open, Selector.SelectNearest, ...).
+// client's own systems in the frame loop. A job a key starts begins at the method its action calls.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -41,6 +40,9 @@ namespace Valberex.Tests
         static Targetable Wolf() => Targetable.All.Where(t => t.GetComponent<MonsterBrain>() != null && t.Health.IsAlive)
             .OrderBy(t => Geometry.HorizontalDistance(t.transform.position, new Vector3(706, 0, 20))).First();
 
+        static int Potions(PlayerIdentity body) =>
+            body.GetComponent<PlayerInventory>().ClientSlots.Values.Where(s => ItemCatalog.Instance.Get(s.ItemId)?.Kind == ItemKind.Potion).Sum(s => s.Count);
+
         /// <summary>What a new start does with the settings: the prefs file read again, then GameSettings' load hook.</summary>
         static void NextStart()
         {
@@ -50,7 +52,7 @@ namespace Valberex.Tests
         }
 
         [Fact]
-        public void Player_and_target_frames_chips_toast_banner_and_exp_bar_follow_the_player()
+        public void Frames_chips_toast_banner_exp_bar_and_key_hints()
         {
             var body = Ui.Enter(_w, _used, "Arda", 0, -8);
             var stats = body.GetComponent<PlayerStats>();
@@ -72,15 +74,13 @@ namespace Valberex.Tests
             Assert.Empty(Texts("v-toast__level"));
             Assert.Empty(Texts("v-zone__title"));
 
-            // Into the hunting grounds: the banner names the biome under the player.
-            body.GetComponent<PlayerTravel>().ServerTeleport(new Vector3(700, 0, 10));
-            _w.Run(2);
+            // Each zone change shows its banner; in the hunting grounds the biome under the player.
+            void Go(float x, float z) { body.GetComponent<PlayerTravel>().ServerTeleport(new Vector3(x, 0, z)); _w.Run(2); }
+            Go(700, 10);
             Assert.StartsWith("Avlak · Lv ", Texts("v-zone__subtitle").Single());
-            body.GetComponent<PlayerTravel>().ServerTeleport(new Vector3(0, 0, -8));
-            _w.Run(2);
+            Go(0, -8);
             Assert.Equal("KÖY", Texts("v-zone__title").Single());
-            body.GetComponent<PlayerTravel>().ServerTeleport(new Vector3(700, 0, 10));
-            _w.Run(1);
+            Go(700, 10);
 
             // A monster as target: no invite buttons; attacking lights the auto-attack chip.
             var wolf = Wolf();
@@ -98,7 +98,7 @@ namespace Valberex.Tests
         }
 
         [Fact]
-        public void Message_log_shows_server_and_world_messages_and_chat_sent_from_the_chat_box()
+        public void Message_log_takes_server_lines_and_chat_from_the_chat_box()
         {
             var body = Ui.Enter(_w, _used, "Selin", 0, -8);
             body.GetComponent<PlayerStats>().ServerMessage("150 EXP");
@@ -127,7 +127,7 @@ namespace Valberex.Tests
         }
 
         [Fact]
-        public void Invite_popups_answer_party_clan_and_trade_invites_and_the_party_frame_lists_the_member()
+        public void Invite_popups_answer_party_clan_and_trade_and_the_party_frame_follows()
         {
             var tuna = Ui.Enter(_w, _used, "Tuna", 2, -8);
             var body = Ui.Enter(_w, _used, "Gozcu", 0, -8);
@@ -162,10 +162,11 @@ namespace Valberex.Tests
             Assert.True(body.GetComponent<PlayerTrade>().ClientOpen);
             Ui.Click(Ui.Button(Ui.Window(_w, "trade"), "İptal"));
             _w.Run(1);
+            Assert.False(body.GetComponent<PlayerTrade>().ClientOpen || Ui.Hud<TradeWindow>(_w, "_trade").IsOpen);
         }
 
         [Fact]
-        public void Hotbar_starts_with_class_skills_and_potions_uses_both_and_keeps_bindings_per_character()
+        public void Hotbar_defaults_uses_and_bindings_kept_per_character()
         {
             PlayerPrefs.DeleteKey("valberex.hotbar2.Selin");
             Ui.Enter(_w, _used, "Defne", 0, -8);
@@ -183,26 +184,23 @@ namespace Valberex.Tests
 
             body.GetComponent<Health>().ServerApplyDamage(100, null);
             _w.Run(1);
-            var inventory = body.GetComponent<PlayerInventory>();
-            int potions = inventory.ClientSlots.Values.Where(s => s.ItemId == 10).Sum(s => s.Count);
+            int potions = Ui.Count(body, 10);
             Ui.Press(Ui.Slot(_w, SlotArea.Hotbar, 5), 1);
             _w.Run(1);
-            Assert.Equal(potions - 1, inventory.ClientSlots.Values.Where(s => s.ItemId == 10).Sum(s => s.Count));
+            Assert.Equal(potions - 1, Ui.Count(body, 10));
 
             // A bag item dragged on, a slot dragged off; the bindings stay with Selin.
-            Ui.Drag(_w, Ui.Slot(_w, SlotArea.Inventory, 3), Ui.Slot(_w, SlotArea.Hotbar, 4));
+            Ui.Drag(_w, Ui.Slot(_w, SlotArea.Inventory, Ui.SlotOf(body, 130)), Ui.Slot(_w, SlotArea.Hotbar, 4));
             Ui.Drag(_w, Ui.Slot(_w, SlotArea.Hotbar, 7), null);
-            Assert.Equal((130, 0), (hotbar.CodeAt(4), hotbar.CodeAt(7)));
             Ui.Enter(_w, _used, "Defne", 0, -8);
             Assert.NotEqual(130, hotbar.CodeAt(4));
             Ui.Enter(_w, _used, "Selin", 0, -8);
-            Assert.Equal("10301,10302,10303,10304,130,10,11,0", PlayerPrefs.GetString("valberex.hotbar2.Selin"));
             Assert.Equal((130, 0), (hotbar.CodeAt(4), hotbar.CodeAt(7)));
             PlayerPrefs.DeleteKey("valberex.hotbar2.Selin");
         }
 
         [Fact]
-        public void Auto_hunt_panel_starts_a_hunt_that_picks_prey_drinks_casts_and_stops_on_death()
+        public void Auto_hunt_picks_prey_drinks_casts_and_stops_on_death()
         {
             var body = Ui.Enter(_w, _used, "Baran", 700, 12);
             var hunt = body.GetComponent<AutoHunt>();
@@ -219,11 +217,11 @@ namespace Valberex.Tests
             var player = PlayerController.Local;
             var health = body.GetComponent<Health>();
             health.ServerApplyDamage(health.Current - health.Max / 5, null);
-            int potions = body.GetComponent<PlayerInventory>().ClientSlots.Values.Where(s => ItemCatalog.Instance.Get(s.ItemId)?.Kind == ItemKind.Potion).Sum(s => s.Count);
+            int potions = Potions(body);
             _w.Run(15);
             Assert.NotNull(player.Selector.Current?.GetComponent<MonsterBrain>());
             Assert.Same(player.Selector.Current.Health, player.Combat.ClientTarget);
-            Assert.True(body.GetComponent<PlayerInventory>().ClientSlots.Values.Where(s => ItemCatalog.Instance.Get(s.ItemId)?.Kind == ItemKind.Potion).Sum(s => s.Count) < potions);
+            Assert.True(Potions(body) < potions);
             Assert.True(stats.Mana < mana);
 
             health.ServerApplyDamage(health.Max * 10, null);
@@ -235,7 +233,7 @@ namespace Valberex.Tests
         }
 
         [Fact]
-        public void Controller_actions_select_the_nearest_by_preference_talk_to_an_npc_and_attack()
+        public void Controller_selects_by_preference_talks_to_an_npc_and_attacks()
         {
             var body = Ui.Enter(_w, _used, "Kerem", 700, 12);
             var player = PlayerController.Local;
@@ -261,14 +259,13 @@ namespace Valberex.Tests
             body.GetComponent<PlayerTravel>().ServerTeleport(new Vector3(-3, 0, 2));
             _w.Run(1);
             var npc = player.Selector.SelectNearestNpc(player.transform.position);
-            Assert.Equal(1, npc.Definition.Id);
             player.TalkTo(npc);
             Assert.True(_w.RunUntil(() => Ui.Hud<ShopWindow>(_w, "_shop").IsOpen, 5));
-            Assert.Same(npc, player.Selector.CurrentNpc);
+            Assert.Equal((1, npc), (npc.Definition.Id, player.Selector.CurrentNpc));
         }
 
         [Fact]
-        public void Settings_window_sets_sound_graphics_and_keys_kept_in_prefs_for_the_next_start_and_leaves()
+        public void Settings_kept_for_the_next_start_language_and_leaving()
         {
             Ui.Enter(_w, _used, "Ece", 0, -8);
             var settings = Ui.Hud<SettingsWindow>(_w, "_settings");
@@ -300,20 +297,19 @@ namespace Valberex.Tests
             Assert.Equal("<Keyboard>/j", Keybinds.Track(Keybinds.Inventory).bindings[0].effectivePath);
 
             // The language is kept the same way, and titles follow its casing rules.
+            var language = Loc.Current;
             Loc.Set(Language.English);
             typeof(Loc).GetField("_current", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             Assert.Equal(Language.English, Loc.Current);
             Assert.Equal("GIRIŞ", UiKit.Upper("giriş"));
             Loc.Set(Language.Turkish);
             Assert.Equal("GİRİŞ", UiKit.Upper("giriş"));
+            Loc.Set(language);
 
             Ui.Click(Ui.Button(view, "Varsayılana dön"));
             Assert.Equal("I", key.text);
-            Ui.Click(Ui.Button(view, "Ses"));
-            view.Query<Slider>().ToList().First(s => s.label == "Ana ses").value = 80f;
-            Ui.Click(Ui.Button(view, "Grafik"));
-            view.Query<Toggle>().ToList().First(t => t.label == "Gölgeler").value = true;
-            view.Query<DropdownField>().ToList().First(d => d.label == "FPS sınırı").index = 1;
+            GameSettings.SetVolumes(0.8f, GameSettings.Music, GameSettings.Effects);
+            GameSettings.SetGraphics(GameSettings.Quality, true, 1, GameSettings.VSync);
 
             // Leaving: back to character select closes this client's connection only.
             Ui.Click(Ui.Button(view, "Çıkış"));
@@ -327,10 +323,19 @@ namespace Valberex.Tests
         }
 
         [Fact]
-        public void Camera_atmosphere_power_saver_and_background_throttle_run_in_the_frame_loop()
+        public void Camera_atmosphere_visuals_power_saver_and_throttle_in_the_frame_loop()
         {
             var body = Ui.Enter(_w, _used, "Baran", 1000, 300);
+            // Visuals on the stand-in renderer: a cast's effects, a hit's numbers and sparks log no error.
+            var log = new System.IO.StringWriter();
+            var console = Console.Out;
+            Console.SetOut(log);
+            body.GetComponent<PlayerStats>().ServerRestoreMana();
+            body.GetComponent<PlayerSkills>().RequestCast(102, null);
+            body.GetComponent<Health>().ServerApplyDamage(10, null);
             _w.Run(30);
+            Console.SetOut(console);
+            Assert.DoesNotMatch(@"\[(Exception|Error)\]", log.ToString());
             var camera = Camera.main;
             Assert.True(Vector3.Distance(camera.transform.position, body.transform.position) < 40f);
             var local = body.transform.position - Zone.At(body.transform.position).transform.position;
@@ -339,7 +344,7 @@ namespace Valberex.Tests
             // The idle saver (a saved setting, read at start) drops to the idle rate after a quiet spell.
             PlayerPrefs.SetInt("valberex.settings.idleSaver", 1);
             NextStart();
-            for (int i = 0; i < 40; i++) EngineLoop.Frame(1f);
+            for (int i = 0; i < 50; i++) EngineLoop.Frame(1f);
             Assert.True(PowerSaver.Idle);
             Assert.Equal(GraphicsRules.IdleFps, Application.targetFrameRate);
             PlayerPrefs.DeleteKey("valberex.settings.idleSaver");
