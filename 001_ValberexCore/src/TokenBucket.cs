@@ -6,7 +6,7 @@ namespace Valberex.Core
     /// Token bucket limiter: holds up to burst tokens, refilled continuously at perSecond, starting
     /// full.
     /// </summary>
-    public class TokenBucket
+    public sealed class TokenBucket
     {
         private readonly double _burst, _perSecond;
         private double _tokens, _last = double.NaN;
@@ -30,11 +30,5 @@ namespace Valberex.Core
             _tokens -= cost;
             return true;
         }
-    }
-
-    /// <summary>The chat line limiter: a token bucket per speaker.</summary>
-    public sealed class ChatRateLimiter : TokenBucket
-    {
-        public ChatRateLimiter(double burst, double perSecond) : base(burst, perSecond) { }
     }
 }

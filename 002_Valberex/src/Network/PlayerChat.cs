@@ -23,7 +23,7 @@ namespace Valberex.Network
 
         private PlayerIdentity _identity;
         private PlayerStats _stats;
-        private readonly ChatRateLimiter _limiter = new(5, 1f);
+        private readonly TokenBucket _limiter = new(5, 1f);
 
         public override void Awake()
         {
