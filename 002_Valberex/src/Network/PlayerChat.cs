@@ -59,7 +59,7 @@ namespace Valberex.Network
                 return;
             }
             // A GM's slash command is run instead of said; a muted player's line goes nowhere.
-            if (text[0] == '/' && GmCommands.TryRun(_identity, text)) return;
+            if (GmCommands.TryRun(_identity, text)) return;
             if (GmCommands.IsMuted(_identity.CharacterId)) return;
             // The rate check runs only after empty or malformed lines are dropped, so those never
             // use up the sender's allowance.
