@@ -41,13 +41,8 @@ namespace Valberex.Services
         public Task<ApiResult<CharacterSummaryDto>> FindCharacterAsync(string name)
             => Send<CharacterSummaryDto>(HttpMethod.Get, "/game/characters/by-name/" + Uri.EscapeDataString(name ?? ""));
 
-        public async Task<ApiResult<IEnumerable<GameConfigEntry>>> ConfigAsync()
-        {
-            var result = await Send<List<GameConfigEntry>>(HttpMethod.Get, "/game/config");
-            return result.Ok
-                ? ApiResult<IEnumerable<GameConfigEntry>>.Success(result.Value)
-                : ApiResult<IEnumerable<GameConfigEntry>>.Fail(result.ErrorCode);
-        }
+        public Task<ApiResult<List<GameConfigEntry>>> ConfigAsync()
+            => Send<List<GameConfigEntry>>(HttpMethod.Get, "/game/config");
 
         /// <summary>Pending commands come back on every fetch until they are reported done.</summary>
         public Task<ApiResult<List<AdminCommandDto>>> AdminCommandsAsync()
