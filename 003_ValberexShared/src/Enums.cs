@@ -24,10 +24,7 @@ namespace Valberex.Shared
         Spellbook = 7,
         Bow = 8,
     }
-}
 
-namespace Valberex.Shared
-{
     /// <summary>Zero is unset; the two alliances face each other in PvP and the border war.</summary>
     public enum Nation : byte
     {
