@@ -49,9 +49,7 @@ namespace UnityEngine
         public void SetFloat(int id, float value) => _floats[id] = value;
         public float GetFloat(int id) => _floats.TryGetValue(id, out var v) ? v : 0f;
         public void SetInteger(int id, int value) => _ints[id] = value;
-        public int GetInteger(int id) => _ints.TryGetValue(id, out var v) ? v : 0;
         public void SetBool(int id, bool value) => _bools[id] = value;
-        public bool GetBool(int id) => _bools.TryGetValue(id, out var v) && v;
         /// <summary>A trigger stays set until reset (no transition consumes it here).</summary>
         public void SetTrigger(int id) => _bools[id] = true;
         public void ResetTrigger(int id) => _bools[id] = false;

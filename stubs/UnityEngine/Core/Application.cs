@@ -28,7 +28,6 @@ namespace UnityEngine
         public static bool quitRequested { get; private set; }
 
         public static event Action<bool> focusChanged;
-        public static event Action quitting;
 
         /// <summary>Stand-in only: the host tells the player it gained or lost focus.</summary>
         public static void SetFocus(bool focused)
@@ -44,7 +43,6 @@ namespace UnityEngine
         {
             if (quitRequested) return;
             quitRequested = true;
-            quitting?.Invoke();
             foreach (var go in EngineLoop.AllGameObjects())
                 foreach (var c in go.ComponentList().ToArray())
                     if (c is MonoBehaviour) Lifecycle.Send(c, "OnApplicationQuit");

@@ -19,13 +19,6 @@ namespace UnityEngine
             return co;
         }
 
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine == null) return;
-            routine.Finish();
-            coroutines.Remove(routine);
-        }
-
         public void StopAllCoroutines()
         {
             foreach (var co in coroutines.ToArray()) co.Finish();

@@ -47,7 +47,6 @@ namespace UnityEngine
         public static void SetFloat(string key, float value) => Values[key] = value.ToString("R", CultureInfo.InvariantCulture);
         public static void SetString(string key, string value) => Values[key] = value ?? "";
 
-        public static bool HasKey(string key) => Values.ContainsKey(key);
         public static void DeleteKey(string key) => Values.Remove(key);
 
         public static void Save()

@@ -41,7 +41,6 @@ namespace UnityEngine
         public Vector3 up => rotation * Vector3.up;
 
         public Transform parent => _parent;
-        public int childCount => _children.Count;
         public Transform GetChild(int index) => _children[index];
         public IEnumerator GetEnumerator() => new List<Transform>(_children).GetEnumerator();
 

@@ -60,8 +60,6 @@ namespace UnityEngine.InputSystem.Controls
     {
         public ButtonControl(string path) : base(path) { }
         public bool isPressed => false;
-        public bool wasPressedThisFrame => false;
-        public bool wasReleasedThisFrame => false;
     }
 
     public class Vector2Control : InputControl<Vector2>

@@ -55,10 +55,8 @@ namespace UnityEngine.InputSystem
         }
 
         // No device is attached: an action is never pressed and reads its value type's default.
-        public bool triggered => false;
         public bool IsPressed() => false;
         public bool WasPressedThisFrame() => false;
-        public bool WasReleasedThisFrame() => false;
         public TValue ReadValue<TValue>() where TValue : struct => default;
 
         public readonly struct CompositeSyntax

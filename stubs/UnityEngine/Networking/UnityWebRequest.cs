@@ -1,6 +1,5 @@
 // Stand-in of the engine's UnityWebRequest: hands the request on to HttpClient.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Net.Http;
 using System.Runtime.CompilerServices;
@@ -12,7 +11,6 @@ namespace UnityEngine.Networking
     public class UnityWebRequest : IDisposable
     {
         static readonly HttpClient s_http = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
-        readonly Dictionary<string, string> _headers = new Dictionary<string, string>();
         UnityWebRequestAsyncOperation _op;
         long _received, _expected;
         volatile bool _done;
@@ -28,15 +26,11 @@ namespace UnityEngine.Networking
         public string method { get; set; }
         /// <summary>Seconds; 0 waits without limit.</summary>
         public int timeout { get; set; }
-        public UploadHandler uploadHandler { get; set; }
         public DownloadHandler downloadHandler { get; set; }
         public Result result { get; private set; } = Result.InProgress;
         public string error { get; private set; }
-        public long responseCode { get; private set; }
         /// <summary>Bytes received over the declared length (0 while unknown, 1 when done).</summary>
         public float downloadProgress => _done ? 1f : _expected > 0 ? (float)Interlocked.Read(ref _received) / _expected : 0f;
-
-        public void SetRequestHeader(string name, string value) => _headers[name] = value;
 
         public UnityWebRequestAsyncOperation SendWebRequest() => _op ??= new UnityWebRequestAsyncOperation(Run());
 
@@ -47,21 +41,7 @@ namespace UnityEngine.Networking
             try
             {
                 using var request = new HttpRequestMessage(new HttpMethod(method), url);
-                if (uploadHandler != null)
-                {
-                    request.Content = new ByteArrayContent(uploadHandler.data ?? new byte[0]);
-                    if (!string.IsNullOrEmpty(uploadHandler.contentType))
-                        request.Content.Headers.TryAddWithoutValidation("Content-Type", uploadHandler.contentType);
-                }
-                foreach (var h in _headers)
-                    if (!request.Headers.TryAddWithoutValidation(h.Key, h.Value) && request.Content != null)
-                    {
-                        request.Content.Headers.Remove(h.Key);
-                        request.Content.Headers.TryAddWithoutValidation(h.Key, h.Value);
-                    }
-
                 using var response = await s_http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cts.Token).ConfigureAwait(false);
-                responseCode = (long)response.StatusCode;
                 _expected = response.Content.Headers.ContentLength ?? 0;
                 downloadHandler?.Begin();
                 using (var body = await response.Content.ReadAsStreamAsync(cts.Token).ConfigureAwait(false))
@@ -76,7 +56,7 @@ namespace UnityEngine.Networking
                 }
                 downloadHandler?.Complete(true);
                 if (response.IsSuccessStatusCode) result = Result.Success;
-                else { result = Result.ProtocolError; error = $"HTTP/1.1 {responseCode} {response.ReasonPhrase}"; }
+                else { result = Result.ProtocolError; error = $"HTTP/1.1 {(long)response.StatusCode} {response.ReasonPhrase}"; }
             }
             catch (Exception e) when (e is HttpRequestException || e is OperationCanceledException || e is IOException || e is UriFormatException || e is InvalidOperationException)
             {
@@ -103,17 +83,6 @@ namespace UnityEngine.Networking
 
         /// <summary>Awaiting comes back on the awaiting code's context (the frame loop inside a frame).</summary>
         public TaskAwaiter GetAwaiter() => _task.GetAwaiter();
-    }
-
-    public abstract class UploadHandler
-    {
-        public byte[] data { get; protected set; }
-        public string contentType { get; set; }
-    }
-
-    public sealed class UploadHandlerRaw : UploadHandler
-    {
-        public UploadHandlerRaw(byte[] data) { this.data = data; }
     }
 
     public abstract class DownloadHandler : IDisposable

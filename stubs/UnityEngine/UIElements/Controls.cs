@@ -43,13 +43,6 @@ namespace UnityEngine.UIElements
             handler.RegisterCallback(callback);
             return true;
         }
-
-        public static bool UnregisterValueChangedCallback<T>(this INotifyValueChanged<T> control, EventCallback<ChangeEvent<T>> callback)
-        {
-            if (!(control is CallbackEventHandler handler)) return false;
-            handler.UnregisterCallback(callback);
-            return true;
-        }
     }
 
     /// <summary>A control with a value: setting a different value sends a ChangeEvent to the control.</summary>
@@ -89,7 +82,7 @@ namespace UnityEngine.UIElements
     }
 
     /// <summary>A one-line text field. A KeyDownEvent sent to it types its printable character
-    /// (up to maxLength) or, for Backspace, deletes the last one, unless it is read-only.</summary>
+    /// (up to maxLength) or, for Backspace, deletes the last one.</summary>
     public class TextField : BaseField<string>, ITextEdition
     {
         public TextField() : this(null) { }
@@ -100,14 +93,13 @@ namespace UnityEngine.UIElements
         }
 
         public int maxLength { get; set; } = -1;
-        public bool isReadOnly { get; set; }
         public bool hideMobileInput { get; set; }
         public ITextEdition textEdition => this;
         string ITextEdition.placeholder { get; set; }
 
         protected override void ExecuteDefaultAction(EventBase evt)
         {
-            if (isReadOnly || !(evt is KeyDownEvent key)) return;
+            if (!(evt is KeyDownEvent key)) return;
             var current = value ?? "";
             if (key.keyCode == KeyCode.Backspace && current.Length > 0)
                 value = current.Substring(0, current.Length - 1);

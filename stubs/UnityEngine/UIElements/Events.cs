@@ -6,7 +6,7 @@ namespace UnityEngine.UIElements
     public delegate void EventCallback<in TEventType>(TEventType evt);
 
     public enum TrickleDown { NoTrickleDown, TrickleDown }
-    public enum PropagationPhase { None, TrickleDown, AtTarget, BubbleUp }
+    internal enum PropagationPhase { TrickleDown, AtTarget, BubbleUp }
 
     public interface IEventHandler
     {
@@ -14,7 +14,7 @@ namespace UnityEngine.UIElements
     }
 
     /// <summary>
-    /// An event: create it with <c>new T()</c> or <c>T.GetPooled()</c>, fill its fields and pass it
+    /// An event: create it with <c>new T()</c>, fill its fields and pass it
     /// to <see cref="VisualElement.SendEvent"/>. It goes down from the root (TrickleDown
     /// callbacks), reaches the target, then goes back up (the other callbacks).
     /// </summary>
@@ -32,22 +32,15 @@ namespace UnityEngine.UIElements
         /// <summary>Input events are not handled by disabled elements.</summary>
         internal bool skipDisabledElements { get; }
         public IEventHandler target { get; set; }
-        public IEventHandler currentTarget { get; internal set; }
-        public PropagationPhase propagationPhase { get; internal set; }
-        public bool isPropagationStopped { get; private set; }
-        internal bool isImmediatePropagationStopped { get; private set; }
-        public bool isDefaultPrevented { get; private set; }
+        internal bool isPropagationStopped { get; private set; }
 
         public void StopPropagation() => isPropagationStopped = true;
-        public void StopImmediatePropagation() => isPropagationStopped = isImmediatePropagationStopped = true;
-        public void PreventDefault() => isDefaultPrevented = true;
         public void Dispose() { }
     }
 
     public abstract class EventBase<T> : EventBase where T : EventBase<T>, new()
     {
         protected EventBase(bool bubbles = true, bool tricklesDown = true, bool input = false) : base(bubbles, tricklesDown, input) { }
-        public static T GetPooled() => new T();
     }
 
     public interface IPointerEvent
@@ -64,10 +57,8 @@ namespace UnityEngine.UIElements
         public int pointerId { get; set; }
         public Vector2 position { get; set; }
         public Vector2 localPosition => position;
-        public Vector2 deltaPosition { get; set; }
         /// <summary>0 left, 1 right, 2 middle.</summary>
         public int button { get; set; }
-        public int pressedButtons { get; set; }
     }
 
     public sealed class PointerDownEvent : PointerEventBase<PointerDownEvent> { }
@@ -81,7 +72,6 @@ namespace UnityEngine.UIElements
     public sealed class PointerCaptureOutEvent : EventBase<PointerCaptureOutEvent>
     {
         public int pointerId { get; set; }
-        public IEventHandler relatedTarget { get; set; }
     }
 
     public sealed class WheelEvent : EventBase<WheelEvent>
@@ -97,15 +87,13 @@ namespace UnityEngine.UIElements
         public char character { get; set; }
     }
 
-    public sealed class FocusInEvent : EventBase<FocusInEvent> { public Focusable relatedTarget { get; set; } }
-    public sealed class FocusOutEvent : EventBase<FocusOutEvent> { public Focusable relatedTarget { get; set; } }
+    public sealed class FocusInEvent : EventBase<FocusInEvent> { }
+    public sealed class FocusOutEvent : EventBase<FocusOutEvent> { }
 
     /// <summary>Raised only by code: there is no layout to change geometry.</summary>
     public sealed class GeometryChangedEvent : EventBase<GeometryChangedEvent>
     {
         public GeometryChangedEvent() : base(false, false) { }
-        public Rect oldRect { get; set; }
-        public Rect newRect { get; set; }
     }
 
     public sealed class ChangeEvent<T> : EventBase<ChangeEvent<T>>

@@ -36,7 +36,7 @@ namespace UnityEngine.UIElements
             var previous = Capturing(pointerId);
             if (previous == element) return;
             _captures[pointerId] = element;
-            previous?.SendEvent(new PointerCaptureOutEvent { pointerId = pointerId, relatedTarget = element });
+            previous?.SendEvent(new PointerCaptureOutEvent { pointerId = pointerId });
         }
 
         internal void Release(int pointerId, VisualElement element)
@@ -63,8 +63,8 @@ namespace UnityEngine.UIElements
             var previous = focusedElement;
             if (previous == element) return;
             _focused = element;
-            previous?.SendEvent(new FocusOutEvent { relatedTarget = element });
-            element?.SendEvent(new FocusInEvent { relatedTarget = previous });
+            previous?.SendEvent(new FocusOutEvent());
+            element?.SendEvent(new FocusInEvent());
         }
     }
 

@@ -11,12 +11,7 @@ namespace UnityEngine.UIElements
 
     public interface IVisualElementScheduledItem
     {
-        VisualElement element { get; }
-        bool isActive { get; }
-        void Resume();
         void Pause();
-        void ExecuteLater(long delayMs);
-        IVisualElementScheduledItem StartingIn(long delayMs);
         IVisualElementScheduledItem Every(long intervalMs);
     }
 
@@ -28,50 +23,27 @@ namespace UnityEngine.UIElements
     {
         private static readonly List<ScheduledItem> Active = new List<ScheduledItem>();
 
+        private readonly VisualElement _element;
         private readonly Action _action;
-        private long _delayMs, _intervalMs;
-        private double _due;
+        private long _intervalMs;
+        private double _due = Now;
+        private bool _active = true;
 
         public ScheduledItem(VisualElement element, Action action)
         {
-            this.element = element;
+            _element = element;
             _action = action;
-            Resume();
-        }
-
-        public VisualElement element { get; }
-        public bool isActive { get; private set; }
-
-        private static double Now => Time.time;
-
-        public void Resume()
-        {
-            if (isActive) return;
-            isActive = true;
-            _due = Now + _delayMs / 1000.0;
             Active.Add(this);
             EngineLoop.FrameEnded -= RunDue;
             EngineLoop.FrameEnded += RunDue;
         }
 
+        private static double Now => Time.time;
+
         public void Pause()
         {
-            isActive = false;
+            _active = false;
             Active.Remove(this);
-        }
-
-        public void ExecuteLater(long delayMs)
-        {
-            _delayMs = delayMs;
-            Pause();
-            Resume();
-        }
-
-        public IVisualElementScheduledItem StartingIn(long delayMs)
-        {
-            _delayMs = delayMs;
-            _due = Now + delayMs / 1000.0;
-            return this;
         }
 
         public IVisualElementScheduledItem Every(long intervalMs)
@@ -87,9 +59,9 @@ namespace UnityEngine.UIElements
 
         private void RunIfDue()
         {
-            if (!isActive || element.panel == null || Now < _due) return;
+            if (!_active || _element.panel == null || Now < _due) return;
             _action?.Invoke();
-            if (!isActive) return;
+            if (!_active) return;
             if (_intervalMs > 0) _due = Now + _intervalMs / 1000.0;
             else Pause();
         }

@@ -39,20 +39,15 @@ namespace UnityEngine.UIElements
         /// <summary>Runs this element's callbacks for the phase: trickle-down ones going down, the others going up, both at the target.</summary>
         internal void Invoke(EventBase evt, PropagationPhase phase)
         {
-            evt.currentTarget = this;
-            evt.propagationPhase = phase;
             var type = evt.GetType();
             foreach (var trickle in phase == PropagationPhase.AtTarget ? new[] { true, false } : new[] { phase == PropagationPhase.TrickleDown })
             {
                 foreach (var h in _handlers.Where(h => h.Type == type && h.Trickle == trickle).ToList())
-                {
-                    if (evt.isImmediatePropagationStopped) return;
                     h.Invoke(evt);
-                }
             }
         }
 
-        /// <summary>What a control does with an event after every callback ran (unless one called PreventDefault).</summary>
+        /// <summary>What a control does with an event after every callback ran.</summary>
         protected virtual void ExecuteDefaultAction(EventBase evt) { }
         internal void DefaultAction(EventBase evt) => ExecuteDefaultAction(evt);
     }
@@ -118,9 +113,7 @@ namespace UnityEngine.UIElements
             contentContainer._children.Clear();
         }
         public int IndexOf(VisualElement element) => contentContainer._children.IndexOf(element);
-        public int childCount => contentContainer._children.Count;
         public VisualElement this[int index] => contentContainer._children[index];
-        public VisualElement ElementAt(int index) => this[index];
         public IEnumerable<VisualElement> Children() => contentContainer._children.ToList();
 
         /// <summary>Inserts into this element's own children (not its content container).</summary>
@@ -186,7 +179,6 @@ namespace UnityEngine.UIElements
         public Rect worldBound => new Rect();
         public Rect contentRect => new Rect();
         public Vector2 WorldToLocal(Vector2 p) => p;
-        public Vector2 LocalToWorld(Vector2 p) => p;
 
         // ---- drawing: recorded, never called ----
 
@@ -223,9 +215,7 @@ namespace UnityEngine.UIElements
             if (!e.isPropagationStopped) target.Deliver(e, PropagationPhase.AtTarget);
             if (e.bubbles)
                 for (var i = 0; i < path.Count && !e.isPropagationStopped; i++) path[i].Deliver(e, PropagationPhase.BubbleUp);
-            e.currentTarget = null;
-            e.propagationPhase = PropagationPhase.None;
-            if (!e.isDefaultPrevented && !(e.skipDisabledElements && !target.enabledInHierarchy)) target.DefaultAction(e);
+            if (!(e.skipDisabledElements && !target.enabledInHierarchy)) target.DefaultAction(e);
 
             if (e is PointerDownEvent down)
             {
