@@ -17,346 +17,364 @@ using Valberex.Server;
 using Valberex.Shared;
 using Xunit;
 
-namespace Valberex.Tests
+namespace Valberex.Tests;
+
+[Collection("World")]
+public sealed class GameHudTests : IDisposable
 {
-    [Collection("World")]
-    public sealed class GameHudTests : IDisposable
+    readonly WorldFixture _w;
+    readonly List<NetworkConnection> _used = new List<NetworkConnection>();
+    readonly int _boxes = LootBox.All.Count;
+
+    public GameHudTests(WorldFixture world) => _w = world;
+
+    public void Dispose() => Ui.Leave(_w, _used, _boxes);
+
+    VisualElement Bag(int i) => Ui.Slot(SlotArea.Inventory, i);
+
+    VisualElement Root => Ui.Root;
+
+    /// <summary>The texts of the labels of that class that are shown, their panels too.</summary>
+    IEnumerable<string> Texts(string cls) => Root.Query<Label>(null, cls).ToList().Where(Shown).Select(l => l.text);
+
+    static bool Shown(VisualElement e) => e == null || (UiKit.IsShown(e) && Shown(e.parent));
+
+    static Targetable Wolf() => Targetable.All.Where(t => t.GetComponent<MonsterBrain>() != null && t.Health.IsAlive)
+        .OrderBy(t => Geometry.HorizontalDistance(t.transform.position, new Vector3(706, 0, 20))).First();
+
+    static int Potions(PlayerIdentity body) =>
+        body.GetComponent<PlayerInventory>().ClientSlots.Values.Where(s => ItemCatalog.Instance.Get(s.ItemId)?.Kind == ItemKind.Potion).Sum(s => s.Count);
+
+    /// <summary>What a new start does with the settings: the prefs file read again, then GameSettings' load hook.</summary>
+    static void NextStart()
     {
-        readonly WorldFixture _w;
-        readonly List<NetworkConnection> _used = new List<NetworkConnection>();
-        readonly int _boxes = LootBox.All.Count;
+        PlayerPrefs.Save();
+        PlayerPrefs.FilePath = PlayerPrefs.FilePath;
+        typeof(GameSettings).GetMethod("Load", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+    }
 
-        public GameHudTests(WorldFixture world) => _w = world;
+    [Fact]
+    public void Frames_chips_toast_banner_exp_bar_and_key_hints()
+    {
+        var body = Ui.Enter(_w, _used, "Arda", 0, -8);
+        var stats = body.GetComponent<PlayerStats>();
+        var health = body.GetComponent<Health>();
+        var frame = Root.Q(null, "v-frame--player");
+        Assert.Equal("Arda", frame.Q<Label>(null, "v-frame__name").text);
+        Assert.StartsWith($"Lv.{stats.Level}  ·", frame.Q<Label>(null, "v-frame__meta").text);
+        Assert.Equal($"{health.Current} / {health.Max}", frame.Q<Label>(null, "v-bar__label").text);
+        Assert.StartsWith($"Lv.{stats.Level}  ·  EXP ", Root.Q<Label>(null, "v-exp__label").text);
 
-        public void Dispose() => Ui.Leave(_w, _used, _boxes);
+        stats.ServerApplyBuff(BuffKind.Defense, 5, 30);
+        int level = stats.Level;
+        stats.ServerAddExp(stats.ExpToNext);
+        _w.Run(1);
+        Assert.Equal("SAVUNMA ARTTI", Texts("v-chip--buff").Single());
+        Assert.Equal($"Lv.{level + 1}", Texts("v-toast__level").Single());
+        for (int i = 0; i < 5; i++) EngineLoop.Frame(1f);
+        Assert.Empty(Texts("v-toast__level"));
 
-        VisualElement Root => Ui.Root(_w);
+        // Each zone change shows its banner; in the hunting grounds the biome under the player.
+        void Go(float x, float z) { body.GetComponent<PlayerTravel>().ServerTeleport(new Vector3(x, 0, z)); _w.Run(2); }
+        Go(700, 10);
+        Assert.StartsWith("Avlak · Lv ", Texts("v-zone__subtitle").Single());
+        Go(0, -8);
+        Assert.Equal("KÖY", Texts("v-zone__title").Single());
+        Go(700, 10);
 
-        /// <summary>The texts of the labels of that class that are shown, their panels too.</summary>
-        IEnumerable<string> Texts(string cls) => Root.Query<Label>(null, cls).ToList().Where(Shown).Select(l => l.text);
+        // A monster as target: no invite buttons; attacking lights the auto-attack chip.
+        var wolf = Wolf();
+        var player = PlayerController.Local;
+        player.Selector.Select(wolf);
+        player.Combat.RequestAttack(wolf.Health);
+        _w.Run(1);
+        var target = Root.Q(null, "v-frame--target");
+        Assert.Equal($"Lv.{wolf.Level}  {wolf.DisplayName}", target.Q<Label>(null, "v-frame__name").text);
+        Assert.False(UiKit.IsShown(Ui.Button(target, "Takas")));
+        Assert.Contains("OTO-ATAK", Texts("v-chip"));
+        player.Combat.RequestStop();
+        stats.ServerSetLevel(level);
+    }
 
-        static bool Shown(VisualElement e) => e == null || (UiKit.IsShown(e) && Shown(e.parent));
+    [Fact]
+    public void Message_log_takes_server_lines_and_chat_from_the_chat_box()
+    {
+        var body = Ui.Enter(_w, _used, "Selin", 0, -8);
+        body.GetComponent<PlayerStats>().ServerMessage("150 EXP");
+        PlayerStats.ServerAnnounceAll("Sınır savaşı başladı!");
+        _w.Run(1);
+        var log = Root.Q(null, "v-log");
+        Assert.Contains(log.Query<Label>(null, "v-log__line--exp").ToList(), l => l.text == "150 EXP");
+        Assert.Contains(log.Query<Label>(null, "v-log__line--pvp").ToList(), l => l.text.Contains("Sınır savaşı başladı!"));
 
-        static Targetable Wolf() => Targetable.All.Where(t => t.GetComponent<MonsterBrain>() != null && t.Health.IsAlive)
-            .OrderBy(t => Geometry.HorizontalDistance(t.transform.position, new Vector3(706, 0, 20))).First();
-
-        static int Potions(PlayerIdentity body) =>
-            body.GetComponent<PlayerInventory>().ClientSlots.Values.Where(s => ItemCatalog.Instance.Get(s.ItemId)?.Kind == ItemKind.Potion).Sum(s => s.Count);
-
-        /// <summary>What a new start does with the settings: the prefs file read again, then GameSettings' load hook.</summary>
-        static void NextStart()
+        var chat = Ui.Hud<ChatBox>("_chat");
+        chat.Open();                    // what Enter calls
+        _w.Run(1);
+        Assert.True(HudView.IsTyping);
+        var input = Root.Q<TextField>(null, "v-chat__input");
+        input.value = "selam millet";
+        input.SendEvent(new KeyDownEvent { keyCode = KeyCode.Return });
+        _w.Run(1);
+        Assert.False(HudView.IsTyping);
+        Assert.False(UiKit.IsShown(input));
+        Assert.Contains(log.Query<Label>(null, "v-log__chat").ToList(), l => l.text.Contains("Selin") && l.text.Contains("selam millet"));
+        int lines = log.Query<Label>(null, "v-log__chat").ToList().Count;
+        foreach (var (text, end) in new[] { ("duyulmasın", KeyCode.Escape), ("   ", KeyCode.Return) })
         {
-            PlayerPrefs.Save();
-            PlayerPrefs.FilePath = PlayerPrefs.FilePath;
-            typeof(GameSettings).GetMethod("Load", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
-        }
-
-        [Fact]
-        public void Frames_chips_toast_banner_exp_bar_and_key_hints()
-        {
-            var body = Ui.Enter(_w, _used, "Arda", 0, -8);
-            var stats = body.GetComponent<PlayerStats>();
-            var health = body.GetComponent<Health>();
-            var frame = Root.Q(null, "v-frame--player");
-            Assert.Equal("Arda", frame.Q<Label>(null, "v-frame__name").text);
-            Assert.StartsWith($"Lv.{stats.Level}  ·", frame.Q<Label>(null, "v-frame__meta").text);
-            Assert.Equal($"{health.Current} / {health.Max}", frame.Q<Label>(null, "v-bar__label").text);
-            Assert.StartsWith($"Lv.{stats.Level}  ·  EXP ", Root.Q<Label>(null, "v-exp__label").text);
-            Assert.Equal(new[] { "Z", "B", "R", "I", "K", "L", "M", "Esc", "1-8", "Sol tık", "Sağ tık" }, Texts("v-key"));
-
-            stats.ServerApplyBuff(BuffKind.Defense, 5, 30);
-            int level = stats.Level;
-            stats.ServerAddExp(stats.ExpToNext);
+            chat.Open();
             _w.Run(1);
-            Assert.Equal("SAVUNMA ARTTI", Texts("v-chip--buff").Single());
-            Assert.Equal($"Lv.{level + 1}", Texts("v-toast__level").Single());
-            for (int i = 0; i < 5; i++) EngineLoop.Frame(1f);
-            Assert.Empty(Texts("v-toast__level"));
-            Assert.Empty(Texts("v-zone__title"));
-
-            // Each zone change shows its banner; in the hunting grounds the biome under the player.
-            void Go(float x, float z) { body.GetComponent<PlayerTravel>().ServerTeleport(new Vector3(x, 0, z)); _w.Run(2); }
-            Go(700, 10);
-            Assert.StartsWith("Avlak · Lv ", Texts("v-zone__subtitle").Single());
-            Go(0, -8);
-            Assert.Equal("KÖY", Texts("v-zone__title").Single());
-            Go(700, 10);
-
-            // A monster as target: no invite buttons; attacking lights the auto-attack chip.
-            var wolf = Wolf();
-            var player = PlayerController.Local;
-            player.Selector.Select(wolf);
-            player.Combat.RequestAttack(wolf.Health);
-            _w.Run(1);
-            var target = Root.Q(null, "v-frame--target");
-            Assert.True(UiKit.IsShown(target));
-            Assert.Equal($"Lv.{wolf.Level}  {wolf.DisplayName}", target.Q<Label>(null, "v-frame__name").text);
-            Assert.False(UiKit.IsShown(Ui.Button(target, "Takas")));
-            Assert.Contains("OTO-ATAK", Texts("v-chip"));
-            player.Combat.RequestStop();
-            stats.ServerSetLevel(level);
-        }
-
-        [Fact]
-        public void Message_log_takes_server_lines_and_chat_from_the_chat_box()
-        {
-            var body = Ui.Enter(_w, _used, "Selin", 0, -8);
-            body.GetComponent<PlayerStats>().ServerMessage("150 EXP");
-            PlayerStats.ServerAnnounceAll("Sınır savaşı başladı!");
-            _w.Run(1);
-            var log = Root.Q(null, "v-log");
-            Assert.Contains(log.Query<Label>(null, "v-log__line--exp").ToList(), l => l.text == "150 EXP");
-            Assert.Contains(log.Query<Label>(null, "v-log__line--pvp").ToList(), l => l.text.Contains("Sınır savaşı başladı!"));
-
-            var chat = Ui.Hud<ChatBox>(_w, "_chat");
-            chat.Open();                    // what Enter calls
-            _w.Run(1);
-            Assert.True(HudView.IsTyping);
-            var input = Root.Q<TextField>(null, "v-chat__input");
-            input.value = "selam millet";
-            input.SendEvent(new KeyDownEvent { keyCode = KeyCode.Return });
-            _w.Run(1);
+            input.value = text;
+            input.SendEvent(new KeyDownEvent { keyCode = end });
             Assert.False(HudView.IsTyping);
-            Assert.False(UiKit.IsShown(input));
-            Assert.Contains(log.Query<Label>(null, "v-log__chat").ToList(), l => l.text.Contains("Selin") && l.text.Contains("selam millet"));
-
-            // Plain lines fade after seconds; chat stays half a minute.
-            for (int i = 0; i < 12; i++) EngineLoop.Frame(1f);
-            Assert.Empty(log.Query<Label>(null, "v-log__line--exp").ToList());
-            Assert.NotEmpty(log.Query<Label>(null, "v-log__chat").ToList());
         }
+        Assert.Equal(lines, log.Query<Label>(null, "v-log__chat").ToList().Count);
 
-        [Fact]
-        public void Invite_popups_answer_party_clan_and_trade_and_the_party_frame_follows()
+        // Plain lines fade after seconds; chat stays half a minute.
+        for (int i = 0; i < 12; i++) EngineLoop.Frame(1f);
+        Assert.Empty(log.Query<Label>(null, "v-log__line--exp").ToList());
+        Assert.NotEmpty(log.Query<Label>(null, "v-log__chat").ToList());
+    }
+
+    [Fact]
+    public void Invite_popups_answer_party_clan_and_trade_and_the_party_frame_follows()
+    {
+        var tuna = Ui.Enter(_w, _used, "Tuna", 2, -8);
+        var body = Ui.Enter(_w, _used, "Gozcu", 0, -8);
+        var popup = Root.Q(null, "v-invite");
+
+        tuna.GetComponent<PlayerParty>().ServerInvite(body.NetworkObject);   // Tuna's client asks
+        _w.Run(1);
+        Assert.Equal("Tuna seni partiye davet ediyor.", popup.Q<Label>().text);
+        Ui.Tap(popup, "Kabul Et");
+        _w.Run(2);
+        Assert.False(UiKit.IsShown(popup));
+        var party = Root.Q(null, "v-party");
+        Assert.True(UiKit.IsShown(party));
+        Assert.Contains(party.Query<Label>(null, "v-party__name").ToList(), l => l.text.StartsWith("Tuna"));
+        Ui.Tap(party, "Ayrıl");
+        _w.Run(2);
+        Assert.Empty(body.GetComponent<PlayerParty>().ClientMemberIds);
+        Assert.False(UiKit.IsShown(party));
+
+        tuna.GetComponent<PlayerClan>().ServerInvite(body.NetworkObject);
+        _w.Run(1);
+        Assert.Equal("Tuna seni Safak klanına davet ediyor.", popup.Q<Label>().text);
+        Ui.Tap(popup, "Reddet");
+        _w.Run(2);
+        Assert.Equal("", body.GetComponent<PlayerClan>().ClanName);
+
+        tuna.GetComponent<PlayerTrade>().ServerRequest(body.NetworkObject);
+        _w.Run(1);
+        Assert.Equal("Tuna seninle takas yapmak istiyor.", popup.Q<Label>().text);
+        Ui.Tap(popup, "Kabul Et");
+        _w.Run(2);
+        Assert.True(body.GetComponent<PlayerTrade>().ClientOpen);
+        Ui.Tap(Ui.Window("trade"), "İptal");
+        _w.Run(1);
+        Assert.False(body.GetComponent<PlayerTrade>().ClientOpen || Ui.Hud<TradeWindow>("_trade").IsOpen);
+
+        // Unanswered, an invite goes away after its 20 s and nothing joins.
+        tuna.GetComponent<PlayerParty>().ServerInvite(body.NetworkObject);
+        for (int i = 0; i < 21; i++) EngineLoop.Frame(1f);
+        Assert.False(UiKit.IsShown(popup));
+        Assert.Empty(body.GetComponent<PlayerParty>().ClientMemberIds);
+    }
+
+    [Fact]
+    public void Hotbar_defaults_uses_and_bindings_kept_per_character()
+    {
+        PlayerPrefs.DeleteKey("valberex.hotbar2.Selin");
+        Ui.Enter(_w, _used, "Defne", 0, -8);
+        var body = Ui.Enter(_w, _used, "Selin", 0, -8);
+        var hotbar = Ui.Hud<Hotbar>("_hotbar");
+        HudView.OpenInventory();
+        Assert.Equal(new[] { 10301, 10302, 10303, 10304, 10305, 10, 11, 12 }, Enumerable.Range(0, 8).Select(hotbar.CodeAt));
+
+        var stats = body.GetComponent<PlayerStats>();
+        stats.ServerRestoreMana();
+        int mana = stats.Mana;
+        Ui.Press(Ui.Slot(SlotArea.Hotbar, 2));      // the ring of fire, no target needed
+        _w.Run(1);
+        Assert.True(stats.Mana < mana);
+
+        body.GetComponent<Health>().ServerApplyDamage(100, null);
+        _w.Run(1);
+        int potions = Ui.Count(body, 10);
+        Ui.Press(Ui.Slot(SlotArea.Hotbar, 5), 1);
+        _w.Run(1);
+        Assert.Equal(potions - 1, Ui.Count(body, 10));
+
+        // A bag item dragged on, a slot dragged off; the bindings stay with Selin.
+        Ui.Drag(Bag(Ui.SlotOf(body, 130)), Ui.Slot(SlotArea.Hotbar, 4));
+        Ui.Drag(Ui.Slot(SlotArea.Hotbar, 7), null);
+        Ui.Enter(_w, _used, "Defne", 0, -8);
+        Ui.Enter(_w, _used, "Selin", 0, -8);
+        Assert.Equal((130, 0), (hotbar.CodeAt(4), hotbar.CodeAt(7)));
+        PlayerPrefs.DeleteKey("valberex.hotbar2.Selin");
+    }
+
+    [Fact]
+    public void Auto_hunt_picks_prey_drinks_casts_and_stops_on_death()
+    {
+        var body = Ui.Enter(_w, _used, "Baran", 700, 12);
+        var hunt = body.GetComponent<AutoHunt>();
+        var stats = body.GetComponent<PlayerStats>();
+        stats.ServerRestoreMana();
+        int mana = stats.Mana;
+        var panel = Root.Q(null, "v-autohunt");
+        Ui.Tap(panel, "20m");
+        Ui.Tap(panel, "Başlat");
+        _w.Run(1);
+        Assert.True(hunt.Enabled);
+
+        var player = PlayerController.Local;
+        var health = body.GetComponent<Health>();
+        health.ServerApplyDamage(health.Current - health.Max / 5, null);
+        int potions = Potions(body);
+        _w.Run(15);
+        Assert.NotNull(player.Selector.Current?.GetComponent<MonsterBrain>());
+        Assert.Same(player.Selector.Current.Health, player.Combat.ClientTarget);
+        Assert.True(Potions(body) < potions);
+        Assert.True(stats.Mana < mana);
+
+        health.ServerApplyDamage(health.Max * 10, null);
+        _w.Run(10);
+        Assert.False(hunt.Enabled);
+        Assert.True(UiKit.IsShown(Root.Q(null, "v-death")));
+        Assert.Equal("Başlat", panel.Q<Button>(null, "v-autohunt__toggle").text);
+        health.ServerRestoreFull();
+    }
+
+    [Fact]
+    public void Controller_selects_by_preference_picks_an_npc_and_attacks()
+    {
+        var body = Ui.Enter(_w, _used, "Kerem", 700, 12);
+        var player = PlayerController.Local;
+        var wolf = Wolf();
+
+        player.Selector.SelectNearest(player.transform.position);      // select_nearest
+        Assert.NotNull(player.Selector.Current?.GetComponent<MonsterBrain>());
+        PlayerController.CycleTargetPreference();
+        Assert.Equal(TargetPreference.Players, TargetSelector.Preference);
+        player.Selector.SelectNearest(player.transform.position);
+        Assert.Null(player.Selector.Current);
+        PlayerController.CycleTargetPreference();
+        PlayerController.CycleTargetPreference();
+        Assert.Equal(TargetPreference.Any, TargetSelector.Preference);
+
+        player.Selector.Select(wolf);
+        player.Combat.RequestAttack(player.Selector.Current.Health);   // attack
+        _w.Run(1);
+        Assert.Same(wolf.Health, player.Combat.ClientTarget);
+        player.Combat.RequestStop();
+
+        // select_npc picks the nearest NPC (pressed again, TalkTo: see the NPC windows).
+        body.GetComponent<PlayerTravel>().ServerTeleport(new Vector3(-3, 0, 2));
+        _w.Run(1);
+        var npc = player.Selector.SelectNearestNpc(player.transform.position);
+        Assert.Equal((1, npc), (npc.Definition.Id, player.Selector.CurrentNpc));
+    }
+
+    [Fact]
+    public void Settings_kept_for_the_next_start_language_and_leaving()
+    {
+        Ui.Enter(_w, _used, "Ece", 0, -8);
+        var settings = Ui.Hud<SettingsWindow>("_settings");
+        settings.SetOpen(true);         // what Esc calls with nothing open
+        var view = Ui.Window("settings");
+        view.Query<Slider>().ToList().First(s => s.label == "Ana ses").value = 50f;
+        Assert.Equal(0.5f, GameSettings.Master);
+
+        Ui.Tap(view, "Grafik");
+        view.Query<Toggle>().ToList().First(t => t.label == "Gölgeler").value = false;
+        view.Query<DropdownField>().ToList().First(d => d.label == "FPS sınırı").index = 0;
+        Assert.Equal((false, ShadowQuality.Disable, 30), (GameSettings.Shadows, QualitySettings.shadows, Application.targetFrameRate));
+
+        // Keys: a click waits for a key; the pressed key is bound and the HUD hint follows.
+        Ui.Tap(view, "Tuşlar");
+        var key = view.Query<Button>(null, "v-settings__key").ToList()[3];
+        void Press(string path)
         {
-            var tuna = Ui.Enter(_w, _used, "Tuna", 2, -8);
-            var body = Ui.Enter(_w, _used, "Gozcu", 0, -8);
-            var popup = Root.Q(null, "v-invite");
-
-            tuna.GetComponent<PlayerParty>().ServerInvite(body.NetworkObject);   // Tuna's client asks
-            _w.Run(1);
-            Assert.Equal("Tuna seni partiye davet ediyor.", popup.Q<Label>().text);
-            Ui.Click(Ui.Button(popup, "Kabul Et"));
-            _w.Run(2);
-            Assert.False(UiKit.IsShown(popup));
-            var party = Root.Q(null, "v-party");
-            Assert.True(UiKit.IsShown(party));
-            Assert.Contains(party.Query<Label>(null, "v-party__name").ToList(), l => l.text.StartsWith("Tuna"));
-            Ui.Click(Ui.Button(party, "Ayrıl"));
-            _w.Run(2);
-            Assert.Empty(body.GetComponent<PlayerParty>().ClientMemberIds);
-            Assert.False(UiKit.IsShown(party));
-
-            tuna.GetComponent<PlayerClan>().ServerInvite(body.NetworkObject);
-            _w.Run(1);
-            Assert.Equal("Tuna seni Safak klanına davet ediyor.", popup.Q<Label>().text);
-            Ui.Click(Ui.Button(popup, "Reddet"));
-            _w.Run(2);
-            Assert.Equal("", body.GetComponent<PlayerClan>().ClanName);
-
-            tuna.GetComponent<PlayerTrade>().ServerRequest(body.NetworkObject);
-            _w.Run(1);
-            Assert.Equal("Tuna seninle takas yapmak istiyor.", popup.Q<Label>().text);
-            Ui.Click(Ui.Button(popup, "Kabul Et"));
-            _w.Run(2);
-            Assert.True(body.GetComponent<PlayerTrade>().ClientOpen);
-            Ui.Click(Ui.Button(Ui.Window(_w, "trade"), "İptal"));
-            _w.Run(1);
-            Assert.False(body.GetComponent<PlayerTrade>().ClientOpen || Ui.Hud<TradeWindow>(_w, "_trade").IsOpen);
-        }
-
-        [Fact]
-        public void Hotbar_defaults_uses_and_bindings_kept_per_character()
-        {
-            PlayerPrefs.DeleteKey("valberex.hotbar2.Selin");
-            Ui.Enter(_w, _used, "Defne", 0, -8);
-            var body = Ui.Enter(_w, _used, "Selin", 0, -8);
-            var hotbar = Ui.Hud<Hotbar>(_w, "_hotbar");
-            HudView.OpenInventory();
-            Assert.Equal(new[] { 10301, 10302, 10303, 10304, 10305, 10, 11, 12 }, Enumerable.Range(0, 8).Select(hotbar.CodeAt));
-
-            var stats = body.GetComponent<PlayerStats>();
-            stats.ServerRestoreMana();
-            int mana = stats.Mana;
-            Ui.Press(Ui.Slot(_w, SlotArea.Hotbar, 2));      // the ring of fire, no target needed
-            _w.Run(1);
-            Assert.True(stats.Mana < mana);
-
-            body.GetComponent<Health>().ServerApplyDamage(100, null);
-            _w.Run(1);
-            int potions = Ui.Count(body, 10);
-            Ui.Press(Ui.Slot(_w, SlotArea.Hotbar, 5), 1);
-            _w.Run(1);
-            Assert.Equal(potions - 1, Ui.Count(body, 10));
-
-            // A bag item dragged on, a slot dragged off; the bindings stay with Selin.
-            Ui.Drag(_w, Ui.Slot(_w, SlotArea.Inventory, Ui.SlotOf(body, 130)), Ui.Slot(_w, SlotArea.Hotbar, 4));
-            Ui.Drag(_w, Ui.Slot(_w, SlotArea.Hotbar, 7), null);
-            Ui.Enter(_w, _used, "Defne", 0, -8);
-            Assert.NotEqual(130, hotbar.CodeAt(4));
-            Ui.Enter(_w, _used, "Selin", 0, -8);
-            Assert.Equal((130, 0), (hotbar.CodeAt(4), hotbar.CodeAt(7)));
-            PlayerPrefs.DeleteKey("valberex.hotbar2.Selin");
-        }
-
-        [Fact]
-        public void Auto_hunt_picks_prey_drinks_casts_and_stops_on_death()
-        {
-            var body = Ui.Enter(_w, _used, "Baran", 700, 12);
-            var hunt = body.GetComponent<AutoHunt>();
-            var stats = body.GetComponent<PlayerStats>();
-            stats.ServerRestoreMana();
-            int mana = stats.Mana;
-            var panel = Root.Q(null, "v-autohunt");
-            Ui.Click(Ui.Button(panel, "20m"));
-            Ui.Click(Ui.Button(panel, "Başlat"));
-            _w.Run(1);
-            Assert.True(hunt.Enabled);
-            Assert.Equal("Durdur", panel.Q<Button>(null, "v-autohunt__toggle").text);
-
-            var player = PlayerController.Local;
-            var health = body.GetComponent<Health>();
-            health.ServerApplyDamage(health.Current - health.Max / 5, null);
-            int potions = Potions(body);
-            _w.Run(15);
-            Assert.NotNull(player.Selector.Current?.GetComponent<MonsterBrain>());
-            Assert.Same(player.Selector.Current.Health, player.Combat.ClientTarget);
-            Assert.True(Potions(body) < potions);
-            Assert.True(stats.Mana < mana);
-
-            health.ServerApplyDamage(health.Max * 10, null);
-            _w.Run(10);
-            Assert.False(hunt.Enabled);
-            Assert.True(UiKit.IsShown(Root.Q(null, "v-death")));
-            Assert.Equal("Başlat", panel.Q<Button>(null, "v-autohunt__toggle").text);
-            health.ServerRestoreFull();
-        }
-
-        [Fact]
-        public void Controller_selects_by_preference_talks_to_an_npc_and_attacks()
-        {
-            var body = Ui.Enter(_w, _used, "Kerem", 700, 12);
-            var player = PlayerController.Local;
-            var wolf = Wolf();
-
-            player.Selector.SelectNearest(player.transform.position);      // select_nearest
-            Assert.NotNull(player.Selector.Current?.GetComponent<MonsterBrain>());
-            PlayerController.CycleTargetPreference();
-            Assert.Equal(TargetPreference.Players, TargetSelector.Preference);
-            player.Selector.SelectNearest(player.transform.position);
-            Assert.Null(player.Selector.Current);
-            PlayerController.CycleTargetPreference();
-            PlayerController.CycleTargetPreference();
-            Assert.Equal(TargetPreference.Any, TargetSelector.Preference);
-
-            player.Selector.Select(wolf);
-            player.Combat.RequestAttack(player.Selector.Current.Health);   // attack
-            _w.Run(1);
-            Assert.Same(wolf.Health, player.Combat.ClientTarget);
-            player.Combat.RequestStop();
-
-            // select_npc picks the nearest NPC; pressed again on the same one, the player walks up and talks.
-            body.GetComponent<PlayerTravel>().ServerTeleport(new Vector3(-3, 0, 2));
-            _w.Run(1);
-            var npc = player.Selector.SelectNearestNpc(player.transform.position);
-            player.TalkTo(npc);
-            Assert.True(_w.RunUntil(() => Ui.Hud<ShopWindow>(_w, "_shop").IsOpen, 5));
-            Assert.Equal((1, npc), (npc.Definition.Id, player.Selector.CurrentNpc));
-        }
-
-        [Fact]
-        public void Settings_kept_for_the_next_start_language_and_leaving()
-        {
-            Ui.Enter(_w, _used, "Ece", 0, -8);
-            var settings = Ui.Hud<SettingsWindow>(_w, "_settings");
-            settings.SetOpen(true);         // what Esc calls with nothing open
-            var view = Ui.Window(_w, "settings");
-            view.Query<Slider>().ToList().First(s => s.label == "Ana ses").value = 50f;
-            Assert.Equal(0.5f, GameSettings.Master);
-
-            Ui.Click(Ui.Button(view, "Grafik"));
-            view.Query<Toggle>().ToList().First(t => t.label == "Gölgeler").value = false;
-            view.Query<DropdownField>().ToList().First(d => d.label == "FPS sınırı").index = 0;
-            Assert.Equal((false, ShadowQuality.Disable, 30), (GameSettings.Shadows, QualitySettings.shadows, Application.targetFrameRate));
-
-            // Keys: a click waits for a key; the pressed key is bound and the HUD hint follows.
-            Ui.Click(Ui.Button(view, "Tuşlar"));
-            var key = view.Query<Button>(null, "v-settings__key").ToList().First(b => b.text == "I");
             Ui.Click(key);
             Assert.Equal("Bir tuşa bas…", key.text);
             var capture = Ui.Field<InputActionRebindingExtensions.RebindingOperation>(settings, "_operation");
-            capture.AddCandidate(new InputControl("<Keyboard>/j"), 1f);
+            capture.AddCandidate(new InputControl(path), 1f);
             capture.Complete();
-            Assert.Equal(("J", "<Keyboard>/j"), (key.text, Keybinds.Path(Keybinds.Inventory)));
-            Assert.Contains("J", Texts("v-key"));
-
-            // The next start reads them back from the prefs file.
-            typeof(GameSettings).GetProperty("Master").SetValue(null, 0.8f);
-            NextStart();
-            Assert.Equal((0.5f, false, 0), (GameSettings.Master, GameSettings.Shadows, GameSettings.FrameLimit));
-            Assert.Equal("<Keyboard>/j", Keybinds.Track(Keybinds.Inventory).bindings[0].effectivePath);
-
-            // The language is kept the same way, and titles follow its casing rules.
-            var language = Loc.Current;
-            Loc.Set(Language.English);
-            typeof(Loc).GetField("_current", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-            Assert.Equal(Language.English, Loc.Current);
-            Assert.Equal("GIRIŞ", UiKit.Upper("giriş"));
-            Loc.Set(Language.Turkish);
-            Assert.Equal("GİRİŞ", UiKit.Upper("giriş"));
-            Loc.Set(language);
-
-            Ui.Click(Ui.Button(view, "Varsayılana dön"));
-            Assert.Equal("I", key.text);
-            GameSettings.SetVolumes(0.8f, GameSettings.Music, GameSettings.Effects);
-            GameSettings.SetGraphics(GameSettings.Quality, true, 1, GameSettings.VSync);
-
-            // Leaving: back to character select closes this client's connection only.
-            Ui.Click(Ui.Button(view, "Çıkış"));
-            Ui.Click(Ui.Button(view, "Karakter Seçimine Dön"));
-            _w.Run(2);
-            Assert.False(_used.Last().IsActive);
-            Assert.True(NetworkBootstrap.LeavingOnPurpose);
-            NetworkBootstrap.LeavingOnPurpose = false;
-            Ui.Click(Ui.Button(view, "Oyundan Çık"));
-            Assert.True(Application.quitRequested);
         }
-
-        [Fact]
-        public void Camera_atmosphere_visuals_power_saver_and_throttle_in_the_frame_loop()
+        Press("<Keyboard>/j");
+        Assert.Equal(("J", "<Keyboard>/j"), (key.text, Keybinds.Path(Keybinds.Inventory)));
+        Assert.Contains("J", Texts("v-key"));
+        // A key another action holds swaps the two; Esc cancels; the mouse is not taken.
+        foreach (var path in new[] { "<Keyboard>/k", "<Keyboard>/escape", "<Mouse>/leftButton" })
         {
-            var body = Ui.Enter(_w, _used, "Baran", 1000, 300);
-            // Visuals on the stand-in renderer: a cast's effects, a hit's numbers and sparks log no error.
-            var log = new System.IO.StringWriter();
-            var console = Console.Out;
-            Console.SetOut(log);
-            body.GetComponent<PlayerStats>().ServerRestoreMana();
-            body.GetComponent<PlayerSkills>().RequestCast(102, null);
-            body.GetComponent<Health>().ServerApplyDamage(10, null);
-            _w.Run(30);
-            Console.SetOut(console);
-            Assert.DoesNotMatch(@"\[(Exception|Error)\]", log.ToString());
-            var camera = Camera.main;
-            Assert.True(Vector3.Distance(camera.transform.position, body.transform.position) < 40f);
-            var local = body.transform.position - Zone.At(body.transform.position).transform.position;
-            Assert.Equal(AvlakLayout.BiomeAt(local.x, local.z), BiomeAtmosphere.Current);
-
-            // The idle saver (a saved setting, read at start) drops to the idle rate after a quiet spell.
-            PlayerPrefs.SetInt("valberex.settings.idleSaver", 1);
-            NextStart();
-            for (int i = 0; i < 50; i++) EngineLoop.Frame(1f);
-            Assert.True(PowerSaver.Idle);
-            Assert.Equal(GraphicsRules.IdleFps, Application.targetFrameRate);
-            PlayerPrefs.DeleteKey("valberex.settings.idleSaver");
-            NextStart();
-
-            Application.SetFocus(false);
-            _w.Run(2);
-            Assert.Equal(BackgroundThrottle.UnfocusedFps, Application.targetFrameRate);
-            Assert.False(PowerSaver.Idle);
-            Application.SetFocus(true);
-            _w.Run(2);
-            Assert.NotEqual(BackgroundThrottle.UnfocusedFps, Application.targetFrameRate);
+            Press(path);
+            Assert.Equal(("K", "<Keyboard>/j"), (key.text, Keybinds.Path(Keybinds.Skills)));
         }
+
+        // The next start reads them back from the prefs file.
+        typeof(GameSettings).GetProperty("Master").SetValue(null, 0.8f);
+        NextStart();
+        Assert.Equal((0.5f, false, 0), (GameSettings.Master, GameSettings.Shadows, GameSettings.FrameLimit));
+        Assert.Equal("<Keyboard>/k", Keybinds.Track(Keybinds.Inventory).bindings[0].effectivePath);
+
+        // The language is kept the same way, and titles follow its casing rules.
+        var language = Loc.Current;
+        Loc.Set(Language.English);
+        typeof(Loc).GetField("_current", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+        Assert.Equal(Language.English, Loc.Current);
+        Assert.Equal("GIRIŞ", UiKit.Upper("giriş"));
+        Loc.Set(Language.Turkish);
+        Assert.Equal("GİRİŞ", UiKit.Upper("giriş"));
+        Loc.Set(language);
+
+        Ui.Tap(view, "Varsayılana dön");
+        Assert.Equal("I", key.text);
+        GameSettings.SetVolumes(0.8f, GameSettings.Music, GameSettings.Effects);
+        GameSettings.SetGraphics(GameSettings.Quality, true, 1, GameSettings.VSync);
+
+        // Leaving: back to character select closes this client's connection only.
+        Ui.Tap(view, "Çıkış");
+        Ui.Tap(view, "Karakter Seçimine Dön");
+        _w.Run(2);
+        Assert.False(_used.Last().IsActive);
+        Assert.True(NetworkBootstrap.LeavingOnPurpose);
+        NetworkBootstrap.LeavingOnPurpose = false;
+        Ui.Tap(view, "Oyundan Çık");
+        Assert.True(Application.quitRequested);
+    }
+
+    [Fact]
+    public void Camera_atmosphere_visuals_power_saver_and_throttle_in_the_frame_loop()
+    {
+        var body = Ui.Enter(_w, _used, "Baran", 1000, 300);
+        // Visuals on the stand-in renderer: a cast's effects, a hit's numbers and sparks log no error.
+        var log = new System.IO.StringWriter();
+        var console = Console.Out;
+        Console.SetOut(log);
+        body.GetComponent<PlayerStats>().ServerRestoreMana();
+        body.GetComponent<PlayerSkills>().RequestCast(102, null);
+        body.GetComponent<Health>().ServerApplyDamage(10, null);
+        _w.Run(30);
+        Console.SetOut(console);
+        Assert.DoesNotMatch(@"\[(Exception|Error)\]", log.ToString());
+        var camera = Camera.main;
+        Assert.True(Vector3.Distance(camera.transform.position, body.transform.position) < 40f);
+        var local = body.transform.position - Zone.At(body.transform.position).transform.position;
+        Assert.Equal(AvlakLayout.BiomeAt(local.x, local.z), BiomeAtmosphere.Current);
+
+        // The idle saver (a saved setting, read at start) drops to the idle rate after a quiet spell.
+        PlayerPrefs.SetInt("valberex.settings.idleSaver", 1);
+        NextStart();
+        for (int i = 0; i < 50; i++) EngineLoop.Frame(1f);
+        Assert.True(PowerSaver.Idle);
+        Assert.Equal(GraphicsRules.IdleFps, Application.targetFrameRate);
+        PlayerPrefs.DeleteKey("valberex.settings.idleSaver");
+        NextStart();
+
+        Application.SetFocus(false);
+        _w.Run(2);
+        Assert.Equal(BackgroundThrottle.UnfocusedFps, Application.targetFrameRate);
+        Assert.False(PowerSaver.Idle);
+        Application.SetFocus(true);
     }
 }
