@@ -7,7 +7,7 @@ using UnityEngine;
 namespace FishNet.Authenticating
 {
     /// <summary>
-    /// Set on the NetworkManager (ServerManager.SetAuthenticator, or found on its GameObject).
+    /// Found on the NetworkManager's GameObject.
     /// InitializeOnce runs when the server or the first client starts; a connection counts as
     /// authenticated only after OnAuthenticationResult(connection, true).
     /// </summary>

@@ -148,15 +148,15 @@ namespace FishNet.Managing.Client
         internal void Closed(NetworkConnection connection)
         {
             if (!_connections.Contains(connection)) return;
-            NetworkConnection previous = _current;
-            _current = connection;
-            Raise(LocalConnectionState.Stopping);
-            if (_connections.Count == 1)
-                foreach (NetworkObject networkObject in new List<NetworkObject>(Objects.Spawned.Values))
-                    StopObject(networkObject);
-            _connections.Remove(connection);
-            Raise(LocalConnectionState.Stopped);
-            _current = previous != null && previous.IsActive ? previous : Newest();
+            As(connection, () =>
+            {
+                Raise(LocalConnectionState.Stopping);
+                if (_connections.Count == 1)
+                    foreach (NetworkObject networkObject in new List<NetworkObject>(Objects.Spawned.Values))
+                        StopObject(networkObject);
+                _connections.Remove(connection);
+                Raise(LocalConnectionState.Stopped);
+            });
         }
 
         private NetworkConnection Newest() => _connections.Count > 0 ? _connections[_connections.Count - 1] : null;

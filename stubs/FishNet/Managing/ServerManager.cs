@@ -17,7 +17,6 @@ namespace FishNet.Managing.Server
         private readonly Dictionary<Type, List<(Delegate Handler, bool RequireAuthentication)>> _handlers =
             new Dictionary<Type, List<(Delegate, bool)>>();
         private Authenticator _authenticator;
-        private bool _authenticatorReady;
         private int _nextClientId;
         private int _nextObjectId;
 
@@ -40,13 +39,7 @@ namespace FishNet.Managing.Server
         /// <summary>False when there is no ServerManager, so `!InstanceFinder.ServerManager` reads as in the engine.</summary>
         public static implicit operator bool(ServerManager serverManager) => serverManager is not null;
 
-        public Authenticator GetAuthenticator() => _authenticator;
-
-        public void SetAuthenticator(Authenticator authenticator)
-        {
-            _authenticator = authenticator;
-            _authenticatorReady = false;
-        }
+        internal Authenticator GetAuthenticator() => _authenticator;
 
         public bool StartConnection()
         {
@@ -129,12 +122,12 @@ namespace FishNet.Managing.Server
             }
         }
 
-        /// <summary>Initializes the authenticator (set, or found on the NetworkManager's GameObject) once.</summary>
+        /// <summary>Finds the authenticator on the NetworkManager's GameObject and initializes it, once.</summary>
         internal void EnsureAuthenticator()
         {
-            if (_authenticator == null) _authenticator = _manager.GetComponent<Authenticator>();
-            if (_authenticator == null || _authenticatorReady) return;
-            _authenticatorReady = true;
+            if (_authenticator != null) return;
+            _authenticator = _manager.GetComponent<Authenticator>();
+            if (_authenticator == null) return;
             _authenticator.OnAuthenticationResult += Authenticated;
             _authenticator.InitializeOnce(_manager);
         }
@@ -146,8 +139,7 @@ namespace FishNet.Managing.Server
         {
             connection.IsActive = true;
             _clients[connection.ClientId] = connection;
-            OnRemoteConnectionState?.Invoke(connection,
-                new RemoteConnectionStateArgs(RemoteConnectionState.Started, connection.ClientId));
+            OnRemoteConnectionState?.Invoke(connection, new RemoteConnectionStateArgs(RemoteConnectionState.Started));
         }
 
         /// <summary>Closes a connection on both sides and despawns what it owns.</summary>
@@ -157,8 +149,7 @@ namespace FishNet.Managing.Server
             connection.IsActive = false;
             connection.IsAuthenticated = false;
             _clients.Remove(connection.ClientId);
-            OnRemoteConnectionState?.Invoke(connection,
-                new RemoteConnectionStateArgs(RemoteConnectionState.Stopped, connection.ClientId));
+            OnRemoteConnectionState?.Invoke(connection, new RemoteConnectionStateArgs(RemoteConnectionState.Stopped));
             foreach (NetworkObject networkObject in connection.OwnedObjects.ToArray())
                 Despawn(networkObject);
             _manager.ClientManager.Closed(connection);

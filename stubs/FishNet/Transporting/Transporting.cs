@@ -22,12 +22,7 @@ namespace FishNet.Transporting
     public readonly struct RemoteConnectionStateArgs
     {
         public readonly RemoteConnectionState ConnectionState;
-        public readonly int ConnectionId;
-        public RemoteConnectionStateArgs(RemoteConnectionState connectionState, int connectionId)
-        {
-            ConnectionState = connectionState;
-            ConnectionId = connectionId;
-        }
+        public RemoteConnectionStateArgs(RemoteConnectionState connectionState) => ConnectionState = connectionState;
     }
 
     /// <summary>Everything runs in one process, so the transport only holds the port clients must name.</summary>
