@@ -333,8 +333,10 @@ public sealed class GameClientTests : IDisposable
         _w.Run(1);
         Assert.Equal(rank + 1, skills.ClientRank(201));
 
-        Ui.Drag(Ui.Slot(SlotArea.Skill, 204), Ui.Slot(SlotArea.Hotbar, 3));
-        Assert.Equal(10204, Ui.Hud<Hotbar>("_hotbar").CodeAt(3));
+        var hotbar = Ui.Hud<Hotbar>("_hotbar");
+        int slot = Enumerable.Range(0, 8).First(i => hotbar.CodeAt(i) != 10204);
+        Ui.Drag(Ui.Slot(SlotArea.Skill, 204), Ui.Slot(SlotArea.Hotbar, slot));
+        Assert.Equal(new[] { slot }, Enumerable.Range(0, 8).Where(i => hotbar.CodeAt(i) == 10204));      // one slot per skill
 
         stats.ServerRestoreMana();
         int mana = stats.Mana;
