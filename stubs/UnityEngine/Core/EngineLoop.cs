@@ -14,6 +14,9 @@ namespace UnityEngine
         static readonly List<Behaviour> s_behaviours = new List<Behaviour>();
         static readonly List<Coroutine> s_coroutines = new List<Coroutine>();
         static readonly List<(Object obj, double at)> s_destroy = new List<(Object, double)>();
+        // Reused each frame for the copies the passes walk, so a frame allocates no new lists.
+        static readonly List<Behaviour> s_behaviourPass = new List<Behaviour>();
+        static readonly List<Coroutine> s_coroutinePass = new List<Coroutine>();
         static readonly MainThreadContext s_context = new MainThreadContext();
 
         /// <summary>Raised once per frame after LateUpdate and the end-of-frame coroutines.</summary>
@@ -62,13 +65,13 @@ namespace UnityEngine
             {
                 Time.Advance(deltaTime);
                 s_context.RunPending();
-                foreach (var b in s_behaviours.ToArray())
+                foreach (var b in Copy(s_behaviours, s_behaviourPass))
                     if (Live(b) && !b.started) { b.started = true; Lifecycle.Send(b, "Start"); }
-                foreach (var b in s_behaviours.ToArray())
+                foreach (var b in Copy(s_behaviours, s_behaviourPass))
                     if (Live(b) && b.started) Lifecycle.Send(b, "Update");
                 StepCoroutines(CoroutinePhase.Update);
                 Awaitable.Resume();
-                foreach (var b in s_behaviours.ToArray())
+                foreach (var b in Copy(s_behaviours, s_behaviourPass))
                     if (Live(b) && b.started) Lifecycle.Send(b, "LateUpdate");
                 StepCoroutines(CoroutinePhase.EndOfFrame);
                 foreach (Action handler in FrameEnded?.GetInvocationList() ?? Array.Empty<Delegate>())
@@ -80,14 +83,23 @@ namespace UnityEngine
             }
         }
 
+        /// <summary>The items as they are now, so a pass is not disturbed by what it adds or removes.</summary>
+        static List<T> Copy<T>(List<T> items, List<T> pass)
+        {
+            pass.Clear();
+            pass.AddRange(items);
+            return pass;
+        }
+
         static void StepCoroutines(CoroutinePhase phase)
         {
-            foreach (var c in s_coroutines.ToArray()) c.Step(phase);
+            foreach (var c in Copy(s_coroutines, s_coroutinePass)) c.Step(phase);
             s_coroutines.RemoveAll(c => c.done);
         }
 
         static void DestroyDue()
         {
+            if (s_destroy.Count == 0) return;
             double now = Time.timeAsDouble + 1e-6;
             var due = s_destroy.Where(d => d.at <= now).ToList();
             s_destroy.RemoveAll(d => d.at <= now);
