@@ -72,7 +72,8 @@ static class Ui
 
     public static void Leave(WorldFixture w, List<NetworkConnection> used, int boxes)
     {
-        foreach (var connection in used) connection.Disconnect(true);
+        Example.World.InFrame(() => used.ForEach(c => c.Disconnect(true)));      // the save awaits in the loop
+        w.Run(1);
         foreach (var box in LootBox.All.Skip(boxes).ToList()) box.NetworkObject.Despawn();
         w.Run(1);
     }
@@ -359,7 +360,9 @@ public sealed class GameClientTests : IDisposable
         _w.Run(1);
         var view = Ui.Window("clan");
         view.Q<TextField>().value = "Pencere";
-        Ui.Tap(view, "Klan Kur");
+        // The account service calls are awaited: clicks go in a frame, as input does, so they resume in one.
+        void InFrame(Action action) { Example.World.InFrame(action); _w.Run(1); }
+        InFrame(() => Ui.Tap(view, "Klan Kur"));
         Assert.True(_w.RunUntil(() => clan.ClanName == "Pencere" && clan.ClientRoster != null));
         _w.Run(1);
         Assert.Contains("PENCERE", Ui.Labels(view));
@@ -367,13 +370,13 @@ public sealed class GameClientTests : IDisposable
         PlayerController.Local.Selector.Select(ece.GetComponent<Targetable>());
         Ui.Tap(view, "Seçili Oyuncuyu Davet Et");
         _w.Run(1);
-        ece.GetComponent<PlayerClan>().ServerRespond(true);   // Ece's own client answers
+        InFrame(() => ece.GetComponent<PlayerClan>().ServerRespond(true));   // Ece's own client answers
         Assert.True(_w.RunUntil(() => clan.ClientRoster.Members.Count == 2 && view.Q<Button>(null, "v-clan__kick") != null));
         Assert.Contains(view.Query<Label>().ToList(), l => l.text.StartsWith("Ece"));
 
-        Ui.Tap(view, "At");
+        InFrame(() => Ui.Tap(view, "At"));
         Assert.True(_w.RunUntil(() => ece.GetComponent<PlayerClan>().ClanName == "" && clan.ClientRoster.Members.Count == 1));
-        Ui.Tap(view, "Klandan Ayrıl");
+        InFrame(() => Ui.Tap(view, "Klandan Ayrıl"));
         Assert.True(_w.RunUntil(() => clan.ClanName == "" && clan.ClientRoster == null));
     }
 
@@ -457,7 +460,7 @@ public sealed class GameClientTests : IDisposable
 
         // With no player left, the HUD closes and hides what it showed.
         HudView.ToggleInventory();
-        _used.Last().Disconnect(true);
+        Example.World.InFrame(() => _used.Last().Disconnect(true));
         _w.Run(2);
         Assert.False(Ui.Hud<InventoryWindow>("_inventory").IsOpen || UiKit.IsShown(Ui.Root.Q(null, "v-frame--player")));
     }

@@ -334,7 +334,7 @@ public sealed class GameHudTests : IDisposable
 
         // Leaving: back to character select closes this client's connection only.
         Ui.Tap(view, "Çıkış");
-        Ui.Tap(view, "Karakter Seçimine Dön");
+        Example.World.InFrame(() => Ui.Tap(view, "Karakter Seçimine Dön"));
         _w.Run(2);
         Assert.False(_used.Last().IsActive);
         Assert.True(NetworkBootstrap.LeavingOnPurpose);
