@@ -6,15 +6,11 @@ using System.Text.RegularExpressions;
 
 namespace UnityEngine.InputSystem
 {
-    public enum InputActionType { Value, Button, PassThrough }
-
     public struct InputBinding
     {
         public string name;
         public string path;
         public string overridePath;
-        public bool isComposite;
-        public bool isPartOfComposite;
         public string effectivePath => string.IsNullOrEmpty(overridePath) ? path : overridePath;
     }
 
@@ -22,16 +18,13 @@ namespace UnityEngine.InputSystem
     {
         private readonly List<InputBinding> _bindings = new List<InputBinding>();
 
-        public InputAction(string name = null, InputActionType type = default, string binding = null,
-            string interactions = null, string processors = null, string expectedControlType = null)
+        public InputAction(string name = null, string binding = null)
         {
             this.name = name;
-            this.type = type;
             if (!string.IsNullOrEmpty(binding)) AddBinding(binding);
         }
 
         public string name { get; }
-        public InputActionType type { get; }
         public IReadOnlyList<InputBinding> bindings => _bindings;
         public bool enabled { get; private set; }
 
@@ -43,7 +36,7 @@ namespace UnityEngine.InputSystem
 
         public CompositeSyntax AddCompositeBinding(string composite)
         {
-            _bindings.Add(new InputBinding { path = composite, isComposite = true });
+            _bindings.Add(new InputBinding { path = composite });
             return new CompositeSyntax(this);
         }
 
@@ -66,7 +59,7 @@ namespace UnityEngine.InputSystem
 
             public CompositeSyntax With(string name, string binding)
             {
-                _action._bindings.Add(new InputBinding { name = name, path = binding, isPartOfComposite = true });
+                _action._bindings.Add(new InputBinding { name = name, path = binding });
                 return this;
             }
         }
