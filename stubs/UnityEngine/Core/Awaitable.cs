@@ -24,7 +24,7 @@ namespace UnityEngine
         public static Awaitable WaitForSecondsAsync(float seconds)
         {
             double at = Time.timeAsDouble + seconds;
-            return Until(() => Time.timeAsDouble + 1e-6 >= at);
+            return Until(() => Time.Reached(at));
         }
 
         /// <summary>Called by the frame loop: finishes the waits whose time has come and runs what awaited them.</summary>

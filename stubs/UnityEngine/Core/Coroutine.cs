@@ -41,7 +41,7 @@ namespace UnityEngine
             switch (_waiting)
             {
                 case WaitForEndOfFrame _: return phase == CoroutinePhase.EndOfFrame;
-                case WaitForSeconds _: return phase == CoroutinePhase.Update && Time.timeAsDouble + 1e-6 >= _resumeAt;
+                case WaitForSeconds _: return phase == CoroutinePhase.Update && Time.Reached(_resumeAt);
                 case Coroutine c: return phase == CoroutinePhase.Update && c.done;
                 case AsyncOperation op: return phase == CoroutinePhase.Update && op.isDone;
                 default: return phase == CoroutinePhase.Update && _steppedFrame != Time.frameCount;

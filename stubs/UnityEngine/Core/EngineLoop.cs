@@ -100,9 +100,8 @@ namespace UnityEngine
         static void DestroyDue()
         {
             if (s_destroy.Count == 0) return;
-            double now = Time.timeAsDouble + 1e-6;
-            var due = s_destroy.Where(d => d.at <= now).ToList();
-            s_destroy.RemoveAll(d => d.at <= now);
+            var due = s_destroy.Where(d => Time.Reached(d.at)).ToList();
+            s_destroy.RemoveAll(d => Time.Reached(d.at));
             foreach (var d in due) Lifecycle.DestroyNow(d.obj);
         }
 

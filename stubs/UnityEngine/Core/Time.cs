@@ -17,6 +17,9 @@ namespace UnityEngine
         public static int frameCount { get; private set; }
         public static float realtimeSinceStartup => (float)s_clock.Elapsed.TotalSeconds;
 
+        /// <summary>True once the clock is at the moment; a microsecond short counts, as summed frame times round.</summary>
+        internal static bool Reached(double at) => s_time + 1e-6 >= at;
+
         internal static void Advance(float dt)
         {
             unscaledDeltaTime = dt;

@@ -45,7 +45,7 @@ namespace UnityEngine
         void Update()
         {
             if (!Playing || _s.loop) return;
-            if (Time.timeAsDouble + 1e-6 >= _playedAt + _s.startDelay.constantMax + _s.duration + _s.startLifetime.constantMax) End();
+            if (Time.Reached(_playedAt + _s.startDelay.constantMax + _s.duration + _s.startLifetime.constantMax)) End();
         }
 
         void End()
