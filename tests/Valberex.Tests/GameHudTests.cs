@@ -222,10 +222,14 @@ public sealed class GameHudTests : IDisposable
         stats.ServerRestoreMana();
         int mana = stats.Mana;
         var panel = Root.Q(null, "v-autohunt");
+        var drink = panel.Query<Toggle>().ToList()[1];
+        drink.value = false;
+        Assert.False(hunt.UsePotions);
+        drink.value = true;
         Ui.Tap(panel, "20m");
         Ui.Tap(panel, "Başlat");
         _w.Run(1);
-        Assert.True(hunt.Enabled);
+        Assert.True(hunt.Enabled && hunt.UsePotions && hunt.Radius == 20f);
 
         var player = PlayerController.Local;
         var health = body.GetComponent<Health>();
