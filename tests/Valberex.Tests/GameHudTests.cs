@@ -54,7 +54,7 @@ public sealed class GameHudTests : IDisposable
     }
 
     [Fact]
-    public void Frames_chips_toast_banner_exp_bar_and_key_hints()
+    public void Frames_chips_toast_banner_and_exp_bar_follow_the_player()
     {
         var body = Ui.Enter(_w, _used, "Arda", 0, -8);
         var stats = body.GetComponent<PlayerStats>();
