@@ -1,7 +1,7 @@
 // Working replacement of the networking library: connection states, channels and the transport's port.
 namespace FishNet.Transporting
 {
-    public enum Channel : byte { Reliable, Unreliable }
+    public enum Channel : byte { Reliable }
 
     public enum LocalConnectionState : byte { Stopped, Starting, Started, Stopping }
 

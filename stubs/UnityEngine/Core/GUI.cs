@@ -1,9 +1,9 @@
 // Stand-in of the engine's immediate-mode GUI: styles are stored, nothing is drawn.
 namespace UnityEngine
 {
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum FontStyle { Normal, Bold }
 
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum TextAnchor { UpperLeft, MiddleCenter = 4 }
 
     public sealed class GUIStyleState
     {

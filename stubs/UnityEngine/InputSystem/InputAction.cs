@@ -141,7 +141,7 @@ namespace UnityEngine.InputSystem
     public static class InputControlPath
     {
         [Flags]
-        public enum HumanReadableStringOptions { None = 0, OmitDevice = 2, UseShortNames = 4 }
+        public enum HumanReadableStringOptions { None = 0, OmitDevice = 2 }
 
         /// <summary>"&lt;Keyboard&gt;/numpadEnter" reads "Numpad Enter [Keyboard]", or "Numpad Enter" with OmitDevice.</summary>
         public static string ToHumanReadableString(string path, HumanReadableStringOptions options = HumanReadableStringOptions.None,

@@ -15,7 +15,7 @@ namespace UnityEngine.Networking
         long _received, _expected;
         volatile bool _done;
 
-        public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
+        public enum Result { InProgress, Success, ConnectionError, ProtocolError }
 
         public UnityWebRequest(string url, string method) { this.url = url; this.method = method; }
 

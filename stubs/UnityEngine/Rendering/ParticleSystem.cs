@@ -167,6 +167,6 @@ namespace UnityEngine
     public enum ParticleSystemRenderMode { Billboard, Stretch }
     public enum ParticleSystemSimulationSpace { Local, World }
     public enum ParticleSystemStopAction { None, Disable, Destroy }
-    public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
+    public enum ParticleSystemStopBehavior { StopEmittingAndClear }
     public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Circle = 10 }
 }

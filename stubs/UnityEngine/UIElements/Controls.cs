@@ -175,7 +175,7 @@ namespace UnityEngine.UIElements
     }
 
     public enum ScrollViewMode { Vertical, Horizontal, VerticalAndHorizontal }
-    public enum ScrollerVisibility { Auto, AlwaysVisible, Hidden }
+    public enum ScrollerVisibility { Auto, Hidden = 2 }
 
     /// <summary>Children added to it go into its content container; nothing scrolls, the offset is only kept.</summary>
     public class ScrollView : VisualElement

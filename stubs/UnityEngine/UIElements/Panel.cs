@@ -91,8 +91,8 @@ namespace UnityEngine.UIElements
         public static Vector2 ScreenToPanel(IPanel panel, Vector2 screenPosition) => screenPosition;
     }
 
-    public enum PanelScaleMode { ConstantPixelSize, ConstantPhysicalSize, ScaleWithScreenSize }
-    public enum PanelScreenMatchMode { MatchWidthOrHeight, Shrink, Expand }
+    public enum PanelScaleMode { ConstantPixelSize, ScaleWithScreenSize = 2 }
+    public enum PanelScreenMatchMode { MatchWidthOrHeight }
 
     public class PanelSettings : ScriptableObject
     {

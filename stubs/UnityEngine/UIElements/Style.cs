@@ -6,7 +6,7 @@ namespace UnityEngine.UIElements
     public enum LengthUnit { Pixel, Percent }
     public enum DisplayStyle { Flex, None }
     public enum Position { Relative, Absolute }
-    public enum WhiteSpace { Normal, NoWrap }
+    public enum WhiteSpace { Normal }
 
     public struct Length
     {
