@@ -38,7 +38,6 @@ namespace UnityEngine
     public static class GUI
     {
         public static GUISkin skin { get; set; } = new GUISkin();
-        public static void Label(Rect position, string text) { }
         public static void Label(Rect position, string text, GUIStyle style) { }
     }
 }

@@ -39,16 +39,13 @@ namespace UnityEngine
         public override int GetHashCode() => _id;
         public override string ToString() => IsNull(this) ? "null" : $"{name} ({GetType().FullName})";
 
-        public static Object Instantiate(Object original) => Cloner.Clone(original, null, false, null, null);
-        public static Object Instantiate(Object original, Transform parent) => Cloner.Clone(original, parent, false, null, null);
-        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) => Cloner.Clone(original, parent, instantiateInWorldSpace, null, null);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Cloner.Clone(original, null, true, position, rotation);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) => Cloner.Clone(original, parent, true, position, rotation);
-        public static T Instantiate<T>(T original) where T : Object => (T)Instantiate((Object)original);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Instantiate((Object)original, parent);
-        public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object => (T)Instantiate((Object)original, parent, instantiateInWorldSpace);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Instantiate((Object)original, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Instantiate((Object)original, position, rotation, parent);
+        public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Clone(original, null, false, null, null);
+        public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object
+            => (T)Cloner.Clone(original, parent, instantiateInWorldSpace, null, null);
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
+            => (T)Cloner.Clone(original, null, true, position, rotation);
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
+            => (T)Cloner.Clone(original, parent, true, position, rotation);
 
         /// <summary>Destroys at the end of the frame (or once <paramref name="t"/> seconds have passed).</summary>
         public static void Destroy(Object obj, float t = 0f)
@@ -60,13 +57,13 @@ namespace UnityEngine
         /// <summary>Scenes are never unloaded here, so every object already outlives a scene load.</summary>
         public static void DontDestroyOnLoad(Object target) { }
 
-        public static T FindAnyObjectByType<T>() where T : Object => FindAll<T>(false).FirstOrDefault();
+        public static T FindAnyObjectByType<T>() where T : Object => FindActive<T>().FirstOrDefault();
 
-        static IEnumerable<T> FindAll<T>(bool includeInactive) where T : Object
+        static IEnumerable<T> FindActive<T>() where T : Object
         {
             foreach (var go in EngineLoop.AllGameObjects())
             {
-                if (go.InAsset || (!includeInactive && !go.activeInHierarchy)) continue;
+                if (!go.activeInHierarchy) continue;
                 if (go is T g) yield return g;
                 foreach (var c in go.ComponentList())
                     if (c is T t) yield return t;

@@ -9,7 +9,6 @@ namespace UnityEngine
         float _x, _y, _w, _h;
 
         public Rect(float x, float y, float width, float height) { _x = x; _y = y; _w = width; _h = height; }
-        public Rect(Vector2 position, Vector2 size) : this(position.x, position.y, size.x, size.y) { }
 
         public float x { get => _x; set => _x = value; }
         public float y { get => _y; set => _y = value; }
@@ -24,9 +23,6 @@ namespace UnityEngine
         public float yMin { get => Math.Min(_y, _y + _h); set { float ym = yMax; _y = value; _h = ym - value; } }
         public float xMax { get => Math.Max(_x, _x + _w); set => _w = value - _x; }
         public float yMax { get => Math.Max(_y, _y + _h); set => _h = value - _y; }
-
-        public bool Contains(Vector2 p) => p.x >= xMin && p.x < xMax && p.y >= yMin && p.y < yMax;
-        public bool Contains(Vector3 p) => Contains(new Vector2(p.x, p.y));
 
         public static bool operator ==(Rect a, Rect b) => a.Equals(b);
         public static bool operator !=(Rect a, Rect b) => !a.Equals(b);
