@@ -10,10 +10,7 @@ namespace UnityEngine
 
     public sealed class BoxCollider : Collider { }
 
-    public sealed class SphereCollider : Collider
-    {
-        public float radius { get; set; } = 0.5f;
-    }
+    public sealed class SphereCollider : Collider { }
 
     public sealed class CapsuleCollider : Collider
     {

@@ -117,8 +117,6 @@ namespace UnityEngine.UIElements
         {
             RegisterCallback<ClickEvent>(_ => value = !value);
         }
-
-        public string text { get; set; }
     }
 
     public enum SliderDirection { Horizontal, Vertical }
@@ -171,7 +169,6 @@ namespace UnityEngine.UIElements
 
         public float lowValue { get; set; }
         public float highValue { get; set; } = 100f;
-        public string title { get; set; }
     }
 
     public enum ScrollViewMode { Vertical, Horizontal, VerticalAndHorizontal }
