@@ -33,9 +33,6 @@ namespace FishNet.Connection
         /// <summary>Free for the game, e.g. the character an authenticator handed over.</summary>
         public object CustomData { get; set; }
 
-        /// <summary>Spawned objects this connection owns, oldest first.</summary>
-        public IReadOnlyList<NetworkObject> Objects => _objects;
-
         /// <summary>The oldest spawned object this connection owns (its player), or null.</summary>
         public NetworkObject FirstObject => _objects.Count > 0 ? _objects[0] : null;
 

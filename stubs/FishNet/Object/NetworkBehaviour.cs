@@ -3,7 +3,6 @@ using FishNet.Connection;
 using FishNet.Managing;
 using FishNet.Managing.Client;
 using FishNet.Managing.Server;
-using FishNet.Managing.Timing;
 using UnityEngine;
 
 namespace FishNet.Object
@@ -21,7 +20,6 @@ namespace FishNet.Object
         public NetworkManager NetworkManager => NetworkObject != null ? NetworkObject.NetworkManager : InstanceFinder.NetworkManager;
         public ServerManager ServerManager => NetworkManager?.ServerManager;
         public ClientManager ClientManager => NetworkManager?.ClientManager;
-        public TimeManager TimeManager => NetworkManager?.TimeManager;
 
         public int ObjectId => NetworkObject != null ? NetworkObject.ObjectId : -1;
         public NetworkConnection Owner => NetworkObject != null ? NetworkObject.Owner : NetworkConnection.Empty;

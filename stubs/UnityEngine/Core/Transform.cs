@@ -44,8 +44,6 @@ namespace UnityEngine
         public Transform GetChild(int index) => _children[index];
         public IEnumerator GetEnumerator() => new List<Transform>(_children).GetEnumerator();
 
-        public void SetParent(Transform parent) => SetParent(parent, true);
-
         public void SetParent(Transform parent, bool worldPositionStays)
         {
             if (parent == _parent) return;
