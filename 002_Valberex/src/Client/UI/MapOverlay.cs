@@ -97,6 +97,7 @@ namespace Valberex.Client.UI
 
         public void Add(string text)
         {
+            text = Loc.T(text);
             var line = UiKit.Add(_container, new Label(text), "v-log__line", ClassFor(text));
             line.pickingMode = PickingMode.Ignore;
             // A normal line is fully visible for 7 s, fades over 1.5 s and is removed after 8.5 s.
@@ -109,7 +110,7 @@ namespace Valberex.Client.UI
 
         public void AddWorld(string text)
         {
-            var line = UiKit.Add(_container, new Label(text), "v-log__line", "v-log__line--pvp");
+            var line = UiKit.Add(_container, new Label(Loc.T(text)), "v-log__line", "v-log__line--pvp");
             line.pickingMode = PickingMode.Ignore;
             _lines.Enqueue((line, Time.time));
             while (_lines.Count > MaxLines)
