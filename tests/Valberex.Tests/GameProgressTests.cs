@@ -232,8 +232,15 @@ namespace Valberex.Tests
             hp = own.Current;
             priest.RequestCast(402, null);
             Assert.True(own.Current > hp);
+            int heal = own.Current - hp;
             Seconds(20);
             Assert.Equal(bonus, stats.DamageBonus);
+
+            priest.GetComponent<PlayerStats>().ServerAddStat((byte)StatKind.Intelligence);
+            own.ServerApplyDamage(200, null);
+            hp = own.Current;
+            priest.RequestCast(402, null);
+            Assert.True(own.Current - hp > heal);
         }
 
         [Fact]

@@ -96,10 +96,10 @@ namespace Valberex.Network
         public static int ManaCostAt(SkillDefinition skill, int rank) =>
             Mathf.RoundToInt(skill.ManaCost * SkillRankRules.ManaCost(rank));
 
-        // Power multiplier for this skill at its current rank, scaled by wisdom.
+        // Power multiplier for this skill at its current rank, scaled by intelligence.
         float Power(SkillDefinition skill) =>
             SkillRankRules.Power(RankOf(skill.Id))
-            * StatEffects.SkillPower(_stats.Stat(StatKind.Wisdom));
+            * StatEffects.SkillPower(_stats.Stat(StatKind.Intelligence));
 
         [ServerRpc]
         public void ServerUpgrade(int skillId)
