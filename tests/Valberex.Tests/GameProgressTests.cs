@@ -122,6 +122,25 @@ namespace Valberex.Tests
         }
 
         [Fact]
+        public void A_wolf_led_past_its_leash_walks_home_heals_and_fights_again()
+        {
+            var wolf = Wolf(1);
+            var life = wolf.GetComponent<Health>();
+            var at = wolf.transform.position;
+            var kerem = Login<Health>("Kerem", at.x + 3, at.z);
+            life.ServerApplyDamage(50, kerem.NetworkObject);
+            Teleport(kerem, at.x + 60, at.z);
+
+            Assert.True(W.RunUntil(() => life.Current == life.Max, 30));
+            Assert.InRange(Vector3.Distance(wolf.transform.position, at), 0, wolf.Definition.WanderRadius + 1);
+            at = wolf.transform.position;
+            Teleport(kerem, at.x + 3, at.z);
+            int hp = kerem.Current;
+            Seconds(5);
+            Assert.True(kerem.Current < hp);
+        }
+
+        [Fact]
         public void Kill_exp_splits_by_damage_then_across_the_party_and_the_loot_waits_for_the_top_attackers_party()
         {
             var wolf = Rig(Wolf(0), 0);

@@ -790,6 +790,8 @@ namespace Valberex.Server
         {
             _target = null;
             _state = State.Return;
+            // The walk home goes all the way, not to the chase's stopping distance.
+            _agent.stoppingDistance = 0f;
             _agent.SetDestination(_spawnPosition);
         }
 
