@@ -351,12 +351,13 @@ public sealed class GameHudTests : IDisposable
     public void Camera_atmosphere_visuals_power_saver_and_throttle_in_the_frame_loop()
     {
         var body = Ui.Enter(_w, _used, "Baran", 1000, 300);
-        // Visuals on the stand-in renderer: a cast's effects, a hit's numbers and sparks log no error.
+        // Visuals on the stand-in renderer: a cast builds its effects; they, a hit's numbers and sparks log no error.
         var log = new System.IO.StringWriter();
         var console = Console.Out;
         Console.SetOut(log);
         body.GetComponent<PlayerStats>().ServerRestoreMana();
         body.GetComponent<PlayerSkills>().RequestCast(102, null);
+        Assert.NotNull(UnityEngine.Object.FindAnyObjectByType<ParticleSystem>());
         body.GetComponent<Health>().ServerApplyDamage(10, null);
         _w.Run(30);
         Console.SetOut(console);
