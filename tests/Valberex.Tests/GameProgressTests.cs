@@ -336,16 +336,21 @@ namespace Valberex.Tests
             Assert.Equal("Güç 1 oldu.", Messages.Last());
 
             var levels = new List<int>();
+            var bots = W.World.BorderWar.GetComponent<BotManager>();
+            var bot = bots.SpawnArenaBot(Nation.AllianceA, 5, new Vector3(0, 0, -8)).GetComponent<PlayerStats>();
             PlayerStats.ClientLevelUp += levels.Add;
             try
             {
+                bot.ServerAddExp(bot.ExpToNext - bot.Exp);
                 stats.GetComponent<Health>().ServerApplyDamage(50, null);
                 stats.ServerAddExp(stats.ExpToNext - stats.Exp);
             }
             finally
             {
                 PlayerStats.ClientLevelUp -= levels.Add;
+                bots.RemoveBot(bot.GetComponent<BotBrain>());
             }
+            Assert.Equal(6, bot.Level);
             Assert.Equal(new[] { level + 1 }, levels);
             Assert.Equal(points + 2, stats.StatPointsAvailable);
             Assert.StartsWith($"Seviye atladın! Lv.{level + 1}", Messages.Last());

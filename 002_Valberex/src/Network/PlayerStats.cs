@@ -199,7 +199,7 @@ namespace Valberex.Network
             // Recalculate first so the full restore uses the new maximum health and mana.
             _health.ServerRestoreFull();
             ServerRestoreMana();
-            TargetLevelUp(Owner, level);
+            if (Owner.IsValid) TargetLevelUp(Owner, level);
         }
         public void ServerAddGold(long amount)
         {
