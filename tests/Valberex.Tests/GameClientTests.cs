@@ -11,7 +11,9 @@ using UnityEngine.UIElements;
 using Valberex.Client;
 using Valberex.Client.UI;
 using Valberex.Core;
+using Valberex.Data;
 using Valberex.Network;
+using Valberex.Server;
 using Valberex.Shared;
 using Xunit;
 
@@ -434,6 +436,41 @@ public sealed class GameClientTests : IDisposable
         var view = Ui.Window("map");
         var labels = view.Query<Label>().ToList().Where(UiKit.IsShown).Select(l => l.text).ToList();
         Assert.Contains("Selim", labels);
+    }
+
+    [Fact]
+    public void Dungeon_window_queues_the_party_and_registers_for_the_border_war()
+    {
+        var gozcu = Ui.Enter(_w, _used, "Gozcu", 2, -8);
+        var body = Ui.Enter(_w, _used, "Tuna", 0, -8);
+        body.GetComponent<PlayerParty>().ServerInvite(gozcu.NetworkObject);
+        gozcu.GetComponent<PlayerParty>().ServerRespond(true);      // Gozcu's own client answers
+        var window = Ui.Hud<DungeonWindow>("_dungeon");
+        if (window.IsOpen) window.Toggle();
+        window.Toggle();                // what the "dungeon" key calls
+        _w.Run(1);
+        var view = Ui.Window("dungeon");
+        var log = Ui.Root.Q(null, "v-log");
+        Ui.Tap(Row(view, "v-dungeon__card", Loc.T("Günlük zindan")), Loc.T("Ara"));
+        _w.Run(1);
+        Assert.Equal(DungeonKind.Daily, gozcu.GetComponent<PlayerDungeon>().ClientQueued);
+        Assert.Contains(Loc.T("Günlük zindan") + " için sıraya girdin.", Ui.Labels(log));
+
+        // The border war's registration, as its opening tells: level 30 and over are taken, below it refused.
+        void WarStartsAt(DateTime start) { BorderWarManager.DebugStart = start; Example.World.Set(_w.World.BorderWar, "_start", start); _w.Run(35); }
+        WarStartsAt(DateTime.UtcNow.AddMinutes(-21));
+        WarStartsAt(DateTime.UtcNow.AddMinutes(5));
+        Assert.Contains(Ui.Labels(log), t => t.StartsWith("[Sınır Savaşı] 10 dakika sonra başlıyor! Lv 30+ oyuncular G penceresinden"));
+        Ui.Tap(view, Loc.T("Kaydol"));
+        _w.Run(35);
+        Assert.True(body.GetComponent<PlayerDungeon>().ClientBorderWar.Registered);
+        Ui.Enter(_w, _used, "Kerem", 0, -8);
+        _w.Run(35);
+        Ui.Tap(view, Loc.T("Kaydol"));
+        _w.Run(1);
+        Assert.Contains("Sınır Savaşı için seviye 30 gerekli.", Ui.Labels(log));
+        WarStartsAt(DateTime.UtcNow.AddMinutes(-21));
+        BorderWarManager.DebugStart = null;
     }
 
     [Fact]

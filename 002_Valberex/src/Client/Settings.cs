@@ -173,7 +173,8 @@ namespace Valberex.Client
 			(Inventory, "Envanter", "<Keyboard>/i"),
 			(Skills, "Skiller", "<Keyboard>/k"),
 			(Clan, "Klan", "<Keyboard>/l"),
-			(Map, "Harita", "<Keyboard>/m")
+			(Map, "Harita", "<Keyboard>/m"),
+			(Dungeon, "Zindan", "<Keyboard>/g")
 		};
 
 		public const string SelectNearest = "select_nearest";
@@ -183,6 +184,7 @@ namespace Valberex.Client
 		public const string Skills = "skills";
 		public const string Clan = "clan";
 		public const string Map = "map";
+		public const string Dungeon = "dungeon";
 
 		public static event Action Changed;
 

@@ -77,6 +77,8 @@ namespace Valberex.Client.UI
         private Minimap _minimap;
         private WorldMapWindow _worldMap;
         private InputAction _toggleMap;
+        private DungeonWindow _dungeon;
+        private InputAction _toggleDungeon;
         private AutoHuntPanel _autoHunt;
         private UpgradeWindow _upgrade;
         private WarehouseWindow _warehouse;
@@ -204,6 +206,7 @@ namespace Valberex.Client.UI
             _openChat = new InputAction("Chat", binding: "<Keyboard>/enter");
             _toggleClan = Keybinds.Track("clan");
             _toggleMap = Keybinds.Track("map");
+            _toggleDungeon = Keybinds.Track("dungeon");
             _openChat.AddBinding("<Keyboard>/numpadEnter");
             _closeWindows = new InputAction("CloseWindows", binding: "<Keyboard>/escape");
 
@@ -271,6 +274,7 @@ namespace Valberex.Client.UI
             _waystone = new WaystoneWindow(_root);
             _trade = new TradeWindow(_root, _drag);
             _settings = new SettingsWindow(_root);
+            _dungeon = new DungeonWindow(_root);
 
             // Her düğme tıklamasında arayüz sesi çalınır.
             _root.RegisterCallback<ClickEvent>(e =>
@@ -306,6 +310,7 @@ namespace Valberex.Client.UI
             _openChat.Enable();
             _toggleClan.Enable();
             _toggleMap.Enable();
+            _toggleDungeon.Enable();
             _closeWindows.Enable();
             foreach (var key in _hotbarKeys)
             {
@@ -330,6 +335,7 @@ namespace Valberex.Client.UI
             _openChat.Disable();
             _toggleClan.Disable();
             _toggleMap.Disable();
+            _toggleDungeon.Disable();
             _closeWindows.Disable();
             foreach (var key in _hotbarKeys)
             {
@@ -349,7 +355,7 @@ namespace Valberex.Client.UI
             Keybinds.Changed -= RefreshHints;
             // Only the actions obtained through Keybinds.Track are untracked. Chat, escape and
             // hotbar actions were built locally and are only disposed.
-            foreach (var action in new[] { _toggleInventory, _toggleSkills, _toggleClan, _toggleMap })
+            foreach (var action in new[] { _toggleInventory, _toggleSkills, _toggleClan, _toggleMap, _toggleDungeon })
             {
                 Keybinds.Untrack(action);
             }
@@ -359,6 +365,7 @@ namespace Valberex.Client.UI
             _openChat.Dispose();
             _toggleClan.Dispose();
             _toggleMap.Dispose();
+            _toggleDungeon.Dispose();
             _closeWindows.Dispose();
             foreach (var key in _hotbarKeys)
             {
@@ -374,6 +381,8 @@ namespace Valberex.Client.UI
             UiKit.Show(_playerFrame, hasPlayer);
             UiKit.Show(_minimap.Root, hasPlayer);
             _log.Tick();
+            // Also with no player, so the copy and war status lines go with it.
+            _dungeon.Tick();
             UpdateToast();
 
             // With no local player, every frame force-closes the windows and clears the panels by
@@ -387,6 +396,7 @@ namespace Valberex.Client.UI
                 _inventory.SetOpen(false);
                 _skills.SetOpen(false);
                 _worldMap.SetOpen(false);
+                _dungeon.SetOpen(false);
                 _loot.Close();
                 _shop.Close();
                 _upgrade.Close();
@@ -545,6 +555,12 @@ namespace Valberex.Client.UI
                 WindowSound(_worldMap.IsOpen);
             }
 
+            if (_toggleDungeon.WasPressedThisFrame())
+            {
+                _dungeon.Toggle();
+                WindowSound(_dungeon.IsOpen);
+            }
+
             if (_toggleSkills.WasPressedThisFrame())
             {
                 _skills.Toggle();
@@ -559,7 +575,7 @@ namespace Valberex.Client.UI
                 var anyOpen = _inventory.IsOpen || _skills.IsOpen || _clan.IsOpen ||
                               _worldMap.IsOpen || _shop.IsOpen || _upgrade.IsOpen ||
                               _warehouse.IsOpen || _waystone.IsOpen || _settings.IsOpen ||
-                              _loot.IsOpen || _questDialog.IsOpen;
+                              _loot.IsOpen || _questDialog.IsOpen || _dungeon.IsOpen;
 
                 // An open confirm dialog is cancelled first and the other windows are left
                 // untouched.
@@ -579,6 +595,7 @@ namespace Valberex.Client.UI
                     _skills.SetOpen(false);
                     _clan.SetOpen(false);
                     _worldMap.SetOpen(false);
+                    _dungeon.SetOpen(false);
                     _loot.Close();
                     _shop.Close();
                     _upgrade.Close();
@@ -1043,6 +1060,7 @@ namespace Valberex.Client.UI
             AddBoundHint(hints, "skills", "Skiller");
             AddBoundHint(hints, "clan", "Klan");
             AddBoundHint(hints, "map", "Harita");
+            AddBoundHint(hints, "dungeon", "Zindan");
             AddHint(hints, "Esc", "Ayarlar");
             AddHint(hints, "1-8", "Skill / iksir");
             AddHint(hints, "Sol tık", "Yürü / Sandık");
