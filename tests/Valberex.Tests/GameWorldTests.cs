@@ -209,7 +209,9 @@ namespace Valberex.Tests
             Assert.Equal(3, arena.Count(b => b.GetComponent<PlayerIdentity>().Nation == Nation.AllianceB));
 
             baran.GetComponent<Health>().ServerApplyDamage(int.MaxValue, tuna.NetworkObject);
-            _w.World.Monuments.Single(m => m.Nation == Nation.AllianceB).Health.ServerApplyDamage(int.MaxValue, tuna.NetworkObject);
+            var monument = _w.World.Monuments.Single(m => m.Nation == Nation.AllianceB).Health;
+            Assert.True(Attackability.CanAttack(tuna.NetworkObject, monument));
+            monument.ServerApplyDamage(int.MaxValue, tuna.NetworkObject);
             Advance(1.1f);
             var state = tuna.GetComponent<PlayerDungeon>().ClientBorderWar;
             Assert.True(state.Fighting);
@@ -233,6 +235,8 @@ namespace Valberex.Tests
             Assert.Equal(-1, Attackability.ServerTruceZone);
             Assert.All(arena, b => Assert.True(b == null));
             Assert.Null(BorderWarManager.DebugStart);
+            Place(baran, 2430, 2500);
+            Assert.Equal(AttackCheck.Dead, Attackability.Check(baran.NetworkObject, _w.World.Monuments.Single(m => m.Nation == Nation.AllianceA).Health));
         }
 
         [Fact]

@@ -62,9 +62,10 @@ namespace Valberex.Network
             if (obj.GetComponent<MonsterBrain>() != null)
                 return Combatant.Monster(obj.ObjectId, alive);
 
-            // A border monument stands for its nation: only the other nation may topple it.
+            // A border monument stands for its nation: only the other nation may topple it, and
+            // only while the border war runs.
             if (obj.TryGetComponent(out BorderMonument monument))
-                return Combatant.Player(obj.ObjectId, (int)monument.Nation, false, alive);
+                return Combatant.Player(obj.ObjectId, (int)monument.Nation, false, alive && BorderMonument.ServerActive);
 
             // Anything else is described as a monster that is not alive.
             return Combatant.Monster(obj.ObjectId, false);
