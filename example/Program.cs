@@ -6,8 +6,10 @@ using Stopwatch = System.Diagnostics.Stopwatch;
 using System.Runtime.InteropServices;
 using System.Threading;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using Valberex.Client;
 using Valberex.Network;
+using Valberex.Server;
 using Valberex.Services;
 
 namespace Valberex.Example
@@ -63,12 +65,17 @@ namespace Valberex.Example
                     var me = PlayerController.Local.GetComponent<PlayerIdentity>();
                     Debug.Log($"[Valberex] Local player spawned: {me.DisplayName}, {me.Class}, level {me.GetComponent<PlayerStats>().Level}.");
                 }
+                // The client's session is over (a refused login, a kick, a lost server) and the Login
+                // scene would take over to show why: standing in for it, the example says why and ends.
+                if (client && SceneManager.GetActiveScene().name == NetworkBootstrap.LoginSceneName) break;
                 double ahead = frame * World.FrameSeconds - clock.Elapsed.TotalSeconds;
                 if (ahead > 0) Thread.Sleep(TimeSpan.FromSeconds(ahead));
             }
 
             EngineLoop.Reset();
-            return 0;
+            if (string.IsNullOrEmpty(GameSession.LastError)) return 0;
+            Console.Error.WriteLine(GameSession.LastError);
+            return 1;
         }
     }
 }
