@@ -66,8 +66,10 @@ namespace Valberex.Core
         public static int NextAttack(int count, int last, System.Random rng)
         {
             if (count <= 1) return 0;
+            // A last outside 0..count-1 gives no exclusion: every attack is drawn alike.
+            if (last < 0 || last >= count) return rng.Next(count);
             // Drawing from count-1 values and shifting those at or above last skips it with equal
-            // weight; a last outside 0..count-1 gives no exclusion.
+            // weight.
             var i = rng.Next(count - 1);
             return i < last ? i : i + 1;
         }

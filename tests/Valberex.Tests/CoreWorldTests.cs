@@ -455,6 +455,8 @@ public class CoreBossAndWarTests
         var rng = new System.Random(2);
         var seen = Enumerable.Range(0, 100).Select(_ => BossRules.NextAttack(4, 2, rng)).Distinct().OrderBy(x => x);
         Assert.Equal(new[] { 0, 1, 3 }, seen);
+        foreach (int last in new[] { -1, 4 })
+            Assert.Equal(new[] { 0, 1, 2, 3 }, Enumerable.Range(0, 100).Select(_ => BossRules.NextAttack(4, last, rng)).Distinct().OrderBy(x => x));
         Assert.Equal(5f, BossRules.RespawnDelay(5f, 3f, rng));
     }
 
