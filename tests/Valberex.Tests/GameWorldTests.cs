@@ -373,5 +373,26 @@ namespace Valberex.Tests
             Assert.Contains("[Valberex] Live config 'rates' applied", log.ToString());
             Assert.Matches(@"\[Valberex\] Load: [\d.]+ fps .*monsters awake \d+/\d+, players \d+\.", log.ToString());
         }
+
+        [Fact]
+        public void A_live_loot_row_adds_its_lines_to_the_wolfs_drops()
+        {
+            PlayerIdentity arda = Login("Arda");
+            Send<GameConfigEntry>(HttpMethod.Put, "/staff/config/loot", new { Value = "{\"1\": [{\"Item\": 130, \"Chance\": 1}]}" });
+            try
+            {
+                Assert.True(Until(() => LiveConfig.Loot.ContainsKey("1"), step: 1f));
+                var wolf = MonsterBrain.ServerAll.First(m => m.Definition.TypeId == 1 && m.GetComponent<Health>().IsAlive);
+                // A fixed die, so the wolf's own lines never fill the box before the live one.
+                World.Set(wolf, "_rng", new System.Random(1));
+                wolf.GetComponent<Health>().ServerApplyDamage(int.MaxValue, arda.NetworkObject);
+                Assert.Contains(LootBox.All.Last(b => b.OwnerName == "Arda").Items, i => i.ItemId == 130);
+            }
+            finally
+            {
+                Send<GameConfigEntry>(HttpMethod.Put, "/staff/config/loot", new { Value = "{}" });
+                Assert.True(Until(() => LiveConfig.Loot.Count == 0, step: 1f));
+            }
+        }
     }
 }

@@ -574,7 +574,11 @@ namespace Valberex.Server
             var gold = LootRules.RollGold(_definition.GoldMin, _definition.GoldMax, _rng);
             hit.ServerAddGold(Mathf.RoundToInt(gold * scale * rates.Gold));
 
-            var drops = LootRules.Roll(_definition.Loot
+            // The live "loot" row adds its lines for this monster, keyed by the type id as text.
+            var live = LiveConfig.Loot.TryGetValue(_definition.TypeId.ToString(), out var lines)
+                ? lines.Select(l => new LootDrop { Item = ItemCatalog.Instance.Get(l.Item), Chance = l.Chance, Min = l.Min, Max = l.Max })
+                : Enumerable.Empty<LootDrop>();
+            var drops = LootRules.Roll(_definition.Loot.Concat(live)
                 .Where(d => d.Item != null)
                 .Select(d => new LootEntry(d.Item.Id, d.Chance * rates.Drop, d.Min, d.Max, d.Item.IsEquipment, (int)d.Item.Rarity)).ToList(), _rng);
             // Moving down by baseOffset puts the box at ground level instead of at the agent's
