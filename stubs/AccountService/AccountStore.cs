@@ -117,6 +117,18 @@ namespace AccountService
             }
         }
 
+        /// <summary>The live fields replace the stored ones; name, class, nation, looks, GM and clan stay.</summary>
+        public CharacterData Save(long id, CharacterData data)
+        {
+            lock (_gate)
+            {
+                var c = Character(id);
+                (data.Id, data.Name, data.Class, data.Nation, data.Appearance, data.IsGm, data.ClanId, data.ClanName)
+                    = (c.Id, c.Name, c.Class, c.Nation, c.Appearance, c.IsGm, c.ClanId, c.ClanName);
+                return _characters[id] = data;
+            }
+        }
+
         public ClanDto CreateClan(string name, long characterId)
         {
             lock (_gate)

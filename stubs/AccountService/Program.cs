@@ -50,6 +50,7 @@ app.MapPost("/dev/tickets", (NameRequest r) => store.IssueTicket(r.Name));
 
 app.MapPost("/game/tickets/redeem", (TicketRequest r) => store.Redeem(r.Ticket));
 app.MapGet("/game/characters/by-name/{name}", (string name) => store.Find(name));
+app.MapPut("/game/characters/{id:long}", (long id, CharacterData c) => store.Save(id, c));
 app.MapPost("/game/clans", (CreateClanRequest r) => store.CreateClan(r.Name, r.CharacterId));
 app.MapGet("/game/clans/{id:long}", (long id) => store.GetClan(id));
 app.MapPost("/game/clans/{id:long}/members", (long id, MemberRequest r) => store.AddMember(id, r.CharacterId));

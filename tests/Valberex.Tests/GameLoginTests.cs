@@ -1,4 +1,4 @@
-// Logging in through the example's world: ticket check, spawn from the account data, take-over.
+// Logging in through the example's world: ticket check, spawn from the account data, take-over, the save on leaving.
 using System.Linq;
 using Valberex.Client;
 using Valberex.Core;
@@ -69,6 +69,37 @@ namespace Valberex.Tests
             Assert.Same(body, PlayerIdentity.ServerFind(body.CharacterId));
             Assert.Equal(gold, body.GetComponent<PlayerStats>().Gold);
             Assert.Contains(body.GetComponent<PlayerInventory>().ServerSnapshot(), i => i.Slot == 5 && i.ItemId == 130 && i.Count == 2);
+        }
+
+        [Fact]
+        public void Progress_made_before_a_logout_comes_back_at_the_next_login_and_in_the_rankings()
+        {
+            PlayerIdentity selin = _w.Login("Selin", out var connection);
+            var stats = selin.GetComponent<PlayerStats>();
+            selin.GetComponent<PlayerShop>().ServerBuy(1, 50, 1);
+            selin.GetComponent<PlayerQuests>().ServerAccept(4, 1);
+            stats.ServerSetLevel(9);
+            stats.ServerAddNationalPoints(7);
+            selin.GetComponent<PlayerSkills>().ServerUpgrade(301);
+            selin.GetComponent<PlayerDungeon>().ServerLedger.TryUse(DungeonKind.Daily, System.DateTime.UtcNow);
+            World.InFrame(() => selin.GetComponent<PlayerFriends>().ServerAdd("Tuna"));
+            Assert.True(_w.RunUntil(() => selin.GetComponent<PlayerFriends>().ServerSnapshot().Count == 1));
+            selin.GetComponent<PlayerTravel>().ServerTeleport(new UnityEngine.Vector3(12, 0, -20));
+
+            connection.Disconnect(true);
+            var rankings = new AccountApi(World.AccountServiceUrl);
+            Assert.True(_w.RunUntil(() => rankings.GetRankingsAsync().GetAwaiter().GetResult().Value.ByNationalPoints
+                .Exists(r => r.Name == "Selin" && r.Level == 9 && r.NationalPoints == 7)));
+
+            selin = _w.Login("Selin", out _, fromSeed: false);
+            stats = selin.GetComponent<PlayerStats>();
+            var position = selin.transform.position;
+            Assert.Equal((2450L, 9, 7, 12f, -20f), (stats.Gold, stats.Level, stats.NationalPoints, position.x, position.z));
+            Assert.Contains(selin.GetComponent<PlayerInventory>().ServerSnapshot(), i => i.ItemId == 50);
+            Assert.Equal(new[] { "Tuna" }, selin.GetComponent<PlayerFriends>().ServerSnapshot());
+            Assert.Equal(QuestState.Active, selin.GetComponent<PlayerQuests>().ClientQuests[1].State);
+            Assert.Equal(2, selin.GetComponent<PlayerSkills>().ClientRank(301));
+            Assert.Equal(2, selin.GetComponent<PlayerDungeon>().ServerLedger.EntriesLeft(DungeonKind.Daily, System.DateTime.UtcNow));
         }
     }
 }

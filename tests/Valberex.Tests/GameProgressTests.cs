@@ -15,8 +15,8 @@ using Xunit;
 namespace Valberex.Tests
 {
     /// <summary>
-    /// Logs players in for one test and lets them go after it (nothing is saved on logout, so the
-    /// next login starts from the account data); the escort bots stay out of these fights.
+    /// Logs players in for one test and lets them go after it (the fixture's login starts each from
+    /// its seed data); the escort bots stay out of these fights.
     /// </summary>
     public abstract class PlayerTests : IDisposable
     {

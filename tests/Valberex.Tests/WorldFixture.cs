@@ -2,12 +2,15 @@
 // started as -server would, frames run on demand and characters logged in by ticket.
 using System;
 using System.Diagnostics;
+using System.Diagnostics.Metrics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Threading;
 using FishNet.Connection;
+using Newtonsoft.Json;
 using UnityEngine;
 using Valberex.Example;
 using Valberex.Network;
@@ -25,11 +28,24 @@ namespace Valberex.Tests
     public sealed class WorldFixture : IDisposable
     {
         static readonly Lazy<string> Service = new Lazy<string>(StartAccountService);
+        static readonly Lazy<AccountService.Seed> Seed = new Lazy<AccountService.Seed>(() =>
+            JsonConvert.DeserializeObject<AccountService.Seed>(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "seed.json"))));
+        /// <summary>HTTP calls under way, a leaving body's save among them.</summary>
+        static int _calls;
+        static readonly MeterListener Calls = new MeterListener
+        {
+            InstrumentPublished = (instrument, listener) =>
+            {
+                if (instrument.Name == "http.client.active_requests") listener.EnableMeasurementEvents(instrument);
+            },
+        };
 
         public World World { get; }
 
         public WorldFixture()
         {
+            Calls.SetMeasurementEventCallback<long>((_, change, _, _) => Interlocked.Add(ref _calls, (int)change));
+            Calls.Start();
             World.AccountServiceUrl = Service.Value;
             PlayerPrefs.FilePath = Path.Combine(Path.GetTempPath(), $"valberex-tests-{Environment.ProcessId}.json");
             GameSession.Join = null;
@@ -75,8 +91,19 @@ namespace Valberex.Tests
         /// <summary>Logs the character in with a fresh ticket and returns its spawned body.</summary>
         public PlayerIdentity Login(string name) => Login(name, out _);
 
-        public PlayerIdentity Login(string name, out NetworkConnection connection)
+        /// <summary>
+        /// A body that leaves stores its progress, so unless told otherwise the character starts
+        /// from its seed data: once the calls under way (its save among them) are answered, the
+        /// seed is stored over it.
+        /// </summary>
+        public PlayerIdentity Login(string name, out NetworkConnection connection, bool fromSeed = true)
         {
+            if (fromSeed)
+            {
+                Assert.True(SpinWait.SpinUntil(() => Volatile.Read(ref _calls) == 0, 10000), "account service calls unanswered");
+                var api = new GameServerApi(Service.Value, ServerConfig.Instance.ServerKey);
+                Assert.True(api.SaveCharacterAsync(Seed.Value.Characters.First(c => c.Name == name)).GetAwaiter().GetResult().Ok);
+            }
             var c = connection = Connect(World.Ticket(name).JoinTicket);
             Assert.True(RunUntil(() => c.FirstObject != null), $"{name} was not spawned: {GameSession.LastError}");
             return c.FirstObject.GetComponent<PlayerIdentity>();

@@ -33,6 +33,8 @@ namespace Valberex.Network
         private readonly SyncVar<byte> _class = new SyncVar<byte>();
         private readonly SyncVar<int> _appearance = new SyncVar<int>();
         private readonly SyncVar<bool> _isGm = new SyncVar<bool>();
+        /// <summary>Server only: the stored character this body was loaded from, saved over when it leaves.</summary>
+        private CharacterData _serverData;
 
         public long CharacterId => _characterId.Value;
         public string DisplayName => _displayName.Value;
@@ -54,6 +56,7 @@ namespace Valberex.Network
             _class.Value = (byte)data.Class;
             _appearance.Value = data.Appearance;
             _isGm.Value = data.IsGm;
+            _serverData = data;
         }
 
         public override void OnStartServer()
@@ -66,6 +69,8 @@ namespace Valberex.Network
         {
             // Removed first, so the other components' stop handlers no longer count this one as online.
             _serverPlayers.Remove(this);
+            // Stored before the other components' stop handlers take the body out of its dungeon copy.
+            Valberex.Server.CharacterPersistence.Save(this, _serverData);
             base.OnStopServer();
         }
 

@@ -1,4 +1,5 @@
 using Valberex.Network;
+using Valberex.Services;
 using Valberex.Shared;
 
 namespace Valberex.Server
@@ -8,6 +9,21 @@ namespace Valberex.Server
     /// </summary>
     public static class CharacterPersistence
     {
+        private static GameServerApi _api;
+
+        /// <summary>
+        /// A player's body leaves the world for good (logout, kick, a dropped connection): its live
+        /// state over the data it was loaded from goes back to the account service. Bots are never
+        /// stored.
+        /// </summary>
+        public static void Save(PlayerIdentity body, CharacterData data)
+        {
+            if (body.IsBot) return;
+            ApplyLiveState(body, data);
+            _api ??= new GameServerApi(ServerConfig.Instance.AccountServiceUrl, ServerConfig.Instance.ServerKey);
+            _ = _api.SaveCharacterAsync(data);
+        }
+
         /// <summary>
         /// A second login while the old body is still in the world: what that body won since the
         /// last save (level, gold, items, quests...) is copied over the freshly redeemed data, so the

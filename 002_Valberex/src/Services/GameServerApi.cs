@@ -24,6 +24,10 @@ namespace Valberex.Services
         public Task<ApiResult<CharacterData>> RedeemAsync(string ticket)
             => Send<CharacterData>(HttpMethod.Post, "/game/tickets/redeem", new { Ticket = ticket ?? "" });
 
+        /// <summary>Only the live fields are stored: name, class, nation and clan stay as the service has them.</summary>
+        public Task<ApiResult<CharacterData>> SaveCharacterAsync(CharacterData data)
+            => Send<CharacterData>(HttpMethod.Put, $"/game/characters/{data.Id}", data);
+
         public Task<ApiResult<ClanDto>> CreateClanAsync(string name, long characterId)
             => Send<ClanDto>(HttpMethod.Post, "/game/clans", new { Name = name, CharacterId = characterId });
 
