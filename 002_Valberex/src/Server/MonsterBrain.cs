@@ -779,6 +779,9 @@ namespace Valberex.Server
             // Warp moves the agent straight to the spawn point, so there is no walk across the
             // NavMesh back to it.
             _agent.Warp(_spawnPosition);
+            // A death mid-chase leaves the chase's stopping distance behind; the wanders after the
+            // respawn walk all the way, or they would never count as arrived.
+            _agent.stoppingDistance = 0f;
             if (_networkTransform != null)
             {
                 // Clients would otherwise interpolate the pooled monster's position back from wherever
