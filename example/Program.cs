@@ -72,8 +72,14 @@ namespace Valberex.Example
                 if (ahead > 0) Thread.Sleep(TimeSpan.FromSeconds(ahead));
             }
 
+            // Ctrl+C, SIGTERM and the settings page's quit are the user's own; a session that ended
+            // by itself says why. Either way the player quits as the engine does, which stops the
+            // server and so stores every body still in the world, and the stores are waited for.
+            bool asked = stop.IsCancellationRequested || Application.quitRequested;
+            Application.Quit();
+            World.CallsAnswered(10000);
             EngineLoop.Reset();
-            if (string.IsNullOrEmpty(GameSession.LastError)) return 0;
+            if (asked || string.IsNullOrEmpty(GameSession.LastError)) return 0;
             Console.Error.WriteLine(GameSession.LastError);
             return 1;
         }

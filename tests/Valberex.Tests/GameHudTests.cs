@@ -343,8 +343,23 @@ public sealed class GameHudTests : IDisposable
         Assert.False(_used.Last().IsActive);
         Assert.True(NetworkBootstrap.LeavingOnPurpose);
         NetworkBootstrap.LeavingOnPurpose = false;
+    }
+
+    [Fact]
+    public void Quitting_from_the_settings_page_stores_the_character()
+    {
+        var body = Ui.Enter(_w, _used, "Ece", 0, -8);
+        body.GetComponent<PlayerStats>().ServerSetLevel(17);
+        Ui.Hud<SettingsWindow>("_settings").SetOpen(true);
+        var view = Ui.Window("settings");
+        Ui.Tap(view, "Çıkış");
         Ui.Tap(view, "Oyundan Çık");
+
+        // The quit ends the network as the engine's does: the server stops and stores the body.
         Assert.True(Application.quitRequested);
+        Assert.True(Example.World.CallsAnswered(10000));
+        _w.Build();
+        Assert.Equal(17, _w.Login("Ece", out _, fromSeed: false).GetComponent<PlayerStats>().Level);
     }
 
     [Fact]

@@ -2,7 +2,6 @@
 // started as -server would, frames run on demand and characters logged in by ticket.
 using System;
 using System.Diagnostics;
-using System.Diagnostics.Metrics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -30,24 +29,18 @@ namespace Valberex.Tests
         static readonly Lazy<string> Service = new Lazy<string>(StartAccountService);
         static readonly Lazy<AccountService.Seed> Seed = new Lazy<AccountService.Seed>(() =>
             JsonConvert.DeserializeObject<AccountService.Seed>(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "seed.json"))));
-        /// <summary>HTTP calls under way, a leaving body's save among them.</summary>
-        static int _calls;
-        static readonly MeterListener Calls = new MeterListener
-        {
-            InstrumentPublished = (instrument, listener) =>
-            {
-                if (instrument.Name == "http.client.active_requests") listener.EnableMeasurementEvents(instrument);
-            },
-        };
-
-        public World World { get; }
+        public World World { get; private set; }
 
         public WorldFixture()
         {
-            Calls.SetMeasurementEventCallback<long>((_, change, _, _) => Interlocked.Add(ref _calls, (int)change));
-            Calls.Start();
             World.AccountServiceUrl = Service.Value;
             PlayerPrefs.FilePath = Path.Combine(Path.GetTempPath(), $"valberex-tests-{Environment.ProcessId}.json");
+            Build();
+        }
+
+        /// <summary>Builds the world and starts its server as -server would; again after a quit ended it.</summary>
+        public void Build()
+        {
             GameSession.Join = null;
             World = World.Build(client: true);
             World.Network.ServerManager.StartConnection();
@@ -100,7 +93,7 @@ namespace Valberex.Tests
         {
             if (fromSeed)
             {
-                Assert.True(SpinWait.SpinUntil(() => Volatile.Read(ref _calls) == 0, 10000), "account service calls unanswered");
+                Assert.True(World.CallsAnswered(10000), "account service calls unanswered");
                 var api = new GameServerApi(Service.Value, ServerConfig.Instance.ServerKey);
                 Assert.True(api.SaveCharacterAsync(Seed.Value.Characters.First(c => c.Name == name)).GetAwaiter().GetResult().Ok);
             }

@@ -28,6 +28,9 @@ namespace FishNet.Managing
 
         private void Awake() => Current = this;
 
+        /// <summary>A quitting player ends its network: the server stops, so every spawned object gets OnStopServer.</summary>
+        private void OnApplicationQuit() => ServerManager.StopConnection(true);
+
         /// <summary>The world goes with it: no state events are raised to objects being destroyed.</summary>
         private void OnDestroy()
         {
