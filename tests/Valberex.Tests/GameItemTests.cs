@@ -277,5 +277,25 @@ namespace Valberex.Tests
             bag.ServerEvolve(1100);
             Assert.Equal(34, bag.WeaponItemId);
         }
+
+        [Fact]
+        public void A_warrior_knows_a_skill_of_its_own_trees_at_its_level_and_a_mage_by_branch_mastery()
+        {
+            var arda = Arda().GetComponent<PlayerStats>(); // a warrior with a sword
+            var quake = Object.Instantiate(SkillCatalog.Instance.Get(105));
+            quake.Tree = 0;
+            quake.RequiredLevel = arda.Level;
+            Assert.True(WeaponTreeCatalog.Knows(quake, arda.ServerMasteries, 20, arda.Level));
+            quake.RequiredLevel = arda.Level + 1;
+            Assert.False(WeaponTreeCatalog.Knows(quake, arda.ServerMasteries, 20, arda.Level));
+
+            var selin = Login<PlayerStats>("Selin", 0, -8); // a mage
+            var bolt = Object.Instantiate(SkillCatalog.Instance.Get(304));
+            bolt.Tree = 2;
+            bolt.TreePoints = 1;
+            Assert.False(WeaponTreeCatalog.Knows(bolt, selin.ServerMasteries, 34, selin.Level));
+            selin.ServerMasteries.Set(WeaponTreeCatalog.Lightning, 1, 0);
+            Assert.True(WeaponTreeCatalog.Knows(bolt, selin.ServerMasteries, 34, selin.Level));
+        }
     }
 }

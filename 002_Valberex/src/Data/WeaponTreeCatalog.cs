@@ -147,10 +147,10 @@ namespace Valberex.Data
             // The held weapon's own skill is known with no mastery check at all.
             if (node != null && node.SkillId == skill.Id) return true;
             var branch = SkillBranch(skill);
-            // Branch skills compare mastery in their family; a tree of -1 uses the character
-            // level; any other unmapped tree is never known.
-            return branch != null ? masteries.Level(branch) >= MasteryFor(skill)
-                : skill.Tree == -1 && level >= skill.RequiredLevel;
+            // A mage's branch skills compare mastery in their family; a tree of -1, and the trees
+            // of the other classes, use the character level; any other unmapped tree is never known.
+            return branch != null && skill.Class == CharacterClass.Mage ? masteries.Level(branch) >= MasteryFor(skill)
+                : (skill.Tree == -1 || branch != null) && level >= skill.RequiredLevel;
         }
 
         // The weapon that gives a tree skill, for a tip about what to hold.
