@@ -77,13 +77,12 @@ namespace Valberex.Core
         /// <summary>Bir adım ilerler; uca varınca yön tersine döner.</summary>
         public static (int Step, int Dir) SquadStep(int step, int dir, int steps)
         {
-            // Ping-pong walk: with steps 3 the sequence is 0,1,2,1,0,1. With steps 1 the reversed
-            // step still leaves the range.
+            // Ping-pong walk: with steps 3 the sequence is 0,1,2,1,0,1. With steps 1 it stays at 0.
             var next = step + dir;
             if (next < 0 || next >= steps)
             {
                 dir = -dir;
-                next = step + dir;
+                next = Math.Max(0, Math.Min(steps - 1, step + dir));
             }
             return (next, dir);
         }
