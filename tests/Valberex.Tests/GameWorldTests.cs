@@ -163,6 +163,41 @@ namespace Valberex.Tests
         }
 
         [Fact]
+        public void A_copy_whose_kit_has_no_boss_opens_the_chests_once_its_boss_room_is_cleared()
+        {
+            var kits = Enum.GetValues<DungeonTheme>().Select(DungeonKit.Load).Where(k => k != null).ToList();
+            var bosses = kits.Select(k => k.Boss).ToList();
+            try
+            {
+                foreach (var kit in kits) kit.Boss = null;
+                PlayerIdentity arda = Login("Arda"), selin = Login("Selin");
+                Party(arda, selin);
+                PlayerDungeon lead = arda.GetComponent<PlayerDungeon>();
+                lead.ServerQueue(DungeonKind.Daily);
+                Assert.True(Until(() => lead.ServerCopy != null, step: 1f));
+                var copy = (DungeonInstance)lead.ServerCopy;
+                var monsters = MonsterBrain.ServerAll.Where(m => m != null && Flat(m.transform.position, copy.Slot.transform.position) < 900).ToList();
+
+                var stats = selin.GetComponent<PlayerStats>();
+                int chests = 0;
+                foreach (var monster in monsters)
+                {
+                    long gold = stats.Gold;
+                    monster.GetComponent<Health>().ServerApplyDamage(int.MaxValue, null);
+                    if (stats.Gold > gold) chests++;
+                }
+                Assert.Equal(1, chests);
+
+                Advance(61, step: 1f);
+                Assert.True(copy.Closed);
+            }
+            finally
+            {
+                for (int i = 0; i < kits.Count; i++) kits[i].Boss = bosses[i];
+            }
+        }
+
+        [Fact]
         public void Only_the_leader_queues_and_a_spent_period_is_refused()
         {
             PlayerIdentity kerem = Login("Kerem"), ece = Login("Ece");

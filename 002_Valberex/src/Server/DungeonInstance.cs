@@ -181,8 +181,8 @@ namespace Valberex.Server
             foreach (var member in _members) member.ServerSetRoomsCleared(rooms);
 
             // The boss room holds only the boss when the kit has one, so its death opens the
-            // chests.
-            if (room == _layout.Boss) OpenChests(monster.transform.position);
+            // chests; without one, the last of the room's pack opens them.
+            if (room == _layout.Boss && _aliveInRoom[room] == 0) OpenChests(monster.transform.position);
         }
 
         /// <summary>Boss öldü: sandık hakkı olan her üye kendi ödülünü alır.</summary>
