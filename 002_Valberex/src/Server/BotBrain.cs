@@ -356,8 +356,9 @@ public sealed class BotBrain : MonoBehaviour
         // ring around the outpost. Id 7 gives slot 2, at 144°.
         var spread = _identity.ObjectId % 5 * 72f * Mathf.Deg2Rad;
         var post = _warCenter + new Vector3(outpost.x + Mathf.Cos(spread) * 4f, 0, outpost.y + Mathf.Sin(spread) * 4f);
+        if (NavMesh.SamplePosition(post, out var spot, 12f, NavMesh.AllAreas)) post = spot.position;
         if (_camp == null || Geometry.HorizontalDistance(_camp.Value, post) > 2f)
-            SetCamp(NavMesh.SamplePosition(post, out var spot, 12f, NavMesh.AllAreas) ? spot.position : post);
+            SetCamp(post);
         if (Distance(_camp.Value) > CampArrived) WalkToCamp();
     }
 
