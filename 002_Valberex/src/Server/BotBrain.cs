@@ -222,6 +222,8 @@ public sealed class BotBrain : MonoBehaviour
             if (!BotRules.IsPrey(_stats.Level, brain.Level)) continue;
             // Monsters within 25 of the escorted player are left to the player.
             if (player.HasValue && Vector3.Distance(brain.transform.position, player.Value) < 25f) continue;
+            // An escorting bot keeps out of PvP zones.
+            if (player.HasValue && Zone.IsPvp(brain.transform.position)) continue;
             var sqr = (brain.transform.position - here).sqrMagnitude;
             if (sqr >= bestSqr) continue;
             var health = brain.GetComponent<Health>();
