@@ -277,8 +277,8 @@ namespace Valberex.Server
             if (_slowEndTime > 0f && Time.time >= _slowEndTime)
             {
                 _slowEndTime = 0f;
-                // A sleeping monster has its agent disabled, so its speed isn't set here. Wake
-                // does not restore the speed either.
+                // A sleeping monster has its agent disabled, so its speed isn't set here; Wake
+                // restores it.
                 if (_agent.enabled)
                 {
                     _agent.speed = _definition.MoveSpeed;
@@ -376,6 +376,10 @@ namespace Valberex.Server
             // Warping to the current transform puts the newly enabled agent back on the NavMesh
             // where the monster stands.
             _agent.Warp(transform.position);
+            if (_slowEndTime <= 0f)
+            {
+                _agent.speed = _definition.MoveSpeed;
+            }
         }
 
         private void TickWander()
