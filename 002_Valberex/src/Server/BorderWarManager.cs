@@ -184,7 +184,8 @@ namespace Valberex.Server
                 _fighters.AddRange(team);
             }
 
-            // With no fighters, _running stays false; End later only clears registrations.
+            // With no fighters, _running stays false; End later only clears registrations and the
+            // debug start.
             if (_fighters.Count == 0)
             {
                 PlayerStats.ServerAnnounceAll("[Sınır Savaşı] Kimse kaydolmadı, bugünkü savaş yapılmayacak.");
@@ -264,6 +265,7 @@ namespace Valberex.Server
             {
                 // Kayıt vardı ama hiç savaşçı çıkmadı.
                 _registered.Clear();
+                DebugStart = null;
                 return;
             }
             _running = false;
