@@ -466,6 +466,37 @@ namespace Valberex.Tests
             Assert.Contains("Pazardaki her şey satıldı, pazar kapandı.", _said);
         }
 
+        [Fact]
+        public void Stall_refuses_a_row_that_another_buyers_purchase_moved_up()
+        {
+            var b = Only("Tuna", "Selin", "Arda");
+            var (tuna, selin, arda) = (b[0], b[1], b[2]);
+            var stall = tuna.GetComponent<PlayerStall>();
+            var seller = tuna.GetComponent<PlayerInventory>();
+            var client = _w.World.Network.ClientManager;
+            seller.ServerSetSlot(20, new ItemStack(130, 3));
+            seller.ServerSetSlot(21, new ItemStack(130, 1));
+            selin.GetComponent<PlayerStats>().ServerSetGold(1000);
+            arda.GetComponent<PlayerStats>().ServerSetGold(1000);
+            int scrolls = selin.GetComponent<PlayerInventory>().ServerCountInBag(130);
+            stall.ServerOpen("", new[] { 20, 21 }, new[] { 300L, 300L });
+            client.Connection = selin.Owner;
+            stall.RequestBrowse();
+            client.Connection = arda.Owner;
+            stall.RequestBrowse();
+            stall.ServerBuy(0, 130, 300);
+
+            // Selin's row 0 is still the stack of three; the stack of one has moved up into it.
+            client.Connection = selin.Owner;
+            stall.ServerBuy(0, 130, 300);
+            Assert.Equal((1000L, scrolls, 1), (selin.GetComponent<PlayerStats>().Gold,
+                selin.GetComponent<PlayerInventory>().ServerCountInBag(130), seller.ServerGet(21).Count));
+            Assert.Equal("Bu ürün değişti, listeye tekrar bak.", _said.Last());
+            Assert.Equal(new[] { (130, 1) }, PlayerStall.ClientBrowsing.items.Select(e => (e.ItemId, e.Count)));
+            stall.ServerBuy(0, 130, 300);
+            Assert.Equal((700L, scrolls + 1), (selin.GetComponent<PlayerStats>().Gold, selin.GetComponent<PlayerInventory>().ServerCountInBag(130)));
+        }
+
         // ----- friends -----
 
         [Fact]

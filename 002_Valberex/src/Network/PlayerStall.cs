@@ -40,6 +40,11 @@ namespace Valberex.Network
         /// <summary>Tüm oyuncular için sırtındaki pazarın adı (UI etiketi için; "" = kapalı).</summary>
         public readonly SyncVar<string> _title = new("");
         private readonly List<Entry> _entries = new();
+        /// <summary>
+        /// Count and plus of each row as last sent to each buyer, so a buy by row index sells only
+        /// the stack that buyer was shown in that row.
+        /// </summary>
+        private readonly Dictionary<NetworkConnection, (int, int)[]> _sent = new();
 
         public bool IsOpen => !string.IsNullOrEmpty(_title.Value);
         public string Title => _title.Value;
@@ -175,10 +180,12 @@ namespace Valberex.Network
             if (!IsOpen || index < 0 || index >= _entries.Count) { SendEntries(sender); return; }
             var entry = _entries[index];
             var stack = _inventory.ServerGet(entry.Slot);
-            // The id and price the buyer saw must still match the entry, and the bag stack must
-            // still match what was recorded, so a swapped or split stack cannot be sold as the
-            // listed one.
-            if (entry.ItemId != itemId || entry.Price != price || stack.ItemId != entry.ItemId || stack.Count != entry.Count || stack.Plus != entry.Plus)
+            // The id and price the buyer saw must still match the entry, as must the count and plus
+            // last sent to this buyer for that row (another sale may have moved the rows up since),
+            // and the bag stack must still match what was recorded, so a swapped or split stack
+            // cannot be sold as the listed one.
+            if (entry.ItemId != itemId || entry.Price != price || !_sent.TryGetValue(sender, out var sent) || sent.ElementAtOrDefault(index) != (entry.Count, entry.Plus)
+                || stack.ItemId != entry.ItemId || stack.Count != entry.Count || stack.Plus != entry.Plus)
             {
                 buyerStats.ServerMessage("Bu ürün değişti, listeye tekrar bak.");
                 SendEntries(sender);
@@ -238,9 +245,13 @@ namespace Valberex.Network
         /// <summary>
         /// Slot numbers are not sent; buyers see only row indexes, item data and prices.
         /// </summary>
-        private void SendEntries(NetworkConnection to) => TargetEntries(to, IsOpen ? Title : "",
-            _entries.Select(e => e.ItemId).ToArray(), _entries.Select(e => e.Count).ToArray(),
-            _entries.Select(e => e.Plus).ToArray(), _entries.Select(e => e.Price).ToArray());
+        private void SendEntries(NetworkConnection to)
+        {
+            _sent[to] = _entries.Select(e => (e.Count, e.Plus)).ToArray();
+            TargetEntries(to, IsOpen ? Title : "",
+                _entries.Select(e => e.ItemId).ToArray(), _entries.Select(e => e.Count).ToArray(),
+                _entries.Select(e => e.Plus).ToArray(), _entries.Select(e => e.Price).ToArray());
+        }
 
         [TargetRpc]
         private void TargetEntries(NetworkConnection connection, string title, int[] itemIds, int[] counts, int[] pluses, long[] prices)
