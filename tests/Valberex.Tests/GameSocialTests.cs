@@ -396,6 +396,32 @@ namespace Valberex.Tests
                 "Selin oyuncusuna takas teklif edildi.", "Takas sırasında çantanı değiştiremezsin." }, _said.Take(4));
         }
 
+        [Fact]
+        public void Trade_is_refused_when_an_offered_stack_shrank_after_the_partner_confirmed()
+        {
+            var b = Only("Arda", "Selin");
+            var (arda, selin) = (b[0], b[1]);
+            var bag = arda.GetComponent<PlayerInventory>();
+            bag.ServerSetSlot(0, new ItemStack(130, 2));
+            bag.ServerSetSlot(20, new ItemStack(21));
+            arda.GetComponent<PlayerStats>().ServerSetGold(1000);
+            int scrolls = selin.GetComponent<PlayerInventory>().ServerCountInBag(130);
+
+            var (at, st) = Trading(arda, selin);
+            at.ServerOffer(0);
+            at.ServerLock();
+            st.ServerLock();
+            st.ServerConfirm();
+            // The smith's upgrade takes one scroll from the offered stack of two.
+            arda.GetComponent<PlayerUpgrade>().ServerUpgrade(2, 20);
+            at.ServerLock();
+            at.ServerConfirm();
+
+            Assert.Equal((1, 1, scrolls), (bag.ServerGet(20).Plus, bag.ServerGet(0).Count, selin.GetComponent<PlayerInventory>().ServerCountInBag(130)));
+            Assert.True(at.ClientOpen && st.ClientOpen);
+            Assert.Contains("Teklif edilen eşyalardan biri artık yok.", _said);
+        }
+
         // ----- stall -----
 
         [Fact]

@@ -32,6 +32,8 @@ namespace Valberex.Network
         private long _offerGold;
         private bool _locked;
         private bool _confirmed;
+        // The partner's offered stacks as last sent to this player before confirming.
+        private List<ItemStack> _theirsShown = new List<ItemStack>();
         private PlayerTrade _pendingInviter;
         private float _inviteExpires;
 
@@ -223,7 +225,8 @@ namespace Valberex.Network
         private static void Execute(PlayerTrade a, PlayerTrade b)
         {
             // Null means an offered slot has gone empty since it was offered, e.g. the item was
-            // used, dropped or moved after locking.
+            // used, dropped or moved after locking, or no longer holds the stack the partner was
+            // shown when confirming, e.g. part of it was used or another item took its place.
             var aStacks = a.OfferedStacks();
             var bStacks = b.OfferedStacks();
             string fail =
@@ -275,7 +278,7 @@ namespace Valberex.Network
                 if (st.IsEmpty) return null;
                 list.Add(st);
             }
-            return list;
+            return list.SequenceEqual(_partner._theirsShown) ? list : null;
         }
 
         private void End(string message, PlayerTrade partnerOverride = null)
@@ -317,6 +320,7 @@ namespace Valberex.Network
             }
             var mine = _offers.Select(s => _inventory.ServerGet(s)).ToList();
             var theirs = _partner._offers.Select(s => _partner._inventory.ServerGet(s)).ToList();
+            if (!_confirmed) _theirsShown = theirs;
             TargetState(Owner, true, _partner._identity.DisplayName,
                 mine.Select(s => s.ItemId).ToArray(), mine.Select(s => s.Count).ToArray(), mine.Select(s => s.Plus).ToArray(),
                 theirs.Select(s => s.ItemId).ToArray(), theirs.Select(s => s.Count).ToArray(), theirs.Select(s => s.Plus).ToArray(),
