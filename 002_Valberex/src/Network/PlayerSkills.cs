@@ -113,8 +113,9 @@ namespace Valberex.Network
             if (!SkillRankRules.CanUpgrade(_stats.Level, skill.RequiredLevel, rank, ServerAvailablePoints()))
             {
                 // Rank 5 is read as the top rank here, so the message says the skill is maxed
-                // instead of reporting too few points.
+                // instead of reporting too few points; below the skill's level it names the level.
                 _stats.ServerMessage(rank >= 5 ? skill.DisplayName + " en yüksek seviyede."
+                    : _stats.Level < skill.RequiredLevel ? Describe(CastResult.TooLowLevel, skill)
                     : "Yeterli skill puanın yok.");
                 return;
             }
