@@ -442,8 +442,9 @@ namespace Valberex.Client
         private static void Rising(Vector3 position, Color color, float radius, int count, float size, float duration, Transform follow = null, bool loop = false)
         {
             // Lifetime is capped at 1.2 s. A looping emitter needs count × 8 slots, because it
-            // keeps spawning while older motes are still alive.
-            ParticleSystem ps = NewSystem("Rising", position, color, size, Mathf.Min(1.2f, duration), loop ? count * 8 : count);
+            // keeps spawning while older motes are still alive; a one-shot needs count × 3 for
+            // its three bursts.
+            ParticleSystem ps = NewSystem("Rising", position, color, size, Mathf.Min(1.2f, duration), loop ? count * 8 : count * 3);
             ParticleSystem.MainModule main = ps.main;
             main.startSpeed = 0f;
             main.gravityModifier = -0.25f;
@@ -566,7 +567,8 @@ namespace Valberex.Client
             shape.radius = 0.6f;
             shape.radiusThickness = 0f;
             shape.rotation = new Vector3(90f, 0f, 0f);
-            Emit(ps, 320, delay);
+            // The start delay already holds the flames back, so the burst fires as the run begins.
+            Emit(ps, 320, 0f);
         }
 
         private static void Shards(Vector3 ground, Color color, float radius, int count)
@@ -701,6 +703,7 @@ namespace Valberex.Client
             // The core itself: a bright little point system emitted locally at the nose.
             ParticleSystem core = NewSystem("Core", from, Color.Lerp(color, Color.white, 0.5f) * 2f, size * 1.4f, 0.08f, 50);
             core.transform.SetParent(go.transform, false);
+            core.transform.localPosition = Vector3.zero;
             ParticleSystem.MainModule coreMain = core.main;
             coreMain.loop = true;
             coreMain.startSpeed = 0f;
@@ -740,6 +743,7 @@ namespace Valberex.Client
             go.transform.position = from;
             ParticleSystem trail = NewSystem("Trail", from, color, 0.2f, 0.3f, 200);
             trail.transform.SetParent(go.transform, false);
+            trail.transform.localPosition = Vector3.zero;
             ParticleSystem.MainModule main = trail.main;
             main.loop = true;
             main.stopAction = ParticleSystemStopAction.None;
