@@ -31,6 +31,7 @@ namespace Valberex.Client
         private PlayerIdentity _identity;
         private PlayerInventory _inventory;
         private int _shownLook = -1, _shownArmor = int.MinValue, _shownHelmet = int.MinValue, _shownWeapon = int.MinValue, _shownOffhand = int.MinValue;
+        private CharacterClass _shownClass;
         // Preview stages have no inventory to read; the gear is pushed here.
         private CharacterClass _previewClass;
         private int[] _previewGear;
@@ -57,9 +58,11 @@ namespace Valberex.Client
             int helmet = _inventory != null ? _inventory.HelmetItemId : (_previewGear != null ? _previewGear[1] : 0);
             int weapon = _inventory != null ? _inventory.WeaponItemId : (_previewGear != null ? _previewGear[2] : 0);
             int offhand = _inventory != null ? _inventory.OffhandItemId : (_previewGear != null ? _previewGear[3] : 0);
-            // Appearance is reapplied only when the look or a worn item changes; the int.MinValue
-            // starting values force the first run.
-            if (packed == _shownLook && armor == _shownArmor && helmet == _shownHelmet && weapon == _shownWeapon && offhand == _shownOffhand) return;
+            var characterClass = _identity != null ? _identity.Class : _previewClass;
+            // Appearance is reapplied only when the look, the class or a worn item changes; the
+            // int.MinValue starting values force the first run.
+            if (packed == _shownLook && characterClass == _shownClass && armor == _shownArmor && helmet == _shownHelmet && weapon == _shownWeapon && offhand == _shownOffhand) return;
+            _shownClass = characterClass;
             _shownLook = packed;
             _shownArmor = armor;
             _shownHelmet = helmet;
@@ -93,7 +96,7 @@ namespace Valberex.Client
             bool armed = _inventory != null || _previewGear != null;
             foreach (var prop in _packProps) prop.SetActive(!armed);
             Show(_weapons, armed ? Step(_shownWeapon, characterClass, _weapons.Length) : -1);
-            Show(_shields, armed ? Step(_shownOffhand, characterClass, _shields.Length) : -1);
+            Show(_shields, armed ? Step(_shownOffhand, characterClass, _shields.Length, true) : -1);
         }
 
         private static void Show(GameObject[] variants, int index)
@@ -104,13 +107,13 @@ namespace Valberex.Client
 
         // Equipment grades in its own item order, scaled onto however many looks the part has, so
         // a piece picks the nearest look: nothing worn is -1 and keeps the default showing.
-        private static int Step(int itemId, CharacterClass characterClass, int steps)
+        private static int Step(int itemId, CharacterClass characterClass, int steps, bool offhand = false)
         {
             // Nothing worn or a part with no looks gives -1, which hides every variant.
             if (itemId == 0 || steps == 0) return -1;
             var item = ItemCatalog.Instance.Get(itemId);
-            // Weapons other than shields are never graded, so they give -1.
-            if (item == null || (item.Kind == ItemKind.Weapon && item.WeaponType != WeaponType.Shield)) return -1;
+            // A weapon held in the off hand is no shield, so it gives -1 there.
+            if (item == null || (offhand && item.Kind == ItemKind.Weapon)) return -1;
             var ladder = Ladder(item.Kind, characterClass);
             int index = ladder.IndexOf(itemId);
             // A three-item ladder over five looks maps items 0, 1 and 2 to looks 0, 2 and 4; a
@@ -125,9 +128,9 @@ namespace Valberex.Client
             // Ladders are cached per kind and class and never rebuilt, so catalogue changes after
             // the first call are not seen.
             if (Ladders.TryGetValue((kind, characterClass), out var cached)) return cached;
-            // Among weapons only shields are graded.
+            // Only pieces the class may use are graded.
             cached = ItemCatalog.Instance.Items
-                .Where(i => i.Kind == kind && (i.WeaponType == WeaponType.None || ClassRules.CanUse(characterClass, i.WeaponType)) && (kind != ItemKind.Weapon || i.WeaponType == WeaponType.Shield))
+                .Where(i => i.Kind == kind && (i.WeaponType == WeaponType.None || ClassRules.CanUse(characterClass, i.WeaponType)))
                 .OrderBy(i => i.RequiredLevel).ThenBy(i => i.Id).Select(i => i.Id).ToList();
             Ladders[(kind, characterClass)] = cached;
             return cached;
