@@ -34,14 +34,15 @@ namespace Valberex.Client
             // character is never hidden.
             bool invisible = localIdentity != _identity &&
                              (_health.IsGmHidden || (_health.IsHidden && localIdentity != null && localIdentity.Nation != _identity.Nation));
-            // Renderers are touched only when visibility changes. Because the starting state is
+            // Renderers are touched when visibility changes, and every frame while hidden so that
+            // a renderer shown or added meanwhile stays hidden too. Because the starting state is
             // visible, nothing is changed until the character first becomes invisible.
-            if (invisible == _shownHidden) return;
+            if (invisible == _shownHidden && !invisible) return;
             _shownHidden = invisible;
 
             // forceRenderingOff keeps objects active and only skips drawing. Inactive children are
-            // not included.
-            foreach (Renderer renderer in GetComponentsInChildren<Renderer>(false))
+            // included, so one hidden and then deactivated is drawn again once it returns.
+            foreach (Renderer renderer in GetComponentsInChildren<Renderer>(true))
                 renderer.forceRenderingOff = invisible;
         }
     }
