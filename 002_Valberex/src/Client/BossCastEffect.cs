@@ -35,7 +35,9 @@ namespace Valberex.Client
             var targetable = boss.GetComponent<Targetable>();
             // A boss without Targetable is announced with an empty name.
             Cast?.Invoke(boss.position, targetable != null ? targetable.DisplayName : "", attackName, seconds);
-            (boss.GetComponent<BossCastEffect>() ?? boss.gameObject.AddComponent<BossCastEffect>()).Begin(seconds);
+            var effect = boss.GetComponent<BossCastEffect>();
+            if (effect == null) effect = boss.gameObject.AddComponent<BossCastEffect>();
+            effect.Begin(seconds);
             PlayCastPose(boss.GetComponentInChildren<Animator>());
         }
 
