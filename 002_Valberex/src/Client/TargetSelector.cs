@@ -167,9 +167,9 @@ namespace Valberex.Client
         private void OnDestroy()
         {
             // The rings are separate root objects, not children, so they must be destroyed by
-            // hand.
-            if (_ring != null) Destroy(_ring.gameObject);
-            if (_marker != null) Destroy(_marker.gameObject);
+            // hand, and with them the meshes built for them.
+            if (_ring != null) { Destroy(_ring.GetComponent<MeshFilter>().sharedMesh); Destroy(_ring.gameObject); }
+            if (_marker != null) { Destroy(_marker.GetComponent<MeshFilter>().sharedMesh); Destroy(_marker.gameObject); }
         }
 
         private void UpdateMarker()
