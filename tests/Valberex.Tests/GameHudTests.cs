@@ -397,4 +397,54 @@ public sealed class GameHudTests : IDisposable
         Assert.False(PowerSaver.Idle);
         Application.SetFocus(true);
     }
+
+    [Fact]
+    public void Thrown_effects_keep_their_glow_on_the_body_worn_weapons_show_and_hidden_characters_stay_hidden()
+    {
+        // A thrown effect's glow rides on its flying body, wherever the cast starts.
+        var mover = typeof(SkillVfx).GetNestedType("ProjectileMover", BindingFlags.NonPublic);
+        Component Shot() => (Component)typeof(UnityEngine.Object).GetMethod("FindAnyObjectByType").MakeGenericMethod(mover).Invoke(null, null);
+        Assert.True(_w.RunUntil(() => Shot() == null, 5));
+        var tuna = Ui.Enter(_w, _used, "Tuna", 700, 14);
+        tuna.GetComponent<PlayerStats>().ServerRestoreMana();
+        tuna.GetComponent<PlayerSkills>().RequestCast(204, null);   // a smoke globe, lobbed
+        var lob = Shot().transform;
+        Assert.True(Vector3.Distance(lob.GetChild(0).position, lob.position) < 0.01f);
+        Assert.True(_w.RunUntil(() => Shot() == null, 5));
+        var wolf = Wolf();
+        var body = Ui.Enter(_w, _used, "Defne", wolf.transform.position.x - 6, wolf.transform.position.z);
+        body.GetComponent<PlayerStats>().ServerRestoreMana();
+        body.GetComponent<PlayerSkills>().RequestCast(301, wolf);   // a fireball
+        var fireball = Shot().transform;
+        Assert.True(Vector3.Distance(fireball.GetChild(1).position, fireball.position) < 0.01f);
+
+        // A preview shows the look of the worn weapon, graded in the class's weapons; a weapon in
+        // the off hand shows no shield.
+        var look = new GameObject("Preview", typeof(CuteLook)).GetComponent<CuteLook>();
+        GameObject[] Looks(string field, int count)
+        {
+            var parts = Enumerable.Range(0, count).Select(i => new GameObject(field + i)).ToArray();
+            foreach (var part in parts) part.transform.SetParent(look.transform, false);
+            typeof(CuteLook).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(look, parts);
+            return parts;
+        }
+        var weapons = Looks("_weapons", 2);
+        var shields = Looks("_shields", 1);
+        look.PreviewGear(CharacterClass.Warrior, 0, 0, 23, 0);
+        _w.Run(1);
+        Assert.Equal(new[] { false, true }, weapons.Select(w => w.activeSelf));
+        look.PreviewGear(CharacterClass.Rogue, 0, 0, 33, 35);
+        _w.Run(1);
+        Assert.Equal(new[] { true, false }, weapons.Select(w => w.activeSelf));
+        Assert.False(shields[0].activeSelf);
+        UnityEngine.Object.Destroy(look.gameObject);
+
+        // A part shown on a hidden character stays hidden.
+        tuna.GetComponent<Health>().ServerSetGmHidden(true);
+        _w.Run(1);
+        var cape = new GameObject("Cape", typeof(MeshRenderer)).GetComponent<MeshRenderer>();
+        cape.transform.SetParent(tuna.transform, false);
+        _w.Run(1);
+        Assert.True(cape.forceRenderingOff);
+    }
 }
