@@ -363,6 +363,28 @@ public sealed class GameHudTests : IDisposable
     }
 
     [Fact]
+    public void Power_saver_puts_the_frame_pacing_back_after_an_idle_spell_in_the_background()
+    {
+        // A phone has no background throttle, so only the power saver brings the pacing back.
+        var throttle = UnityEngine.Object.FindAnyObjectByType<BackgroundThrottle>();
+        throttle.enabled = false;
+        PlayerPrefs.SetInt("valberex.settings.idleSaver", 1);
+        NextStart();
+        int paced = Application.targetFrameRate;
+        for (int i = 0; i < 50; i++) EngineLoop.Frame(1f);
+        int idle = Application.targetFrameRate;
+        Application.SetFocus(false);
+        _w.Run(2);
+        Application.SetFocus(true);
+        _w.Run(2);
+        int back = Application.targetFrameRate;
+        throttle.enabled = true;
+        PlayerPrefs.DeleteKey("valberex.settings.idleSaver");
+        NextStart();
+        Assert.Equal((GraphicsRules.IdleFps, paced), (idle, back));
+    }
+
+    [Fact]
     public void Camera_atmosphere_visuals_power_saver_and_throttle_in_the_frame_loop()
     {
         var body = Ui.Enter(_w, _used, "Baran", 1000, 300);

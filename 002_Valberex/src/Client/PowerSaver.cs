@@ -25,6 +25,8 @@ namespace Valberex.Client
         public static bool Idle { get; private set; }
 
         float _lastInput;
+        // Set when focus is lost while idle, so the user's frame pacing comes back on return.
+        bool _leftIdle;
 
         static Camera _applied;
         float _nextCameraPoll;
@@ -69,15 +71,17 @@ namespace Valberex.Client
             if (!Application.isFocused)
             {
                 // While unfocused the idle timer is reset, so coming back starts a full idle wait.
+                _leftIdle |= Idle;
                 Idle = false;
                 _lastInput = now;
                 return;
             }
 
             var quiet = GraphicsRules.IsIdle(_lastInput, now, GameSettings.IdleSaver);
-            if (quiet == Idle) return;
+            if (quiet == Idle && !_leftIdle) return;
 
             Idle = quiet;
+            _leftIdle = false;
             if (quiet)
             {
                 // Fifteen frames a second is enough while nothing moves.
