@@ -121,9 +121,10 @@ namespace Valberex.Client
             Vector3 here = player.transform.position;
             Vector3 goal = _destination.Value;
 
-            // Zone.At returning null makes Walkable empty, so sameZone is false and the arrival
-            // check is skipped. GateToward then returns the goal itself.
-            bool sameZone = Walkable(Zone.At(here)).Contains(Zone.At(goal));
+            // With either end outside every zone there is no gate to look for: the walk goes
+            // straight to the goal, and arrival is checked as within one zone.
+            Zone hereZone = Zone.At(here), goalZone = Zone.At(goal);
+            bool sameZone = hereZone == null || goalZone == null || Walkable(hereZone).Contains(goalZone);
             if (sameZone)
             {
                 // NPC targets need a closer stop (3 m instead of 5 m) before the conversation
