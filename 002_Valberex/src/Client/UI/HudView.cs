@@ -575,7 +575,7 @@ namespace Valberex.Client.UI
                 var anyOpen = _inventory.IsOpen || _skills.IsOpen || _clan.IsOpen ||
                               _worldMap.IsOpen || _shop.IsOpen || _upgrade.IsOpen ||
                               _warehouse.IsOpen || _waystone.IsOpen || _settings.IsOpen ||
-                              _loot.IsOpen || _questDialog.IsOpen || _dungeon.IsOpen;
+                              _loot.IsOpen || _questDialog.IsOpen || _dungeon.IsOpen || _trade.IsOpen;
 
                 // An open confirm dialog is cancelled first and the other windows are left
                 // untouched.
@@ -602,6 +602,8 @@ namespace Valberex.Client.UI
                     _warehouse.Close();
                     _waystone.Close();
                     _questDialog.Close();
+                    // The trade lives on the server, so Esc cancels it there as the window's X does.
+                    if (_trade.IsOpen) player.GetComponent<PlayerTrade>().ServerCancel();
                 }
 
                 _tooltip.Hide();
