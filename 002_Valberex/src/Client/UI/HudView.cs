@@ -320,6 +320,7 @@ namespace Valberex.Client.UI
 
         private void OnDisable()
         {
+            Keybinds.Changed -= RefreshHints;
             PlayerStats.ClientMessage -= _log.Add;
             PlayerStats.ClientLevelUp -= OnLevelUp;
             PlayerController.LootBoxOpened -= _loot.Open;
@@ -352,7 +353,6 @@ namespace Valberex.Client.UI
 
         private void OnDestroy()
         {
-            Keybinds.Changed -= RefreshHints;
             // Only the actions obtained through Keybinds.Track are untracked. Chat, escape and
             // hotbar actions were built locally and are only disposed.
             foreach (var action in new[] { _toggleInventory, _toggleSkills, _toggleClan, _toggleMap, _toggleDungeon })
