@@ -34,8 +34,9 @@ namespace Valberex.Client
             {
                 int found = OvaLayout.AreaAt(local.x, local.z);
                 int previous = current - PlainBase;
-                // The previous area is kept while the new area scores less than 1.12 times its
-                // score, e.g. 1.0 against 1.1 holds and 1.0 against 1.2 switches.
+                // A score is a distance, lower is nearer. The previous area is kept while its score
+                // stays under 1.12 times the new area's, e.g. 1.0 against 1.1 holds and 1.0 against
+                // 1.2 switches.
                 bool hold = previous >= 0 && previous < OvaLayout.Areas.Length && previous != found
                     && OvaLayout.Score(previous, local.x, local.z) < OvaLayout.Score(found, local.x, local.z) * 1.12f;
                 return PlainBase + (hold ? previous : found);
