@@ -106,6 +106,10 @@ public sealed class GameHudTests : IDisposable
         var log = Root.Q(null, "v-log");
         Assert.Contains(log.Query<Label>(null, "v-log__line--exp").ToList(), l => l.text == "150 EXP");
         Assert.Contains(log.Query<Label>(null, "v-log__line--pvp").ToList(), l => l.text.Contains("Sınır savaşı başladı!"));
+        // A packed line whose argument is itself a packed line with its own arguments.
+        body.GetComponent<PlayerStats>().ServerMessage(Loc.Fmt("{0} satın alındı ({1} altın).", Loc.Fmt("{0} ×{1}", "Kılıç", 2), 300));
+        _w.Run(1);
+        Assert.Contains("Kılıç ×2 satın alındı (300 altın).", Ui.Labels(log));
 
         var chat = Ui.Hud<ChatBox>("_chat");
         chat.Open();                    // what Enter calls

@@ -22,6 +22,9 @@ namespace Valberex.Data
         /// </summary>
         private const char DeferredMark = '\u001E';
         private const char ArgMark = '\u001F';
+        /// <summary>Stands for ArgMark inside a text argument, so a packed string passed as an
+        /// argument keeps its own arguments.</summary>
+        private const char NestedMark = '\u001D';
         private const char NumberTag = '#';
         private const char TextTag = 's';
 
@@ -75,7 +78,7 @@ namespace Valberex.Data
             foreach (var arg in args)
             {
                 b.Append(ArgMark);
-                if (arg is string text) b.Append(TextTag).Append(text);
+                if (arg is string text) b.Append(TextTag).Append(text.Replace(ArgMark, NestedMark));
                 else if (arg is IConvertible number && arg is not bool and not char)
                     // IConvertible rather than a numeric type list. "R" is the round-trip
                     // format: the reader has to reproduce the number bit for bit, not merely nearly.
@@ -100,7 +103,7 @@ namespace Valberex.Data
                 var part = parts[i];
                 // Numbers travel invariant and come back as double, so the reader's culture formats them.
                 args[i - 1] = part.Length > 0 && part[0] == NumberTag ? (object)double.Parse(part.Substring(1), CultureInfo.InvariantCulture)
-                    : part.Length > 0 ? (object)part.Substring(1)
+                    : part.Length > 0 ? (object)part.Substring(1).Replace(NestedMark, ArgMark)
                     : "";
             }
             return F(language, parts[0], args);
