@@ -79,7 +79,7 @@ namespace Valberex.Data
             {
                 b.Append(ArgMark);
                 if (arg is string text) b.Append(TextTag).Append(text.Replace(ArgMark, NestedMark));
-                else if (arg is IConvertible number && arg is not bool and not char)
+                else if (arg is IConvertible number && arg is not bool and not char and not Enum)
                     // IConvertible rather than a numeric type list. "R" is the round-trip
                     // format: the reader has to reproduce the number bit for bit, not merely nearly.
                     b.Append(NumberTag).Append(Convert.ToDouble(number, CultureInfo.InvariantCulture).ToString("R", CultureInfo.InvariantCulture));
