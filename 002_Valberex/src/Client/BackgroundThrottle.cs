@@ -64,8 +64,9 @@ namespace Valberex.Client
         {
             SetMinimized(false);
             // Graphics settings are reapplied after SetMinimized, so the user's own frame rate and
-            // VSync replace the throttled ones.
+            // VSync replace the throttled ones; a window still unfocused is throttled again.
             GameSettings.ApplyGraphics();
+            if (!Application.isFocused) OnFocusChanged(false);
         }
 
         private float _nextPoll, _nextTip;
