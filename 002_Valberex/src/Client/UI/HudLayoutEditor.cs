@@ -145,6 +145,8 @@ namespace Valberex.Client.UI
                                        bound.width, bound.height, panel.width, panel.height, ref dx, ref dy);
             p.Dx = dx;
             p.Dy = dy;
+            // The scale is the current one, so a resize made mid-drag is kept.
+            p.Scale = origin.Scale;
             HudLayout.Set(_selected, p);
         }
 
