@@ -156,7 +156,7 @@ namespace Valberex.Client.UI
             var p = HudLayout.Get(id);
             // Each wheel notch changes the scale by 0.05 in the sign's direction, whatever the
             // delta's size; scrolling down makes it smaller.
-            p.Scale -= Mathf.Sign(e.delta.y) * 0.05f;
+            p.Scale -= System.Math.Sign(e.delta.y) * 0.05f;
             HudLayout.Set(id, p);
             Sync();
             // Stops the wheel from reaching elements under the frame.
