@@ -114,8 +114,13 @@ namespace Valberex.Client.UI
                 if (task == _selected) row.AddToClassList("v-quest__row--selected");
             }
 
-            // The details labels keep their previous text when nothing is selected.
-            if (_selected == null) return;
+            // With nothing selected the details are cleared, so no earlier NPC's quest stays shown.
+            if (_selected == null)
+            {
+                _questTitle.text = _description.text = _objective.text = _rewards.text = _status.text = "";
+                UiKit.Show(_action, false);
+                return;
+            }
             QuestState state = quests.ClientState(_selected.Id);
             _questTitle.text = _selected.Title;
             _description.text = _selected.Description;
