@@ -207,6 +207,7 @@ namespace Valberex.Client.UI
             var probe = new InputAction(binding: Keybinds.Path(id));
             _operation = probe.PerformInteractiveRebinding()
                 .WithControlsExcluding("<Mouse>")
+                .WithControlsExcluding("<Gamepad>")
                 .WithControlsExcluding("<Keyboard>/escape")
                 .WithCancelingThrough("<Keyboard>/escape")
                 .OnComplete(op =>
