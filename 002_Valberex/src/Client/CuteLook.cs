@@ -73,7 +73,7 @@ namespace Valberex.Client
 
         private void Apply(Appearance look)
         {
-            var characterClass = _identity != null ? _identity.Class : _previewClass;
+            var characterClass = _shownClass;
             // Armour grades across every theme of every outfit; with 3 outfits the steps run
             // 0..11, and a 7 picks outfit 1, theme 3.
             int outfit = Mathf.Max(0, Step(_shownArmor, characterClass, Themes * _outfits.Length));
