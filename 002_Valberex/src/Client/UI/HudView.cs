@@ -603,7 +603,7 @@ namespace Valberex.Client.UI
                     _waystone.Close();
                     _questDialog.Close();
                     // The trade lives on the server, so Esc cancels it there as the window's X does.
-                    if (_trade.IsOpen) player.GetComponent<PlayerTrade>().ServerCancel();
+                    if (_trade.IsOpen) TradeWindow.Cancel();
                 }
 
                 _tooltip.Hide();

@@ -157,7 +157,7 @@ namespace Valberex.Client.UI
         /// </summary>
         private void Lock() { SendGold(); With(t => t.ServerLock()); }
         private static void Confirm() => With(t => t.ServerConfirm());
-        private static void Cancel() => With(t => t.ServerCancel());
+        public static void Cancel() => With(t => t.ServerCancel());
 
         /// <summary>
         /// Every server call goes through here and is skipped when there is no local player or it
