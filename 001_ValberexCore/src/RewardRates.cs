@@ -38,13 +38,14 @@ namespace Valberex.Core
         {
             // Non-finite values fall back to the defaults. GapFloorFrom is kept at least one above
             // the clamped GapFull, so the linear zone exists. With GapFull 60 it can reach 61.
+            var gapFull = Math.Max(0, Math.Min(60, GapFull));
             return new RewardRates {
                 Exp = Range(Exp, 0f, 20f, 1f),
                 Gold = Range(Gold, 0f, 20f, 1f),
                 Drop = Range(Drop, 0f, 10f, 1f),
-                GapFull = Math.Max(0, Math.Min(60, GapFull)),
+                GapFull = gapFull,
                 GapPerLevel = Range(GapPerLevel, 0f, 1f, 0.15f),
-                GapFloorFrom = Math.Max(Math.Max(0, Math.Min(60, GapFull)) + 1, Math.Min(60, GapFloorFrom)),
+                GapFloorFrom = Math.Max(gapFull + 1, Math.Min(60, GapFloorFrom)),
                 GapFloor = Range(GapFloor, 0f, 1f, 0.1f)
             };
         }
