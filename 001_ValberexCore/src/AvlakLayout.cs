@@ -3,14 +3,14 @@ using UnityEngine;
 namespace Valberex.Core
 {
     /// <summary>
-    /// Zone 2, the Avlak island (ADR-0137): coordinates local to the zone, x west-east and z
+    /// Zone 2, the Avlak island: coordinates local to the zone, x west-east and z
     /// north-south, walkable within ±800. A meadow ring lies round the star crater; beyond it
     /// four sectors: snow to the north, the volcano to the east, desert to the south and forest
     /// to the west. Borders blend over a band, so weights mix instead of stepping.
     /// </summary>
     public static class AvlakLayout
     {
-        /// <summary>The star crater (ADR-0142), centre of the rings.</summary>
+        /// <summary>The star crater, centre of the rings.</summary>
         public static readonly Vector2 Crater = new Vector2(-60f, -40f);
         /// <summary>The volcano's cone, inside the eastern sector.</summary>
         public static readonly Vector2 Volcano = new Vector2(470f, 150f);

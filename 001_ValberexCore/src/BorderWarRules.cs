@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace Valberex.Core
 {
-    /// <summary>Sınır Savaşı — iki ulusun dört kişilik takımları yarışır (README §B, ADR-0173).</summary>
+    /// <summary>Sınır Savaşı — iki ulusun dört kişilik takımları yarışır.</summary>
     public static class BorderWarRules
     {
         public const int TeamSize = 4;

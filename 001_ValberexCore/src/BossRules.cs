@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace Valberex.Core
 {
-    /// <summary>Dünya Canavarı kuralları (ADR-0166, README §3c, §D.21).</summary>
+    /// <summary>Dünya Canavarı kuralları.</summary>
     [Serializable]
     public struct BossAttack
     {
@@ -49,7 +49,7 @@ namespace Valberex.Core
             return inRing && (player - safeCenter).sqrMagnitude > safeRadius * safeRadius;
         }
 
-        /// <summary>Güvenli alan canavarın tam üstünde çıkmasın diye en az 1,5 güvenli yarıçap uzakta seçilir (ADR-0169).</summary>
+        /// <summary>Güvenli alan canavarın tam üstünde çıkmasın diye en az 1,5 güvenli yarıçap uzakta seçilir.</summary>
         public static Vector2 SafeSpot(Vector2 boss, float radius, float safeRadius, System.Random rng)
         {
             var angle = (float)(rng.NextDouble() * Math.PI * 2);
@@ -80,7 +80,7 @@ namespace Valberex.Core
         public static float RespawnDelay(float min, float max, System.Random rng) =>
             max <= min ? min : min + (float)rng.NextDouble() * (max - min);
 
-        /// <summary>Bu tick'te duyurulacak geri sayım dakikası, yoksa 0 (ADR-0166).</summary>
+        /// <summary>Bu tick'te duyurulacak geri sayım dakikası, yoksa 0.</summary>
         public static int AnnouncementDue(double secondsLeftBefore, double secondsLeftNow)
         {
             // Checked in array order, so if one tick crosses both thresholds only 10 is returned.

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace Valberex.Core
 {
     /// <summary>
-    /// Bot düzeni — Server/Bots.cs'ten saf çekirdeğe alındı (ADR-0168). Ad havuzu, korumalı seviye
+    /// Bot düzeni. Ad havuzu, korumalı seviye
     /// artışı, eşlik çemberi, savaş geri çekilme ve av seçimi kuralları
     /// sunucu güncellenmeden denenebiliyor.
     /// </summary>
@@ -34,7 +34,7 @@ namespace Valberex.Core
             "Toprak", "Ela", "Rüzgar", "Azra", "Aras", "Beren", "Yağız", "Melis", "Umut", "Ceren",
         };
 
-        /// <summary>Oyuncunun seviyesinden bir alt ya da bir üst (ADR-0158).</summary>
+        /// <summary>Oyuncunun seviyesinden bir alt ya da bir üst.</summary>
         public static int EscortLevel(int playerLevel, int index) =>
             Math.Max(1, Math.Min(60, playerLevel + (index % 2 == 0 ? -1 : 1)));
 

@@ -4,7 +4,7 @@ using UnityEngine;
 namespace Valberex.Core
 {
     /// <summary>
-    /// Uzak dövüş hareketi — Server/Combat.cs'ten saf çekirdeğe alındı (ADR-0168).
+    /// Uzak dövüş hareketi.
     /// </summary>
     public static class BowRules
     {
@@ -25,7 +25,7 @@ namespace Valberex.Core
         public static bool Released(float secondsDrawing) => secondsDrawing >= DrawSeconds;
         public static bool Cancelled(float movedSinceDraw) => movedSinceDraw > CancelDistance;
 
-        /// <summary>Çekiş sürerken bu aşıldıysa hedef menzilden çıkmıştır (ADR-0148).</summary>
+        /// <summary>Çekiş sürerken bu aşıldıysa hedef menzilden çıkmıştır.</summary>
         public static bool LostDuringDraw(float distance, float range) => distance > range + ReleaseSlack;
 
         /// <summary>Kovalarken nereye kadar koşulur.</summary>

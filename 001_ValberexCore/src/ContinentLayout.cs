@@ -2,14 +2,14 @@ using UnityEngine;
 
 namespace Valberex.Core
 {
-    /// <summary>Ova'dan doğuya uzanan kıta — prosedürel coğrafya (ADR-0134). README §4.</summary>
+    /// <summary>Ova'dan doğuya uzanan kıta — prosedürel coğrafya.</summary>
     public static class ContinentLayout
     {
-        /// <summary>Yürünebilir alanlar: Ova ana adası + Avlak adası (ADR-0137).</summary>
+        /// <summary>Yürünebilir alanlar: Ova ana adası + Avlak adası.</summary>
         public static bool OnWalkedLand(float x, float z) =>
             (Mathf.Abs(x) <= 600f && Mathf.Abs(z) <= 600f) || (Mathf.Abs(x - AvlakCenter.x) <= 800f && Mathf.Abs(z) <= 800f);
 
-        /// <summary>Avlak adasının merkezi (ADR-0137).</summary>
+        /// <summary>Avlak adasının merkezi.</summary>
         public static readonly Vector3 AvlakCenter = new Vector3(1400f, 0f, 0f);
 
         public const int LandMapId = 100;
@@ -29,7 +29,7 @@ namespace Valberex.Core
         /// <summary>Sıradağ çizgisi — üstü yürünemeyen uçurum.</summary>
         public static float MountainZ(float x) => 640f + Noise(x, 0f, 120f, 9f) * 90f;
 
-        /// <summary>Irmak Ova dışında hafif kıvrılır; içeride OvaLayout.RiverX ile aynı (ADR-0134, §4.5).</summary>
+        /// <summary>Irmak Ova dışında hafif kıvrılır; içeride OvaLayout.RiverX ile aynı.</summary>
         public static float RiverXBeyond(float z) => OvaLayout.RiverX(z) + (Mathf.Abs(z) > 600f ? Mathf.Sin(z / 70f) * 18f : 0f);
 
         public readonly struct Place
@@ -45,16 +45,16 @@ namespace Valberex.Core
             }
         }
 
-        /// <summary>Haritada adı geçen yerler (adı, dünya koordinatı). (ADR-0137, ADR-0138).</summary>
+        /// <summary>Haritada adı geçen yerler (adı, dünya koordinatı).</summary>
         public static readonly Place[] Places =
         {
             new Place("Sırtdağlar", 800f, 930f),
             new Place("Kuzgun Geçidi", -380f, 860f),
             new Place("Güney Denizi", 700f, -1000f),
             new Place("Ardeval", -760f, 160f, closed: true),
-            new Place("Karvhal", 2360f, 160f, closed: true), // kapalı şehir (ADR-0138)
-            new Place("Yıldız Çukuru", AvlakCenter.x + AvlakLayout.Crater.x, AvlakLayout.Crater.y + 150f), // ADR-0137, ADR-0142
-            new Place("Akırmak", OvaLayout.RiverX(-700f) - 60f, -700f), // ADR-0158
+            new Place("Karvhal", 2360f, 160f, closed: true), // kapalı şehir
+            new Place("Yıldız Çukuru", AvlakCenter.x + AvlakLayout.Crater.x, AvlakLayout.Crater.y + 150f),
+            new Place("Akırmak", OvaLayout.RiverX(-700f) - 60f, -700f),
         };
     }
 }

@@ -25,8 +25,8 @@ namespace Valberex.Core
     }
 
     /// <summary>
-    /// Zindan oda yerleşimi (ADR-0117): ızgara üstünde birbirine bağlı odalar.
-    /// Çekirdekte bilerek Unity tipi yok — unit-test altında. README §3.5, §B.7.
+    /// Zindan oda yerleşimi: ızgara üstünde birbirine bağlı odalar.
+    /// Çekirdekte bilerek Unity tipi yok — unit-test altında.
     /// </summary>
     public sealed class DungeonLayout
     {
@@ -106,7 +106,7 @@ namespace Valberex.Core
                 for (var i = 1; i < rooms.Count; i++)
                     if (i != boss && depth[i] >= depthNeeded) miniBosses.Add(i);
             }
-            // adaylar karıştırılır (ADR-0122).
+            // adaylar karıştırılır.
             for (var i = miniBosses.Count - 1; i > 0; i--)
             {
                 var j = rng.Next(i + 1);

@@ -3,7 +3,7 @@ using System.Globalization;
 
 namespace Valberex.Core
 {
-    /// <summary>Zindan hakkı ve sandık sayacı — karakterin parçası (README §B.7).</summary>
+    /// <summary>Zindan hakkı ve sandık sayacı — karakterin parçası.</summary>
     public sealed class DungeonLedger
     {
         const int Kinds = 3;

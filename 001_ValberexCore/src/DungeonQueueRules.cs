@@ -20,7 +20,7 @@ namespace Valberex.Core
         }
     }
 
-    /// <summary>Zindan sırası — saf çekirdekte (ADR-0147, doküman §15.2).</summary>
+    /// <summary>Zindan sırası — saf çekirdekte.</summary>
     public static class DungeonQueueRules
     {
         /// <summary>Bir eşleşme turu: türe göre, en eski kayıttan başlayarak dolan ya da bekleme süresi dolan partiler.</summary>

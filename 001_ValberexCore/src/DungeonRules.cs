@@ -4,14 +4,14 @@ using System.Collections.Generic;
 namespace Valberex.Core
 {
     /// <summary>
-    /// Zindan sayıları (ADR-0117).
+    /// Zindan sayıları.
     /// Çekirdekte bilerek Unity tipi yok — hepsi unit-test altında.
     /// </summary>
     public static class DungeonRules
     {
         public const int EntriesPerPeriod = 3;
         public const int MaxParty = 4;
-        public const int LevelSpread = 5; // doküman §15.3: seviye farkı en fazla 5
+        public const int LevelSpread = 5; // seviye farkı en fazla 5
         public const float PityStep = 0.1f;
         public const float QueueWaitSeconds = 60f;
         public const float EmptyCloseSeconds = 60f; // herkes çıkınca zindan bu kadar sonra kapanır
@@ -42,7 +42,7 @@ namespace Valberex.Core
         public static float TimeLimit(DungeonKind kind) => 1200f + 600f * (int)kind;
 
         /// <summary>
-        /// Ağırlıklı tema seçimi: 50/20/15/10/5 (ADR-0113).
+        /// Ağırlıklı tema seçimi: 50/20/15/10/5.
         /// </summary>
         public static DungeonTheme RollTheme(Random rng)
         {
@@ -71,7 +71,7 @@ namespace Valberex.Core
             return Math.Max(1, Math.Min(60, average + LevelBonus(kind)));
         }
 
-        /// <summary>Her ek üye canı %60 artırır; sonuç temanın sertliğiyle çarpılır (ADR-0113).</summary>
+        /// <summary>Her ek üye canı %60 artırır; sonuç temanın sertliğiyle çarpılır.</summary>
         public static float HealthScale(int members, DungeonTheme theme) => (1f + 0.6f * (Math.Max(1, members) - 1)) * Toughness(theme);
         public static float DamageScale(int members, DungeonTheme theme) => (1f + 0.15f * (Math.Max(1, members) - 1)) * Toughness(theme);
 

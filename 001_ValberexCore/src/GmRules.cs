@@ -3,7 +3,7 @@ using System.Globalization;
 
 namespace Valberex.Core
 {
-    /// <summary>Geliştirici komut satırı ayrıştırma (ADR-0081, README §E).</summary>
+    /// <summary>Geliştirici komut satırı ayrıştırma.</summary>
     public static class GmRules
     {
         /// <summary>'/' ile başlayan komutu fiil ve argümanlara ayırır.</summary>

@@ -3,8 +3,8 @@ using System;
 namespace Valberex.Core
 {
     /// <summary>
-    /// Grafik kalite dilimi tablosu -- istemci pipeline'indan ayri, sunucuya baglanmaz (ADR-0140).
-    /// Unity'siz denenebilir (ADR-0128).
+    /// Grafik kalite dilimi tablosu -- istemci pipeline'indan ayri, sunucuya baglanmaz.
+    /// Unity'siz denenebilir.
     /// </summary>
     public static class GraphicsRules
     {
@@ -30,7 +30,7 @@ namespace Valberex.Core
         };
 
         /// <summary>
-        /// Gorus mesafesini sinira gore daraltir, sisi de ona gore ceker (ADR-0140).
+        /// Gorus mesafesini sinira gore daraltir, sisi de ona gore ceker.
         /// Sinir sahneyi asmiyorsa sahnenin kendi sis degerleri kalir.
         /// </summary>
         public static void Clip(
@@ -56,7 +56,7 @@ namespace Valberex.Core
             }
         }
 
-        /// <summary>Tam olcekte hep dogrusal; kucultulmuste secilen buyutucu, FSR desteklenmiyorsa dogrusal (ADR-0140).</summary>
+        /// <summary>Tam olcekte hep dogrusal; kucultulmuste secilen buyutucu, FSR desteklenmiyorsa dogrusal.</summary>
         public static int Filter(float scale, int upscaler, bool fsrSupported)
         {
             if (scale >= 1f) return FilterLinear;
@@ -67,7 +67,7 @@ namespace Valberex.Core
 
         /// <summary>
         /// Sinir ekran yenilemesinin altindaysa VSync kapatilir ve hedef kare sayisi sinir olur;
-        /// degilse VSync kullanilir (ADR-0140).
+        /// degilse VSync kullanilir.
         /// </summary>
         public static void FramePacing(bool vsync, int limit, double refresh, out int vSyncCount, out int targetFps)
         {
