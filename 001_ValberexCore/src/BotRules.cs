@@ -36,7 +36,7 @@ namespace Valberex.Core
 
         /// <summary>Oyuncunun seviyesinden bir alt ya da bir üst.</summary>
         public static int EscortLevel(int playerLevel, int index) =>
-            Math.Max(1, Math.Min(60, playerLevel + (index % 2 == 0 ? -1 : 1)));
+            Math.Max(1, Math.Min(LevelRules.MaxLevel, playerLevel + (index % 2 == 0 ? -1 : 1)));
 
         /// <summary>
         /// Names in used must carry the prefix; bare names would never match.

@@ -30,6 +30,6 @@ namespace Valberex.Core
 
         /// <summary>Kovalarken nereye kadar koşulur.</summary>
         public static float ChaseStop(float range, bool ranged) =>
-            ranged ? Math.Max(range * StillSpeed, range - RangedApproachMargin) : range - 0.3f;
+            ranged ? Math.Max(range * 0.6f, range - RangedApproachMargin) : range - 0.3f;
     }
 }

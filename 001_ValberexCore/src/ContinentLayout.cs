@@ -7,7 +7,7 @@ namespace Valberex.Core
     {
         /// <summary>Yürünebilir alanlar: Ova ana adası + Avlak adası.</summary>
         public static bool OnWalkedLand(float x, float z) =>
-            (Mathf.Abs(x) <= 600f && Mathf.Abs(z) <= 600f) || (Mathf.Abs(x - AvlakCenter.x) <= 800f && Mathf.Abs(z) <= 800f);
+            (Mathf.Abs(x) <= OvaLayout.Half && Mathf.Abs(z) <= OvaLayout.Half) || (Mathf.Abs(x - AvlakCenter.x) <= 800f && Mathf.Abs(z) <= 800f);
 
         /// <summary>Avlak adasının merkezi.</summary>
         public static readonly Vector3 AvlakCenter = new Vector3(1400f, 0f, 0f);
@@ -30,7 +30,7 @@ namespace Valberex.Core
         public static float MountainZ(float x) => 640f + Noise(x, 0f, 120f, 9f) * 90f;
 
         /// <summary>Irmak Ova dışında hafif kıvrılır; içeride OvaLayout.RiverX ile aynı.</summary>
-        public static float RiverXBeyond(float z) => OvaLayout.RiverX(z) + (Mathf.Abs(z) > 600f ? Mathf.Sin(z / 70f) * 18f : 0f);
+        public static float RiverXBeyond(float z) => OvaLayout.RiverX(z) + (Mathf.Abs(z) > OvaLayout.Half ? Mathf.Sin(z / 70f) * 18f : 0f);
 
         public readonly struct Place
         {

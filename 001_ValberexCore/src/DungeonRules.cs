@@ -68,7 +68,7 @@ namespace Valberex.Core
             foreach (var level in memberLevels) sum += level;
             // An empty party counts as level 1; the average rounds half up, 30.5 becomes 31.
             var average = memberLevels.Count == 0 ? 1 : (int)Math.Round(sum / memberLevels.Count, MidpointRounding.AwayFromZero);
-            return Math.Max(1, Math.Min(60, average + LevelBonus(kind)));
+            return Math.Max(1, Math.Min(LevelRules.MaxLevel, average + LevelBonus(kind)));
         }
 
         /// <summary>Her ek üye canı %60 artırır; sonuç temanın sertliğiyle çarpılır.</summary>

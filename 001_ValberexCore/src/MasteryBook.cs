@@ -40,7 +40,7 @@ namespace Valberex.Core
         {
             if (string.IsNullOrEmpty(branch)) return;
             // Level is clamped to 0–60 and negative exp to 0, on both direct sets and load.
-            _branches[branch] = (Math.Max(0, Math.Min(60, level)),
+            _branches[branch] = (Math.Max(0, Math.Min(LevelRules.MaxLevel, level)),
                                  Math.Max(0, exp));
         }
 

@@ -17,7 +17,7 @@ namespace Valberex.Core
         /// <summary>
         /// Levels run 46 to 53 and repeat every eight indices.
         /// </summary>
-        public static int CampLevel(int index) { return 46 + index % 8; }
+        public static int CampLevel(int index) { return 46 + index % CampCount; }
         public static Vector2 Waypoint(int side, int lane, int step)
         {
             float t = step / (float)(Steps - 1);

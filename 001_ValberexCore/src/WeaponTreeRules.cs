@@ -18,12 +18,12 @@ namespace Valberex.Core
         };
 
         public static int MasteryForTier(int tier) { return System.Math.Max(0, tier) * MasteryPerTier; }
-        public static int MasteryCap(int characterLevel) { return System.Math.Max(1, System.Math.Min(60, characterLevel)); }
+        public static int MasteryCap(int characterLevel) { return System.Math.Max(1, System.Math.Min(LevelRules.MaxLevel, characterLevel)); }
         public static long MasteryExpToNext(int mastery)
         {
             // Mastery at 60 needs nothing more; otherwise half the character cost for that level,
             // at least 1.
-            return mastery >= 60 ? 0 : System.Math.Max(1L, LevelRules.ExpToNext(System.Math.Max(1, mastery)) / 2);
+            return mastery >= LevelRules.MaxLevel ? 0 : System.Math.Max(1L, LevelRules.ExpToNext(System.Math.Max(1, mastery)) / 2);
         }
         public static int AddMasteryExp(ref int mastery, ref long exp, long gained, int characterLevel)
         {
@@ -50,12 +50,12 @@ namespace Valberex.Core
         public static int KillWeaponExp(int monsterLevel, int characterLevel)
         {
             int difference = characterLevel - monsterLevel;
-            if (difference >= MasteryPerTier) return 0;
+            if (difference >= 10) return 0;
             // Up to 5 levels above the monster gives full experience; each level past that takes
             // off 18 percent, and 10 or more gives none.
             float multiplier = difference <= 5 ? 1f : 1f - .18f * (difference - 5);
             // Monster level 20 at full rate gives 10 + 400 = 410.
-            return System.Math.Max(1, (int)System.Math.Round((MasteryPerTier + monsterLevel * monsterLevel) * multiplier));
+            return System.Math.Max(1, (int)System.Math.Round((10 + monsterLevel * monsterLevel) * multiplier));
         }
         public static int AddWeaponExp(int current, int gained, int tier)
         {
@@ -83,9 +83,9 @@ namespace Valberex.Core
         {
             var oldStats = oldBase + UpgradeRules.StatBonus(oldBase, oldPlus);
             // Finds the smallest plus on the new base whose stats beat the old item, in 0 to 10.
-            for (var value = 0; value < MasteryPerTier; value++)
+            for (var value = 0; value < UpgradeRules.MaxPlus; value++)
                 if (newBase + UpgradeRules.StatBonus(newBase, value) > oldStats) return value;
-            return MasteryPerTier;
+            return UpgradeRules.MaxPlus;
         }
         public static float MasteryDamage(int mastery) { return 1f + DamagePerMastery * System.Math.Max(0, mastery); }
         public static float LevelResource(int characterLevel)
