@@ -20,8 +20,7 @@ namespace Valberex.Core
         public const int KillPoints = 1;
         public const int MonumentPoints = 10;
         public const float MonumentRespawnSeconds = 30f;
-        static readonly string OneOffFormat =
-            string.Join(" ", "yyyy-MM-dd", "HH:mm"); // "yyyy-MM-dd HH:mm"
+        const string OneOffFormat = "yyyy-MM-dd HH:mm";
 
         /// <summary>Sıradaki günlük başlangıç: 05:30 UTC; koşu bittiyse yarın.</summary>
         public static DateTime NextStart(DateTime utcNow)

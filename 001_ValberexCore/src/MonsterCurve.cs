@@ -19,7 +19,7 @@ namespace Valberex.Core
 
         public static int Health(int level)
         {
-            return (int)Math.Round((double)(HitsToKill(level) * PlayerHit(level) * 1.1f));
+            return (int)Math.Round(HitsToKill(level) * PlayerHit(level) * 1.1f);
         }
 
         public static float Damage(int level)
@@ -29,7 +29,7 @@ namespace Valberex.Core
 
         public static int Defense(int level)
         {
-            return (int)Math.Round((double)(0.9f * Math.Max(1, level)));
+            return (int)Math.Round(0.9f * Math.Max(1, level));
         }
 
         public static float HealthScale(int baseLevel, int level)
