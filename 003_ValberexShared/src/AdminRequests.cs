@@ -51,7 +51,7 @@ namespace Valberex.Shared
     /// </summary>
     public sealed class AdminEditRequest
     {
-        public string? Name { get; set; }
+        public string Name { get; set; }
         public int? Level { get; set; }
         public long? Gold { get; set; }
         public bool? IsGm { get; set; }
@@ -130,7 +130,7 @@ namespace Valberex.Shared
         /// <summary>
         /// These mirror AdminEditRequest so an edit can be carried through unchanged.
         /// </summary>
-        public string? Name { get; set; }
+        public string Name { get; set; }
         public int? Level { get; set; }
         public long? Gold { get; set; }
         public bool? IsGm { get; set; }
