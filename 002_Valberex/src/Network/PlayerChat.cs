@@ -76,22 +76,22 @@ namespace Valberex.Network
             {
                 // The name match ignores case, and FirstOrDefault takes the first match, so
                 // duplicate display names always reach the earliest listed player.
-                var target2 = PlayerIdentity.ServerPlayers
+                var targetChat = PlayerIdentity.ServerPlayers
                     .FirstOrDefault(p => string.Equals(p.DisplayName, target, System.StringComparison.OrdinalIgnoreCase))
                     ?.GetComponent<PlayerChat>();
-                if (target2 == null)
+                if (targetChat == null)
                 {
                     _stats.ServerMessage($"{target} çevrimiçi değil.");
                     return;
                 }
                 // Whispering yourself delivers exactly one copy, because the echo below is skipped
                 // when the target is the sender.
-                if (target2.Owner.IsValid) target2.TargetReceive(target2.Owner, channelValue, sender, text);
-                if (target2 != this)
+                if (targetChat.Owner.IsValid) targetChat.TargetReceive(targetChat.Owner, channelValue, sender, text);
+                if (targetChat != this)
                 {
                     // The sender's own copy shows the target's stored display name, not the text
                     // the sender typed.
-                    TargetReceive(Owner, channelValue, $"→ {target2._identity.DisplayName}", text);
+                    TargetReceive(Owner, channelValue, $"→ {targetChat._identity.DisplayName}", text);
                 }
                 return;
             }

@@ -204,8 +204,7 @@ namespace Valberex.Network
             if (!IsSpawned) return;
             if (!res.Ok)
             {
-                var msg = res.ErrorCode == "clan_full" ? "Klan dolu." : "Klana katılınamadı.";
-                _stats.ServerMessage(msg);
+                _stats.ServerMessage(res.ErrorCode == "clan_full" ? "Klan dolu." : "Klana katılınamadı.");
                 return;
             }
             Join(res.Value);
@@ -378,8 +377,8 @@ namespace Valberex.Network
                     Id = clanId,
                     Name = name,
                     LeaderCharacterId = leader,
-                    Members = ids.Select((id, m) => new ClanMemberDto
-                        { CharacterId = id, Name = names[m], Level = levels[m] }).ToList()
+                    Members = ids.Select((id, index) => new ClanMemberDto
+                        { CharacterId = id, Name = names[index], Level = levels[index] }).ToList()
                 };
                 for (int i = 0; i < ids.Length; i++)
                     if (online[i]) ClientOnline.Add(ids[i]);

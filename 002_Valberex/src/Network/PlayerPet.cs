@@ -123,7 +123,7 @@ namespace Valberex.Network
             // The range is the starting bound, so only boxes within CollectRange are ever picked.
             // A box exactly at 15 still qualifies, and a later box at an equal distance replaces
             // an earlier one.
-            float best2 = CollectRange;
+            float bestDistance = CollectRange;
             foreach (var b in LootBox.All)
             {
                 if (b == null || !b.IsSpawned || b.Items.Count == 0) continue;
@@ -132,9 +132,9 @@ namespace Valberex.Network
                     transform.position);
                 // Room is checked only for boxes that are nearer, so farther boxes skip the bag
                 // scan.
-                if (d > best2 || !HasRoomFor(b)) continue;
+                if (d > bestDistance || !HasRoomFor(b)) continue;
                 best = b;
-                best2 = d;
+                bestDistance = d;
             }
             return best;
         }

@@ -79,9 +79,9 @@ namespace Valberex.Network
             // Every listed killer gets credit, so a shared kill advances each participant's
             // quests.
             if (!killers.Contains(_stats)) return;
-            var frames = _server.OnKill(monsterType, Specs);
-            if (frames.Count == 0) return;
-            foreach (var qid in frames)
+            var advanced = _server.OnKill(monsterType, Specs);
+            if (advanced.Count == 0) return;
+            foreach (var qid in advanced)
             {
                 var def = NpcCatalog.Instance.Quest(qid);
                 // There is one message per quest the kill moved: a return prompt once it is

@@ -182,7 +182,7 @@ namespace Valberex.Network
 
             // A target the caster may not attack is not sent, and the caster does not turn toward
             // it.
-            bool needsTarget = target != null && Attackability.CanAttack(NetworkObject, target.Health);
+            bool hasTarget = target != null && Attackability.CanAttack(NetworkObject, target.Health);
             var result = ClientCheck(skill, target);
             if (result != CastResult.Ok)
             {
@@ -192,9 +192,9 @@ namespace Valberex.Network
 
             // Facing is done locally before the RPC so the animation starts pointing at the target
             // with no delay.
-            if (needsTarget) _motor.FaceTowards(target.transform.position);
+            if (hasTarget) _motor.FaceTowards(target.transform.position);
 
-            ServerCast(skill.Id, needsTarget ? target.NetworkObject : null);
+            ServerCast(skill.Id, hasTarget ? target.NetworkObject : null);
         }
 
         // Level and mana come from the synced stats, cooldowns from the client's own clock.

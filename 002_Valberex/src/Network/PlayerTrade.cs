@@ -344,10 +344,10 @@ namespace Valberex.Network
         {
             ClientOpen = open;
             ClientPartner = partner;
-            // Each index v combines the parallel id, count and plus arrays, which SendState builds
+            // Each index i combines the parallel id, count and plus arrays, which SendState builds
             // from the same list in the same order.
-            ClientMine = myIds.Select((id, v) => new ItemStack(id, myCounts[v], myPlus[v])).ToArray();
-            ClientTheirs = theirIds.Select((id, v) => new ItemStack(id, theirCounts[v], theirPlus[v])).ToArray();
+            ClientMine = myIds.Select((id, i) => new ItemStack(id, myCounts[i], myPlus[i])).ToArray();
+            ClientTheirs = theirIds.Select((id, i) => new ItemStack(id, theirCounts[i], theirPlus[i])).ToArray();
             ClientMyGold = myGold;
             ClientTheirGold = theirGold;
             ClientMyLocked = myLocked;
