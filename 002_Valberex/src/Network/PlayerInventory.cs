@@ -62,7 +62,7 @@ namespace Valberex.Network
             {
                 if (Valberex.Core.Inventory.IsValidSlot(item.Slot) && ItemCatalog.Instance.Exists(item.ItemId) && item.Count > 0)
                 {
-                    ServerInventory.Set(item.Slot, new ItemStack(item.ItemId, item.Count, Mathf.Clamp(item.Plus, 0, 10)));
+                    ServerInventory.Set(item.Slot, new ItemStack(item.ItemId, item.Count, Mathf.Clamp(item.Plus, 0, UpgradeRules.MaxPlus)));
                 }
             }
         }
@@ -116,7 +116,7 @@ namespace Valberex.Network
         {
             var total = 0;
             // Bag slots are 0 to 27; this matches FirstFreeBagSlot.
-            for (var i = 0; i < 28; i++)
+            for (var i = 0; i < Valberex.Core.Inventory.BagSize; i++)
             {
                 var s = ServerInventory.Get(i);
                 if (!s.IsEmpty && s.ItemId == itemId) total += s.Count;
@@ -128,7 +128,7 @@ namespace Valberex.Network
             // Checks the whole bag total first so a shortfall leaves every stack untouched instead
             // of consuming part of the cost.
             if (ServerCountInBag(itemId) < count) return false;
-            for (var i = 0; i < 28 && count > 0; i++)
+            for (var i = 0; i < Valberex.Core.Inventory.BagSize && count > 0; i++)
             {
                 var s = ServerInventory.Get(i);
                 if (s.IsEmpty || s.ItemId != itemId) continue;
@@ -359,7 +359,7 @@ namespace Valberex.Network
 
         private int FirstFreeBagSlot()
         {
-            for (var i = 0; i < 28; i++)
+            for (var i = 0; i < Valberex.Core.Inventory.BagSize; i++)
             {
                 if (ServerInventory.Get(i).IsEmpty) return i;
             }
@@ -370,12 +370,12 @@ namespace Valberex.Network
         {
             // Equipment slots 100 to 105 map to weapon, helmet, armor, gloves, boots and offhand;
             // an empty slot's item id is what others see for that slot.
-            _weaponItemId.Value = ServerInventory.Get(100).ItemId;
-            _helmetItemId.Value = ServerInventory.Get(101).ItemId;
-            _armorItemId.Value = ServerInventory.Get(102).ItemId;
-            _glovesItemId.Value = ServerInventory.Get(103).ItemId;
-            _bootsItemId.Value = ServerInventory.Get(104).ItemId;
-            _offhandItemId.Value = ServerInventory.Get(105).ItemId;
+            _weaponItemId.Value = ServerInventory.Get(Valberex.Core.Inventory.WeaponSlot).ItemId;
+            _helmetItemId.Value = ServerInventory.Get(Valberex.Core.Inventory.HelmetSlot).ItemId;
+            _armorItemId.Value = ServerInventory.Get(Valberex.Core.Inventory.ArmorSlot).ItemId;
+            _glovesItemId.Value = ServerInventory.Get(Valberex.Core.Inventory.GlovesSlot).ItemId;
+            _bootsItemId.Value = ServerInventory.Get(Valberex.Core.Inventory.BootsSlot).ItemId;
+            _offhandItemId.Value = ServerInventory.Get(Valberex.Core.Inventory.OffhandSlot).ItemId;
         }
         /// <summary>
         /// Changes to equipment recalculate stats and republish worn items before the owner

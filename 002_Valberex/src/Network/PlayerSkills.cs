@@ -114,7 +114,7 @@ namespace Valberex.Network
             {
                 // Rank 5 is read as the top rank here, so the message says the skill is maxed
                 // instead of reporting too few points; below the skill's level it names the level.
-                _stats.ServerMessage(rank >= 5 ? skill.DisplayName + " en yüksek seviyede."
+                _stats.ServerMessage(rank >= SkillRankRules.MaxRank ? skill.DisplayName + " en yüksek seviyede."
                     : _stats.Level < skill.RequiredLevel ? Describe(CastResult.TooLowLevel, skill)
                     : "Yeterli skill puanın yok.");
                 return;

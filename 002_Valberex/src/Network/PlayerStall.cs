@@ -127,7 +127,7 @@ namespace Valberex.Network
             _entries.Clear();
             for (var i = 0; i < slots.Length; i++)
             {
-                if (!Inventory.IsBagSlot(slots[i]) || prices[i] < 1 || prices[i] > 2_000_000_000) { _entries.Clear(); return; }
+                if (!Inventory.IsBagSlot(slots[i]) || prices[i] < 1 || prices[i] > PlayerStats.MaxGold) { _entries.Clear(); return; }
                 var stack = _inventory.ServerGet(slots[i]);
                 if (stack.IsEmpty) { _entries.Clear(); return; }
                 // Recording id, count and plus here is what ServerBuy compares against later, so
@@ -201,7 +201,7 @@ namespace Valberex.Network
             // This is checked before any gold moves, so the seller's gold never exceeds
             // 2,000,000,000. For example, a seller holding 1,999,999,000 cannot accept a price of
             // 2,000.
-            if (_stats.Gold + price > 2_000_000_000)
+            if (_stats.Gold + price > PlayerStats.MaxGold)
             {
                 buyerStats.ServerMessage("Satıcı daha fazla altın taşıyamıyor.");
                 return;

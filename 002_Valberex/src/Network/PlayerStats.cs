@@ -118,7 +118,7 @@ namespace Valberex.Network
         {
             // Stored data is clamped to level 1..60 and non-negative amounts, so a bad save cannot
             // start the player outside these ranges.
-            _pendingLevel = Mathf.Clamp(data.Level, 1, 60);
+            _pendingLevel = Mathf.Clamp(data.Level, 1, LevelRules.MaxLevel);
             _pendingExp = Math.Max(0, data.Exp);
             _pendingGold = Math.Max(0, data.Gold);
             _pendingNationalPoints = Math.Max(0, data.NationalPoints);
