@@ -47,7 +47,7 @@ namespace Valberex.Client
             // floor keeps the divisor at least 1, so a zero or tiny max can't divide by zero.
             float strength = Mathf.Clamp01(amount / Mathf.Max(1f, health.Max * 0.15f));
             bool player = health.GetComponent<PlayerIdentity>() != null;
-            HitSpark(health.transform.position + Vector3.up * 1f, player ? new Color(1f, 0.25f, 0.2f) : new Color(1f, 0.75f, 0.35f), strength);
+            HitSpark(health.transform.position + Vector3.up * ChestHeight, player ? new Color(1f, 0.25f, 0.2f) : new Color(1f, 0.75f, 0.35f), strength);
         }
 
         private static void Play(SkillDefinition skill, PlayerSkills caster, Transform target, Vector3 center)
@@ -62,7 +62,7 @@ namespace Valberex.Client
             // point.
             Vector3 toward = target != null ? target.position : center;
             // Impact effects sit about chest high on the target rather than at its feet.
-            Vector3 impact = toward + Vector3.up * 1f;
+            Vector3 impact = toward + Vector3.up * ChestHeight;
             Vector3 muzzle = origin + Vector3.up * 1.2f + t.forward * 0.5f;
             // The direction is flattened to the ground plane. When the target stands on the
             // caster, it falls back to the caster's facing.
@@ -152,7 +152,7 @@ namespace Valberex.Client
                     break;
 
                 case SkillVfxKind.Shadow:
-                    Burst(origin + Vector3.up * 1f, color, 60, 3f, 0.45f, 0.6f, 0.5f);
+                    Burst(origin + Vector3.up * ChestHeight, color, 60, 3f, 0.45f, 0.6f, 0.5f);
                     Streak(origin, toward, color, 0.25f);
                     Burst(impact, color, 50, 3f, 0.45f, 0.6f, 0.5f, 0.05f);
                     Arc(toward, -forward, color, 2f, 0.7f, 200f, 0f, 0.3f, 0.08f);
@@ -487,7 +487,7 @@ namespace Valberex.Client
             if (target == null || seconds <= 0f) return;
             // The drip keeps simulating in world space, so droplets fall free of the target even
             // though the emitter follows it.
-            ParticleSystem ps = NewSystem("Drip", target.position + Vector3.up * 1f, color, 0.09f, 0.6f, 200);
+            ParticleSystem ps = NewSystem("Drip", target.position + Vector3.up * ChestHeight, color, 0.09f, 0.6f, 200);
             ps.transform.SetParent(target, true);
             ParticleSystem.MainModule main = ps.main;
             main.duration = seconds;
@@ -598,7 +598,7 @@ namespace Valberex.Client
             GameObject go = new GameObject("VFX Arc");
             // Placed at chest height facing the flat direction. The tilt rolls the arc plane
             // around that forward axis so the swing is diagonal.
-            go.transform.SetPositionAndRotation(origin + Vector3.up * 1f, Quaternion.LookRotation(Flat(forward, Vector3.forward)) * Quaternion.Euler(0f, 0f, tilt));
+            go.transform.SetPositionAndRotation(origin + Vector3.up * ChestHeight, Quaternion.LookRotation(Flat(forward, Vector3.forward)) * Quaternion.Euler(0f, 0f, tilt));
             go.AddComponent<SweepArc>().Init(color, radius, width, degrees, seconds, delay);
         }
 
@@ -608,7 +608,7 @@ namespace Valberex.Client
             GameObject go = new GameObject("VFX Arc");
             // worldPositionStays false, so the local values set below are relative to the owner.
             go.transform.SetParent(follow, false);
-            go.transform.localPosition = Vector3.up * 1f;
+            go.transform.localPosition = Vector3.up * ChestHeight;
             // With local set, the arc points along the owner's own forward, so any yaw baked into
             // forward by the caller is ignored. Otherwise the world direction is converted to the
             // owner's space.
@@ -620,7 +620,7 @@ namespace Valberex.Client
         private static void Thrust(Vector3 origin, Vector3 forward, Color color, float delay)
         {
             GameObject go = new GameObject("VFX Thrust");
-            go.transform.SetPositionAndRotation(origin + Vector3.up * 1f, Quaternion.LookRotation(Flat(forward, Vector3.forward)));
+            go.transform.SetPositionAndRotation(origin + Vector3.up * ChestHeight, Quaternion.LookRotation(Flat(forward, Vector3.forward)));
             go.AddComponent<SweepArc>().InitThrust(color, 2.6f, 0.35f, 0.18f, delay);
         }
 
@@ -647,8 +647,7 @@ namespace Valberex.Client
             {
                 GameObject go = new GameObject("VFX Spiral");
                 go.transform.SetParent(follow, false);
-                SpiralMote mote = go.AddComponent<SpiralMote>();
-                mote.Init(color, radius, seconds, i * 120f);
+                go.AddComponent<SpiralMote>().Init(color, radius, seconds, i * 120f);
             }
         }
 
@@ -664,7 +663,7 @@ namespace Valberex.Client
             GameObject go = new GameObject("VFX Streak");
             // Zero jitter and a wide line make the bolt component draw a straight dash at chest
             // height.
-            go.AddComponent<LightningBolt>().Init(from + Vector3.up * 1f, to + Vector3.up * 1f, color, seconds, 0f, 0f, 0.9f);
+            go.AddComponent<LightningBolt>().Init(from + Vector3.up * ChestHeight, to + Vector3.up * ChestHeight, color, seconds, 0f, 0f, 0.9f);
         }
 
         /// <summary>
@@ -796,7 +795,7 @@ namespace Valberex.Client
         /// <summary>Base for procedural effects: builds a mesh with the VFX material.</summary>
         private abstract class Timed : MonoBehaviour
         {
-            protected float Start0;
+            protected float StartTime;
             protected float Seconds;
             protected float Delay;
 
@@ -805,7 +804,7 @@ namespace Valberex.Client
             {
                 get
                 {
-                    float t = Time.time - Start0 - Delay;
+                    float t = Time.time - StartTime - Delay;
                     // Seconds is floored at 0.05 in Begin, so this division never sees zero.
                     return t < 0f ? -1f : Mathf.Clamp01(t / Seconds);
                 }
@@ -813,7 +812,7 @@ namespace Valberex.Client
 
             protected void Begin(float seconds, float delay)
             {
-                Start0 = Time.time;
+                StartTime = Time.time;
                 Seconds = Mathf.Max(0.05f, seconds);
                 Delay = delay;
             }
@@ -1244,7 +1243,7 @@ namespace Valberex.Client
             {
                 // The destination is re-read every frame, so the body homes on a moving target's
                 // chest. If the target is destroyed, it switches to the fallback point.
-                Vector3 to = _target != null ? _target.position + Vector3.up * 1f : _fallback;
+                Vector3 to = _target != null ? _target.position + Vector3.up * ChestHeight : _fallback;
                 float t = Mathf.Clamp01((Time.time - _start) / _seconds);
                 // Straight interpolation plus a parabola that is zero at both ends and peaks at
                 // _arc when t = 0.5.
