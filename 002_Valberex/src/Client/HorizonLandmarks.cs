@@ -47,11 +47,11 @@ namespace Valberex.Client
 
             // One peak every 230 units along x, from -1100 to 2700, making 17 peaks; each is
             // jittered up to 80 units along x and set 1250 to 1470 units out along z.
-            for (float z = -1100f; z <= 2700f; z += 230f)
+            for (float x = -1100f; x <= 2700f; x += 230f)
             {
                 var height = 260f + (float)random.NextDouble() * 180f;
                 var radius = 280f + (float)random.NextDouble() * 140f;
-                var position = new Vector3(z + (float)random.NextDouble() * 80f, 0f,
+                var position = new Vector3(x + (float)random.NextDouble() * 80f, 0f,
                     1250f + (float)random.NextDouble() * 220f);
                 var peak = Add("Peak", position, false);
                 Part(peak, Cone(7, random.Next()), Vector3.zero, new Vector3(radius, height, radius * 0.8f), tintDark);
@@ -67,7 +67,7 @@ namespace Valberex.Client
             Part(vent, Cone(9, 5), Vector3.zero, new Vector3(420f, 150f, 420f),
                 new Color(0.22f, 0.18f, 0.17f));
             Part(vent, Column(8, 0.35f, 1f), new Vector3(0f, 140f, 0f), new Vector3(70f, 260f, 70f),
-                new Color(0.45f, 0.43f, Clarity));
+                new Color(0.45f, 0.43f, 0.42f));
 
             var craterPosition = AvlakLayout.Crater + AvlakLayout.Polar(135f, 131f);
             var tower = Add("Broken Tower", ContinentLayout.AvlakCenter + new Vector3(
@@ -97,11 +97,11 @@ namespace Valberex.Client
             {
                 var difference = landmark.Position - eye;
                 var distance = new Vector2(difference.x, difference.z).magnitude;
-                var showReal = !landmark.HasRealModel || distance >= RealVisible;
+                var showStandIn = !landmark.HasRealModel || distance >= RealVisible;
                 // SetActive is only called on a change, not every frame.
-                if (landmark.Root.gameObject.activeSelf != showReal)
-                    landmark.Root.gameObject.SetActive(showReal);
-                if (!showReal) continue;
+                if (landmark.Root.gameObject.activeSelf != showStandIn)
+                    landmark.Root.gameObject.SetActive(showStandIn);
+                if (!showStandIn) continue;
 
                 var scale = distance > DrawDistance ? DrawDistance / distance : 1f;
                 landmark.Root.position = eye + difference * scale;
