@@ -85,8 +85,7 @@ namespace Valberex.Client
             if (swapped || _inventory.HelmetItemId != _shownHelmet)
             {
                 _shownHelmet = _inventory.HelmetItemId;
-                ItemDefinition item = Item(_shownHelmet);
-                GameObject prefab = item?.HeadModel;
+                GameObject prefab = Item(_shownHelmet)?.HeadModel;
                 Transform head = Find(model, HeadBone);
                 Replace(ref _helmet, prefab, head);
                 // A helmet without a HeadModel counts as nothing worn, so class headgear stays

@@ -67,7 +67,7 @@ namespace Valberex.Client
                 string parent = Directory.GetParent(Application.dataPath).FullName;
                 // On macOS dataPath is the bundle's Contents, so the tree to
                 // replace is the bundle itself.
-                return Application.platform == RuntimePlatform.OSXPlayer ? parent : parent;
+                return parent;
             }
         }
 

@@ -28,7 +28,7 @@ namespace Valberex.Client
         private const int SwRestore = 9;
         private const int GwlpWndProc = -4;
 
-        public static event Action? Restored;
+        public static event Action Restored;
         public static bool Hidden { get; private set; }
 
         /// <summary>
@@ -41,7 +41,7 @@ namespace Valberex.Client
             get
             {
                 if (_window != IntPtr.Zero || Application.platform != RuntimePlatform.WindowsPlayer) return _window;
-                uint self = (uint)GetCurrentProcessId();
+                uint self = GetCurrentProcessId();
                 var name = new StringBuilder(64);
 
                 // Returning false stops the enumeration at the first Unity window class owned by
@@ -64,7 +64,7 @@ namespace Valberex.Client
             }
         }
 
-        private static WndProc? _hook;
+        private static WndProc _hook;
         private static nint _previousProc;
         private static nint _icon;
 
@@ -119,7 +119,7 @@ namespace Valberex.Client
         private static extern nint CallWindowProc(nint previous, nint window, uint message, nint wParam, nint lParam);
 
         [DllImport("kernel32.dll")]
-        private static extern nint GetModuleHandle(string? module);
+        private static extern nint GetModuleHandle(string module);
 
         [DllImport("user32.dll")]
         private static extern bool EnumWindows(EnumWindowsProc callback, nint data);

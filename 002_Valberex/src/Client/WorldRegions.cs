@@ -60,9 +60,7 @@ namespace Valberex.Client
             if (key >= 0)
             {
                 var biome = (Biome)key;
-                (int low, int high) range = AvlakLayout.Levels(biome);
-                int min = range.low;
-                int max = range.high;
+                (int min, int max) = AvlakLayout.Levels(biome);
                 return (Loc.T(AvlakLayout.DisplayName(biome)), $"{Loc.T(zone.DisplayName)} · Lv {min}-{max}");
             }
 

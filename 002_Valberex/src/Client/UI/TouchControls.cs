@@ -119,7 +119,7 @@ internal sealed class TouchControls
       UiKit.Show(_more, false);
    }
 
-   private static Button AddButton(VisualElement parent, string text, Action? click, string modifier)
+   private static Button AddButton(VisualElement parent, string text, Action click, string modifier)
    {
       var created = new Button(click);
       created.text = text;
