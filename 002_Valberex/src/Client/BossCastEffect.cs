@@ -55,7 +55,7 @@ namespace Valberex.Client
                 hasSkill |= parameter.nameHash == SkillAnimId;
             }
             if (hasCast) animator.SetTrigger(CastId);
-            else if (hasSkill) { animator.SetInteger(SkillAnimId, 4); animator.SetTrigger(SkillId); }
+            else if (hasSkill) { animator.SetInteger(SkillAnimId, (int)Data.SkillAnim.Cast); animator.SetTrigger(SkillId); }
         }
 
         private void Begin(float seconds)

@@ -84,12 +84,12 @@ namespace Valberex.Client
             if (body < _outfitMaterials.Length) _outfits[outfit / Themes].sharedMaterial = _outfitMaterials[body];
             int hat = Step(_shownHelmet, characterClass, _headgear.Length);
             // Heads are laid out two per head shape, one per skin.
-            Show(_heads, look.Head * 2 + look.Skin);
+            Show(_heads, look.Head * Appearance.Skins + look.Skin);
             // Faces and hair use five colours per shape, so colour 2 of style 1 is index 7.
-            Show(_faces, look.Face * 5 + look.HairColor);
+            Show(_faces, look.Face * Appearance.HairColors + look.HairColor);
             // A hat index past the cover table counts as covering the hair.
             bool hatHidesHair = hat >= 0 && (hat >= _headgearCoversHair.Length || _headgearCoversHair[hat]);
-            Show(_hair, hatHidesHair ? -1 : look.HairStyle * 5 + look.HairColor);
+            Show(_hair, hatHidesHair ? -1 : look.HairStyle * Appearance.HairColors + look.HairColor);
             Show(_hatHair, hatHidesHair ? look.HairColor : -1);   // the hair the hats bring, in the chosen colour.
             Show(_headgear, hat);
             // With gear to show, the pack's own props are hidden.

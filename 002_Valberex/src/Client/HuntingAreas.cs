@@ -56,7 +56,7 @@ namespace Valberex.Client
 
             // Spawn points of a kind are grouped within 150 units; every kind a group names was
             // recorded just above, so the lookup cannot miss.
-            foreach (var rules in HuntingAreaRules.Group(points, 150f))
+            foreach (var rules in HuntingAreaRules.Group(points, HuntingAreaRules.LinkDistance))
                 _areas.Add(new Area { Rules = rules, Monster = monsters[rules.Kind] });
         }
 

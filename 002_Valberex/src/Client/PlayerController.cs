@@ -82,9 +82,9 @@ namespace Valberex.Client
             _move.AddCompositeBinding("2DVector")
                 .With("Up", "<Keyboard>/w").With("Down", "<Keyboard>/s")
                 .With("Left", "<Keyboard>/a").With("Right", "<Keyboard>/d");
-            _selectNearest = Keybinds.Track("select_nearest");
-            _selectNpc = Keybinds.Track("select_npc");
-            _attack = Keybinds.Track("attack");
+            _selectNearest = Keybinds.Track(Keybinds.SelectNearest);
+            _selectNpc = Keybinds.Track(Keybinds.SelectNpc);
+            _attack = Keybinds.Track(Keybinds.Attack);
             _cancel = new InputAction("Cancel", binding: "<Keyboard>/escape");
 
             // Local is managed in OnStartClient/OnStopClient, not here.

@@ -201,12 +201,12 @@ namespace Valberex.Client.UI
 
         private void Awake()
         {
-            _toggleInventory = Keybinds.Track("inventory");
-            _toggleSkills = Keybinds.Track("skills");
+            _toggleInventory = Keybinds.Track(Keybinds.Inventory);
+            _toggleSkills = Keybinds.Track(Keybinds.Skills);
             _openChat = new InputAction("Chat", binding: "<Keyboard>/enter");
-            _toggleClan = Keybinds.Track("clan");
-            _toggleMap = Keybinds.Track("map");
-            _toggleDungeon = Keybinds.Track("dungeon");
+            _toggleClan = Keybinds.Track(Keybinds.Clan);
+            _toggleMap = Keybinds.Track(Keybinds.Map);
+            _toggleDungeon = Keybinds.Track(Keybinds.Dungeon);
             _openChat.AddBinding("<Keyboard>/numpadEnter");
             _closeWindows = new InputAction("CloseWindows", binding: "<Keyboard>/escape");
 
