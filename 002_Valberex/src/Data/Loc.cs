@@ -39,8 +39,8 @@ namespace Valberex.Data
                 var stored = PlayerPrefs.GetInt(PrefsKey, -1);
                 // A stored value that is not a defined Language, such as one from an unknown
                 // build, falls back to the system-language choice.
-                if (stored >= 0 && Enum.IsDefined(typeof(Language), (Language)(byte)stored))
-                    _current = (Language)(byte)stored;
+                if (stored >= 0 && Enum.IsDefined(typeof(Language), (Language)stored))
+                    _current = (Language)stored;
                 else
                     // First launch follows the OS; after that the player's choice wins.
                     _current = Application.systemLanguage == SystemLanguage.Turkish ? Language.Turkish : Language.English;
