@@ -1,3 +1,4 @@
+using Valberex.Core;
 using Valberex.Shared;
 
 namespace Valberex.Data
@@ -16,12 +17,12 @@ namespace Valberex.Data
         /// <summary>-1 = base tree, 3 = master tree, 0..2 = the class's own trees.</summary>
         public static string Name(CharacterClass characterClass, int tree)
         {
-            if (tree == -1) return "Temel";
-            if (tree == 3) return "Master";
+            if (tree == SkillTreeRules.Basic) return "Temel";
+            if (tree == SkillTreeRules.MasterTree) return "Master";
             // Enum values start at 1 for the first class, so index 0 in Names is class 1; any
             // other value gives "?".
             var index = (int)characterClass - 1;
-            if (index < 0 || index >= Names.Length || tree < 0 || tree >= 3) return "?";
+            if (index < 0 || index >= Names.Length || tree < 0 || tree >= SkillTreeRules.ClassTrees) return "?";
             return Names[index][tree];
         }
     }

@@ -150,7 +150,7 @@ namespace Valberex.Data
             // A mage's branch skills compare mastery in their family; a tree of -1, and the trees
             // of the other classes, use the character level; any other unmapped tree is never known.
             return branch != null && skill.Class == CharacterClass.Mage ? masteries.Level(branch) >= MasteryFor(skill)
-                : (skill.Tree == -1 || branch != null) && level >= skill.RequiredLevel;
+                : (skill.Tree == SkillTreeRules.Basic || branch != null) && level >= skill.RequiredLevel;
         }
 
         // The weapon that gives a tree skill, for a tip about what to hold.
