@@ -124,9 +124,9 @@ namespace Valberex.Server
         {
             // A zero vector from insideUnitCircle normalizes to zero and yields an offset of 0;
             // otherwise the point lies 40 to 120 units out on a random bearing.
-            Vector2 ang = UnityEngine.Random.insideUnitCircle.normalized *
+            Vector2 offset = UnityEngine.Random.insideUnitCircle.normalized *
                           UnityEngine.Random.Range(40f, 120f);
-            Vector3 target = human.transform.position + new Vector3(ang.x, 0f, ang.y);
+            Vector3 target = human.transform.position + new Vector3(offset.x, 0f, offset.y);
             // If no NavMesh is found within 30 units of that point, the escort falls back to the
             // player's own position.
             target = NavMesh.SamplePosition(target, out NavMeshHit hit, 30f, NavMesh.AllAreas)

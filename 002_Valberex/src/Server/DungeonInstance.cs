@@ -150,7 +150,7 @@ namespace Valberex.Server
         }
 
         private void Spawn(NetworkObject prefab, Vector3 at, int room, int level,
-                           float health, float damage)
+                           float healthScale, float damageScale)
         {
             // NavMesh üstünde güvenli bir noktaya oturt.
             if (NavMesh.SamplePosition(at, out NavMeshHit hit, 3f, NavMesh.AllAreas))
@@ -159,7 +159,7 @@ namespace Valberex.Server
             NetworkObject obj = UnityEngine.Object.Instantiate(prefab, at,
                 Quaternion.Euler(0f, _rng.Next(360), 0f));
             var monster = obj.GetComponent<MonsterBrain>();
-            monster.ServerPrepare(level, health, damage, OnMonsterDied);
+            monster.ServerPrepare(level, healthScale, damageScale, OnMonsterDied);
             InstanceFinder.ServerManager.Spawn(obj);
             _roomOf[monster] = room;
             // The room mapping and alive count are set together so OnMonsterDied can decrement the

@@ -120,9 +120,9 @@ namespace Valberex.Server
                 RemoveFromQueue(member);
             }
 
-            var members2 = all.Select(p => (p.GetComponent<PlayerIdentity>().CharacterId, p.GetComponent<PlayerStats>().Level)).ToList();
+            var entryMembers = all.Select(p => (p.GetComponent<PlayerIdentity>().CharacterId, p.GetComponent<PlayerStats>().Level)).ToList();
             long entryId = ++_nextEntry;
-            _queue[entryId] = (new QueueEntry(entryId, kind, members2, Time.time), all);
+            _queue[entryId] = (new QueueEntry(entryId, kind, entryMembers, Time.time), all);
             foreach (var member in all)
             {
                 member.ServerSetQueued(kind);
@@ -193,7 +193,7 @@ namespace Valberex.Server
                 return;
             }
 
-            foreach (var stack in DungeonQueueRules.Match(_queue.Values.Select(e => e.entry).ToList(), Time.time))
+            foreach (var party in DungeonQueueRules.Match(_queue.Values.Select(e => e.entry).ToList(), Time.time))
             {
                 var slot = FreeSlot();
                 if (slot == null)
@@ -212,15 +212,15 @@ namespace Valberex.Server
                 _warnedFull = false;
                 // Must run before the entries are removed, since it reads their player lists from
                 // the queue.
-                var players = stack.SelectMany(e => _queue[e.Id].players).ToList();
-                foreach (var e in stack)
+                var players = party.SelectMany(e => _queue[e.Id].players).ToList();
+                foreach (var e in party)
                 {
                     _queue.Remove(e.Id);
                 }
 
                 // The first entry's kind is used for the whole group, and each copy gets its own
                 // seed from the shared generator.
-                _open.Add(new DungeonInstance(slot, stack[0].Kind, players, _rng.Next()));
+                _open.Add(new DungeonInstance(slot, party[0].Kind, players, _rng.Next()));
             }
         }
 

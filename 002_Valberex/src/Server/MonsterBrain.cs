@@ -538,7 +538,7 @@ namespace Valberex.Server
             var scale = _definition.Scale(Level, RewardPerLevel);
 
             var expPerAttacker = new Dictionary<PlayerStats, long>();
-            foreach (var (stats, atKill) in LootRules.SplitByShare(present, Mathf.RoundToInt(_definition.ExpReward * scale)))
+            foreach (var (stats, attackerShare) in LootRules.SplitByShare(present, Mathf.RoundToInt(_definition.ExpReward * scale)))
             {
                 var party = stats.GetComponent<PlayerParty>();
                 var members = party != null
@@ -550,7 +550,7 @@ namespace Valberex.Server
                     members[stats] = stats.Level; // nobody nearby to share with — the attacker keeps the whole share
                 }
 
-                foreach (var (member, share) in LootRules.SplitByShare(members, atKill))
+                foreach (var (member, share) in LootRules.SplitByShare(members, attackerShare))
                 {
                     // A player who both attacked and got a party share gets the two amounts added
                     // together.
@@ -574,9 +574,9 @@ namespace Valberex.Server
 
             // On a tie for most damage, whichever tied attacker comes first in the dictionary gets
             // the gold and loot.
-            var hit = present.OrderByDescending(p => p.Value).First().Key;
+            var topDealer = present.OrderByDescending(p => p.Value).First().Key;
             var gold = LootRules.RollGold(_definition.GoldMin, _definition.GoldMax, _rng);
-            hit.ServerAddGold(Mathf.RoundToInt(gold * scale * rates.Gold));
+            topDealer.ServerAddGold(Mathf.RoundToInt(gold * scale * rates.Gold));
 
             // The live "loot" row adds its lines for this monster, keyed by the type id as text.
             var live = LiveConfig.Loot.TryGetValue(_definition.TypeId.ToString(), out var lines)
@@ -587,7 +587,7 @@ namespace Valberex.Server
                 .Select(d => new LootEntry(d.Item.Id, d.Chance * rates.Drop, d.Min, d.Max, d.Item.IsEquipment, (int)d.Item.Rarity)).ToList(), _rng);
             // Moving down by baseOffset puts the box at ground level instead of at the agent's
             // raised pivot.
-            LootBox.ServerSpawn(transform.position + Vector3.down * _agent.baseOffset, drops, hit.GetComponent<PlayerIdentity>());
+            LootBox.ServerSpawn(transform.position + Vector3.down * _agent.baseOffset, drops, topDealer.GetComponent<PlayerIdentity>());
         }
 
         private void TickChase()
