@@ -179,9 +179,8 @@ namespace Valberex.Server
             var botManager = GetComponent<BotManager>();
             foreach (var nation in nations)
             {
-                var team = BorderWarRules.Team(_registered.Where(p =>
-                        p.GetComponent<PlayerIdentity>().Nation == nation && p.ServerCopy == null)).ToList();
-                _fighters.AddRange(team);
+                _fighters.AddRange(BorderWarRules.Team(_registered.Where(p =>
+                        p.GetComponent<PlayerIdentity>().Nation == nation && p.ServerCopy == null)));
             }
 
             // With no fighters, _running stays false; End later only clears registrations and the

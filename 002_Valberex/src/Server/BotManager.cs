@@ -169,7 +169,7 @@ namespace Valberex.Server
                                PlayerIdentity anchor, bool war, bool arena = false)
         {
             // Next(4) + 1 yields class values 1 to 4, so value 0 is never used for bots.
-            var characterClass = (CharacterClass)(short)(_rng.Next(4) + 1);
+            var characterClass = (CharacterClass)(_rng.Next(4) + 1);
 
             CharacterData data = new()
             {
