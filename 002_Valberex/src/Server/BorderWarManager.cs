@@ -113,7 +113,7 @@ namespace Valberex.Server
         {
             _registered.Clear();
             _announced.Clear();
-            Announce(10);
+            Announce(BorderWarRules.RegisterMinutes);
         }
 
         void AnnounceCountdown(DateTime now)
@@ -131,7 +131,7 @@ namespace Valberex.Server
                 return;
             PlayerStats.ServerAnnounceAll(Data.Loc.Fmt(
                 "[Sınır Savaşı] {0} dakika sonra başlıyor! Lv {1}+ oyuncular G penceresinden kayıt olabilir (ulus başına 4 kişi).",
-                minutes, 30));
+                minutes, BorderWarRules.MinLevel));
         }
 
         void Toggle(PlayerDungeon player)
@@ -151,9 +151,9 @@ namespace Valberex.Server
                 stats.ServerMessage("Sınır Savaşı kaydı başlamadan önceki 10 dakikada açık.");
                 return;
             }
-            if (stats.Level < 30)
+            if (stats.Level < BorderWarRules.MinLevel)
             {
-                stats.ServerMessage(Data.Loc.Fmt("Sınır Savaşı için seviye {0} gerekli.", 30));
+                stats.ServerMessage(Data.Loc.Fmt("Sınır Savaşı için seviye {0} gerekli.", BorderWarRules.MinLevel));
                 return;
             }
             _registered.Add(player);
@@ -161,7 +161,7 @@ namespace Valberex.Server
             // Counts this nation's queue, including the player just added; only the first 4 get
             // in.
             int queue = _registered.Count(p => p != null && p.GetComponent<PlayerIdentity>().Nation == nation);
-            stats.ServerMessage(queue <= 4
+            stats.ServerMessage(queue <= BorderWarRules.TeamSize
                 ? Data.Loc.Fmt("Sınır Savaşı'na kaydoldun ({0}. sıra). Başlayınca arenaya alınacaksın.", queue)
                 : Data.Loc.Fmt("Sınır Savaşı'na kaydoldun ({0}. sıra): ulusundan ilk 4 kişi girer, yer açılırsa sen girersin.", queue));
         }
@@ -213,12 +213,12 @@ namespace Valberex.Server
                 p.GetComponent<PlayerStats>().ServerMessage("Sınır Savaşı doldu: ulusundan ilk 4 kişi girdi.");
 
             foreach (var nation in nations)
-                for (int i = _fighters.Count(f => f.GetComponent<PlayerIdentity>().Nation == nation); i < 4 && botManager != null; i++)
+                for (int i = _fighters.Count(f => f.GetComponent<PlayerIdentity>().Nation == nation); i < BorderWarRules.TeamSize && botManager != null; i++)
                     _bots.Add(botManager.SpawnArenaBot(nation, Mathf.Clamp(
-                        Mathf.RoundToInt((float)_fighters.Average(f => f.GetComponent<PlayerStats>().Level)) + rng.Next(-1, 2), 30, 60), Spread(zone.RespawnFor(nation), rng)));
+                        Mathf.RoundToInt((float)_fighters.Average(f => f.GetComponent<PlayerStats>().Level)) + rng.Next(-1, 2), BorderWarRules.MinLevel, LevelRules.MaxLevel), Spread(zone.RespawnFor(nation), rng)));
 
             PlayerStats.ServerAnnounceAll(Data.Loc.Fmt(
-                "[Sınır Savaşı] {0} başladı! Süre: {1} dakika.", Names(), 20));
+                "[Sınır Savaşı] {0} başladı! Süre: {1} dakika.", Names(), BorderWarRules.DurationMinutes));
         }
 
         /// <summary>
@@ -236,7 +236,7 @@ namespace Valberex.Server
             if (!_running || victim == null || Zone.At(victim.transform.position)?.Id != 7)
                 return;
             if (killer != null && killer.TryGetComponent<PlayerIdentity>(out var attacker) && attacker.Nation != victim.Nation)
-                AddScore(attacker.Nation, 1);
+                AddScore(attacker.Nation, BorderWarRules.KillPoints);
         }
 
         void OnMonumentToppled(BorderMonument monument, NetworkObject killer)
@@ -246,9 +246,9 @@ namespace Valberex.Server
 
             // Karşı ulus puan alır
             var opponent = monument.Nation == Nation.AllianceA ? Nation.AllianceB : Nation.AllianceA;
-            AddScore(opponent, 10);
+            AddScore(opponent, BorderWarRules.MonumentPoints);
             PlayerStats.ServerAnnounceAll(Data.Loc.Fmt("[Sınır Savaşı] {0} anıtı yıkıldı! +{1} puan {2} ulusuna.",
-                NationInfo.Name(monument.Nation), 10, NationInfo.Name(opponent)));
+                NationInfo.Name(monument.Nation), BorderWarRules.MonumentPoints, NationInfo.Name(opponent)));
         }
 
         void AddScore(Nation nation, int points)
@@ -271,7 +271,7 @@ namespace Valberex.Server
             _finishing = true;
             // The truce and the 10-second delay let rewards and messages go out before fighters
             // are moved.
-            _finishedUntil = DateTime.UtcNow.AddSeconds(10);
+            _finishedUntil = DateTime.UtcNow.AddSeconds(BorderWarRules.ResultSeconds);
             Attackability.ServerTruceZone = 7; // savaşçılar dönerken kimse hasar vermesin
             BorderMonument.ServerActive = false;
             var winner = BorderWarRules.Winner(_scoreA, _scoreB);
@@ -298,7 +298,7 @@ namespace Valberex.Server
         {
             _finishing = false;
             Attackability.ServerTruceZone = -1;
-            var zone = Zone.Find(1);
+            var zone = Zone.Find(Zone.TownId);
             foreach (var fighter in _fighters.Where(f => f != null && f.IsSpawned))
             {
                 var nation = fighter.GetComponent<PlayerIdentity>().Nation;
@@ -330,7 +330,7 @@ namespace Valberex.Server
 
             // The time shown to clients is the return time while finishing, the end of the
             // 20-minute war while active, and the start time otherwise.
-            var at = _finishing ? _finishedUntil : _phase == BorderWarPhase.Running ? _start.AddMinutes(20) : _start;
+            var at = _finishing ? _finishedUntil : _phase == BorderWarPhase.Running ? _start.AddMinutes(BorderWarRules.DurationMinutes) : _start;
             foreach (var identity in PlayerIdentity.ServerPlayers.Where(p => p != null && !p.IsBot).ToList())
             {
                 if (!identity.TryGetComponent<PlayerDungeon>(out var dungeon) || !dungeon.Owner.IsValid)

@@ -90,7 +90,7 @@ public sealed class BotBrain : MonoBehaviour
         {
             // Arena bots centre on zone 7 and other war bots on zone 3. Without that zone, the
             // spawn point serves as the centre.
-            var zone = Zone.Find(ArenaBot ? 7 : 3);
+            var zone = Zone.Find(ArenaBot ? 7 : Zone.WarId);
             _warCenter = zone != null ? zone.transform.position : transform.position;
             _mode = Mode.War;
         }
@@ -221,7 +221,7 @@ public sealed class BotBrain : MonoBehaviour
             if (brain.Definition.BossAttacks.Count > 0) continue;   // bosses aren't a soloable kill
             if (!BotRules.IsPrey(_stats.Level, brain.Level)) continue;
             // Monsters within 25 of the escorted player are left to the player.
-            if (player.HasValue && Vector3.Distance(brain.transform.position, player.Value) < 25f) continue;
+            if (player.HasValue && Vector3.Distance(brain.transform.position, player.Value) < BotRules.PlayerSpace) continue;
             // An escorting bot keeps out of PvP zones.
             if (player.HasValue && Zone.IsPvp(brain.transform.position)) continue;
             var sqr = (brain.transform.position - here).sqrMagnitude;
@@ -241,7 +241,7 @@ public sealed class BotBrain : MonoBehaviour
         var rangeSqr = range * range;
         // This gives 625, the square of the 25-unit gap kept from the player. It matches the
         // cut-off in FindPrey.
-        var spaceSqr = 25f * 25f;
+        var spaceSqr = BotRules.PlayerSpace * BotRules.PlayerSpace;
         var packs = MonsterBrain.ServerAll.Where(m => m != null
             && m.Definition.BossAttacks.Count == 0
             && BotRules.IsPrey(level, m.Level)
@@ -367,23 +367,23 @@ public sealed class BotBrain : MonoBehaviour
     private static Squad SquadOf(Nation nation)
     {
         if (!_squads.TryGetValue(nation, out var squad))
-            _squads[nation] = squad = new Squad { Lane = _squadRng.Next(3) };
+            _squads[nation] = squad = new Squad { Lane = _squadRng.Next(WarFieldLayout.Lanes) };
 
         if (Time.time >= squad.NextMove)
         {
             // The squad advances every 15 to 25 seconds. Every bot calling SquadOf shares the same
             // timer.
-            squad.NextMove = Time.time + StuckSeconds + (float)_squadRng.NextDouble() * 10f;
-            (squad.Step, squad.Dir) = BotRules.SquadStep(squad.Step, squad.Dir, 5);
+            squad.NextMove = Time.time + 15f + (float)_squadRng.NextDouble() * 10f;
+            (squad.Step, squad.Dir) = BotRules.SquadStep(squad.Step, squad.Dir, WarFieldLayout.Steps);
             // A new lane is drawn each time the squad returns to step 0.
-            if (squad.Step == 0) squad.Lane = _squadRng.Next(3);
+            if (squad.Step == 0) squad.Lane = _squadRng.Next(WarFieldLayout.Lanes);
         }
         return squad;
     }
 
     private Vector3 OwnBase()
     {
-        var zone = Zone.Find(ArenaBot ? 7 : 3);
+        var zone = Zone.Find(ArenaBot ? 7 : Zone.WarId);
         return zone != null ? zone.RespawnFor(_identity.Nation) : _warCenter;
     }
 

@@ -54,7 +54,7 @@ namespace Valberex.Server
             _bots.RemoveAll(b => b == null);
             // The setting is clamped to 0..40, so a negative value turns bots off and a large one
             // still allows at most 40 non-arena bots.
-            int cap = Mathf.Clamp(ServerConfig.Instance.BotCount, 0, 40);
+            int cap = Mathf.Clamp(ServerConfig.Instance.BotCount, 0, BotRules.MaxCount);
 
             List<PlayerIdentity> humans = PlayerIdentity.ServerPlayers
                 .Where(p => p != null && !p.IsBot).ToList();
@@ -85,7 +85,7 @@ namespace Valberex.Server
                 int have = _bots.Count(b => b.Anchor == human);
                 // The cap counts escorts and war bots together but never arena bots, so arena
                 // tests cannot push escorts out.
-                while (have < 2 && _bots.Count(b => !b.ArenaBot) < cap)
+                while (have < BotRules.EscortsPerPlayer && _bots.Count(b => !b.ArenaBot) < cap)
                 {
                     // The running index (0, then 1) goes to BotRules.EscortLevel, so the two
                     // escorts of one player may get different levels.
@@ -101,7 +101,7 @@ namespace Valberex.Server
                 // _rng.Next(fighters.Count) cannot throw.
                 var fighters = humans.Where(InWar).ToList();
                 int warBots = _bots.Count(b => b.WarBot && !b.ArenaBot);
-                while (warBots < 6 && _bots.Count(b => !b.ArenaBot) < cap)
+                while (warBots < BotRules.WarBots && _bots.Count(b => !b.ArenaBot) < cap)
                 {
                     SpawnWarBot(
                         fighters[_rng.Next(fighters.Count)],
@@ -116,7 +116,7 @@ namespace Valberex.Server
         private static bool InWar(PlayerIdentity player)
         {
             Zone zone = Zone.At(player.transform.position);
-            return zone != null && zone.Id == 3;
+            return zone != null && zone.Id == Zone.WarId;
         }
 
         /// <summary>Korunan oyuncunun yanına, 40-120 birim uzağa rastgele bir yerde doğuyor.</summary>
@@ -125,7 +125,7 @@ namespace Valberex.Server
             // A zero vector from insideUnitCircle normalizes to zero and yields an offset of 0;
             // otherwise the point lies 40 to 120 units out on a random bearing.
             Vector2 offset = UnityEngine.Random.insideUnitCircle.normalized *
-                          UnityEngine.Random.Range(40f, 120f);
+                          UnityEngine.Random.Range(BotRules.EscortAreaMin, BotRules.EscortAreaMax);
             Vector3 target = human.transform.position + new Vector3(offset.x, 0f, offset.y);
             // If no NavMesh is found within 30 units of that point, the escort falls back to the
             // player's own position.
@@ -147,7 +147,7 @@ namespace Valberex.Server
         /// </summary>
         private void SpawnWarBot(PlayerIdentity fighter, int index)
         {
-            Zone war = Zone.Find(3);
+            Zone war = Zone.Find(Zone.WarId);
             if (war == null) return;
 
             // Savaş botları iki ulus arasında sırayla dağıtılır.
@@ -179,7 +179,7 @@ namespace Valberex.Server
                     _rng),
                 Class = characterClass,
                 Nation = nation,
-                Appearance = _rng.Next(240),
+                Appearance = _rng.Next(Appearance.Count),
                 Level = level,
                 X = at.x, Y = at.y, Z = at.z,
                 Items = Gear(characterClass, level, _rng),

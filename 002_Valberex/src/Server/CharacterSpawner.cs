@@ -75,7 +75,7 @@ namespace Valberex.Server
         private static Vector3 SpawnPoint(Nation nation)
         {
             if (ZoneSpawnPoint.Current != null) return ZoneSpawnPoint.Current.transform.position;
-            Zone home = Zone.Find(1);
+            Zone home = Zone.Find(Zone.TownId);
             return home != null ? home.RespawnFor(nation) : Vector3.zero;
         }
     }

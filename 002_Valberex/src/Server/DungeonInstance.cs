@@ -227,7 +227,7 @@ namespace Valberex.Server
             if (!toTown || member == null || !member.IsSpawned) return;
             if (member.Owner.IsValid) member.TargetLeft(member.Owner);
 
-            Zone home = Zone.Find(1);
+            Zone home = Zone.Find(Zone.TownId);
             Vector3 spawn = home != null ? home.RespawnFor(member.GetComponent<PlayerIdentity>().Nation)
                                          : Vector3.zero;
             // A dead member is revived to full before the teleport home.
@@ -266,7 +266,7 @@ namespace Valberex.Server
             {
                 Close();
             }
-            else if (_emptySince > 0f && Time.time - _emptySince >= DoneCloseSeconds)
+            else if (_emptySince > 0f && Time.time - _emptySince >= DungeonRules.EmptyCloseSeconds)
             {
                 Close();
             }

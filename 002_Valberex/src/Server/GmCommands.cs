@@ -150,7 +150,7 @@ namespace Valberex.Server
         {
             var def = ItemCatalog.Instance.Get(itemId);
             // Count is limited to 1..9999 and upgrade level to 0..10.
-            if (def == null || count < 1 || count > 9999 || plus < 0 || plus > 10)
+            if (def == null || count < 1 || count > 9999 || plus < 0 || plus > UpgradeRules.MaxPlus)
             {
                 return false;
             }

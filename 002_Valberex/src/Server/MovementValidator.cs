@@ -60,7 +60,7 @@ namespace Valberex.Server
             var current = transform.position;
 
             if (MovementRules.IsMoveAllowed(_lastValidPosition, current, _maxSpeed,
-                now - _lastValidTime, 1.2f))
+                now - _lastValidTime, MovementRules.DefaultTolerance))
             {
                 _lastValidPosition = current;
                 _lastValidTime = now;

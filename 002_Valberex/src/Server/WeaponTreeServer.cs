@@ -21,7 +21,7 @@ namespace Valberex.Server
             if (!On || killer == null || !killer.TryGetComponent(out PlayerInventory inventory)) return;
 
             // Slot 100 is the slot this class reads and writes as the weapon everywhere.
-            var weapon = inventory.ServerGet(100);
+            var weapon = inventory.ServerGet(Inventory.WeaponSlot);
             var node = WeaponTreeCatalog.Get(weapon.ItemId);
             if (node == null) return; // no weapon, or one without a tree node
 
@@ -33,7 +33,7 @@ namespace Valberex.Server
             // causes no slot update.
             if (grown != weapon.Exp)
             {
-                inventory.ServerSetSlot(100, weapon.WithExp(grown, weapon.Fails));
+                inventory.ServerSetSlot(Inventory.WeaponSlot, weapon.WithExp(grown, weapon.Fails));
                 // The message fires only on the kill that makes the weapon full, and only when the
                 // node has somewhere to evolve to.
                 if (Core.WeaponTreeRules.IsFull(grown, node.Tier) && !Core.WeaponTreeRules.IsFull(weapon.Exp, node.Tier)
@@ -42,9 +42,9 @@ namespace Valberex.Server
             }
 
             // the staff stream always, plus the weapon's own branch when it is another one.
-            foreach (var stream in node.Branch == "staff"
-                         ? new[] { "staff" }
-                         : new[] { "staff", node.Branch })
+            foreach (var stream in node.Branch == WeaponTreeCatalog.Staff
+                         ? new[] { WeaponTreeCatalog.Staff }
+                         : new[] { WeaponTreeCatalog.Staff, node.Branch })
             {
                 // A positive result from Add is taken as a level gained and is announced with the
                 // new level.
@@ -61,7 +61,7 @@ namespace Valberex.Server
         public static void Evolve(PlayerInventory inventory, PlayerStats stats, int targetItemId)
         {
             if (!On) return;
-            var weapon = inventory.ServerGet(100);
+            var weapon = inventory.ServerGet(Inventory.WeaponSlot);
             var node = WeaponTreeCatalog.Get(weapon.ItemId);
             // The target must be one of this node's listed next items and must exist in the
             // catalog; otherwise the request is dropped silently.
@@ -92,7 +92,7 @@ namespace Valberex.Server
                 var plus = Core.WeaponTreeRules.CarryPlus(from.Damage, weapon.Plus, to.Damage);
                 // The new stack is built fresh, so the failure count and weapon experience start
                 // from zero on the evolved item.
-                inventory.ServerSetSlot(100, new ItemStack(targetItemId, 1, plus));
+                inventory.ServerSetSlot(Inventory.WeaponSlot, new ItemStack(targetItemId, 1, plus));
                 stats.ServerMessage(Data.Loc.Fmt("Evrim başarılı! {0} → {1}", from.DisplayName, to.DisplayName));
             }
             else
@@ -101,7 +101,7 @@ namespace Valberex.Server
                 // while the failure count rises by one.
                 foreach (var (materialId, amount) in node.Materials)
                     inventory.ServerConsume(materialId, Core.WeaponTreeRules.MaterialLoss(amount));
-                inventory.ServerSetSlot(100, weapon.WithExp(weapon.Exp, weapon.Fails + 1));
+                inventory.ServerSetSlot(Inventory.WeaponSlot, weapon.WithExp(weapon.Exp, weapon.Fails + 1));
                 // The message shows both the chance just rolled and the chance for the next
                 // attempt, as whole percentages.
                 stats.ServerMessage(Data.Loc.Fmt("Evrim başarısız (şans %{0}). Malzemenin yarısı gitti; sonraki deneme %{1}.",
