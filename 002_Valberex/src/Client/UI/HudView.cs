@@ -449,11 +449,11 @@ namespace Valberex.Client.UI
                 _targetName.text = target.Level > 0 ? $"Lv.{target.Level}  {target.DisplayName}" : target.DisplayName;
 
                 // Yalnız aynı ulustan oyuncuya davet ve takas.
-                var tgtId = target.GetComponent<PlayerIdentity>();
+                var targetIdentity = target.GetComponent<PlayerIdentity>();
                 // Only a player of the same nation counts as an ally. Non-player targets have no
                 // PlayerIdentity and get the default color with both buttons hidden.
-                var ally = tgtId != null && tgtId.Nation == identity.Nation;
-                if (tgtId == null)
+                var ally = targetIdentity != null && targetIdentity.Nation == identity.Nation;
+                if (targetIdentity == null)
                 {
                     // StyleKeyword.Null clears the inline color so the stylesheet color applies
                     // again.

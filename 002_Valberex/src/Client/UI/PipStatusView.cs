@@ -47,12 +47,12 @@ namespace Valberex.Client.UI
 
             // Identity, stats and health are used without null checks, so the player object must
             // carry them; AutoHunt is checked and may be missing.
-            PlayerIdentity id = player.GetComponent<PlayerIdentity>();
+            PlayerIdentity identity = player.GetComponent<PlayerIdentity>();
             PlayerStats st = player.GetComponent<PlayerStats>();
             Health hp = player.GetComponent<Health>();
             AutoHunt hunt = player.GetComponent<AutoHunt>();
 
-            _name.text = id.DisplayName;
+            _name.text = identity.DisplayName;
             _level.text = Loc.F("Lv {0}", st.Level);
             // A Max of zero would divide by zero, so the bar is then empty; Clamp01 keeps overheal
             // or negative values within 0 to 100 %.
