@@ -75,8 +75,8 @@ namespace Valberex.Client.UI
             // coordinates. With scale 2, origin (100,100), translate (10,0) and a centre seen at
             // (210,150), the pivot is ((210-10-100)/2+100, (150-100)/2+100) = (150,125).
             var centreInWrap = bound.center - wrap.parent.worldBound.position;
-            var origin = (Vector3)wrap.resolvedStyle.transformOrigin;
-            var translate = (Vector3)wrap.resolvedStyle.translate;
+            var origin = wrap.resolvedStyle.transformOrigin;
+            var translate = wrap.resolvedStyle.translate;
             // The floor keeps the division finite when the scale is zero.
             float scale = Mathf.Max(0.01f, wrap.resolvedStyle.scale.value.x);
             var point = (centreInWrap - (Vector2)translate - (Vector2)origin) / scale + (Vector2)origin;

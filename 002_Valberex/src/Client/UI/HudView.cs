@@ -972,8 +972,7 @@ namespace Valberex.Client.UI
 
             // Fades in over 0.25 s and out over the last 0.8 s of ToastSeconds. Example: at 2.8 s
             // the opacity is (3.2 − 2.8) / 0.8 = 0.5.
-            var fade = age < 0.25f ? age / 0.25f : Mathf.Clamp01((ToastSeconds - age) / 0.8f);
-            _toast.style.opacity = fade;
+            _toast.style.opacity = age < 0.25f ? age / 0.25f : Mathf.Clamp01((ToastSeconds - age) / 0.8f);
 
             // Starts at 1.25× scale and shrinks to 1× over 0.3 s. Example: at 0.15 s the scale is
             // 1.125.

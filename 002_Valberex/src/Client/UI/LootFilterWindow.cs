@@ -61,7 +61,7 @@ namespace Valberex.Client.UI
         {
             UiKit.Show(_window, open);
             if (!open) return;
-            // MC-25: öndeki panelden sonra açılan da öne gelsin.
+            // Öndeki panelden sonra açılan da öne gelsin.
             _window.BringToFront();
             // Pencere PlayerPet.ClientFilter'ı yansıtır.
             LootFilter filter = PlayerPet.ClientFilter;

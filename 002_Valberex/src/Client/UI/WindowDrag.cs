@@ -142,7 +142,7 @@ namespace Valberex.Client.UI
             _pointer = e.pointerId;
 
             // Once dragged, give up on right/bottom anchoring and fix it in pixels.
-            Pin(window, (Vector2)window.worldBound.position - (Vector2)window.parent.worldBound.position);
+            Pin(window, window.worldBound.position - window.parent.worldBound.position);
             window.BringToFront();
 
             _grab = (Vector2)e.position - window.worldBound.position;
@@ -177,7 +177,7 @@ namespace Valberex.Client.UI
             else
             {
                 // The pointer keeps the same offset to the window corner it had at the press.
-                Vector2 at = (Vector2)e.position - _grab - (Vector2)_window.parent.worldBound.position;
+                Vector2 at = (Vector2)e.position - _grab - _window.parent.worldBound.position;
                 _window.style.left = at.x;
                 _window.style.top = at.y;
                 KeepOnScreen(_window);
