@@ -110,7 +110,7 @@ namespace Valberex.Client
             var target = _baseline;
             Current = null;
             // Only zone 2 blends biomes; every other zone eases toward the scene baseline.
-            if (zone != null && zone.Id == 2)
+            if (zone != null && zone.Id == Zone.FieldsId)
             {
                 // Biome layout is measured relative to the zone origin, on the ground plane only.
                 var local = player.transform.position - zone.transform.position;

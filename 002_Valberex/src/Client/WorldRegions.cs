@@ -21,7 +21,7 @@ namespace Valberex.Client
             if (zone == null) return None;
 
             var local = position - zone.transform.position;
-            if (zone.Id == 2)
+            if (zone.Id == Zone.FieldsId)
             {
                 var found = AvlakLayout.BiomeAt(local.x, local.z);
                 // Stays in the current biome until the new one's weight reaches 0.65, so standing

@@ -17,7 +17,7 @@ namespace Valberex.Client.UI
 
         public ChatBox(VisualElement root)
         {
-            _input = UiKit.Add(root, new TextField { maxLength = 120 }, "v-chat__input");
+            _input = UiKit.Add(root, new TextField { maxLength = Valberex.Core.ChatRules.MaxLength }, "v-chat__input");
             _input.textEdition.placeholder = "Mesaj…   /a alliance   /p parti   /c klan   /w İsim fısıltı";
             _input.pickingMode = PickingMode.Position;
             // Yalnızca odaktaki alan Enter'ı okur.

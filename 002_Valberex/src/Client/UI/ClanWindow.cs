@@ -40,7 +40,7 @@ internal sealed class ClanWindow
         UiKit.Add(_create, new Label(
             "Bir klanda değilsin. Klan kurmak: seviye 5, " +
             "300 altın."), "v-muted", "v-clan__hint");
-        _name = UiKit.Add(_create, new TextField("Klan adı") { maxLength = 16 }, "v-field");
+        _name = UiKit.Add(_create, new TextField("Klan adı") { maxLength = Valberex.Shared.NameRules.MaxNameLength }, "v-field");
         UiKit.Add(_create, new Button(Create) { text = "Klan Kur" }, "v-button", "v-button--primary");
 
         _roster = UiKit.Add(_window, new VisualElement());

@@ -139,8 +139,7 @@ namespace Valberex.Client.UI
                 card.Add(new Label(Describe(kind)), "v-muted", "v-dungeon__text");
 
                 int left = ledger.EntriesLeft(kind, now);
-                // The total is fixed at 3 here, whatever the ledger allows.
-                card.Add(new Label(Loc.F("Kalan giriş: {0}/{1}  ·  Yenilenme: {2} sonra", left, 3, Clock((float)(DungeonPeriod.NextReset(kind, now) - now).TotalSeconds))), "v-dungeon__text");
+                card.Add(new Label(Loc.F("Kalan giriş: {0}/{1}  ·  Yenilenme: {2} sonra", left, DungeonRules.EntriesPerPeriod, Clock((float)(DungeonPeriod.NextReset(kind, now) - now).TotalSeconds))), "v-dungeon__text");
 
                 // Read before the in-copy check, but only used when not in a copy.
                 bool queued = me.ClientQueued == kind;
@@ -171,7 +170,7 @@ namespace Valberex.Client.UI
             card.Add(new Label(Loc.T("Sınır Savaşı (4'e 4)")), "v-title");
             // The next start is worked out in UTC and shown in the player's local time.
             string start = BorderWarRules.NextStart(now).ToLocalTime().ToString("HH:mm");
-            card.Add(new Label(Loc.F("Her gün {0} · Lv {1}+ · {2} dakika. Ulus başına ilk 4 kayıtlı girer, eksikleri bot tamamlar. Öldürme 1, karşı anıtı yıkmak 10 puan.", start, 30, 20)), "v-muted", "v-dungeon__text");
+            card.Add(new Label(Loc.F("Her gün {0} · Lv {1}+ · {2} dakika. Ulus başına ilk 4 kayıtlı girer, eksikleri bot tamamlar. Öldürme 1, karşı anıtı yıkmak 10 puan.", start, BorderWarRules.MinLevel, BorderWarRules.DurationMinutes)), "v-muted", "v-dungeon__text");
 
             string asimus = NationInfo.Name(Nation.AllianceA);
             string kamanitu = NationInfo.Name(Nation.AllianceB);

@@ -37,7 +37,7 @@ namespace Valberex.Client.UI
             _list = _window.Add(new ScrollView(ScrollViewMode.Vertical), "v-friends__list");
 
             var add = _window.Add(new VisualElement(), "v-row", "v-friends__add");
-            _name = add.Add(new TextField { maxLength = 16 }, "v-field", "v-friends__field");
+            _name = add.Add(new TextField { maxLength = NameRules.MaxNameLength }, "v-field", "v-friends__field");
             _name.textEdition.placeholder = Loc.T("Karakter adı");
             add.Add(new Button(AddTyped) { text = Loc.T("Ekle") }, "v-button");
             _window.Add(new Button(AddSelected) { text = Loc.T("Seçili Oyuncuyu Ekle") }, "v-button");

@@ -37,7 +37,7 @@ internal sealed class Hotbar
         }
     }
 
-    public static int SkillCode(SkillDefinition skill) => 10_000 + skill.Id;
+    public static int SkillCode(SkillDefinition skill) => PlayerSkills.HotbarCodeOffset + skill.Id;
 
     public void Bind(int index, int code)
     {
@@ -59,11 +59,11 @@ internal sealed class Hotbar
     {
         if (player == null || _bindings[index] == 0) return;
         int code = _bindings[index];
-        if (code >= 10_000)
+        if (code >= PlayerSkills.HotbarCodeOffset)
         {
             // Cast sunucuda doğrulanır — buton sadece niyet.
             player.GetComponent<PlayerSkills>()
-                  .RequestCast(code - 10_000, player.Selector.Current);
+                  .RequestCast(code - PlayerSkills.HotbarCodeOffset, player.Selector.Current);
             return;
         }
         var inv = player.GetComponent<PlayerInventory>();
@@ -95,9 +95,9 @@ internal sealed class Hotbar
             int code = _bindings[i];
             // A bound skill missing from the catalog shows as dimmed. The cooldown value is the
             // remaining time divided by the full cooldown, so 3 s left of 10 s gives 0.3.
-            if (code >= 10_000)
+            if (code >= PlayerSkills.HotbarCodeOffset)
             {
-                var skill = SkillCatalog.Instance.Get(code - 10_000);
+                var skill = SkillCatalog.Instance.Get(code - PlayerSkills.HotbarCodeOffset);
                 bool usable = skill != null
                     && stats.Level >= skill.RequiredLevel
                     // Skill rank'ine göre mana maliyeti.

@@ -95,7 +95,7 @@ namespace Valberex.Client.UI
         private Hotbar _hotbar;
         private MessageLog _log;
 
-        private readonly InputAction[] _hotbarKeys = new InputAction[8];
+        private readonly InputAction[] _hotbarKeys = new InputAction[Hotbar.SlotCount];
         private InputAction _toggleInventory;
         private InputAction _toggleSkills;
         private InputAction _closeWindows;
@@ -475,7 +475,7 @@ namespace Valberex.Client.UI
             UiKit.Show(_deathOverlay, !player.Health.IsAlive);
 
             // Deneyim çubuğu. Üst sınıra (Lv.60) ulaşınca MAKS gösterilir.
-            var maxLevel = stats.Level >= 60;
+            var maxLevel = stats.Level >= LevelRules.MaxLevel;
             float expPercent = maxLevel
                 ? 1f
                 : Mathf.Clamp01(stats.Exp / Mathf.Max(1f, stats.ExpToNext));
@@ -853,19 +853,19 @@ namespace Valberex.Client.UI
         {
             // The invite expires after 20 seconds. The player is looked up when the answer is
             // given, so an invite answered after leaving does nothing.
-            _invite.Show($"{inviter} seni partiye davet ediyor.", 20f, accept =>
+            _invite.Show($"{inviter} seni partiye davet ediyor.", PlayerParty.InviteSeconds, accept =>
                 PlayerController.Local?.GetComponent<PlayerParty>().ServerRespond(accept));
         }
 
         private void OnTradeInvite(string inviter)
         {
-            _invite.Show($"{inviter} seninle takas yapmak istiyor.", 20f, accept =>
+            _invite.Show($"{inviter} seninle takas yapmak istiyor.", PlayerTrade.InviteSeconds, accept =>
                 PlayerController.Local?.GetComponent<PlayerTrade>().ServerRespond(accept));
         }
 
         private void OnClanInvite(string inviter, string clanName)
         {
-            _invite.Show($"{inviter} seni {clanName} klanına davet ediyor.", 20f, accept =>
+            _invite.Show($"{inviter} seni {clanName} klanına davet ediyor.", PlayerClan.InviteSeconds, accept =>
                 PlayerController.Local?.GetComponent<PlayerClan>().ServerRespond(accept));
         }
 
@@ -906,7 +906,7 @@ namespace Valberex.Client.UI
             var region = -1;
             // Zone 2 is split into sub-regions by biome, using the player's position relative to
             // the zone's origin.
-            if (zone != null && zone.Id == 2)
+            if (zone != null && zone.Id == Zone.FieldsId)
             {
                 var local = player.transform.position - zone.transform.position;
                 var biome = AvlakLayout.BiomeAt(local.x, local.z);

@@ -16,10 +16,10 @@ namespace Valberex.Client.UI
         // Takılı parçalar: üç sütunlu yerleşim, satır satır.
         private static readonly (int index, string name)[] EquipLayout =
         {
-            (107, "Küpe"), (101, "Kask"),   (108, "Küpe"),
-            (106, "Kolye"), (102, "Zırh"),  (103, "Eldiven"),
-            (100, "Sağ El"), (111, "Kemer"), (105, "Sol El"),
-            (109, "Yüzük"),  (104, "Çizme"), (110, "Yüzük"),
+            (Inventory.EarringLeftSlot, "Küpe"), (Inventory.HelmetSlot, "Kask"), (Inventory.EarringRightSlot, "Küpe"),
+            (Inventory.NecklaceSlot, "Kolye"), (Inventory.ArmorSlot, "Zırh"), (Inventory.GlovesSlot, "Eldiven"),
+            (Inventory.WeaponSlot, "Sağ El"), (Inventory.BeltSlot, "Kemer"), (Inventory.OffhandSlot, "Sol El"),
+            (Inventory.RingLeftSlot, "Yüzük"), (Inventory.BootsSlot, "Çizme"), (Inventory.RingRightSlot, "Yüzük"),
         };
 
         private readonly VisualElement _window;
@@ -77,7 +77,7 @@ namespace Valberex.Client.UI
             var bagGrid = UiKit.Add(_window, new VisualElement(), "v-bag");
             // The bag is fixed at 28 slots, four rows of Columns = 7; SetSellView assumes these
             // keys exist.
-            for (int i = 0; i < 28; i++) _slots[i] = new ItemSlotView(bagGrid, SlotArea.Inventory, i);
+            for (int i = 0; i < Inventory.BagSize; i++) _slots[i] = new ItemSlotView(bagGrid, SlotArea.Inventory, i);
 
             // ─── Footer: altın + çöp kutusu ───
             var footer = UiKit.Add(_window, new VisualElement(), "v-inventory__footer");
@@ -118,7 +118,7 @@ namespace Valberex.Client.UI
             _level.text = stats.Level.ToString();
             // At level 60 and above the experience bar reads "MAKS" instead of a current/next
             // ratio.
-            _exp.text = stats.Level >= 60 ? "MAKS" : $"{UiKit.Thousands(stats.Exp)} / {UiKit.Thousands(stats.ExpToNext)}";
+            _exp.text = stats.Level >= LevelRules.MaxLevel ? "MAKS" : $"{UiKit.Thousands(stats.Exp)} / {UiKit.Thousands(stats.ExpToNext)}";
             _health.text = $"{player.Health.Current} / {player.Health.Max}";
             // The level bonus is added to both ends, so the shown range keeps the weapon's spread.
             _attack.text = $"{player.Combat.MinDamage + stats.DamageBonus} – {player.Combat.MaxDamage + stats.DamageBonus}";
@@ -175,7 +175,7 @@ namespace Valberex.Client.UI
         public void SetSellView(bool on, System.Collections.Generic.ICollection<int> selected)
         {
             if (!IsOpen) return;
-            for (int i = 0; i < 28; i++)
+            for (int i = 0; i < Inventory.BagSize; i++)
             {
                 var view = _slots[i];
                 // The product is taken in long so that a high sell value times a large stack count

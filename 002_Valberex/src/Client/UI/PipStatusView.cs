@@ -60,7 +60,7 @@ namespace Valberex.Client.UI
             _healthFill.style.width = Length.Percent(fraction * 100f);
             _health.text = $"{hp.Current} / {hp.Max}";
             // Level 60 and above shows MAKS instead of a percentage.
-            _exp.text = st.Level >= 60 ? Loc.T("MAKS")
+            _exp.text = st.Level >= Valberex.Core.LevelRules.MaxLevel ? Loc.T("MAKS")
                 : Loc.F("EXP %{0}", (100f * st.Exp / Mathf.Max(1f, st.ExpToNext)).ToString("0.0"));
             _hunt.text = hunt != null && hunt.Enabled ? Loc.T("oto av açık") : Loc.T("oto av kapalı");
         }

@@ -42,8 +42,8 @@ namespace Valberex.Client.UI
             _setup = UiKit.Add(_window, new VisualElement());
             UiKit.Add(_setup, new Label(Loc.F(
                     "Satacaklarını işaretle (en fazla {0}), fiyat yaz. Pazar sadece güvenli bölgede kurulur; açıkken yerinden ayrılamazsın.",
-                    8)), "v-muted", "v-clan__hint");
-            _stallTitle = UiKit.Add(_setup, new TextField(Loc.T("Pazar adı")) { maxLength = 24 }, "v-field");
+                    PlayerStall.MaxEntries)), "v-muted", "v-clan__hint");
+            _stallTitle = UiKit.Add(_setup, new TextField(Loc.T("Pazar adı")) { maxLength = PlayerStall.TitleMax }, "v-field");
             _bagList = UiKit.Add(_setup, new ScrollView(ScrollViewMode.Vertical), "v-stall__list");
             _open = UiKit.Add(_setup, new Button(OpenStall) { text = Loc.T("Pazarı Aç") }, "v-button", "v-button--primary");
             _openInfo = UiKit.Add(_setup, new Label(), "v-skill__points");
@@ -167,9 +167,9 @@ namespace Valberex.Client.UI
             var picked = _rows.Where(r => r.pick.value).ToList();
             if (picked.Count == 0) { PlayerStats.ShowLocalMessage(Loc.T("Satmak için en az bir eşya işaretle.")); return; }
             // The limit of 8 matches the number quoted in the setup hint text.
-            if (picked.Count > 8)
+            if (picked.Count > PlayerStall.MaxEntries)
             {
-                PlayerStats.ShowLocalMessage(Loc.F("En fazla {0} eşya koyabilirsin.", 8));
+                PlayerStats.ShowLocalMessage(Loc.F("En fazla {0} eşya koyabilirsin.", PlayerStall.MaxEntries));
                 return;
             }
 

@@ -93,7 +93,7 @@ namespace Valberex.Client.UI
             _name.text = identity.DisplayName + "  ·  " + UiKit.ClassName(identity.Class);
             _level.text = stats.Level.ToString();
             // At level 60 the experience row shows a max label instead of progress numbers.
-            _exp.text = stats.Level >= 60 ? Loc.T("MAKS")
+            _exp.text = stats.Level >= Valberex.Core.LevelRules.MaxLevel ? Loc.T("MAKS")
                 : UiKit.Thousands(stats.Exp) + " / " + UiKit.Thousands(stats.ExpToNext);
             _health.text = $"{player.Health.Current} / {player.Health.Max}";
             _mana.text = $"{stats.Mana} / {stats.MaxMana}";
@@ -141,7 +141,7 @@ namespace Valberex.Client.UI
             // Only the class's primary stat carries the attack and skill power text; for any other
             // kind main stays null.
             string main = kind == ClassRules.PrimaryStat(characterClass)
-                ? Loc.F("+{0} saldırı, +%{1:0.0} skill gücü (ana stat)", 1, 0.3f) : null;
+                ? Loc.F("+{0} saldırı, +%{1:0.0} skill gücü (ana stat)", ClassRules.AttackPerPrimaryPoint, 0.3f) : null;
             return kind switch
             {
                 StatKind.Strength => main ?? Loc.T("Bu sınıfa saldırı / skill gücü vermez"),

@@ -24,8 +24,8 @@ namespace Valberex.Client.UI
         /// Both sides show a fixed 8 slots; offers longer than 8 are not shown, shorter ones are
         /// padded with empty stacks.
         /// </summary>
-        private readonly ItemSlotView[] _mine = new ItemSlotView[8];
-        private readonly ItemSlotView[] _theirs = new ItemSlotView[8];
+        private readonly ItemSlotView[] _mine = new ItemSlotView[PlayerTrade.MaxOffers];
+        private readonly ItemSlotView[] _theirs = new ItemSlotView[PlayerTrade.MaxOffers];
         /// <summary>
         /// -1 matches no gold amount, so the first refresh after opening always writes the field.
         /// </summary>
@@ -50,7 +50,7 @@ namespace Valberex.Client.UI
 
             VisualElement myGrid = left.Add(new VisualElement(), "v-trade__grid");
             VisualElement theirGrid = right.Add(new VisualElement(), "v-trade__grid");
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < PlayerTrade.MaxOffers; i++)
             {
                 _mine[i] = new ItemSlotView(myGrid, SlotArea.Trade, i);
                 _theirs[i] = new ItemSlotView(theirGrid, SlotArea.TradePartner, i);
@@ -97,7 +97,7 @@ namespace Valberex.Client.UI
             if (!open) { return; }
 
             _title.text = "TAKAS — " + trade.ClientPartner;
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < PlayerTrade.MaxOffers; i++)
             {
                 _mine[i].Set(i < trade.ClientMine.Length ? trade.ClientMine[i] : ItemStack.Empty);
                 _theirs[i].Set(i < trade.ClientTheirs.Length ? trade.ClientTheirs[i] : ItemStack.Empty);

@@ -94,7 +94,7 @@ namespace Valberex.Client.UI
             // so only the maximum is shown.
             if (!canGo)
             {
-                _chance.text = $"En yüksek seviye (+{10})";
+                _chance.text = $"En yüksek seviye (+{UpgradeRules.MaxPlus})";
                 _cost.text = _materials.text = _warning.text = "";
                 _upgrade.SetEnabled(false);
                 return;

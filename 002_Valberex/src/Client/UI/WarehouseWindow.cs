@@ -32,10 +32,10 @@ namespace Valberex.Client.UI
             VisualElement bag = _window.Add(new VisualElement(), Css.Bag, Css.WarehouseGrid);
             // Slot views are keyed by their inventory index so Refresh can look them up directly
             // in ClientSlots.
-            for (int i = 0; i < 40; i++)
+            for (int i = 0; i < Inventory.StorageSize; i++)
             {
-                var view = new ItemSlotView(bag, SlotArea.Inventory, 200 + i, null);
-                _slots[200 + i] = view;
+                var view = new ItemSlotView(bag, SlotArea.Inventory, Inventory.StorageStart + i, null);
+                _slots[Inventory.StorageStart + i] = view;
                 drag.Register(view);
             }
             _count = _window.Add(new Label(), Css.Muted, Css.WarehouseCount);
@@ -64,15 +64,15 @@ namespace Valberex.Client.UI
                 // item totals.
                 if (has) used++;
             }
-            _count.text = $"{used} / {40}";
+            _count.text = $"{used} / {Inventory.StorageSize}";
         }
 
         /// <summary>Art arda sıranın ilk boş depo slotu (yoksa -1).</summary>
         public static int FirstFreeStorageSlot(PlayerInventory inventory)
         {
             // Scans in slot order, so the lowest free index is filled first.
-            for (int i = 0; i < 40; i++)
-                if (!inventory.ClientSlots.ContainsKey(200 + i)) return 200 + i;
+            for (int i = 0; i < Inventory.StorageSize; i++)
+                if (!inventory.ClientSlots.ContainsKey(Inventory.StorageStart + i)) return Inventory.StorageStart + i;
             return -1;
         }
     }

@@ -43,7 +43,7 @@ namespace Valberex.Client.UI
         public void Refresh(PlayerController player)
         {
             // Dead players and players more than 4 units from any stone get no window.
-            Waystone here = player != null && player.Health.IsAlive ? Waystone.Near(player.transform.position, 4f) : null;
+            Waystone here = player != null && player.Health.IsAlive ? Waystone.Near(player.transform.position, Waystone.UseRange) : null;
             // Leaving every stone clears the dismissal, so coming back to the same stone opens it
             // again.
             if (here == null) _dismissed = null;

@@ -243,7 +243,7 @@ namespace Valberex.Client.UI
 
             // Slot 100 is read as the held weapon slot. When it is missing, stack keeps its
             // default value, so its ItemId is whatever the default holds.
-            inventory.ClientSlots.TryGetValue(100, out ItemStack stack);
+            inventory.ClientSlots.TryGetValue(Inventory.WeaponSlot, out ItemStack stack);
             WeaponTreeCatalog.Node? node = WeaponTreeCatalog.Get(stack.ItemId);
             _held = node != null ? node.ItemId : 0;
             _path = new HashSet<int>();
