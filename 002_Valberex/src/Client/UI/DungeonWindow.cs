@@ -85,7 +85,7 @@ namespace Valberex.Client.UI
         private static string ResultText(PlayerDungeon me)
         {
             var war = me.ClientBorderWar;
-            // Winner is 0 for a draw, 1 for Asimus and 2 for Kamanitu; score A belongs to Asimus.
+            // Winner is 0 for a draw, 1 for AllianceA and 2 for AllianceB; score A belongs to AllianceA.
             int winner = BorderWarRules.Winner(war.ScoreA, war.ScoreB);
             string score = Loc.F("{0} {1} - {2} {3}", NationInfo.Name(Nation.AllianceA), war.ScoreA, war.ScoreB, NationInfo.Name(Nation.AllianceB));
             if (winner == 0) return Loc.T("BERABERE") + "\n" + score;

@@ -135,7 +135,7 @@ namespace Valberex.Client.UI
         /// </summary>
         private void Row(int index, string name, string value, Nation nation)
         {
-            // Any nation other than Beta gets the A style.
+            // Any nation other than AllianceB gets the A style.
             VisualElement row = UiKit.Add(_list, new VisualElement(), "v-ranking__row",
                 nation == Nation.AllianceB ? "v-alliance-b" : "v-alliance-a");
             UiKit.Add(row, new Label($"{index + 1}."), "v-ranking__place");
