@@ -19,7 +19,7 @@ namespace Valberex.Data
         public Vector2 HalfExtents;
     }
 
-    [CreateAssetMenuAttribute(menuName = "Valberex/Map Catalog")]
+    [CreateAssetMenu(menuName = "Valberex/Map Catalog")]
     public sealed class MapCatalog : ScriptableObject
     {
         public const string ResourcePath = "MapCatalog";

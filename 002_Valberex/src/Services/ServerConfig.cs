@@ -7,7 +7,7 @@ namespace Valberex.Services
     /// Where the account service is and the key this game server shows it, plus server switches.
     /// Loaded from Resources/ServerConfig; Instance is null when the asset is missing.
     /// </summary>
-    [CreateAssetMenuAttribute(menuName = "Valberex/Server Config")]
+    [CreateAssetMenu(menuName = "Valberex/Server Config")]
     public sealed class ServerConfig : ScriptableObject
     {
         public const string ResourcePath = "ServerConfig";
